@@ -2,7 +2,7 @@ using System;
 using GTA;
 using GTA.Math;
 using GTA.UI;
-using LSL = RaldaLia.RaldaLia;
+using LSL = RaldaLia.LSL;
 
 namespace RaldaLia
 {

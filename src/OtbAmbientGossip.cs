@@ -137,7 +137,7 @@ namespace RaldaLia
                 // Don't talk over a real conversation.
                 try { if (PremiumLiveDialog.IsConversationActive()) return; } catch { }
                 Ped playerChar = null;
-                try { playerChar = ZENRITOR.player?.Character; } catch { }
+                try { playerChar = LSL.player?.Character; } catch { }
                 if (playerChar == null) return;
                 Vector3 ppos = playerChar.Position;
                 // Grab peds within 12m of the player to give chatter context.

@@ -993,7 +993,7 @@ namespace RaldaLia
                 // them again.
                 try { p.IsPersistent = true; } catch { }
                 try { OtbPedRealism.RandomizeOutfit(p); } catch { }
-                try { OtbPedRealism.SetRandomAmbientVoice(p, talkOnAmbient: true); } catch { }
+                try { OtbPedRealism.SetRandomAmbientVoice(p, true); } catch { }
                 // Gang drip + faction relationship group.
                 try { OtbGangDrip.ApplyTo(p, GuessGangFromModel(model)); } catch { }
                 try { GTA.Native.Function.Call(GTA.Native.Hash.GIVE_WEAPON_TO_PED, p, 453432689, 200, false, true); } catch { }

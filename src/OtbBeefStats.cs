@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using GTA;
-using iFruitAddon2;
 using RaldaLia;
 
 namespace RaldaLia

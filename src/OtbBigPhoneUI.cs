@@ -683,22 +683,22 @@ namespace RaldaLia
             if (KeyJustPressed(System.Windows.Forms.Keys.M, ref _mKeyHeldLast))
             {
                 bool ok = OtbPhoneApp.RequestMeetupPublic(fingerprint);
-                try { OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.Lost, ok ? "Meetup requested" : "Couldn't link", ok ? who + " texted a spot. reply yes or press G to accept." : "that contact is not available.", ok ? "tap" : "warn", 4000); } catch { }
+                try { OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.System, ok ? "Meetup requested" : "Couldn't link", ok ? who + " texted a spot. reply yes or press G to accept." : "that contact is not available.", ok ? "tap" : "warn", 4000); } catch { }
             }
             if (KeyJustPressed(System.Windows.Forms.Keys.G, ref _gKeyHeldLast))
             {
                 bool ok = OtbPhoneApp.GoMeetContactPublic(fingerprint);
-                try { OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.Lost, ok ? "Pulling up" : "Couldn't go", ok ? "heading to " + who + "." : "that contact has no usable spot.", ok ? "tap" : "warn", 4000); } catch { }
+                try { OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.System, ok ? "Pulling up" : "Couldn't go", ok ? "heading to " + who + "." : "that contact has no usable spot.", ok ? "tap" : "warn", 4000); } catch { }
             }
             if (KeyJustPressed(System.Windows.Forms.Keys.H, ref _hKeyHeldLast))
             {
                 bool ok = OtbPhoneApp.InviteContactToPlayerPublic(fingerprint);
-                try { OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.Lost, ok ? "Invite sent" : "Couldn't invite", ok ? who + " is on the way if they accept." : "you need a place first.", ok ? "tap" : "warn", 4000); } catch { }
+                try { OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.System, ok ? "Invite sent" : "Couldn't invite", ok ? who + " is on the way if they accept." : "you need a place first.", ok ? "tap" : "warn", 4000); } catch { }
             }
             if (KeyJustPressed(System.Windows.Forms.Keys.C, ref _cKeyHeldLast))
             {
                 bool ok = OtbPhoneApp.RequestCallPublic(fingerprint);
-                try { OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.Lost, ok ? "Call requested" : "Couldn't call", ok ? "you asked " + who + " to call you." : "message did not send.", ok ? "tap" : "warn", 4000); } catch { }
+                try { OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.System, ok ? "Call requested" : "Couldn't call", ok ? "you asked " + who + " to call you." : "message did not send.", ok ? "tap" : "warn", 4000); } catch { }
             }
         }
 
@@ -721,7 +721,7 @@ namespace RaldaLia
                 try
                 {
                     string who = string.IsNullOrEmpty(displayName) ? "contact" : displayName;
-                    OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.Lost, ok ? "Reply sent" : "Couldn't send",
+                    OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.System, ok ? "Reply sent" : "Couldn't send",
                         ok ? "\"" + text + "\" to " + who + "." : "quick reply failed.", ok ? "tap" : "warn", 4000);
                 }
                 catch { }
@@ -814,7 +814,7 @@ namespace RaldaLia
                 if (body.Length > 280) body = body.Substring(0, 280);
                 bool ok = OtbPhoneApp.SendTextToContactPublic(fingerprint, body);
                 string who = string.IsNullOrEmpty(displayName) ? "contact" : displayName;
-                try { OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.Lost, ok ? "Message sent" : "Couldn't send", ok ? "texted " + who + "." : "that contact is not available.", ok ? "tap" : "warn", 4000); } catch { }
+                try { OtbToast.Show(ok ? OtbToast.Severity.Social : OtbToast.Severity.System, ok ? "Message sent" : "Couldn't send", ok ? "texted " + who + "." : "that contact is not available.", ok ? "tap" : "warn", 4000); } catch { }
                 if (ok)
                 {
                     try { OtbCrashTrail.Log("BigPhone.dmSend", "to=" + who + " len=" + body.Length); } catch { }

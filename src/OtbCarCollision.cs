@@ -1029,7 +1029,7 @@ namespace RaldaLia
                 try { OtbActionCommitment.Release(driver); } catch { }
                 try { driver.BlockPermanentEvents = false; } catch { }
                 try { driver.RelationshipGroup = LSL.rival_enemy; } catch { }
-                try { OtbThreatTier.Apply(driver, _active.OtherArchetype == "gang" ? OtbThreatTier.Tier.KnownHostile : OtbThreatTier.Tier.Guarded); } catch { }
+                try { OtbThreatTier.Apply(driver, _active.OtherArchetype == "gang" ? OtbThreatTier.Tier.GangSeasoned : OtbThreatTier.Tier.Street); } catch { }
                 try
                 {
                     bool armed = false;

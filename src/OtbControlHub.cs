@@ -6,6 +6,8 @@ using RaldaLia.Compat;
 using GTA;
 using GTA.Native;
 using GTA.UI;
+using Font = GTA.UI.Font;
+using Control = GTA.Control;
 
 namespace RaldaLia
 {

@@ -101,15 +101,9 @@ namespace RaldaLia
                         artistHandle,
                         artist,
                         body,
-                        authorRace: "GangYN",
+                        authorArchetype: "GangYN",
                         authorGang: gang,
-                        onlineMention: "",
-                        replyAllowedHint: true,
-                        isPlayer: false,
-                        smokeTag: "DISS-" + serial,
-                        category: null,
-                        allowCivilian: false,
-                        highAttention: false);
+                        isPlayer: false);
                     // Registering after the post makes "locate" and death tracking refer to the
                     // artist the player actually saw. If Post throws, this artist is never
                     // registered.
@@ -172,15 +166,9 @@ namespace RaldaLia
                             playerHandle,
                             "You",
                             body,
-                            authorRace: "Player",
+                            authorArchetype: "Player",
                             authorGang: "",
-                            onlineMention: "",
-                            replyAllowedHint: false,
-                            isPlayer: true,
-                            smokeTag: "DISS-" + serial,
-                            category: null,
-                            allowCivilian: false,
-                            highAttention: false);
+                            isPlayer: true);
                         try { OtbMainThread.ScheduleOnMainThread(() => { try { UI.Notify("~g~🎤 Your diss track is up.~s~ Timeline cooking."); } catch { } }); } catch { }
                     }
                     catch { }
@@ -253,15 +241,9 @@ namespace RaldaLia
                             playerHandle,
                             "You",
                             body,
-                            authorRace: "Player",
+                            authorArchetype: "Player",
                             authorGang: "",
-                            onlineMention: "",
-                            replyAllowedHint: false,
-                            isPlayer: true,
-                            smokeTag: "DISS-" + serial,
-                            category: null,
-                            allowCivilian: false,
-                            highAttention: false);
+                            isPlayer: true);
                         try { OtbMainThread.ScheduleOnMainThread(() => { try { UI.Notify("~g~Track dropped against " + targetLabel + ".~s~ They may answer."); } catch { } }); } catch { }
                     }
                     catch { }
@@ -316,10 +298,8 @@ namespace RaldaLia
                     {
                         OtbTwitterFeed.Post(
                             playerHandle, "You", body,
-                            authorRace: "Player", authorGang: "",
-                            onlineMention: "", replyAllowedHint: false,
-                            isPlayer: true, smokeTag: "DISS-" + serial,
-                            category: null, allowCivilian: false, highAttention: false);
+                            authorArchetype: "Player", authorGang: "",
+                            isPlayer: true);
                     }
                     catch { }
                     try { OtbCrashTrail.Log("DissTracks.tiered", title + " vs " + targetGang + " t" + tier); } catch { }
@@ -606,54 +586,30 @@ namespace RaldaLia
                     "@DrillScene_LS",
                     "Drill Scene LS",
                     "BREAKING: " + artist + " (" + handle + ")" + (string.IsNullOrWhiteSpace(gang) ? "" : " from " + gang) + " killed in " + zone + ". " + followText + " followers before death. Timeline blaming " + playerHandle + ".",
-                    authorRace: "Civilian",
+                    authorArchetype: "Civilian",
                     authorGang: "",
-                    onlineMention: "",
-                    replyAllowedHint: false,
-                    isPlayer: false,
-                    smokeTag: "",
-                    category: null,
-                    allowCivilian: true,
-                    highAttention: false);
+                    isPlayer: false);
                 OtbTwitterFeed.Post(
                     "@ls_streets",
                     "LS Streets",
                     "they dropped " + handle + " after that diss track. this rap beef not entertainment no more.",
-                    authorRace: "Civilian",
+                    authorArchetype: "Civilian",
                     authorGang: "",
-                    onlineMention: "",
-                    replyAllowedHint: false,
-                    isPlayer: false,
-                    smokeTag: "",
-                    category: null,
-                    allowCivilian: true,
-                    highAttention: false);
+                    isPlayer: false);
                 OtbTwitterFeed.Post(
                     "@fanpage_" + rng.Next(100, 999),
                     artist + " Updates",
                     "nah this hurt. " + artist + " was my favorite rapper. " + playerHandle + " got the whole city arguing rn.",
-                    authorRace: "Civilian",
+                    authorArchetype: "Civilian",
                     authorGang: "",
-                    onlineMention: "",
-                    replyAllowedHint: false,
-                    isPlayer: false,
-                    smokeTag: "",
-                    category: null,
-                    allowCivilian: false,
-                    highAttention: false);
+                    isPlayer: false);
                 OtbTwitterFeed.Post(
                     "@oppwatch_" + rng.Next(100, 999),
                     "Opp Watch",
                     playerHandle + " caught " + artist + " slipping after the track. clout just went nuclear.",
-                    authorRace: "GangYN",
+                    authorArchetype: "GangYN",
                     authorGang: gang,
-                    onlineMention: "",
-                    replyAllowedHint: true,
-                    isPlayer: false,
-                    smokeTag: "",
-                    category: null,
-                    allowCivilian: false,
-                    highAttention: false);
+                    isPlayer: false);
 
                 // Gives a base of 650 to 2099. The follower bonus is followers / 30 capped at
                 // 3000, for example 30000 followers gives a bonus of 1000. With PriorFollowers at
@@ -935,6 +891,7 @@ namespace RaldaLia
         {
             if (!Enabled) return;
             try { OtbWorldNameTags.OnTick(); } catch { }
+            try { CheckHotkey(); } catch { }
 
             int now = Environment.TickCount;
             // The 90 s gate only throttles the opp track attempt. Name tags are still updated

@@ -475,7 +475,7 @@ namespace RaldaLia
                         {
                             if (!isCopRel)
                             {
-                                isCopRel = OtbCopRegister.ClassifyPed(ped) != OtbCopRegister.LawEthos.None;
+                                isCopRel = OtbCopRegister.ClassifyPed(ped) != OtbCopRegister.CopKind.None;
                             }
                         }
                         catch { }

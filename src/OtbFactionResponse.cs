@@ -155,7 +155,7 @@ namespace RaldaLia
                 // or more gives 50.
                 int repDelta = System.Math.Min(50, cashAmount / 100);
                 try { OtbCore.AdjustPersonalRep(target, repDelta); } catch { }
-                try { OtbCore.BumpMood(target, anger: -25, lust: 0, respect: +15, fear: 0, greed: 0); } catch { }
+                try { OtbCore.BumpMood(target, anger: -25, trust: +15); } catch { }
 
                 try
                 {

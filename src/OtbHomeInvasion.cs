@@ -6,7 +6,6 @@ using GTA.Math;
 using GTA.Native;
 
 using RaldaLia.Compat;
-using RaldaLia.Compat.LSLCore;
 
 namespace RaldaLia
 {

@@ -2,7 +2,7 @@ using System;
 using GTA;
 using GTA.Math;
 using GTA.Native;
-using LSL = RaldaLia.RaldaLiaCore;
+using LSL = RaldaLia.LSL;
 using System.Windows.Forms;
 
 namespace RaldaLia

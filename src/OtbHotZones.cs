@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using GTA;
 using GTA.Math;
-using LSL = RaldaLia.RaldaLiaCore;
+using LSL = RaldaLia.LSL;
 
 namespace RaldaLia
 {

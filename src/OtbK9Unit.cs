@@ -168,7 +168,7 @@ namespace RaldaLia
                 // a partly built unit.
                 _jobs.Add(j2);
                 try { OtbToast.Show(OtbToast.Severity.Police, "K-9 unit",
-                    OtbLECallouts.PickLine(OtbLECallouts.Scenario.K9Tracking), icon:"police", holdMs:5000); }
+                    OtbLECallouts.PickLine(OtbLECallouts.Scenario.K9Tracking), sound:"police", durationMs:5000); }
                 catch { }
                 return true;
             }
@@ -264,9 +264,9 @@ namespace RaldaLia
                         try
                         {
                             if (dirty) OtbToast.Show(OtbToast.Severity.Threat, "K-9 ALERT",
-                                "The dog hit on contraband. The handler's moving in.", icon:"threat", holdMs:6000);
+                                "The dog hit on contraband. The handler's moving in.", sound:"threat", durationMs:6000);
                             else OtbToast.Show(OtbToast.Severity.Police, "K-9 clear",
-                                "Nothing on the dog. You're clear to go.", icon:"police", holdMs:4500);
+                                "Nothing on the dog. You're clear to go.", sound:"police", durationMs:4500);
                         }
                         catch { }
                         j.State = 2; j.StateAtMs = now;

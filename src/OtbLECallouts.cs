@@ -193,7 +193,7 @@ namespace RaldaLia
 
         // ---------------- news post pickers ---------------- //
 
-        public static (string handle, string displayName, string body) NewsRoadblock(string zone)
+        public static (string Handle, string Display, string Body) NewsRoadblock(string zone)
         {
             // The fallback zone text differs between pickers: "South LA" here, "Los Santos" in the
             // helicopter and NOOSE posts, "the area" in the perimeter post.
@@ -207,7 +207,7 @@ namespace RaldaLia
             return pool[_rng.Next(pool.Length)];
         }
 
-        public static (string handle, string displayName, string body) NewsHelicopter(string zone)
+        public static (string Handle, string Display, string Body) NewsHelicopter(string zone)
         {
             string z = string.IsNullOrEmpty(zone) ? "Los Santos" : zone;
             var pool = new[]
@@ -219,7 +219,7 @@ namespace RaldaLia
             return pool[_rng.Next(pool.Length)];
         }
 
-        public static (string handle, string displayName, string body) NewsNoose(string zone, string crimeKind)
+        public static (string Handle, string Display, string Body) NewsNoose(string zone, string crimeKind)
         {
             string z = string.IsNullOrEmpty(zone) ? "Los Santos" : zone;
             // A null or empty crime kind is replaced so the sentence still reads complete.
@@ -233,7 +233,7 @@ namespace RaldaLia
             return pool[_rng.Next(pool.Length)];
         }
 
-        public static (string handle, string displayName, string body) NewsPerimeter(string zone)
+        public static (string Handle, string Display, string Body) NewsPerimeter(string zone)
         {
             string z = string.IsNullOrEmpty(zone) ? "the area" : zone;
             var pool = new[]
@@ -247,7 +247,7 @@ namespace RaldaLia
 
         // ---------------- gang-voice post-pursuit reaction ---------------- //
 
-        public static (string handle, string body) HoodReactToPursuit(string crimeKind)
+        public static (string Handle, string Body) HoodReactToPursuit(string crimeKind)
         {
             // Handle and body are drawn separately, so any handle can be paired with any line.
             string handle = HOOD_HANDLES[_rng.Next(HOOD_HANDLES.Length)];
@@ -267,7 +267,7 @@ namespace RaldaLia
             return (handle, bodies[_rng.Next(bodies.Length)]);
         }
 
-        public static (string handle, string body) OppReactToPursuit()
+        public static (string Handle, string Body) OppReactToPursuit()
         {
             string handle = OPP_HANDLES[_rng.Next(OPP_HANDLES.Length)];
             string[] bodies =

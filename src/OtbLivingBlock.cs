@@ -5,7 +5,7 @@ using GTA.Math;
 using GTA.Native;
 using RaldaLia;
 using RaldaLia.Compat;
-using UI = RaldaLia.OtbText;
+using UI = RaldaLia.UI;
 
 namespace RaldaLia
 {

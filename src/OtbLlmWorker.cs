@@ -393,7 +393,7 @@ namespace RaldaLia
             }
         }
 
-        private static string JsonEscape(string s)
+        internal static string JsonEscape(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
             var sb = new StringBuilder(s.Length + 16);

@@ -278,7 +278,7 @@ namespace RaldaLia
             try
             {
                 OtbCore.AdjustPersonalRep(p, 15);
-                OtbCore.BumpMood(p, hungerDelta: 0, trustDelta: -20, fearDelta: 25, angerDelta: 0, arousalDelta: 0);
+                OtbCore.BumpMood(p, trust: -20, fear: 25);
                 OtbCore.NoteKeyEvent(p, "Player hired me as a shooter for $" + price + ".");
                 if (!string.IsNullOrEmpty(affil)) OtbCore.AdjustGangRep(affil, 5);
             }
@@ -616,7 +616,7 @@ namespace RaldaLia
                 try { p.CanSwitchWeapons = true; } catch { }
                 // Clamped to 60..100: 30 becomes 60, 50 becomes 65, and 90 becomes 100.
                 try { p.Accuracy = Math.Min(100, Math.Max(60, p.Accuracy + 15)); } catch { }
-                try { OtbCore.BumpMood(p, hungerDelta: 0, trustDelta: -5, fearDelta: 10, angerDelta: 0, arousalDelta: 0); } catch { }
+                try { OtbCore.BumpMood(p, trust: -5, fear: 10); } catch { }
                 try { OtbCore.NoteKeyEvent(p, "Player handed me a " + weapon.ToString() + "."); } catch { }
                 try { UI.Notify("~g~Handed strap:~s~ " + WeaponLabel(weapon) + " + 250 rounds."); } catch { }
                 return true;
@@ -1049,7 +1049,7 @@ namespace RaldaLia
                                     if (!string.IsNullOrEmpty(targetGangName))
                                     {
                                         try { OtbFactionGrudges.NoteOffense(targetGangName, "Player ordered a shooter to smoke " + (string.IsNullOrEmpty(targetPersonalName) ? "one of ours" : targetPersonalName) + ".", 45); } catch { }
-                                        try { OtbPlayerClique.NoteRivalKill(targetGangName, targetPersonalName, hs.CurrentTarget, forcedByPlayer: true); } catch { }
+                                        try { OtbPlayerClique.NoteRivalKill(targetGangName, targetPersonalName, hs.CurrentTarget, orderedHit: true); } catch { }
                                         try { OtbBodyCount.RegisterGangKill(targetGangName, targetPersonalName, hs.CurrentTarget); } catch { }
                                     }
                                 }

@@ -525,7 +525,7 @@ namespace RaldaLia
                 OtbCanon.Subscribe(delegate(OtbCanon.Fact f)
                 {
                     if (f == null) return;
-                    if (f.Kind != OtbCanon.FactKind.PedKilled) return;
+                    if (f.Kind != OtbCanon.FactKind.Kill) return;
                     // Find which spawned handles just died. Walk list.
                     List<int> snap = new List<int>();
                     foreach (KeyValuePair<int, string> kv in _spawnedHandleToFemaleFp)

@@ -563,7 +563,7 @@ namespace RaldaLia
                     bool actHk = false;
                     try { actHk = Game.IsKeyPressed(System.Windows.Forms.Keys.H); } catch { }
                     bool actHjust = actHk && !hKeyHeldLastFrame; hKeyHeldLastFrame = actHk;
-                    if (actHjust && !textRequestInFlight) ChangeTwitterHandle();
+                    if (actHjust && !textRequestInFlight) OtbPlayerGang.ChangeHandle();
 
                     var recentNow = OtbTwitterFeed.Recent;
                     int countNow = recentNow != null ? recentNow.Count : 0;
@@ -639,7 +639,7 @@ namespace RaldaLia
                     try
                     {
                         if (nKeyEsc) { state = AppState.Home; return; }
-                        if (nKeyT)   { ChangeTwitterHandle(); }
+                        if (nKeyT)   { OtbPlayerGang.ChangeHandle(); }
                         if (nKeyEnter)
                         {
                             // A null handle is treated the same as the default "@YOU", so both

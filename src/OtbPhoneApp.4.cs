@@ -559,8 +559,8 @@ namespace RaldaLia
                 // JsonEscape. The model falls back to claude-haiku-4-5 when none is set.
                 string json = "{\"model\": \"" + (PremiumLiveDialog.Model ?? "claude-haiku-4-5") + "\","
                             + "\"max_tokens\": 200,"
-                            + "\"system\": \"" + JsonEscape(prompt) + "\","
-                            + "\"messages\": [{\"role\": \"user\", \"content\": \"" + JsonEscape(userMsg) + "\"}]}";
+                            + "\"system\": \"" + OtbLlmWorker.JsonEscape(prompt) + "\","
+                            + "\"messages\": [{\"role\": \"user\", \"content\": \"" + OtbLlmWorker.JsonEscape(userMsg) + "\"}]}";
                 var req = (HttpWebRequest)WebRequest.Create("https://api.anthropic.com/v1/messages");
                 req.Method = "POST";
                 req.ContentType = "application/json";

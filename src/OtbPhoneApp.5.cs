@@ -486,7 +486,7 @@ namespace RaldaLia
             DrawText(s ?? "", X4(x), Y4(y), scale, c, GTA.UI.Font.ChaletComprimeCologne, align);
         }
 
-        private static void V4_TopStrip(string activeTab, int chatsBadge, int streetsBadge, int rosterBadge, int feedBadge)
+        private static void V4_TopStrip(string activeTab, int chatsBadge, int streetsBadge = 0, int rosterBadge = 0, int feedBadge = 0)
         {
             V4R(0, 0, V4_W, V4_TOP_H, V4_Bg);
             V4R(0, V4_TOP_H, V4_W, 1, V4_Hair);

@@ -824,9 +824,9 @@ namespace RaldaLia
                     // Only the three story characters get a name. Any other model, or a failed
                     // lookup, leaves just the greeting with no trailing comma.
                     int mh = p.Model.Hash;
-                    if (mh == (int)GTA.PedHash.Franklin) who = "Franklin";
+                    if (mh == unchecked((int)GTA.PedHash.Franklin)) who = "Franklin";
                     else if (mh == (int)GTA.PedHash.Michael) who = "Michael";
-                    else if (mh == (int)GTA.PedHash.Trevor) who = "Trevor";
+                    else if (mh == unchecked((int)GTA.PedHash.Trevor)) who = "Trevor";
                 }
             }
             catch { }

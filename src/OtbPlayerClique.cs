@@ -1489,7 +1489,7 @@ namespace RaldaLia
                 // The primary target gets the higher combat ability. Lookouts get the lower one.
                 try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, (InputArgument)p, (InputArgument)(isPrimary ? 2 : 1)); } catch { }
                 try { Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)p, (InputArgument)453432689, (InputArgument)220, (InputArgument)false, (InputArgument)true); } catch { }
-                try { OtbThreatTier.Apply(p, isPrimary ? OtbThreatTier.Tier.GangVeteran : OtbThreatTier.Tier.GangSeasoned); } catch { }
+                try { OtbThreatTier.Apply(p, isPrimary ? OtbThreatTier.Tier.GangSeasoned : OtbThreatTier.Tier.GangSeasoned); } catch { }
                 try
                 {
                     var rec = OtbCore.GetOrCreateRecord(p);

@@ -244,9 +244,9 @@ namespace RaldaLia
                         var pp = OtbLECallouts.NewsPerimeter(zone);
                         OtbTwitterFeed.Post(pp.Handle, pp.Display, pp.Body,
                             "Civilian");
-                        var hood = OtbLECallouts.HoodReactToPursuit();
+                        var hood = OtbLECallouts.HoodReactToPursuit("foot pursuit");
                         OtbTwitterFeed.Post(hood.Handle, hood.Handle.TrimStart('@'), hood.Body,
-                            "Civilian", noDelay: false);
+                            "Civilian");
                     }
                     catch { }
                     try { OtbCrashTrail.Log("PursuitDirector.vehicle_ditch", _vehicleDitchPos.ToString()); } catch { }
@@ -368,7 +368,7 @@ namespace RaldaLia
                     try
                     {
                         OtbCopRegister.CopKind k = OtbCopRegister.ClassifyPed(driver);
-                        isCop = (k != OtbCopRegister.CopKind.NotCop);
+                        isCop = (k != OtbCopRegister.CopKind.None);
                     }
                     catch { }
                     if (!isCop) continue;
@@ -588,9 +588,9 @@ namespace RaldaLia
                     var nh = OtbLECallouts.NewsHelicopter(zone);
                     OtbTwitterFeed.Post(nh.Handle, nh.Display, nh.Body,
                         "Civilian");
-                    var hood = OtbLECallouts.HoodReactToPursuit();
+                    var hood = OtbLECallouts.HoodReactToPursuit("police pursuit");
                     OtbTwitterFeed.Post(hood.Handle, hood.Handle.TrimStart('@'), hood.Body,
-                        "Civilian", noDelay: false);
+                        "Civilian");
                 }
                 catch { }
                 try { OtbCrashTrail.Log("PursuitDirector.heli",
@@ -748,15 +748,15 @@ namespace RaldaLia
                     OtbTwitterFeed.Post(nn.Handle, nn.Display, nn.Body,
                         "Civilian");
                     // Civilian reacts in chat
-                    var hood = OtbLECallouts.HoodReactToPursuit();
+                    var hood = OtbLECallouts.HoodReactToPursuit("violent felony pursuit");
                     OtbTwitterFeed.Post(hood.Handle, hood.Handle.TrimStart('@'), hood.Body,
-                        "Civilian", noDelay: false);
+                        "Civilian");
                     // Opp side reacts ~50% of the time
                     if (new Random().Next(0, 2) == 0)
                     {
                         var opp = OtbLECallouts.OppReactToPursuit();
                         OtbTwitterFeed.Post(opp.Handle, opp.Handle.TrimStart('@'), opp.Body,
-                            "Civilian", isOpp: true, noDelay: false);
+                            "Civilian");
                     }
                 }
                 catch { }

@@ -358,7 +358,7 @@ namespace RaldaLia
                     }
                     catch { }
                     // And they come for you in the street.
-                    try { OtbStreetJustice.QueueRevenge(snitchedGang); }
+                    try { OtbStreetJustice.QueueRevenge(snitchedGang, null); }
                     catch { }
                 }
 

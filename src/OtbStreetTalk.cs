@@ -128,12 +128,12 @@ namespace RaldaLia
                         {
                             if (d == null) continue;
                             // Each optional field is added only when non-empty, and the notoriety
-                            // tag only when it is not None.
+                            // tag only when it is not Nobody.
                             string line = "  - " + d.Nickname + " (" + d.Age + ")" +
                                           (string.IsNullOrEmpty(d.SetTag)       ? "" : " · " + d.SetTag) +
                                           (string.IsNullOrEmpty(d.PublicPersona) ? "" : " · " + d.PublicPersona) +
                                           (string.IsNullOrEmpty(d.Origin)        ? "" : " · " + d.Origin) +
-                                          (d.NotorietyTier != OtbVictimBackstory.NotorietyTier.None ? " · [" + d.NotorietyTier + "]" : "");
+                                          (d.NotorietyTier != OtbVictimBackstory.Notoriety.Nobody ? " · [" + d.NotorietyTier + "]" : "");
                             sb.AppendLine(line);
                         }
                     }

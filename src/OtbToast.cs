@@ -4,6 +4,7 @@ using System.Drawing;
 using GTA;
 using GTA.Native;
 using GTA.UI;
+using Font = GTA.UI.Font;
 
 namespace RaldaLia
 {

@@ -228,9 +228,9 @@ namespace RaldaLia
 
                 // Family replies are posted as non-hostile, even though the register is furious.
                 OtbTwitterFeed.Post(authorHandle, authorName, counter, "Family", authorGang,
-                                    inReplyToTweetId: playerTweetId,
-                                    isHostile: false, isDirectMention: false,
-                                    fingerprint: fp);
+                                    inReplyToId: playerTweetId,
+                                    isHostile: false,
+                                    authorFingerprint: fp);
                 // The reply is recorded under the handle so later voice cards for this speaker
                 // include it.
                 try { OtbPersonaVoice.RecordTweet(authorHandle, counter); } catch { }
@@ -277,8 +277,8 @@ namespace RaldaLia
                         counter = "you talkin loud on this app. we comin to ya door.";
 
                     OtbTwitterFeed.Post(handle, street, counter, "Homie", gang,
-                                        inReplyToTweetId: playerTweetId, isHostile: true,
-                                        isDirectMention: false, fingerprint: fp);
+                                        inReplyToId: playerTweetId, isHostile: true,
+                                        authorFingerprint: fp);
                     try { OtbPersonaVoice.RecordTweet(handle, counter); } catch { }
                     fired++;
                 }
@@ -316,8 +316,8 @@ namespace RaldaLia
                         counter = "say less. pull up to the block then. we right here.";
 
                     OtbTwitterFeed.Post(handle, street, counter, "GangYN", slanderedGang,
-                                        inReplyToTweetId: playerTweetId, isHostile: true,
-                                        isDirectMention: false, fingerprint: fp);
+                                        inReplyToId: playerTweetId, isHostile: true,
+                                        authorFingerprint: fp);
                     try { OtbPersonaVoice.RecordTweet(handle, counter); } catch { }
                     fired++;
                 }
@@ -366,9 +366,9 @@ namespace RaldaLia
                 // words.
                 OtbTwitterFeed.Post(prior.AuthorHandle ?? handle, prior.AuthorName ?? handle.TrimStart('@'), counter,
                                     archetype, prior.AuthorGang ?? "",
-                                    inReplyToTweetId: playerTweetId,
-                                    isHostile: prior.IsHostile, isDirectMention: false,
-                                    fingerprint: prior.AuthorFingerprint ?? "");
+                                    inReplyToId: playerTweetId,
+                                    isHostile: prior.IsHostile,
+                                    authorFingerprint: prior.AuthorFingerprint ?? "");
                 try { OtbPersonaVoice.RecordTweet(prior.AuthorHandle ?? handle, counter); } catch { }
                 try { OtbCrashTrail.Log("TweetReactor.mention.fired", handle); } catch { }
                 return 1;
@@ -412,8 +412,8 @@ namespace RaldaLia
                             counter = "the timeline is healing thru this beef rn";
 
                         OtbTwitterFeed.Post(handle, street, counter, arch, gang,
-                                            inReplyToTweetId: playerTweetId, isHostile: true,
-                                            isDirectMention: false, fingerprint: fp);
+                                            inReplyToId: playerTweetId, isHostile: true,
+                                            authorFingerprint: fp);
                         try { OtbPersonaVoice.RecordTweet(handle, counter); } catch { }
                     }
                     // Gap between waves — 3-5.5 seconds
@@ -452,11 +452,11 @@ namespace RaldaLia
                     if (string.IsNullOrWhiteSpace(counter))
                         counter = "look at this dude. timeline cooked tonight";
 
-                    // A null inReplyToTweetId together with a quotedTweetId makes this a
+                    // A null inReplyToId together with a quotedTweetId makes this a
                     // standalone quote of the player's tweet rather than a threaded reply.
                     OtbTwitterFeed.Post(handle, street, counter, arch, gang,
-                                        inReplyToTweetId: null, isHostile: true,
-                                        isDirectMention: false, fingerprint: fp,
+                                        inReplyToId: null, isHostile: true,
+                                        authorFingerprint: fp,
                                         quotedTweetId: playerTweetId);
                     try { OtbPersonaVoice.RecordTweet(handle, counter); } catch { }
                 }
@@ -486,8 +486,8 @@ namespace RaldaLia
                     counter = "factual.";
 
                 OtbTwitterFeed.Post(handle, street, counter, "Civilian", "",
-                                    inReplyToTweetId: playerTweetId,
-                                    isHostile: false, isDirectMention: false, fingerprint: fp);
+                                    inReplyToId: playerTweetId,
+                                    isHostile: false, authorFingerprint: fp);
                 try { OtbPersonaVoice.RecordTweet(handle, counter); } catch { }
             }
             catch { }

@@ -105,7 +105,7 @@ namespace RaldaLia
         {
             try
             {
-                Ped p = ZENRITOR.player?.Character;
+                Ped p = LSL.player?.Character;
                 if (p == null || !p.Exists()) return null;
                 bool inVeh = false;
                 try { inVeh = p.IsInVehicle(); } catch { }
@@ -311,7 +311,7 @@ namespace RaldaLia
                 if (_lastNotifiedFaction == surroundingFaction
                     && nowMs - _lastNotifyAtMs < NOTIFY_THROTTLE_MS) return;
 
-                Ped p = ZENRITOR.player?.Character;
+                Ped p = LSL.player?.Character;
                 if (p == null || !p.Exists()) return;
                 // Only a vehicle the player is actually driving, or a
                 // just-exited LastVehicle they're within a few meters of —

@@ -4,7 +4,6 @@ namespace RaldaLia
     using GTA.UI;
     using GTA.Math;
     using GTA.Native;
-    using GTA.NaturalMotion;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -25,7 +25,7 @@ namespace RaldaLia
                 case "execute_sale":
                 case "give_drug":
                     OtbCore.BumpMood(target,
-                        fear: 0, anger: 0, affinity: 8, fatigue: 0, spook: 0);
+                        fear: 0, anger: 0, trust: 8);
                     OtbCore.AdjustPersonalRep(target, +3);
                     OtbCore.NoteKeyEvent(target, "Sold them drugs.");
                     // Gang lookup failures are swallowed so the mood and rep changes already
@@ -39,7 +39,7 @@ namespace RaldaLia
                     break;
                 case "give_cash":
                     OtbCore.BumpMood(target,
-                        fear: -5, anger: 0, affinity: 5, fatigue: 0, spook: 0);
+                        fear: -5, anger: 0, trust: 5);
                     OtbCore.AdjustPersonalRep(target, +2);
                     OtbCore.NoteKeyEvent(target, "Player gave me cash $" + tipAmount + ".");
                     // Materialism/charisma path: a person tuned as materialistic LIKES cash and respects the bag.
@@ -93,14 +93,14 @@ namespace RaldaLia
                 case "pay_player":
                 case "take_from_ped":
                     OtbCore.BumpMood(target,
-                        fear: +3, anger: 0, affinity: 2, fatigue: 0, spook: 0);
+                        fear: +3, anger: 0, trust: 2);
                     break;
                 case "rob_ped":
                     // The player just robbed the ped at gunpoint: fear+30,
                     // anger+60, affinity-50, personal rep -25 and the ped's
                     // faction loses 10 gang rep.
                     OtbCore.BumpMood(target,
-                        fear: 30, anger: 60, affinity: -50, fatigue: 0, spook: 0);
+                        fear: 30, anger: 60, trust: -50);
                     OtbCore.AdjustPersonalRep(target, -25);
                     OtbCore.NoteKeyEvent(target, "Player ROBBED them at gunpoint.");
                     try
@@ -129,7 +129,7 @@ namespace RaldaLia
                     break;
                 case "attack":
                     OtbCore.BumpMood(target,
-                        fear: 60, anger: 30, affinity: -60, fatigue: 0, spook: 0);
+                        fear: 60, anger: 30, trust: -60);
                     OtbCore.AdjustPersonalRep(target, -40);
                     OtbCore.NoteKeyEvent(target, "Player attacked them.");
                     try
@@ -158,12 +158,12 @@ namespace RaldaLia
                 case "handshake":
                 case "high_five":
                     OtbCore.BumpMood(target,
-                        fear: -3, anger: 0, affinity: 6, fatigue: 0, spook: 0);
+                        fear: -3, anger: 0, trust: 6);
                     OtbCore.AdjustPersonalRep(target, +1);
                     break;
                 case "complete_favor":
                     OtbCore.BumpMood(target,
-                        fear: 0, anger: 0, affinity: 20, fatigue: 0, spook: 0);
+                        fear: 0, anger: 0, trust: 20);
                     try
                     {
                         PremiumNightlife.GangProfile gpr = PremiumNightlife.GetGangProfile(target);
@@ -173,11 +173,11 @@ namespace RaldaLia
                     break;
                 case "fail_favor":
                     OtbCore.BumpMood(target,
-                        fear: 10, anger: 0, affinity: -10, fatigue: 0, spook: 0);
+                        fear: 10, anger: 0, trust: -10);
                     break;
                 case "bribe_cop":
                     OtbCore.BumpMood(target,
-                        fear: 0, anger: 0, affinity: 2, fatigue: 0, spook: 0);
+                        fear: 0, anger: 0, trust: 2);
                     OtbCore.NoteKeyEvent(target, "Took a bribe from this player.");
                     break;
                 case "walk_away":
@@ -185,12 +185,12 @@ namespace RaldaLia
                     // Walk-away also clears any vehicle-collision state for this ped.
                     try { OtbCarCollision.OnWalkAway(target); } catch { }
                     OtbCore.BumpMood(target,
-                        fear: 0, anger: 0, affinity: -3, fatigue: 0, spook: 0);
+                        fear: 0, anger: 0, trust: -3);
                     break;
                 case "hire_shooter":
                     // The ped took the shooter job; this only updates the ped's mood.
                     OtbCore.BumpMood(target,
-                        fear: -3, anger: 0, affinity: 6, fatigue: 0, spook: 0);
+                        fear: -3, anger: 0, trust: 6);
                     OtbCore.AdjustPersonalRep(target, +4);
                     OtbCore.NoteKeyEvent(target, "The player hired me as a shooter for $" + agreedPrice + ". I'm on their payroll.");
                     break;
@@ -205,14 +205,14 @@ namespace RaldaLia
                     break;
                 case "give_weapon":
                     OtbCore.BumpMood(target,
-                        fear: 0, anger: 0, affinity: 4, fatigue: 0, spook: 0);
+                        fear: 0, anger: 0, trust: 4);
                     OtbCore.NoteKeyEvent(target, "Player handed me a weapon. Strapped me up.");
                     break;
                 case "npc_use_drug":
                     // Player approved the ped to sample a drug; this only
                     // updates the relationship-side mood.
                     OtbCore.BumpMood(target,
-                        fear: 0, anger: 0, affinity: 5, fatigue: 0, spook: 0);
+                        fear: 0, anger: 0, trust: 5);
                     OtbCore.AdjustPersonalRep(target, +2);
                     OtbCore.NoteKeyEvent(target, "Player gave me a sample of their work to try in front of them.");
                     break;
@@ -231,7 +231,7 @@ namespace RaldaLia
             if (act == "execute_sale" || act == "give_drug")
             {
                 OtbCore.BumpMood(target,
-                    fear: 0, anger: 0, affinity: 0, fatigue: 0, spook: 15);
+                    fear: 15, anger: 0, trust: 0);
             }
         }
         /// <summary>

@@ -15,11 +15,8 @@ namespace RaldaLia
     /// Holds the live-dialog settings as static fields. LoadFromIni overwrites them, and the field
     /// initializers are the defaults used before it runs.
     /// </summary>
-    internal static class PremiumLiveDialog
+    internal static partial class PremiumLiveDialog
     {
-        private const int LOOK_AT_MIN_INTERVAL_MS = 200;
-        private const int SCENE_MAX_ANIM_MS = 15000;
-        private const int TALK_ANIM_THROTTLE_MS = 3000;
         public static bool Enabled = true;
         public static int PushToTalkControl = 249;
         public static int PushToTalkPadControl = 19;

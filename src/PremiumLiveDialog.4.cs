@@ -5,6 +5,7 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using NAudio.Wave;
+using NAudio.Utils;
 
 namespace RaldaLia;
 

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using GTA;
 using GTA.Math;
 using NAudio.Wave;
+using NAudio.Utils;
 
 namespace RaldaLia
 {

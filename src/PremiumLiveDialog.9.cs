@@ -8,7 +8,6 @@ using System.Text;
 using GTA;
 using GTA.Math;
 using GTA.Native;
-using GTA.NaturalMotion;
 using GTA.UI;
 using RaldaLia.Compat;
 using WinForms = System.Windows.Forms;

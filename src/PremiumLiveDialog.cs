@@ -13,7 +13,6 @@ using NAudio.CoreAudioApi;
 using GTA.UI;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using OnTheBlock;
 
 namespace RaldaLia
 {

@@ -5,7 +5,7 @@ using GTA;
 using GTA.UI;
 using GTA.Native;
 using NativeUI;
-using LSL = RaldaLia.RaldaLia;
+using LSL = RaldaLia.LSL;
 
 namespace RaldaLia
 {

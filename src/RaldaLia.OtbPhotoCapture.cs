@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using GTA;
 using GTA.UI;
 using GTA.Native;
-using LSL = RaldaLia.RaldaLia;
+using LSL = RaldaLia.LSL;
 
 namespace RaldaLia
 {
@@ -79,7 +79,7 @@ namespace RaldaLia
                     {
                         // Photos go beside the ini file's folder; if that cannot be resolved, the
                         // relative "scripts" folder is used.
-                        scriptsDir = System.IO.Path.GetDirectoryName(RaldaLia.RaldaLia.ResolveIniPath()) ?? scriptsDir;
+                        scriptsDir = System.IO.Path.GetDirectoryName(RaldaLia.LSL.ResolveIniPath()) ?? scriptsDir;
                     }
                     catch { }
                     string dir = System.IO.Path.Combine(scriptsDir, "OnTheBlock", "photos");
@@ -258,7 +258,7 @@ namespace RaldaLia
                 try
                 {
                     string scriptsDir = "scripts";
-                    try { scriptsDir = System.IO.Path.GetDirectoryName(RaldaLia.RaldaLia.ResolveIniPath()) ?? scriptsDir; }
+                    try { scriptsDir = System.IO.Path.GetDirectoryName(RaldaLia.LSL.ResolveIniPath()) ?? scriptsDir; }
                     catch { }
                     string dir = System.IO.Path.Combine(scriptsDir, "OnTheBlock", "vision");
                     try { if (!System.IO.Directory.Exists(dir)) System.IO.Directory.CreateDirectory(dir); } catch { }

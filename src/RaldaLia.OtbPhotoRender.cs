@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using GTA;
-using LSL = RaldaLia.RaldaLia;
+using LSL = RaldaLia.LSL;
 
 namespace RaldaLia
 {

@@ -13,9 +13,9 @@ namespace RaldaLia.Compat
 		{
 			unchecked
 			{
-				// Unchecked truncation to 32 bits keeps hashes given as negative long values,
-				// which map to the same uint.
-				return (Hash)(uint)value;
+				// Native hashes are 64-bit. The unchecked conversion keeps hashes given as
+				// negative long values, which map to the same 64-bit pattern.
+				return (Hash)(ulong)value;
 			}
 		}
 

@@ -1,0 +1,11 @@
+namespace RaldaLia.Shots
+{
+	/// <summary>
+	/// State of the shot offer prompt. While an offer is open it owns the controller, so the
+	/// push-to-talk pad binding is ignored (PremiumLiveDialog.4).
+	/// </summary>
+	internal static class ShotHandler
+	{
+		public static bool ShotOffers = false;
+	}
+}

@@ -1,0 +1,189 @@
+// Stand-in for the script host's side of the game scripting API: the state a real game would hold
+// (clock, frames, keys, controls, drawn text, log) that the other stand-ins read and a host program drives.
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+namespace GTA
+{
+	public static class StubHost
+	{
+		/// <summary>Game time at start; the real game clock is well past zero once a save is loaded.</summary>
+		public const int StartGameTime = 100000;
+
+		public static readonly List<string> LogLines = new List<string>();
+		public static List<string> LastFrameText = new List<string>();
+		private static List<string> frameText = new List<string>();
+
+		private static readonly HashSet<Keys> keysDown = new HashSet<Keys>();
+		private static readonly HashSet<Control> controlsHeld = new HashSet<Control>();
+		private static readonly HashSet<Control> controlsJustPressed = new HashSet<Control>();
+
+		internal static int GameTime = StartGameTime;
+		internal static int FrameCount;
+		internal static float LastFrameTime;
+		internal static int FrameStartTime = StartGameTime;
+
+		public static void Log(string line)
+		{
+			lock (LogLines)
+			{
+				LogLines.Add(line);
+			}
+			Console.Out.WriteLine(line);
+		}
+
+		/// <summary>Text drawn on screen during this frame.</summary>
+		public static void DrawText(string text)
+		{
+			frameText.Add(text);
+		}
+
+		public static void BeginFrame()
+		{
+			FrameCount++;
+			frameText = new List<string>();
+		}
+
+		public static void EndFrame()
+		{
+			LastFrameText = frameText;
+			controlsJustPressed.Clear();
+			LastFrameTime = (GameTime - FrameStartTime) / 1000f;
+			FrameStartTime = GameTime;
+		}
+
+		public static bool IsKeyDown(Keys k)
+		{
+			if (k == Keys.None)
+			{
+				return false;
+			}
+			Keys code = k & Keys.KeyCode;
+			return (code == Keys.None || keysDown.Contains(code)) && ModifiersDown(k);
+		}
+
+		private static bool ModifiersDown(Keys k)
+		{
+			return ((k & Keys.Shift) == 0 || keysDown.Contains(Keys.ShiftKey))
+				&& ((k & Keys.Control) == 0 || keysDown.Contains(Keys.ControlKey))
+				&& ((k & Keys.Alt) == 0 || keysDown.Contains(Keys.Menu));
+		}
+
+		public static void SetKey(Keys k, bool down)
+		{
+			k &= Keys.KeyCode;
+			if (down)
+			{
+				keysDown.Add(k);
+			}
+			else
+			{
+				keysDown.Remove(k);
+			}
+			// Left/right variants also count as the generic modifier key, as the game reports them.
+			Keys generic = k == Keys.LShiftKey || k == Keys.RShiftKey ? Keys.ShiftKey
+				: k == Keys.LControlKey || k == Keys.RControlKey ? Keys.ControlKey
+				: k == Keys.LMenu || k == Keys.RMenu ? Keys.Menu : Keys.None;
+			if (generic != Keys.None)
+			{
+				if (down) keysDown.Add(generic); else keysDown.Remove(generic);
+			}
+		}
+
+		/// <summary>The modifier state as WinForms reports it (Shift/Control/Alt bits).</summary>
+		public static Keys Modifiers
+		{
+			get
+			{
+				Keys m = Keys.None;
+				if (keysDown.Contains(Keys.ShiftKey)) m |= Keys.Shift;
+				if (keysDown.Contains(Keys.ControlKey)) m |= Keys.Control;
+				if (keysDown.Contains(Keys.Menu)) m |= Keys.Alt;
+				return m;
+			}
+		}
+
+		public static bool IsControlPressed(Control c)
+		{
+			return controlsHeld.Contains(c) || controlsJustPressed.Contains(c);
+		}
+
+		public static bool IsControlJustPressed(Control c)
+		{
+			return controlsJustPressed.Contains(c);
+		}
+
+		/// <summary>The control counts as just pressed (and pressed) during the next frame.</summary>
+		public static void PressControl(Control c)
+		{
+			controlsJustPressed.Add(c);
+		}
+
+		public static void SetControl(Control c, bool held)
+		{
+			if (held)
+			{
+				if (!controlsHeld.Contains(c)) controlsJustPressed.Add(c);
+				controlsHeld.Add(c);
+			}
+			else
+			{
+				controlsHeld.Remove(c);
+			}
+		}
+
+		public static void AdvanceTime(int ms)
+		{
+			if (ms > 0)
+			{
+				GameTime += ms;
+			}
+		}
+
+		/// <summary>The task the ped was last given through Ped.Task (method name and arguments), or null.</summary>
+		public static string LastTask(Ped ped)
+		{
+			return ped?.Task.LastTask;
+		}
+
+		public static void RaiseTick(Script script)
+		{
+			script.OnTick();
+		}
+
+		public static void RaiseKeyDown(Script script, KeyEventArgs e)
+		{
+			script.OnKeyDown(e);
+		}
+
+		public static void RaiseKeyUp(Script script, KeyEventArgs e)
+		{
+			script.OnKeyUp(e);
+		}
+
+		public static void RaiseAborted(Script script)
+		{
+			script.OnAborted();
+		}
+
+		/// <summary>A fresh world, clock, keys and controls (for tests).</summary>
+		public static void Reset()
+		{
+			lock (LogLines)
+			{
+				LogLines.Clear();
+			}
+			LastFrameText = new List<string>();
+			frameText = new List<string>();
+			keysDown.Clear();
+			controlsHeld.Clear();
+			controlsJustPressed.Clear();
+			GameTime = StartGameTime;
+			FrameStartTime = StartGameTime;
+			FrameCount = 0;
+			LastFrameTime = 0f;
+			WorldState.Reset();
+		}
+	}
+}
