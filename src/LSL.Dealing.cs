@@ -85,15 +85,7 @@ namespace RaldaLia
         static void InitDealing()
         {
             ScriptSettings ini = iniSettings;
-            PocketCapacityGrams = ini.GetValue<int>("DEALING", "POCKET_CAPACITY_GRAMS", PocketCapacityGrams);
-            GymBagCapacityGrams = ini.GetValue<int>("DEALING", "GYM_BAG_CAPACITY_GRAMS", GymBagCapacityGrams);
-            MaxCustomers = ini.GetValue<int>("DEALING", "MAX_CUSTOMERS", MaxCustomers);
-            CustomerIntervalSeconds = ini.GetValue<int>("DEALING", "CUSTOMER_INTERVAL_SECONDS", CustomerIntervalSeconds);
-            CreditBase = ini.GetValue<int>("DEALING", "CREDIT_BASE", CreditBase);
-            MaxOrderOunces = Math.Max(1, ini.GetValue<int>("DEALING", "MAX_ORDER_OUNCES", MaxOrderOunces));
-            OrderReadySeconds = ini.GetValue<int>("DEALING", "ORDER_READY_SECONDS", OrderReadySeconds);
-            WorkerFee = ini.GetValue<int>("DEALING", "WORKER_FEE", WorkerFee);
-
+            _nextCustomerAt = _lastSlowTick = _lastAreaDecay = _nextWorkerSaleAt = 0; // timers of this session's game clock
             BuildCatalog();
             foreach (DrugInfo d in DrugCatalog)
             {
@@ -271,6 +263,7 @@ namespace RaldaLia
             key = null;
             if (string.IsNullOrEmpty(raw)) return false;
             string r = raw.Trim();
+            if (string.Equals(r, "Coke", StringComparison.OrdinalIgnoreCase)) r = "Cocaine"; // [SMUGGLING_RUN] DRUG=Coke
             DrugInfo d;
             if (DrugsByKey.TryGetValue(r, out d)) { key = d.Key; return true; }
             d = DrugCatalog.FirstOrDefault(x => string.Equals(x.DisplayName, r, StringComparison.OrdinalIgnoreCase));

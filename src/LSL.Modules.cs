@@ -114,7 +114,7 @@ namespace RaldaLia
             }
             catch { }
             try { OtbBills.OnHouseHandlerReady(); } catch { }
-            try { PremiumLiveDialog.ResetConvoStateForFreshSession(); } catch { }
+            try { PremiumLiveDialog.Start(); } catch { }
             try { OtbEdition.NotifyEditionBanner(); } catch { }
         }
 
@@ -155,9 +155,9 @@ namespace RaldaLia
             try { OtbDebugOverlay.OnTick(); } catch { }
             try { BarHandler.Tick(); } catch { }
             try { RivalEventManager.OnTick(); } catch { }
-            // Each Premium* tick returns at once without IsPremium.
+            // Each Premium* tick returns at once without IsPremium; Caribbean's is only called when premium.
             try { PremiumAmbientDealers.Tick(); } catch { }
-            try { PremiumCaribbean.Tick(); } catch { }
+            if (IsPremium) try { PremiumCaribbean.Tick(); } catch { }
             try { PremiumDynamicEvents.Tick(); } catch { }
             try { PremiumNpcWitnessAI.Tick(); } catch { }
             try { PremiumPersistentRegulars.Tick(); } catch { }

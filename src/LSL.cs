@@ -237,7 +237,7 @@ namespace RaldaLia
             player = Game.Player;
             Ped ch = player?.Character;
             if (ch != null && ch.Exists()) playerPos = ch.Position;
-            areaIndex = LsFunctions.AreaIndexAt(playerPos);
+            UpdateAreaIndex();
             TickDealing();
             TickModules();
             LsMenuPool.ProcessMenus();

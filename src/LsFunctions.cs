@@ -156,7 +156,7 @@ namespace RaldaLia
             if (area != null) other *= 1f + Math.Min(0.25f, Math.Max(0f, area.Reputation) / 400f);
             try { other *= PremiumTurfWars.GetSaleMultiplier(area != null ? area.Name : null); } catch { }
             try { other *= PremiumDynamicEvents.GetDrugSalePriceMultiplier(key); } catch { }
-            try { if (string.Equals(PremiumCaribbean.DrugKey, key, StringComparison.OrdinalIgnoreCase)) other *= PremiumCaribbean.GetSalePriceMultiplier(); } catch { }
+            try { string ck; if (LSL.TryResolveDrugKey(PremiumCaribbean.DrugKey, out ck) && string.Equals(ck, key, StringComparison.OrdinalIgnoreCase)) other *= PremiumCaribbean.GetSalePriceMultiplier(); } catch { }
             try { other *= PremiumCustomerMemory.GetTipBonusMultiplier(c.Ped, c.Archetype); } catch { }
             return SaleEconomy.Compute(c.amount, c.Drug.PricePerG, demand, other);
         }

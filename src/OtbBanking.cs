@@ -117,9 +117,9 @@ namespace RaldaLia
             try
             {
                 int now = Environment.TickCount;
-                // Throttles all work to one pass per 250 ms. Subtracting TickCount values keeps
+                // Throttles all work to one pass per 250 ms, except on the frame E is pressed. Subtracting TickCount values keeps
                 // the check correct when the counter wraps past int.MaxValue.
-                if (now - _lastTickAtMs < TICK_MS) return;
+                if (now - _lastTickAtMs < TICK_MS && !Pressed()) return;
                 _lastTickAtMs = now;
 
                 Ped pc = LSL.player?.Character;

@@ -98,7 +98,7 @@ namespace RaldaLia
                 // single keypress = single composer.
                 try
                 {
-                    bool tHeld = Forms.Control.ModifierKeys.HasFlag(Forms.Keys.Shift)
+                    bool tHeld = GTA.Game.IsKeyPressed(Forms.Keys.ShiftKey)
                                && GTA.Game.IsKeyPressed(Forms.Keys.T);
                     if (tHeld && !_wasComposeHeld)
                     {

@@ -358,6 +358,18 @@ using System.Net; using System.Text; using System.Threading; using System.Speech
    try{ dictationWaveIn=null; }catch{}
    try{ OtbCrashTrail.DangerForce("ConvoState.speechReinitForced","speechInitialized=false, waveIn nulled"); }catch{}
   }
+  // Full bootstrap: a fresh session, then the speech engine (SAPI voice and recognizer, plus the
+  // 16 kHz mono mic capture that the streaming STT engines and handsfree listen with).
+  public static void Start(){
+   ResetConvoStateForFreshSession();
+   try{ synthesizer=new SpeechSynthesizer(); synthesizer.SetOutputToDefaultAudioDevice(); }catch{ synthesizer=null; }
+   try{ recognizer=new SpeechRecognitionEngine(); recognizer.LoadGrammar(new DictationGrammar()); recognizer.SetInputToDefaultAudioDevice(); recognizer.SpeechRecognized+=OnSpeechRecognized; }catch{}
+   string __stt=(SttEngine??"sapi").ToLowerInvariant();
+   if(__stt=="whisper"||__stt=="groq"){
+    try{ waveIn=new NAudio.Wave.WaveInEvent{ WaveFormat=new NAudio.Wave.WaveFormat(16000,16,1), BufferMilliseconds=50 }; waveIn.DataAvailable+=OnWhisperAudio; }catch{ waveIn=null; }
+   }
+   speechInitialized=true;
+  }
   /// <summary>
   /// COMMUNITY FIX: Backup runtime check to ensure whoever the player is talking to
   /// stops making random background chatter (barks from PED natives or subtitle leaks).

@@ -1390,6 +1390,11 @@ internal static partial class PremiumLiveDialog
 
     private static void StartMicSession()
     {
+        // Toggle and hold modes pass the same premium gate as handsfree.
+        if (!OtbEdition.RequirePremium("Live AI Dialog"))
+        {
+            return;
+        }
         GTA.Ped target = FindNearestTalkablePed();
         if (target == null)
         {

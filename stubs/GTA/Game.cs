@@ -68,8 +68,9 @@ namespace GTA
 		/// <summary>The on-screen keyboard: nobody types in the stand-in, so the text given as default comes back.</summary>
 		public static string GetUserInput(WindowTitle windowTitle, string defaultText, int maxLength)
 		{
-			StubHost.Log("[keyboard] " + windowTitle + " -> \"" + defaultText + "\"");
-			return defaultText;
+			string text = StubHost.Typed.Count > 0 ? StubHost.Typed.Dequeue() : defaultText;
+			StubHost.Log("[keyboard] " + windowTitle + " -> \"" + text + "\"");
+			return text;
 		}
 	}
 

@@ -92,7 +92,7 @@ namespace GTA.Native
 		GET_PED_PROP_INDEX = 0xD1D716AE75F9B1A8,
 		GET_PED_PROP_TEXTURE_INDEX = 0xC59C26E4037F7204,
 		GET_PED_RELATIONSHIP_GROUP_HASH = 0x6334DADF84C39FF5,
-		GET_PED_SOURCE_OF_DEATH = 0xB71B227DD2855A98,
+		GET_PED_SOURCE_OF_DEATH = 0x93C8B64DEB84728C,
 		GET_PED_TEXTURE_VARIATION = 0xCCA7F2898BECD307,
 		GET_PED_TYPE = 0x77F4965C0B7D0D62,
 		GET_PLAYER_GROUP = 0x58093CA3EEDD1809,
@@ -115,7 +115,7 @@ namespace GTA.Native
 		GIVE_WEAPON_TO_PED = 0xBD1474E1A067875D,
 		HAS_ANIM_DICT_LOADED = 0x87B14A26FFA18C5A,
 		HAS_ENTITY_BEEN_DAMAGED_BY_ANY_VEHICLE = 0x99BAA644D3CF5C48,
-		HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY = 0x9C9D87C6CF759980,
+		HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY = 0xC86D67D52A707CF8,
 		HAS_ENTITY_BEEN_KILLED_BY_ENTITY = 0x554CBCEC73B51660,
 		HAS_ENTITY_CLEAR_LOS_TO_ENTITY = 0x90FBBEBF20293FBE,
 		HAS_ENTITY_CLEAR_LOS_TO_ENTITY_IN_FRONT = 0x7C3A0B2714BF70D0,
@@ -243,8 +243,8 @@ namespace GTA.Native
 		SET_PED_SPHERE_DEFENSIVE_AREA = 0x0AC72D31866C03CF,
 		SET_PED_TO_RAGDOLL = 0xBED0E5B4C4AE55D7,
 		SET_PLAYER_INVINCIBLE = 0x5FE9423C66C637E7,
-		SET_PLAYER_WANTED_LEVEL = 0xE76E00980F9B1550,
-		SET_PLAYER_WANTED_LEVEL_NOW = 0x22ED853BB608F1FF,
+		SET_PLAYER_WANTED_LEVEL = 0x39FF19C64EF7DA5B,
+		SET_PLAYER_WANTED_LEVEL_NOW = 0xE0A7D1E497FFCD6F,
 		SET_RANDOM_VEHICLE_DENSITY_MULTIPLIER_THIS_FRAME = 0x63D1BEF84CFEEEEA,
 		SET_RELATIONSHIP_BETWEEN_GROUPS = 0x8475FA6A2C0F557A,
 		SET_SCENARIO_PED_DENSITY_MULTIPLIER_THIS_FRAME = 0xB0ED0A972474F85E,
@@ -327,7 +327,7 @@ namespace GTA.Native
 		TASK_WANDER_IN_AREA = 0xD96FA6D5DB5F481E,
 		UNPIN_INTERIOR = 0x639D8FF1DEF6FC5A,
 		UNREGISTER_PED_HEADSHOT = 0xBB6790E6F95DA510,
-		UPDATE_ONSCREEN_KEYBOARD = 0x04B3B06F9D9313D4,
+		UPDATE_ONSCREEN_KEYBOARD = 0x0CF2B696BBF945AE,
 		USE_PARTICLE_FX_ASSET = 0xD64E67A1873694E9,
 	}
 
@@ -437,6 +437,16 @@ namespace GTA.Native
 		static readonly Dictionary<int, int> _disabledAt = new Dictionary<int, int>();
 		static int _allDisabledAt = -1;
 
+		// Zone code, min X, min Y, max X, max Y.
+		static readonly Tuple<string, float, float, float, float>[] Zones =
+		{
+			Tuple.Create("CHAMH", -300f, -1800f, -50f, -1450f),
+			Tuple.Create("DAVIS", -200f, -2100f, 250f, -1620f),
+			Tuple.Create("STRAW", -300f, -1620f, 250f, -1250f),
+			Tuple.Create("RANCHO", 250f, -2100f, 600f, -1450f),
+			Tuple.Create("DOWNT", 0f, -1100f, 400f, -600f),
+		};
+
 		static bool IsDisabled(int control) =>
 			_allDisabledAt == StubHost.FrameCount || (_disabledAt.TryGetValue(control, out int f) && f == StubHost.FrameCount);
 
@@ -455,6 +465,30 @@ namespace GTA.Native
 				case Hash.IS_ENTITY_DEAD:
 					e = Ent(a, 0);
 					return e != null && e.IsDead;
+				case Hash.HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY:
+					e = Ent(a, 0);
+					return e != null && e.HasBeenDamagedBy(Ent(a, 1));
+				// Nothing stands between entities on the stand-in's open ground.
+				case Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY:
+					return Ent(a, 0) != null && Ent(a, 1) != null;
+				// Ped type by model: 6 cop, 27 SWAT, else a civilian (4 male, 5 female).
+				case Hash.GET_PED_TYPE:
+					e = Ent(a, 0);
+					if (e == null) return 0;
+					foreach (string swat in new[] { "s_m_y_swat", "Swat01" }) if (e.Model.NameStartsWith(swat)) return 27;
+					foreach (string cop in new[] { "s_m_y_cop", "s_f_y_cop", "s_m_y_sheriff", "s_f_y_sheriff", "s_m_y_hwaycop", "Cop01", "Sheriff01", "Hwaycop01" })
+						if (e.Model.NameStartsWith(cop)) return 6;
+					return e.Model.IsFemaleName ? 5 : 4;
+				// The stand-in world is flat open ground: the asked spot is already safe for a ped.
+				case Hash.GET_SAFE_COORD_FOR_PED:
+					if (a.Length > 4 && a[4] is OutputArgument safe) safe.Value = new Vector3(F(a, 0), F(a, 1), F(a, 2));
+					return true;
+				case Hash.IS_PED_FATALLY_INJURED:
+					e = Ent(a, 0);
+					return e != null && e.IsDead;
+				case Hash.GET_PED_SOURCE_OF_DEATH:
+					e = Ent(a, 0);
+					return e != null && e.IsDead && StubHost.Killers.TryGetValue(e.Handle, out int killer) ? killer : 0;
 				case Hash.SET_ENTITY_COORDS:
 					e = Ent(a, 0);
 					if (e != null) e.Position = new Vector3(F(a, 1), F(a, 2), F(a, 3));
@@ -477,6 +511,9 @@ namespace GTA.Native
 					e = Ent(a, 0);
 					if (e != null) e.Delete();
 					return null;
+				case Hash.CREATE_PED_INSIDE_VEHICLE:
+					Ped seated = (Ent(a, 0) as Vehicle)?.CreatePedOnSeat((VehicleSeat)I(a, 3), new Model(I(a, 2)));
+					return seated != null ? seated.Handle : 0;
 
 				case Hash.GET_PLAYER_WANTED_LEVEL:
 					return Game.Player.WantedLevel;
@@ -504,6 +541,12 @@ namespace GTA.Native
 				case Hash.HAS_NAMED_PTFX_ASSET_LOADED:
 					return true;
 
+				// Map zones: a few boxes of the south side of the city; elsewhere the whole state.
+				case Hash.GET_NAME_OF_ZONE:
+					foreach (var z in Zones)
+						if (F(a, 0) >= z.Item2 && F(a, 0) < z.Item4 && F(a, 1) >= z.Item3 && F(a, 1) < z.Item5) return z.Item1;
+					return "SANAND";
+
 				// The in-game clock (month 0 = January, day of week 0 = Sunday, as the game counts).
 				case Hash.GET_CLOCK_HOURS: return GameClock.Now.Hour;
 				case Hash.GET_CLOCK_MINUTES: return GameClock.Now.Minute;
@@ -528,11 +571,15 @@ namespace GTA.Native
 					return StubHost.IsControlPressed((Control)I(a, 1));
 				case Hash.IS_DISABLED_CONTROL_JUST_PRESSED:
 					return StubHost.IsControlJustPressed((Control)I(a, 1));
+				case Hash.IS_CONTROL_JUST_RELEASED:
+					return !IsDisabled(I(a, 1)) && StubHost.IsControlJustReleased((Control)I(a, 1));
+				case Hash.IS_DISABLED_CONTROL_JUST_RELEASED:
+					return StubHost.IsControlJustReleased((Control)I(a, 1));
 
-				// Nobody types on the on-screen keyboard: as Game.GetUserInput, it finishes (1) at once
-				// with the default text (4th argument) as the result.
+				// The on-screen keyboard finishes (1) at once, as Game.GetUserInput: with the text the host
+				// typed beforehand (`type TEXT`), else the default text (4th argument).
 				case Hash.DISPLAY_ONSCREEN_KEYBOARD:
-					_keyboardText = a.Length > 3 ? a[3].Text : "";
+					_keyboardText = StubHost.Typed.Count > 0 ? StubHost.Typed.Dequeue() : a.Length > 3 ? a[3].Text : "";
 					StubHost.Log("[keyboard] " + (a.Length > 1 ? a[1].Text : "") + " -> \"" + _keyboardText + "\"");
 					return null;
 				case Hash.UPDATE_ONSCREEN_KEYBOARD:

@@ -12,17 +12,30 @@ namespace GTA
 		public const int StartGameTime = 100000;
 
 		public static readonly List<string> LogLines = new List<string>();
+		/// <summary>Lines the host typed ahead for the next on-screen keyboard.</summary>
+		public static readonly Queue<string> Typed = new Queue<string>();
 		public static List<string> LastFrameText = new List<string>();
 		private static List<string> frameText = new List<string>();
 
 		private static readonly HashSet<Keys> keysDown = new HashSet<Keys>();
 		private static readonly HashSet<Control> controlsHeld = new HashSet<Control>();
 		private static readonly HashSet<Control> controlsJustPressed = new HashSet<Control>();
+		private static readonly HashSet<Control> controlsJustReleased = new HashSet<Control>();
 
 		internal static int GameTime = StartGameTime;
 		internal static int FrameCount;
 		internal static float LastFrameTime;
 		internal static int FrameStartTime = StartGameTime;
+		/// <summary>Victim handle -> the handle of the entity whose damage killed it.</summary>
+		internal static readonly Dictionary<int, int> Killers = new Dictionary<int, int>();
+
+		/// <summary>The attacker hurts the victim (for tests): the world remembers who did it, and who killed it.</summary>
+		public static void Damage(Entity victim, Entity attacker, int amount)
+		{
+			victim.DamagedBy.Add(attacker.Handle);
+			victim.Health -= amount;
+			if (victim.IsDead) Killers[victim.Handle] = attacker.Handle;
+		}
 
 		public static void Log(string line)
 		{
@@ -48,6 +61,9 @@ namespace GTA
 		public static void EndFrame()
 		{
 			LastFrameText = frameText;
+			// A one-frame press is let go again, so it counts as just released during the next frame.
+			controlsJustReleased.Clear();
+			foreach (Control c in controlsJustPressed) if (!controlsHeld.Contains(c)) controlsJustReleased.Add(c);
 			controlsJustPressed.Clear();
 			LastFrameTime = (GameTime - FrameStartTime) / 1000f;
 			FrameStartTime = GameTime;
@@ -114,6 +130,11 @@ namespace GTA
 			return controlsJustPressed.Contains(c);
 		}
 
+		public static bool IsControlJustReleased(Control c)
+		{
+			return controlsJustReleased.Contains(c);
+		}
+
 		/// <summary>The control counts as just pressed (and pressed) during the next frame.</summary>
 		public static void PressControl(Control c)
 		{
@@ -129,7 +150,7 @@ namespace GTA
 			}
 			else
 			{
-				controlsHeld.Remove(c);
+				if (controlsHeld.Remove(c)) controlsJustReleased.Add(c);
 			}
 		}
 
@@ -167,7 +188,7 @@ namespace GTA
 			script.OnAborted();
 		}
 
-		/// <summary>A fresh world, clock, keys and controls (for tests).</summary>
+		/// <summary>A fresh world, keys and controls (for tests); the game clock runs on, as in one game session.</summary>
 		public static void Reset()
 		{
 			lock (LogLines)
@@ -177,12 +198,13 @@ namespace GTA
 			LastFrameText = new List<string>();
 			frameText = new List<string>();
 			keysDown.Clear();
+			Typed.Clear();
 			controlsHeld.Clear();
 			controlsJustPressed.Clear();
-			GameTime = StartGameTime;
-			FrameStartTime = StartGameTime;
-			FrameCount = 0;
+			controlsJustReleased.Clear();
+			FrameStartTime = GameTime;
 			LastFrameTime = 0f;
+			Killers.Clear();
 			WorldState.Reset();
 		}
 	}

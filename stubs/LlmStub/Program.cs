@@ -122,7 +122,7 @@ namespace LlmStub
 
 		static readonly string[] Numbers = { "zero", "one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten" };
 		static readonly HashSet<string> Stop = new HashSet<string>(("the and that this with write your you now only output reply tweet body for from into just " +
-			"are was has have its not but they them then than what when who will would about it's i'm").Split(' '));
+			"are was has have its not but they them then than what when who will would about it's i'm generate one short use").Split(' '));
 
 		// The reply is built from the request: who speaks (the persona line), what it answers (the quoted words,
 		// the prior post, the context or the event line, else the user's own message) and the form the prompt
@@ -131,18 +131,24 @@ namespace LlmStub
 		{
 			system = system ?? ""; user = user ?? "";
 			string all = system + "\n" + user;
-			string speaker = Field(system, "YOU VOICE NPC:", "YOU VOICE:", "YOU ARE:", "Name:", "A is ") ?? "";
-			speaker = Regex.Split(speaker, @"[(,.]")[0].Trim().ToLowerInvariant();
+			string persona = Field(system, "YOU VOICE NPC:", "YOU VOICE:", "YOU ARE:", "Name:", "A is ") ?? "";
+			string speaker = Regex.Split(persona, @"[(,.]")[0].Trim().ToLowerInvariant();
+			string ask = user.Trim().Split('\n').Last();
+			if (!Words(ask).Any())
+			{
+				string[] sentences = Regex.Split(system.Trim(), @"(?<=[.!?])\s+");
+				ask = sentences[Math.Min(1, sentences.Length - 1)];
+			}
 			Match quoted = Regex.Match(all, "^\\s+\"(.+)\"\\s*$", RegexOptions.Multiline);
 			string topic = quoted.Success ? quoted.Groups[1].Value
-				: Field(all, "replied:", "PRIOR TWEET FROM RIVAL:", "CONTEXT:", " just ", "OPP SET:", "PLAYER:") ?? user;
-			topic = Clip(topic.Trim(), 90);
-			var words = Regex.Matches(topic + " " + user, @"[@\w']{3,}").Cast<Match>().Select(m => m.Value.ToLowerInvariant())
-				.Where(w => !Stop.Contains(w)).Distinct().ToList();
-			if (words.Count == 0) words.Add(string.IsNullOrEmpty(speaker) ? "word" : speaker);
+				: Field(all, "with this:", "replied:", "PRIOR TWEET FROM RIVAL:", "CONTEXT:", " just ", "OPP SET:", "PLAYER:") ?? ask;
+			topic = Clip(topic.Trim(), 90).ToLowerInvariant();
+			var words = Words(topic + " " + persona + " " + user).Distinct().ToList();
+			if (words.Count == 0) words.Add(speaker.Length > 0 ? speaker : "word");
 			string tokens = string.Join(" ", Regex.Matches(all, @"\{\{\w+\}\}").Cast<Match>().Select(m => m.Value).Distinct());
-			Func<int, string> line = k => (string.IsNullOrEmpty(speaker) ? "" : speaker + " on ") + "\"" + topic.ToLowerInvariant() + "\": "
-				+ string.Join(" ", Enumerable.Range(k, Math.Min(3, words.Count)).Select(i => words[i % words.Count])) + (tokens.Length > 0 ? " " + tokens : "");
+			int shift = speaker.Sum(c => (int)c) % words.Count;
+			Func<int, string> line = k => (k > 0 ? "" : (speaker.Length > 0 ? speaker + " on " : "") + "\"" + topic + "\": ")
+				+ string.Join(" ", Enumerable.Range(k * 3, Math.Min(k > 0 ? 4 : 3, words.Count)).Select(i => words[(i + shift) % words.Count])) + (tokens.Length > 0 ? " " + tokens : "");
 
 			var ser = new JavaScriptSerializer();
 			int jsonAt = all.IndexOf("JSON", StringComparison.Ordinal);
@@ -172,7 +178,10 @@ namespace LlmStub
 			return string.Join("\n", lines);
 		}
 
-		// The rest of the first line that carries one of the labels.
+		static IEnumerable<string> Words(string text) =>
+			Regex.Matches(text, @"[@\w']{3,}").Cast<Match>().Select(m => m.Value.ToLowerInvariant()).Where(w => !Stop.Contains(w));
+
+		// The rest of the first line that carries one of the labels (or the next line when the label ends its line).
 		static string Field(string text, params string[] labels)
 		{
 			foreach (string label in labels)
@@ -180,6 +189,7 @@ namespace LlmStub
 				int i = text.IndexOf(label, StringComparison.Ordinal);
 				if (i < 0) continue;
 				string rest = text.Substring(i + label.Length);
+				rest = rest.TrimStart(' ', '\r', '\n');
 				int nl = rest.IndexOf('\n');
 				rest = (nl < 0 ? rest : rest.Substring(0, nl)).Trim();
 				if (rest.Length > 0) return rest;

@@ -192,7 +192,7 @@ namespace ScriptHost
 		public const string Help =
 			"commands: press KEY | hold KEY | release KEY   (Keys names, modifiers like Shift+F4)\n" +
 			"          control NAME [hold|release]          (GTA.Control name or number; plain = pressed for one frame)\n" +
-			"          tick [N] | wait MS | screen\n" +
+			"          tick [N] | wait MS | screen | type TEXT     (TEXT answers the next on-screen keyboard)\n" +
 			"          ped [model] [dist] | vehicle [model] [dist] | move X Y Z | wanted N | money N | where\n" +
 			"          quit";
 
@@ -271,6 +271,10 @@ namespace ScriptHost
 					case "wanted":
 						Game.Player.WantedLevel = int.Parse(a[1], CultureInfo.InvariantCulture);
 						Say("wanted level " + Game.Player.WantedLevel);
+						break;
+					case "type":
+						StubHost.Typed.Enqueue(commandLine.Trim().Substring(4).Trim());
+						Say("typed ahead: " + StubHost.Typed.Peek());
 						break;
 					case "money":
 						Game.Player.Money = int.Parse(a[1], CultureInfo.InvariantCulture);

@@ -1,0 +1,73 @@
+using System.IO;
+using System.Linq;
+using GTA;
+using Xunit;
+
+namespace OnTheBlock.Tests
+{
+    // Jobs J01 (phone), J02 (contacts), J04 (help) and J05 (status HUD), driven through the host.
+    // J05's premium HUD gate (F6, control 167) is JobsWorldTests.J44's: its notice shows once per session.
+    public class JobsUiTests
+    {
+        static bool Drawn(string text) => StubHost.LastFrameText.Any(l => l.Contains(text));
+
+        // Starts on a save holding the phone's walkthrough state and the given NPC records.
+        static ScriptHost.Host StartWithSave(bool onboarded, string records = "")
+        {
+            System.Threading.Thread.Sleep(400); // the phone drops toggles closer than 350 ms apart
+            File.WriteAllText(Path.Combine(ModHost.Dir, "RaldaLiaSave.xml"),
+                "<RaldaLiaSave><OtbCore><Records>" + records + "</Records><TwitterFeed nextId=\"1\" onboarded=\"" +
+                (onboarded ? 1 : 0) + "\" /></OtbCore></RaldaLiaSave>");
+            return ModHost.Start(freshSave: false);
+        }
+
+        [Fact]
+        public void LeftOpensPhoneWalkthroughThenTabsAndEscapeCloses()
+        {
+            var host = StartWithSave(onboarded: false);
+            host.Run("tick 30", "press Left", "tick 3");
+            Assert.True(Drawn("01 / 03"));
+            host.Run("press Tab", "tick 2", "press Tab", "tick 2", "press Tab", "tick 2");
+            Assert.True(Drawn("NAVIGATION") && Drawn("TRENDING"));
+            host.Run("press Tab", "tick 2");
+            Assert.True(Drawn("ENTER to open"));
+            host.Run("press Escape", "tick 2");
+            Assert.False(Drawn("NAVIGATION"));
+        }
+
+        [Fact]
+        public void ContactMeetupGivesToastAndTextingIsRefused()
+        {
+            var host = StartWithSave(onboarded: true,
+                "<R fp=\"JU-KEISHA\" name=\"Keisha\" nd=\"true\" phone=\"555-0123\" tier=\"Friend\" g=\"female\" />");
+            host.Run("tick 30", "press Left", "tick 3", "press Tab", "tick 2", "press Tab", "tick 2");
+            Assert.True(Drawn("Keisha") && Drawn("555-0123"));
+            host.Run("press M", "tick 3");
+            Assert.True(Drawn("Meetup requested"));
+            host.Run("press C", "tick 3", "press Enter", "tick 3");
+            Assert.True(Drawn("Couldn't call"));
+            Assert.False(ModHost.Logged("[keyboard]"));
+            host.Run("press Escape", "tick 2");
+        }
+
+        [Fact]
+        public void F10TogglesControlsHub()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 30", "press F10", "tick 3");
+            Assert.True(Drawn("ONTHEBLOCK CONTROLS") && Drawn("Money And Police"));
+            host.Run("press F10", "tick 3");
+            Assert.False(Drawn("ONTHEBLOCK CONTROLS"));
+        }
+
+        [Fact]
+        public void TabHoldShowsStatsPanel()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 30");
+            System.Threading.Thread.Sleep(50); // the panel redraws at most every 30 ms of real time
+            host.Run("hold Tab", "tick 1");
+            Assert.True(Drawn("OnTheBlock STATS") && Drawn("BODY COUNT"));
+        }
+    }
+}
