@@ -49,6 +49,8 @@ namespace RaldaLia
         private static UIMenuItem _placeOrder;
         private static UIMenuItem _cancelOrder;
         private static readonly Dictionary<string, UIMenuItem> _orderRows = new Dictionary<string, UIMenuItem>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<UIMenuItem, string> _labRows = new Dictionary<UIMenuItem, string>();
+        private static UIMenuItem _smugglingRun;
 
         // ---------------- areas, customers, the rest ----------------
         public static List<Area> areas = new List<Area>();
@@ -224,6 +226,7 @@ namespace RaldaLia
                 isDealing = !pc.IsDead && areaIndex >= 0 && TotalDrugsCarried() > 0;
                 try { UpdateGymBag(pc); } catch { }
                 try { TickWorkers(now); } catch (Exception ex) { try { OtbCrashTrail.Log("dealing.workers.tick", ex.Message); } catch { } }
+                try { TickAreaDealer(pc); } catch { }
             }
         }
 
@@ -409,6 +412,18 @@ namespace RaldaLia
             _dealerMenu.AddItem(_placeOrder);
             _dealerMenu.AddItem(_cancelOrder);
             _dealerMenu.AddItem(payDebt);
+            // Premium: buying a production lab and the smuggling run (refused without a licence).
+            _labRows.Clear();
+            foreach (PremiumProduction.FacilitySpec f in PremiumProduction.Catalog)
+            {
+                UIMenuItem it = new UIMenuItem("Buy " + f.DisplayName, "A lab that makes product around the clock.");
+                it.SetRightLabel("$" + LsFunctions.IntToMoney(f.BuyCost));
+                _labRows[it] = f.Key;
+                _dealerMenu.AddItem(it);
+            }
+            _smugglingRun = new UIMenuItem("Smuggling Run", "Pick up " + PremiumCaribbean.UnitsPerTrip + "g " + PremiumCaribbean.DrugKey + " off the coast.");
+            _smugglingRun.SetRightLabel("$" + LsFunctions.IntToMoney(PremiumCaribbean.WholesalePricePerUnit * PremiumCaribbean.UnitsPerTrip));
+            _dealerMenu.AddItem(_smugglingRun);
             _dealerMenu.OnItemSelect += OnDealerMenuSelect;
             RefreshPlaceOrderText();
         }
@@ -424,6 +439,18 @@ namespace RaldaLia
                 NewOrder.ResetOrder();
             }
             else if (item == payDebt) PayDebtFromMenu();
+            else if (_labRows.ContainsKey(item))
+            {
+                if (!IsPremium) { PremiumLicense.NotifyLockedOnce("Production labs"); return; }
+                if (PremiumProduction.TryBuy(_labRows[item])) _dealerMenu.Visible = false;
+            }
+            else if (item == _smugglingRun)
+            {
+                if (!IsPremium) { PremiumLicense.NotifyLockedOnce("Smuggling run"); return; }
+                int cost = PremiumCaribbean.WholesalePricePerUnit * PremiumCaribbean.UnitsPerTrip;
+                if (Game.Player.Money < cost) { UI.Notify("~r~Smuggling run:~s~ you need $" + LsFunctions.IntToMoney(cost) + " for the supplier."); return; }
+                if (PremiumCaribbean.TryStartRun()) _dealerMenu.Visible = false;
+            }
             else
             {
                 if (NewOrder.Placed) { UI.Notify("~o~Hector:~s~ your order is already in."); return; }
@@ -652,7 +679,9 @@ namespace RaldaLia
             c.ProjectedEconomy = LsFunctions.ProjectEconomy(area, c);
             slot.Customer = ped;
             customers.Add(c);
-            UI.Notify("~b~Customer~s~ (" + arch.DisplayName + ") coming for " + grams + "g " + drug.Name + ", $" + LsFunctions.IntToMoney(c.ProjectedEconomy.FinalPrice) + ".");
+            string badge = "";
+            try { badge = PremiumCustomerMemory.BadgeText(ped, arch); } catch { }
+            UI.Notify("~b~Customer~s~ (" + arch.DisplayName + ")" + badge + " coming for " + grams + "g " + drug.Name + ", $" + LsFunctions.IntToMoney(c.ProjectedEconomy.FinalPrice) + ".");
         }
 
         // =====================================================================
@@ -738,6 +767,7 @@ namespace RaldaLia
             if (DrugInvestigationActive) return;
             Ped pc = Game.Player.Character;
             UI.Notify("~r~Police:~s~ " + msg);
+            try { OtbLifeDirector.RecordDrugInvestigation(msg, pc.Position); } catch { }
             DrugInvestigationActive = true;
             _investigatorsArrived = false;
             _investigationUntil = Game.GameTime + 180000;
@@ -792,6 +822,17 @@ namespace RaldaLia
                 if (TotalDrugsCarried() > 0)
                 {
                     UI.Notify("~r~Police searched you and found " + TotalDrugsCarried() + "g of product!~s~");
+                    // The searching officer and his cruiser go over to the custody flow; the partner is released.
+                    Ped officer = cops.OrderBy(p => p.Position.DistanceTo(pc.Position)).First();
+                    bool arrested = false;
+                    try { arrested = OtbPlayerArrestTransport.BeginDrugContrabandArrest(officer, _investigatorCar, TotalDrugsCarried()); } catch { }
+                    if (arrested)
+                    {
+                        _investigators.Remove(officer);
+                        _investigatorCar = null;
+                        EndInvestigation(false);
+                        return;
+                    }
                     Game.Player.WantedLevel = Math.Max(Game.Player.WantedLevel, 2);
                     EndInvestigation(true);
                 }
@@ -801,6 +842,24 @@ namespace RaldaLia
                     EndInvestigation(false);
                 }
             }
+        }
+
+        /// <summary>
+        /// The rival dealer of an area (adopted by RivalEventManager) is dropped once he is dead, gone,
+        /// or left 300 m behind after his area's retaliation has ended; the manager is told whether
+        /// he was killed.
+        /// </summary>
+        private static void TickAreaDealer(Ped pc)
+        {
+            if (aDealer == null) return;
+            Ped d = aDealer.dPed;
+            string area = aDealer.Area;
+            bool killed = d != null && d.Exists() && d.IsDead;
+            bool gone = d == null || !d.Exists() || (!RivalEventManager.ShouldForceDealerSpawn(area) && d.Position.DistanceTo(pc.Position) > 300f);
+            if (!killed && !gone) return;
+            aDealer = null;
+            RivalEventManager.NotifyDealerRemoved(area, killed);
+            LsFunctions.RemovePedFromWorld(d, killed);
         }
 
         private static void EndInvestigation(bool hostile)

@@ -149,6 +149,8 @@ namespace RaldaLia
 
         static partial void TickModules()
         {
+            int startedAt = Environment.TickCount;
+            try { OtbPerfProbe.FrameStart(); } catch { }
             try { OtbMainThread.Drain(); } catch { }
             try { PremiumLiveDialog.Tick(); } catch (Exception ex) { OtbCrashTrail.Danger("PremiumLiveDialog.Tick", ex.ToString()); }
             try { OtbCanon.OnTick(); } catch { }
@@ -270,6 +272,7 @@ namespace RaldaLia
             try { OtbVisualPolish.OnTick(); } catch { }
             try { OtbWarrantSystem.OnTick(); } catch { }
             try { OtbWorldBusinesses.OnTick(); } catch { }
+            try { OtbDebugOverlay.NoteTickDurationMs(Environment.TickCount - startedAt); } catch { }
         }
 
         static partial void KeyDownModules(KeyEventArgs e)
@@ -283,7 +286,8 @@ namespace RaldaLia
         static partial void AbortModules()
         {
             try { OtbAudioPool.Shutdown(); } catch { }
-            try { OtbCrashTrail.FlushNow(); } catch { }
+            try { PremiumProduction.ClearAllBlips(); } catch { }
+            try { OtbPolicePrecinct.ClearAllUnits(); } catch { }
             try { OtbWebServer.Stop(); } catch { }
         }
     }

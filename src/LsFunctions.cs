@@ -216,6 +216,7 @@ namespace RaldaLia
             try { PremiumCustomerMemory.NoteSale(c.Ped, c.Archetype, econ.FinalPrice); } catch { }
             try { PremiumPersistentRegulars.NoteSale(c.Ped, c.Archetype, key, areaName); } catch { }
             try { PremiumStatsHud.NoteSale(arch, econ.FinalPrice); } catch { }
+            try { if (PremiumDynamicEvents.GetDrugSalePriceMultiplier(key) > 1f) PremiumStatsHud.NoteSupplyShortageUsed(); } catch { }
             try { OtbHeadlines.NotifySale(econ.FinalPrice, c.Drug.Name, areaName); } catch { }
             try { OtbRepDimensions.OnDrugDealCompleted(); } catch { }
             if (copSaw) try { OtbGangEnforcementDivision.NoteDrugSaleObserved(); } catch { }

@@ -113,6 +113,7 @@ namespace RaldaLia
                     // throws, the calls after it are skipped for this kill. The crime scene has
                     // its own inner guard.
                     OtbRadioNews.ReportGangKill(gangName, zLbl);
+                    try { OtbHeadlines.NotifyGangAttack(gangName, zLbl); } catch { }
 
                     // FUNERAL — every gang kill queues a funeral tied to the
                     // victim's gang.
@@ -232,6 +233,7 @@ namespace RaldaLia
                     string zLbl = "";
                     try { zLbl = RaldaLia.Compat.WorldCompat.GetZoneNameLabel(pp) ?? ""; } catch { }
                     OtbCrimeSceneManager.QueueScene(pp, zLbl, 1);
+                    try { OtbRadioNews.ReportCivilianKill(zLbl); } catch { }
                 } catch { }
             }
             catch { }

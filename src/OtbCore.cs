@@ -752,6 +752,8 @@ namespace RaldaLia
                 // Boost rep with the giver since they trust you now.
                 AdjustPersonalRep(giver, 10);
                 NoteKeyEvent(giver, "Player completed favor: " + f.Description);
+                try { OtbHeadlines.NotifyFavorCompleted(f.Description, RaldaLia.Compat.WorldCompat.GetZoneNameLabel(giver.Position)); } catch { }
+                try { var gp = PremiumNightlife.GetGangProfile(giver); if (gp != null) OtbFactionGrudges.PlayerBlessedSet(gp.Name, "Player completed favor: " + f.Description); } catch { }
                 return true;
             }
             catch { return false; }

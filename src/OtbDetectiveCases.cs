@@ -1580,6 +1580,7 @@ namespace RaldaLia
                 try { OtbPhoneApp.AddMessage(PLEA_FINGERPRINT, true,  "Paid. We're done here."); } catch { }
                 try { OtbPhoneApp.AddMessage(PLEA_FINGERPRINT, false, "Received. All open cases closed. Try to stay out of trouble."); } catch { }
                 try { UI.Notify("~g~Plea accepted~s~ — -$" + totalFee.ToString("N0") + ", " + openCount + " cases closed."); } catch { }
+                try { OtbRepDimensions.OnPlea(); } catch { }
                 try { LSL.PersistRaldaLiaSave(); } catch { }
             }
             catch { }
@@ -1672,6 +1673,7 @@ namespace RaldaLia
             try
             {
                 try { OtbCrashTrail.Danger("DetectiveCases.MURDERED", c.DetectiveName + " killed by player @ " + c.ZoneLabel); } catch { }
+                try { OtbFederalEscalation.OnDetectiveKilled(); } catch { }
 
                 // Max-out wanted and apply it immediately.
                 try
@@ -1826,6 +1828,7 @@ namespace RaldaLia
             // a tick with no eligible case still waits the full cooldown.
             if ((nowMs - lastCheckinAtMs) < CHECKIN_COOLDOWN_MS) return;
             lastCheckinAtMs = nowMs;
+            try { OtbFederalEscalation.OnOpenCasesOverflow(OpenCaseCount); } catch { }
 
             try
             {
@@ -2274,6 +2277,7 @@ namespace RaldaLia
                         // A lawyer closes the case; the next tick's cleanup releases its actors.
                         c.Closed = true;
                         try { UI.Notify("~g~Lawyered up.~s~ -$5,000. Case closed."); } catch { }
+                        try { OtbRepDimensions.OnLawyerUp(); } catch { }
                         try { OtbCrashTrail.Log("DetectiveCases.lawyer", c.DetectiveName + " -$5000"); } catch { }
                         break;
                     case "confess":
@@ -2286,6 +2290,7 @@ namespace RaldaLia
                         try { Game.Player.WantedLevel = Math.Max(Game.Player.WantedLevel, 3); } catch { }
                         c.Closed = true;
                         try { UI.Notify("~r~You confessed.~s~ Units inbound."); } catch { }
+                        try { OtbRepDimensions.OnConfess(); } catch { }
                         try { OtbCrashTrail.Log("DetectiveCases.confess", c.DetectiveName); } catch { }
                         break;
                     case "threaten":

@@ -199,6 +199,7 @@ namespace RaldaLia
                 if (string.IsNullOrWhiteSpace(gang)) gang = FindMostRecentDissGang();
                 if (string.IsNullOrWhiteSpace(gang)) gang = "Ballas";
                 FirePlayerCounterAgainst(gang, scheduleOppReply: true);
+                try { OtbRepDimensions.OnDissTrack(); } catch { }
             }
             catch { }
         }

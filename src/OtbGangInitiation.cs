@@ -402,6 +402,7 @@ namespace RaldaLia
                     // then 1-2 co-signs from the faction itself.
                     FireInitiationTweetVolley(_activeFaction);
                     try { NotifyRivalFactions(_activeFaction); } catch { }
+                    try { OtbBlockBosses.MarkInitiated(_activeFaction); } catch { }
 
                     try { OtbPlayerProfile.NoteRobbery(); } catch { }
 

@@ -422,6 +422,7 @@ namespace RaldaLia
                             OtbTwitterFeed.GrantFollowers(hustleBonus, "out here pullin");
                         }
                         catch { }
+                        try { OtbRepDimensions.OnRomance(); } catch { }
                         try
                         {
                             if (sceneTargetKind == "stripper" || sceneTargetKind == "hooker")

@@ -89,6 +89,7 @@ namespace RaldaLia
                 // BuyOffFeeFor calls on this case cost more.
                 _saulUsesByCase[c.Id] = uses + 1;
                 Toast("~b~Saul:~s~ \"Filed the motion. Lost some evidence in discovery. You owe me one.\" ~g~-$" + fee.ToString("N0") + "~s~");
+                try { OtbRepDimensions.OnLawyerUp(); } catch { }
                 try
                 {
                     OtbConvoLog.Log("Saul.hired", "case=" + c.Id + " fee=" + fee + " drop=" + dropped + " ev=" + c.Evidence);

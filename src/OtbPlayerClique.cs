@@ -1194,6 +1194,7 @@ namespace RaldaLia
                 catch (System.Exception exTarget) { try { OtbCrashTrail.Log("PlayerClique.callout.target.ex", exTarget.Message); } catch { } }
                 if (member != null) PostMemberTweet(member, rv, "accept");
                 try { UI.Notify("~g~Callout accepted:~s~ " + rv.Name + " target marked. Hit the red target, not randoms."); } catch { }
+                try { OtbRepDimensions.OnHomieHelped(); } catch { }
                 try { OtbCrashTrail.Log("PlayerClique.callout.accept", "rival=" + rv.Name + " fp=" + _activeCalloutMemberFp); } catch { }
                 // Zeroing the window consumes the callout. A second [H] press falls through to the
                 // "no active callout" notice instead of spawning another target.

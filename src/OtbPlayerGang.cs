@@ -178,6 +178,7 @@ namespace RaldaLia
                 // Blank or whitespace input keeps the old handle and skips the save.
                 if (string.IsNullOrWhiteSpace(typed)) { try { UI.Notify("~y~Handle change cancelled.~s~"); } catch { } return; }
                 try { OtbTwitterFeed.SetPlayerHandle(typed); } catch { }
+                try { OtbPlayerClique.RefreshAllMemberHandles(); } catch { }
                 // Re-read the handle after SetPlayerHandle so the notify shows the stored value
                 // rather than the raw typed text.
                 try { UI.Notify("~b~Twitter handle changed to:~s~ " + (OtbTwitterFeed.PlayerHandle ?? "@YOU")); } catch { }

@@ -68,6 +68,7 @@ namespace RaldaLia
                     // Re-checked so a failed or skipped removal cannot push the list past
                     // MaxToasts.
                     if (_toasts.Count < MaxToasts) _toasts.Add(t);
+                    try { OtbPhoneSettings.RecordNotification(string.IsNullOrEmpty(t.Body) ? t.Title : t.Title + " — " + t.Body); } catch { }
                 }
             }
             catch { }

@@ -464,6 +464,7 @@ case Phase.Departing:
                                 }
                                 catch { }
                             }
+                            else { try { OtbCriminalRecord.LogPetty(_active.TicketAmountUsd > 0 ? "Traffic citation" : "Verbal warning", _active.ReasonPretty); } catch { } }
                             // Departing is entered whether or not recording the conviction threw
                             // an error.
                             EnterPhase(Phase.Departing);

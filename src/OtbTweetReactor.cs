@@ -153,6 +153,7 @@ namespace RaldaLia
                         // one Family reply plus two homie replies gives 3.
                         if (hotTrigger)
                         {
+                            try { OtbMainThread.ScheduleOnMainThread(() => { try { OtbRepDimensions.OnViralTweet(); } catch { } }); } catch { }
                             // Short pause before the viral wave.
                             System.Threading.Thread.Sleep(2500);
                             // An empty gang is passed as null, so pile-on and quote repliers fall

@@ -20,6 +20,9 @@ namespace RaldaLia
         public List<StashHouse> Houses = new List<StashHouse>();
         public StashHouse CurrentHouse;
         private UIMenu _stashMenu;
+        private readonly Dictionary<UIMenuItem, string> _cookRows = new Dictionary<UIMenuItem, string>();
+        private readonly List<object> _cookSizes = new List<object>();
+        private UIMenuListItem _cookSize;
 
         /// <summary>&lt;House id="" name="" price=""&gt;&lt;Entrance x y z/&gt;&lt;Exit x y z/&gt;&lt;Stash x y z/&gt;&lt;/House&gt;</summary>
         public StashHouseHandler(string path)
@@ -46,6 +49,7 @@ namespace RaldaLia
             {
                 _stashMenu = new UIMenu("Stash", "STASH HOUSE", LSL.RightMenuOffset());
                 LSL.LsMenuPool.Add(_stashMenu);
+                _stashMenu.OnItemSelect += OnCookSelect;
             }
         }
 
@@ -101,6 +105,30 @@ namespace RaldaLia
             return ids;
         }
 
+        /// <summary>The safehouse cook (OtbDrugLab): a batch-size picker and one "Cook" row per enabled drug.</summary>
+        private void AddCookRows()
+        {
+            _cookRows.Clear();
+            _cookSizes.Clear();
+            for (int g = OtbDrugLab.MinGrams; g <= OtbDrugLab.MaxGrams; g += Math.Max(1, OtbDrugLab.GramStep)) _cookSizes.Add(g + "g");
+            _cookSize = new UIMenuListItem("Cook batch", _cookSizes, 0, "Grams to cook.");
+            _stashMenu.AddItem(_cookSize);
+            foreach (DrugInfo d in LSL.DrugCatalog.Where(x => LSL.IsDrugEnabledByIni(x.Key)))
+            {
+                UIMenuItem it = new UIMenuItem("Cook " + d.DisplayName, "Buy the chemicals and cook a batch here.");
+                _cookRows[it] = d.Key;
+                _stashMenu.AddItem(it);
+            }
+            _stashMenu.RefreshIndex();
+        }
+
+        private void OnCookSelect(UIMenu menu, UIMenuItem item, int index)
+        {
+            string key;
+            if (!_cookRows.TryGetValue(item, out key) || CurrentHouse == null) return;
+            OtbDrugLab.TryStartCook(key, OtbDrugLab.MinGrams + _cookSize.Index * Math.Max(1, OtbDrugLab.GramStep));
+        }
+
         public void Tick()
         {
             Ped pc = Game.Player.Character;
@@ -133,6 +161,7 @@ namespace RaldaLia
                     if (press && _stashMenu != null)
                     {
                         LsFunctions.BuildStashMenu(_stashMenu, h.Drugs, () => CurrentHouse == h, () => SaveHouse(h));
+                        AddCookRows();
                         _stashMenu.Visible = true;
                     }
                 }
@@ -176,6 +205,7 @@ namespace RaldaLia
                     {
                         pc.Position = s.exitPos;
                         CurrentHouse = s;
+                        try { OtbStreetJustice.NoteSafehouseEntered(s.entrancePos); } catch { }
                     }
                 }
                 return;

@@ -497,6 +497,9 @@ namespace GTA.Native
 					e = Ent(a, 0);
 					if (e != null) e.Heading = F(a, 1);
 					return null;
+				case Hash.GET_ENTITY_SPEED:
+					e = Ent(a, 0);
+					return e != null ? e.Speed : 0f;
 				case Hash.GET_ENTITY_MAX_HEALTH:
 					e = Ent(a, 0);
 					return e != null ? e.MaxHealth : 0;

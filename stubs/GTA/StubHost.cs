@@ -37,6 +37,12 @@ namespace GTA
 			if (victim.IsDead) Killers[victim.Handle] = attacker.Handle;
 		}
 
+		/// <summary>The vehicle rolls straight ahead at this many m/s (a world fact; the stand-in has no physics of its own).</summary>
+		public static void Drive(Vehicle v, float mps)
+		{
+			v.Velocity = v.ForwardVector * mps;
+		}
+
 		public static void Log(string line)
 		{
 			lock (LogLines)

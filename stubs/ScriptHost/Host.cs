@@ -193,7 +193,7 @@ namespace ScriptHost
 			"commands: press KEY | hold KEY | release KEY   (Keys names, modifiers like Shift+F4)\n" +
 			"          control NAME [hold|release]          (GTA.Control name or number; plain = pressed for one frame)\n" +
 			"          tick [N] | wait MS | screen | type TEXT     (TEXT answers the next on-screen keyboard)\n" +
-			"          ped [model] [dist] | vehicle [model] [dist] | move X Y Z | wanted N | money N | where\n" +
+			"          ped [model] [dist] | vehicle [model] [dist] | move X Y Z | wanted N | money N | speed MPS | where\n" +
 			"          quit";
 
 		/// <summary>Runs one command line; returns false once the host has quit.</summary>
@@ -276,6 +276,13 @@ namespace ScriptHost
 						StubHost.Typed.Enqueue(commandLine.Trim().Substring(4).Trim());
 						Say("typed ahead: " + StubHost.Typed.Peek());
 						break;
+					case "speed":
+						{
+							Vehicle v = Game.Player.Character.CurrentVehicle;
+							if (v != null) StubHost.Drive(v, F(a[1]));
+							Say(v == null ? "not in a vehicle" : "vehicle #" + v.Handle + " at " + F(a[1]) + " m/s");
+							break;
+						}
 					case "money":
 						Game.Player.Money = int.Parse(a[1], CultureInfo.InvariantCulture);
 						Say("money " + Game.Player.Money);

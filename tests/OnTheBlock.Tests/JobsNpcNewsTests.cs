@@ -58,7 +58,8 @@ namespace OnTheBlock.Tests
             // The clock starts at noon; 2 s of game time is one game minute: jump to 09:00 the next day.
             StubHost.AdvanceTime(21 * 60 * 2000);
             Assert.Equal(9, GTA.Chrono.GameClock.TimeOfDay.Hour);
-            for (int i = 0; i < 10 && !OtbTwitterFeed.Recent.Any(t => t.AuthorHandle == "@HoodMorningBrief"); i++) { host.Run("tick 2"); Thread.Sleep(300); }
+            // The brief checks the clock every 30 real seconds.
+            for (int i = 0; i < 45 && !OtbTwitterFeed.Recent.Any(t => t.AuthorHandle == "@HoodMorningBrief"); i++) { host.Run("tick 2"); Thread.Sleep(1000); }
             var brief = OtbTwitterFeed.Recent.FirstOrDefault(t => t.AuthorHandle == "@HoodMorningBrief");
             Assert.NotNull(brief);
             Assert.Contains("HOOD MORNING BRIEF", brief.Body);

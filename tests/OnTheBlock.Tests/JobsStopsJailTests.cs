@@ -12,21 +12,56 @@ namespace OnTheBlock.Tests
     {
         private static Ped Me => Game.Player.Character;
 
-        // J19: an open warrant on the player's name; a cop within sight of the car runs the plate (LPR) and pulls the player over.
+        // J19: a warrant on the player's name (court fees: identity known); a patrol car within sight runs the plate (LPR) and pulls the player over.
         [Fact]
-        public void J19_WarrantIsHitByTheLicencePlateReader()
+        public void J19_WarrantIsHitByThePlateReaderAndAPatrolPullsYouOver()
         {
             var host = ModHost.Start();
             host.Run("tick 5");
             Vehicle v = World.CreateVehicle(new Model("sultan"), Me.Position + new Vector3(3, 0, 0), 0f);
             Me.SetIntoVehicle(v, VehicleSeat.Driver);
             OtbWarrantSystem.AddWarrant("Unpaid court fees (Disorderly Conduct)", 400, "");
-            host.Run("ped s_m_y_cop_01 20");
+            Vehicle cruiser = World.CreateVehicle(new Model("police"), v.Position - v.ForwardVector * 40f, 0f);
+            cruiser.CreatePedOnSeat(VehicleSeat.Driver, new Model("s_m_y_cop_01"));
             for (int i = 0; i < 10 && !ModHost.Logged("LPR HIT"); i++) { Thread.Sleep(600); host.Run("tick 2"); }
             Assert.True(ModHost.Logged("LPR HIT"), string.Join("\n", StubHost.LogLines));
-            for (int i = 0; i < 80; i++) { Thread.Sleep(500); host.Run("tick 2"); }
-            System.Console.WriteLine(string.Join("\n", StubHost.LogLines.Skip(0)));
-            Assert.True(false);
+            host.Run("tick 5");
+            Assert.True(ModHost.Logged("LSPD spotted you"), string.Join("\n", StubHost.LogLines));
+        }
+
+        // J20: the arrest verdict convicts the player (the call the traffic-stop verdict makes); the sentence is served
+        // and, with no cash for the court fees, they become a warrant.
+        [Fact]
+        public void J20_ArrestSentencesThePlayerAndUnpaidFeesBecomeAWarrant()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5", "money 0");
+            OtbCriminalRecord.ConvictMisdemeanor("Failure to Comply", "test stop");
+            host.Run("tick 5");
+            Assert.True(ModHost.Logged("ARRESTED — Failure to Comply"), string.Join("\n", StubHost.LogLines));
+            Assert.True(ModHost.Logged("Bolingbroke transport active."));
+            // The conviction stands on the record and the $200 court fees are owed as a warrant.
+            Assert.Contains("Failure to Comply", OtbCriminalRecord.BuildPriorsString());
+            Assert.True(OtbWarrantSystem.HasWarrantReason("Unpaid court fees (Failure to Comply)"));
+        }
+
+        // J39: the player's car, moving, hits a car with a driver in it; the driver demands damages and E pays them.
+        [Fact]
+        public void J39_CrashIntoADrivenCarStartsACollisionIncident()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5", "money 5000");
+            Vehicle mine = World.CreateVehicle(new Model("sultan"), Me.Position + new Vector3(3, 0, 0), 0f);
+            Me.SetIntoVehicle(mine, VehicleSeat.Driver);
+            Vehicle other = World.CreateVehicle(new Model("asea"), mine.Position + mine.ForwardVector * 5f, 0f);
+            other.CreatePedOnSeat(VehicleSeat.Driver, new Model("a_m_y_downtown_01"));
+            host.Run("speed 12", "tick 3");
+            StubHost.Damage(mine, other, 60);
+            host.Run("tick 3", "speed 0", "tick 5");
+            Assert.True(ModHost.Logged("Collision incident:"), string.Join("\n", StubHost.LogLines));
+            host.Run("press E", "tick 5");
+            Assert.True(ModHost.Logged("Collision settled:~s~ paid $"));
+            Assert.True(Game.Player.Money < 5000);
         }
     }
 }
