@@ -193,7 +193,7 @@ namespace ScriptHost
 			"commands: press KEY | hold KEY | release KEY   (Keys names, modifiers like Shift+F4)\n" +
 			"          control NAME [hold|release]          (GTA.Control name or number; plain = pressed for one frame)\n" +
 			"          tick [N] | wait MS | screen | type TEXT     (TEXT answers the next on-screen keyboard)\n" +
-			"          ped [model] [dist] | vehicle [model] [dist] | move X Y Z | wanted N | money N | speed MPS | where\n" +
+			"          ped [model] [dist] | vehicle [model] [dist] | kill | move X Y Z | wanted N | money N | speed MPS | where\n" +
 			"          quit";
 
 		/// <summary>Runs one command line; returns false once the host has quit.</summary>
@@ -259,6 +259,16 @@ namespace ScriptHost
 							Model m = new Model(a.Length > 1 ? a[1] : "sultan");
 							Vehicle v = World.CreateVehicle(m, InFront(a.Length > 2 ? F(a[2]) : 6f), Game.Player.Character.Heading);
 							Say(v == null ? "no vehicle created" : "vehicle #" + v.Handle + " " + m + " at " + v.Position);
+							break;
+						}
+					case "kill":
+						{
+							// The player kills the nearest living ped (within 50 m).
+							Ped me = Game.Player.Character;
+							Ped p = World.GetNearbyPeds(me.Position, 50f).Where(x => x != me && !x.IsDead)
+								.OrderBy(x => x.Position.DistanceTo(me.Position)).FirstOrDefault();
+							if (p != null) StubHost.Damage(p, me, p.Health + 100);
+							Say(p == null ? "nobody to kill" : "killed ped #" + p.Handle + " " + p.Model);
 							break;
 						}
 					case "move":

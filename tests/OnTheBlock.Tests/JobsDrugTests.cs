@@ -108,6 +108,20 @@ namespace OnTheBlock.Tests
             LSL.NewOrder.ResetOrder();
         }
 
+        // J15: "Buy Meth Lab" in Hector's menu is refused without a licence: no money taken, no lab owned.
+        [Fact]
+        public void BuyingALabFromHectorIsRefusedWithoutPremium()
+        {
+            var host = ModHost.Start();
+            LSL.NewOrder.ResetOrder();
+            host.Run("money 100000", "move 85 -1958 20.75", "tick 30", "control Context", "tick 2");
+            for (int i = 0; i < 11; i++) host.Run("press Down", "tick 1"); // down to "Buy Meth Lab"
+            host.Run("press Enter", "tick 2");
+            Assert.Contains(StubHost.LastFrameText, t => t.Contains("Production labs unlocks"));
+            Assert.Equal(100000, Game.Player.Money);
+            Assert.False(PremiumProduction.GetOrCreate("MethLab").Owned);
+        }
+
         // J16: without premium the street-market add-ons stay out: no turf capture, every price factor 1.
         [Fact]
         public void StreetMarketAddOnsStayOutWithoutPremium()

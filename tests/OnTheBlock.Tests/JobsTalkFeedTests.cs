@@ -85,6 +85,42 @@ namespace OnTheBlock.Tests
             Assert.True(deals.Contains(2));
         }
 
+        [Fact] // J06 rules: the request merges same-role turns, starts and ends on a user turn, and never changes the ped's history
+        public void RequestCoalescesSameRoleTurnsAgainstTheModelStandIn()
+        {
+            ModHost.Start();
+            const int ped = 434343;
+            foreach (var t in new[] { "assistant:yo", "user:alpha", "user:bravo", "assistant:charlie", "assistant:delta" })
+                CallPld("AppendTurn", ped, t.Split(':')[0], t.Split(':')[1]);
+            var hist = Pld<IDictionary>("historyByPed")[ped];
+            MethodInfo call = typeof(PremiumLiveDialog).GetMethods(S).Single(m => m.Name == "CallAnthropic" && m.GetParameters().Length == 2);
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            string oldUrl = PremiumLiveDialog.LlmBaseUrl, oldKey = PremiumLiveDialog.LlmApiKey;
+            using (var stub = new LlmStub.StubServer(port, "test-key") { Log = null })
+            {
+                try
+                {
+                    PremiumLiveDialog.LlmBaseUrl = "http://127.0.0.1:" + port + "/v1";
+                    PremiumLiveDialog.LlmApiKey = "test-key";
+                    // The stand-in answers on the last user message: its last line in quotes, then its words.
+                    string reply = (string)call.Invoke(null, new object[] { "", hist });
+                    Assert.Contains("\\\"bravo\\\": bravo alpha", reply);
+                    Assert.Equal("alpha", ((IList)hist)[1].GetType().GetField("Text").GetValue(((IList)hist)[1]));
+                    // Nothing left after the trim: the placeholder user turn is sent.
+                    var onlyAssistant = (IList)Activator.CreateInstance(hist.GetType());
+                    onlyAssistant.Add(((IList)hist)[0]);
+                    Assert.Contains("player said something", (string)call.Invoke(null, new object[] { "", onlyAssistant }));
+                    Assert.Equal(2, stub.Requests);
+                }
+                finally
+                {
+                    PremiumLiveDialog.LlmBaseUrl = oldUrl;
+                    PremiumLiveDialog.LlmApiKey = oldKey;
+                }
+            }
+        }
+
         [Fact] // J10 + issue 8: the reactor answers a player's post in the feed, linked to it by inReplyToId
         public void ReactorRepliesToThePlayersPostWithAReplyLink()
         {
