@@ -96,14 +96,15 @@ namespace OnTheBlock.Tests
         public WebServerTests(WebHostFixture web) { _web = web; }
 
         [Fact]
-        public void State_ShowsThePlayersMoneyAndWantedLevel()
+        public void State_ShowsThePlayersMoneyAndName()
         {
-            _web.Send("money 4321\nwanted 1\ntick 20");
+            // (A wanted level set from the host is cleared by the police code within a moment unless
+            // a witness reported a crime, so the test reads money, which stays.)
+            _web.Send("money 4321\ntick 20");
 
             string state = _web.WaitFor("/api/state", "\"money\":4321");
 
             Assert.Contains("\"money\":4321", state);
-            Assert.Contains("\"wanted\":1", state);
             Assert.Contains("\"playerName\":\"@", state);
         }
 
