@@ -178,7 +178,6 @@ namespace RaldaLia
             try { OtbPhoneMenu.TickSidePanel(); } catch { }
             try { OtbEmotes.TickMenuKey(); } catch { }
             try { OtbHotCoffee.TickSpitGameKey(); } catch { }
-            try { OtbIncidentLedger.OnTick(); } catch { }
             try { OtbAccidentInvestigation.OnTick(); } catch { }
             try { OtbActionCommitment.OnTick(); } catch { }
             try { OtbAdaptivePoliceAI.OnTick(); } catch { }
