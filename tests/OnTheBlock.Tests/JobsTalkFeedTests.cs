@@ -15,9 +15,10 @@ namespace OnTheBlock.Tests
         const BindingFlags S = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         const string PremiumNotice = "Live AI Dialog~s~ requires ~y~OnTheBlock Premium";
 
-        // The premium notice is throttled per feature for 5 minutes; every test starts with it unshown.
+        // The premium notice is throttled per feature for 5 minutes; every test starts with it last shown 5 minutes ago,
+        // whatever the machine's uptime (Environment.TickCount).
         static void ClearUpsellThrottle() =>
-            ((IDictionary)typeof(OtbEdition).GetField("_lastUpsellAtMs", S).GetValue(null)).Clear();
+            ((IDictionary)typeof(OtbEdition).GetField("_lastUpsellAtMs", S).GetValue(null))["Live AI Dialog"] = Environment.TickCount - 300000;
 
         static T Pld<T>(string field) => (T)typeof(PremiumLiveDialog).GetField(field, S).GetValue(null);
         static object CallPld(string method, params object[] args) => typeof(PremiumLiveDialog).GetMethod(method, S).Invoke(null, args);

@@ -258,7 +258,7 @@ namespace OnTheBlock.Tests
         private static void ForgetUpsells()
         {
             var f = typeof(OtbEdition).GetField("_lastUpsellAtMs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            ((System.Collections.IDictionary)f.GetValue(null)).Clear();
+            ((System.Collections.IDictionary)f.GetValue(null))["Live AI Dialog"] = System.Environment.TickCount - 300000;
         }
     }
 }
