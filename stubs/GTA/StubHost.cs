@@ -43,6 +43,23 @@ namespace GTA
 			v.Velocity = v.ForwardVector * mps;
 		}
 
+		/// <summary>The game's enter-vehicle control: the ped gets out of its vehicle, or into the nearest one within 5 m,
+		/// at the wheel when it is free, else on a free seat. Returns the vehicle it then sits in, or null.</summary>
+		public static Vehicle EnterOrLeaveVehicle(Ped ped)
+		{
+			if (ped.IsInVehicle())
+			{
+				ped.LeaveCurrentVehicle();
+				return null;
+			}
+			Vehicle v = World.GetClosestVehicle(ped.Position, 5f);
+			for (int s = -1; v != null && s < v.PassengerCapacity && !ped.IsInVehicle(); s++)
+			{
+				if (v.IsSeatFree((VehicleSeat)s)) ped.SetIntoVehicle(v, (VehicleSeat)s);
+			}
+			return ped.CurrentVehicle;
+		}
+
 		public static void Log(string line)
 		{
 			lock (LogLines)

@@ -194,6 +194,7 @@ namespace ScriptHost
 			"          control NAME [hold|release]          (GTA.Control name or number; plain = pressed for one frame)\n" +
 			"          tick [N] | wait MS | screen | type TEXT     (TEXT answers the next on-screen keyboard)\n" +
 			"          ped [model] [dist] | vehicle [model] [dist] | kill | move X Y Z | wanted N | money N | speed MPS | where\n" +
+			"          vehicle MODEL DIST DRIVER|- [PASSENGER]  (peds seated in it) | control 23 (in/out of the nearest vehicle) | hit\n" +
 			"          quit";
 
 		/// <summary>Runs one command line; returns false once the host has quit.</summary>
@@ -231,6 +232,7 @@ namespace ScriptHost
 							else
 							{
 								StubHost.PressControl(c);
+								if ((int)c == 23) Say("in " + (StubHost.EnterOrLeaveVehicle(Game.Player.Character)?.ToString() ?? "no vehicle"));
 								Tick();
 							}
 							break;
@@ -258,6 +260,9 @@ namespace ScriptHost
 						{
 							Model m = new Model(a.Length > 1 ? a[1] : "sultan");
 							Vehicle v = World.CreateVehicle(m, InFront(a.Length > 2 ? F(a[2]) : 6f), Game.Player.Character.Heading);
+							// Ped models seated at the wheel and beside it ("-" for none).
+							for (int i = 3; v != null && i < System.Math.Min(a.Length, 5); i++)
+								if (a[i] != "-") v.CreatePedOnSeat(i == 3 ? VehicleSeat.Driver : VehicleSeat.Passenger, new Model(a[i]));
 							Say(v == null ? "no vehicle created" : "vehicle #" + v.Handle + " " + m + " at " + v.Position);
 							break;
 						}
@@ -269,6 +274,20 @@ namespace ScriptHost
 								.OrderBy(x => x.Position.DistanceTo(me.Position)).FirstOrDefault();
 							if (p != null) StubHost.Damage(p, me, p.Health + 100);
 							Say(p == null ? "nobody to kill" : "killed ped #" + p.Handle + " " + p.Model);
+							break;
+						}
+					case "hit":
+						{
+							// The player's vehicle and the nearest other vehicle (within 20 m) collide, each damaged by the other.
+							Vehicle mine = Game.Player.Character.CurrentVehicle;
+							Vehicle other = mine == null ? null : World.GetNearbyVehicles(mine.Position, 20f).Where(x => x != mine)
+								.OrderBy(x => x.Position.DistanceTo(mine.Position)).FirstOrDefault();
+							if (other != null)
+							{
+								StubHost.Damage(mine, other, 100);
+								StubHost.Damage(other, mine, 100);
+							}
+							Say(other == null ? "nothing to hit" : "vehicle #" + mine.Handle + " hit vehicle #" + other.Handle + " " + other.Model);
 							break;
 						}
 					case "move":

@@ -2,7 +2,6 @@
 using System.Linq;
 using System.Threading;
 using GTA;
-using GTA.Math;
 using RaldaLia;
 using Xunit;
 
@@ -10,19 +9,13 @@ namespace OnTheBlock.Tests
 {
     public class JobsStopsJailTests
     {
-        private static Ped Me => Game.Player.Character;
-
-        // J19: a warrant on the player's name (court fees: identity known); a patrol car within sight runs the plate (LPR) and pulls the player over.
+        // J19: a 2-star chase escaped in a car puts a BOLO warrant on its plate; a patrol car within sight runs the plate (LPR) and pulls the player over.
         [Fact]
         public void J19_WarrantIsHitByThePlateReaderAndAPatrolPullsYouOver()
         {
             var host = ModHost.Start();
-            host.Run("tick 5");
-            Vehicle v = World.CreateVehicle(new Model("sultan"), Me.Position + new Vector3(3, 0, 0), 0f);
-            Me.SetIntoVehicle(v, VehicleSeat.Driver);
-            OtbWarrantSystem.AddWarrant("Unpaid court fees (Disorderly Conduct)", 400, "");
-            Vehicle cruiser = World.CreateVehicle(new Model("police"), v.Position - v.ForwardVector * 40f, 0f);
-            cruiser.CreatePedOnSeat(VehicleSeat.Driver, new Model("s_m_y_cop_01"));
+            host.Run("tick 5", "vehicle sultan 2", "control 23", "wanted 2", "wait 10000", "wanted 0", "tick 5");
+            host.Run("vehicle police 40 s_m_y_cop_01", "speed 10");
             for (int i = 0; i < 10 && !ModHost.Logged("LPR HIT"); i++) { Thread.Sleep(600); host.Run("tick 2"); }
             Assert.True(ModHost.Logged("LPR HIT"), string.Join("\n", StubHost.LogLines));
             host.Run("tick 5");
@@ -50,14 +43,8 @@ namespace OnTheBlock.Tests
         public void J39_CrashIntoADrivenCarStartsACollisionIncident()
         {
             var host = ModHost.Start();
-            host.Run("tick 5", "money 5000");
-            Vehicle mine = World.CreateVehicle(new Model("sultan"), Me.Position + new Vector3(3, 0, 0), 0f);
-            Me.SetIntoVehicle(mine, VehicleSeat.Driver);
-            Vehicle other = World.CreateVehicle(new Model("asea"), mine.Position + mine.ForwardVector * 5f, 0f);
-            other.CreatePedOnSeat(VehicleSeat.Driver, new Model("a_m_y_downtown_01"));
-            host.Run("speed 12", "tick 3");
-            StubHost.Damage(mine, other, 60);
-            host.Run("tick 3", "speed 0", "tick 5");
+            host.Run("tick 5", "money 5000", "vehicle sultan 2", "control 23", "vehicle asea 5 a_m_y_downtown_01");
+            host.Run("speed 12", "tick 3", "hit", "tick 3", "speed 0", "tick 5");
             Assert.True(ModHost.Logged("Collision incident:"), string.Join("\n", StubHost.LogLines));
             host.Run("press E", "tick 5");
             Assert.True(ModHost.Logged("Collision settled:~s~ paid $"));

@@ -15,13 +15,6 @@ namespace OnTheBlock.Tests
         private static Ped PedAt(float dist, string model = "a_m_y_downtown_01")
             => World.CreatePed(new Model(model), Me.Position + Me.ForwardVector * dist, 0f);
 
-        private static Vehicle DriveNewCar()
-        {
-            Vehicle v = World.CreateVehicle(new Model("sultan"), Me.Position + Me.ForwardVector * 3f, 0f);
-            Me.SetIntoVehicle(v, VehicleSeat.Driver);
-            return v;
-        }
-
         private static string Screen => string.Join("\n", StubHost.LastFrameText);
 
         // J29: R (held across the 500 ms gore scan) bandages a hurt player back up.
@@ -112,8 +105,7 @@ namespace OnTheBlock.Tests
             var host = ModHost.Start();
             host.Run("tick 5");
             OtbCarIntimacyMenu.LiveDialogNegotiationEnabled = OtbCarServiceNegotiation.Enabled = false;
-            DriveNewCar().CreatePedOnSeat(VehicleSeat.Passenger, new Model("a_f_y_hipster_01"));
-            host.Run("tick 2");
+            host.Run("vehicle sultan 2 - a_f_y_hipster_01", "control 23", "tick 2");
             System.Threading.Thread.Sleep(1600);
             host.Run("tick 2");
             Assert.True(ModHost.Logged("1~s~ Hand $"));
@@ -141,9 +133,7 @@ namespace OnTheBlock.Tests
         public void J37_JInTheDriverSeatStartsAndStopsAutodrive()
         {
             var host = ModHost.Start();
-            host.Run("tick 5");
-            DriveNewCar();
-            host.Run("tick 2", "press J", "tick 5");
+            host.Run("tick 5", "vehicle sultan 2", "control 23", "tick 2", "press J", "tick 5");
             Assert.True(ModHost.Logged("Autodrive:~s~ cruising"));
             System.Threading.Thread.Sleep(700);
             host.Run("press J", "tick 5");
