@@ -489,6 +489,9 @@ namespace GTA.Native
 				case Hash.GET_PED_SOURCE_OF_DEATH:
 					e = Ent(a, 0);
 					return e != null && e.IsDead && StubHost.Killers.TryGetValue(e.Handle, out int killer) ? killer : 0;
+				case Hash.GET_PED_CAUSE_OF_DEATH:
+					e = Ent(a, 0);
+					return e != null && e.IsDead && StubHost.CausesOfDeath.TryGetValue(e.Handle, out WeaponHash cause) ? (uint)cause : 0u;
 				case Hash.SET_ENTITY_COORDS:
 					e = Ent(a, 0);
 					if (e != null) e.Position = new Vector3(F(a, 1), F(a, 2), F(a, 3));

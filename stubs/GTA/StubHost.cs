@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using GTA.Math;
 
 namespace GTA
 {
@@ -28,13 +29,21 @@ namespace GTA
 		internal static int FrameStartTime = StartGameTime;
 		/// <summary>Victim handle -> the handle of the entity whose damage killed it.</summary>
 		internal static readonly Dictionary<int, int> Killers = new Dictionary<int, int>();
+		/// <summary>Victim handle -> the weapon its killer held (a vehicle or prop kills with none).</summary>
+		internal static readonly Dictionary<int, WeaponHash> CausesOfDeath = new Dictionary<int, WeaponHash>();
+		/// <summary>Game time the player died at, or -1 while alive; the game respawns him a few seconds later.</summary>
+		private static int playerDiedAt = -1;
+		/// <summary>Where the game respawns a dead player: Central Los Santos Medical Center.</summary>
+		private static readonly Vector3 Hospital = new Vector3(340.2f, -1396.2f, 32.5f);
 
-		/// <summary>The attacker hurts the victim (for tests): the world remembers who did it, and who killed it.</summary>
+		/// <summary>The attacker hurts the victim (for tests): the world remembers who did it, and who killed it with what.</summary>
 		public static void Damage(Entity victim, Entity attacker, int amount)
 		{
 			victim.DamagedBy.Add(attacker.Handle);
 			victim.Health -= amount;
-			if (victim.IsDead) Killers[victim.Handle] = attacker.Handle;
+			if (!victim.IsDead) return;
+			Killers[victim.Handle] = attacker.Handle;
+			CausesOfDeath[victim.Handle] = (attacker as Ped)?.Weapons.Current.Hash ?? 0;
 		}
 
 		/// <summary>The vehicle rolls straight ahead at this many m/s (a world fact; the stand-in has no physics of its own).</summary>
@@ -62,6 +71,15 @@ namespace GTA
 		{
 			FrameCount++;
 			frameText = new List<string>();
+			// The game respawns a dead player alive, at full health, at a hospital 5 s later.
+			Ped me = WorldState.Player.Character;
+			if (!me.IsDead) playerDiedAt = -1;
+			else if (playerDiedAt < 0) playerDiedAt = GameTime;
+			else if (GameTime - playerDiedAt >= 5000)
+			{
+				me.Health = me.MaxHealth;
+				me.Position = Hospital;
+			}
 		}
 
 		public static void EndFrame()
@@ -211,6 +229,7 @@ namespace GTA
 			FrameStartTime = GameTime;
 			LastFrameTime = 0f;
 			Killers.Clear();
+			CausesOfDeath.Clear();
 			WorldState.Reset();
 		}
 	}

@@ -189,11 +189,19 @@ namespace ScriptHost
 			return me.Position + me.ForwardVector * dist;
 		}
 
+		/// <summary>The living ped nearest the player (within 50 m), or null.</summary>
+		private static Ped NearestPed()
+		{
+			Ped me = Game.Player.Character;
+			return World.GetNearbyPeds(me.Position, 50f).Where(x => x != me && !x.IsDead)
+				.OrderBy(x => x.Position.DistanceTo(me.Position)).FirstOrDefault();
+		}
+
 		public const string Help =
 			"commands: press KEY | hold KEY | release KEY   (Keys names, modifiers like Shift+F4)\n" +
 			"          control NAME [hold|release]          (GTA.Control name or number; plain = pressed for one frame)\n" +
 			"          tick [N] | wait MS | screen | type TEXT     (TEXT answers the next on-screen keyboard)\n" +
-			"          ped [model] [dist] | vehicle [model] [dist] | kill | move X Y Z | wanted N | money N | speed MPS | where\n" +
+			"          ped [model] [dist] | vehicle [model] [dist] | kill [WEAPON] | hurt N | move X Y Z | wanted N | money N | speed MPS | where\n" +
 			"          quit";
 
 		/// <summary>Runs one command line; returns false once the host has quit.</summary>
@@ -263,12 +271,20 @@ namespace ScriptHost
 						}
 					case "kill":
 						{
-							// The player kills the nearest living ped (within 50 m).
-							Ped me = Game.Player.Character;
-							Ped p = World.GetNearbyPeds(me.Position, 50f).Where(x => x != me && !x.IsDead)
-								.OrderBy(x => x.Position.DistanceTo(me.Position)).FirstOrDefault();
-							if (p != null) StubHost.Damage(p, me, p.Health + 100);
+							// The player kills the nearest living ped with the weapon in hand, or first draws the one named.
+							Ped p = NearestPed();
+							if (a.Length > 1) Game.Player.Character.Weapons.Give((WeaponHash)Enum.Parse(typeof(WeaponHash), a[1], true), 100, true, true);
+							if (p != null) StubHost.Damage(p, Game.Player.Character, p.Health + 100);
 							Say(p == null ? "nobody to kill" : "killed ped #" + p.Handle + " " + p.Model);
+							break;
+						}
+					case "hurt":
+						{
+							// The nearest living ped hurts the player (with nobody near, the player just loses the health); at 0 the player dies.
+							Ped me = Game.Player.Character, p = NearestPed();
+							int n = int.Parse(a[1], CultureInfo.InvariantCulture);
+							if (p != null) StubHost.Damage(me, p, n); else me.Health -= n;
+							Say("player health " + me.Health + (p == null ? "" : ", hurt by ped #" + p.Handle) + (me.IsDead ? ": dead" : ""));
 							break;
 						}
 					case "move":

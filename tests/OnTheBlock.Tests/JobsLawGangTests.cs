@@ -10,7 +10,7 @@ namespace OnTheBlock.Tests
     // Jobs J17-J28 (police, the law, gangs, kill aftermath), driven through LSL as the script host ticks it.
     public class JobsLawGangTests
     {
-        // A ped of this model stands near the player, then the player kills it.
+        // A ped of this model stands near the player, then the player shoots it dead.
         // The kill scans are paced on real time (one a second), hence the sleeps.
         static Ped KillNear(ScriptHost.Host host, string model)
         {
@@ -18,8 +18,7 @@ namespace OnTheBlock.Tests
             Ped p = World.CreatePed(new Model(model), me.Position + new Vector3(4, 0, 0), 0f);
             host.Run("tick 2");
             Thread.Sleep(1100);
-            host.Run("tick 2");
-            StubHost.Damage(p, me, 1000);
+            host.Run("tick 2", "kill Pistol");
             Thread.Sleep(1100);
             host.Run("tick 2");
             return p;
@@ -154,7 +153,7 @@ namespace OnTheBlock.Tests
             int before = OtbBodyCount.TotalGangKills;
             KillNear(host, "g_m_y_ballasout_01");
             Assert.Equal(before + 1, OtbBodyCount.TotalGangKills);
-            Assert.True(ModHost.Logged("Body count~s~:"));
+            Assert.True(ModHost.Logged("Ballas down. ~o~Cause:~s~ gunshot wounds."));
         }
 
         // J22: E beside an on-foot officer, then pointing someone out, passes a tip and pays.

@@ -33,7 +33,7 @@ namespace OnTheBlock.Tests
             // Game time starts over with each test's world: forget the last session's gore-scan and heal stamps.
             SetStatic(typeof(OtbMoreGore), "lastScanAtMs", 0);
             SetStatic(typeof(OtbMoreGore), "lastHealAtMs", 0);
-            Me.Health = 120;
+            host.Run("hurt 80");
             host.Run("hold R");
             for (int i = 0; i < 30 && !ModHost.Logged("Bandaging up"); i++) host.Run("wait 500");
             host.Run("release R");
