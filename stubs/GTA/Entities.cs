@@ -972,7 +972,10 @@ namespace GTA
 
 		public void InstallModKit() => KitInstalled = true;
 
-		public string LicensePlate { get; set; } = "46EEK572";
+		private static readonly Random Plates = new Random();
+
+		/// <summary>Each new vehicle gets a random plate as in the game: two digits, three letters, three digits.</summary>
+		public string LicensePlate { get; set; } = Plates.Next(100).ToString("D2") + (char)('A' + Plates.Next(26)) + (char)('A' + Plates.Next(26)) + (char)('A' + Plates.Next(26)) + Plates.Next(1000).ToString("D3");
 
 		public VehicleColor PrimaryColor { get; set; }
 

@@ -202,15 +202,16 @@ namespace GTA
 			return string.Empty;
 		}
 
-		/// <summary>Outside every named zone the game reports the whole state.</summary>
 		public static string GetZoneDisplayName(Vector3 position)
 		{
-			return "SANAND";
+			return Native.Function.Call<string>(Native.Hash.GET_NAME_OF_ZONE, position.X, position.Y, position.Z);
 		}
 
+		/// <summary>Outside every named zone the game reports the whole state.</summary>
 		public static string GetZoneLocalizedName(Vector3 position)
 		{
-			return "San Andreas";
+			string code = GetZoneDisplayName(position);
+			return Native.Function.Zones.FirstOrDefault(z => z.Item1 == code)?.Item6 ?? "San Andreas";
 		}
 
 		public static void DrawMarker(MarkerType type, Vector3 pos, Vector3 dir, Vector3 rot, Vector3 scale, Color color,

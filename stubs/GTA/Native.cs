@@ -437,15 +437,24 @@ namespace GTA.Native
 		static readonly Dictionary<int, int> _disabledAt = new Dictionary<int, int>();
 		static int _allDisabledAt = -1;
 
-		// Zone code, min X, min Y, max X, max Y.
-		static readonly Tuple<string, float, float, float, float>[] Zones =
+		// Zone code, min X, min Y, max X, max Y, the zone's name in the game's text.
+		internal static readonly Tuple<string, float, float, float, float, string>[] Zones =
 		{
-			Tuple.Create("CHAMH", -300f, -1800f, -50f, -1450f),
-			Tuple.Create("DAVIS", -200f, -2100f, 250f, -1620f),
-			Tuple.Create("STRAW", -300f, -1620f, 250f, -1250f),
-			Tuple.Create("RANCHO", 250f, -2100f, 600f, -1450f),
-			Tuple.Create("DOWNT", 0f, -1100f, 400f, -600f),
+			Tuple.Create("CHAMH", -300f, -1800f, -50f, -1450f, "Chamberlain Hills"),
+			Tuple.Create("DAVIS", -200f, -2100f, 250f, -1620f, "Davis"),
+			Tuple.Create("STRAW", -300f, -1620f, 250f, -1250f, "Strawberry"),
+			Tuple.Create("RANCHO", 250f, -2100f, 600f, -1450f, "Rancho"),
+			Tuple.Create("DOWNT", 0f, -1100f, 400f, -600f, "Downtown"),
 		};
+
+		// Interiors placed by the IPLs src requests: the IPL, the interior's centre. One exists there while its IPL is requested.
+		static readonly Tuple<string, Vector3>[] IplInteriors =
+		{
+			Tuple.Create("vw_casino_main", new Vector3(1100f, 220f, -50f)),
+			Tuple.Create("ch_dlc_arcade", new Vector3(2730f, -380f, -50f)),
+			Tuple.Create("ex_dt1_02_office_01a", new Vector3(-138.3f, -629.6f, 170.6f)),
+		};
+		static readonly HashSet<string> _ipls = new HashSet<string>();
 
 		static bool IsDisabled(int control) =>
 			_allDisabledAt == StubHost.FrameCount || (_disabledAt.TryGetValue(control, out int f) && f == StubHost.FrameCount);
@@ -549,6 +558,25 @@ namespace GTA.Native
 					foreach (var z in Zones)
 						if (F(a, 0) >= z.Item2 && F(a, 0) < z.Item4 && F(a, 1) >= z.Item3 && F(a, 1) < z.Item5) return z.Item1;
 					return "SANAND";
+
+				case Hash.REQUEST_IPL:
+					_ipls.Add(a.Length > 0 ? a[0].Text : "");
+					return null;
+				case Hash.REMOVE_IPL:
+					_ipls.Remove(a.Length > 0 ? a[0].Text : "");
+					return null;
+				// The interior id is the IPL's place in the list, counted from 1; 0 is no interior.
+				case Hash.GET_INTERIOR_AT_COORDS:
+					for (int i = 0; i < IplInteriors.Length; i++)
+						if (_ipls.Contains(IplInteriors[i].Item1) && IplInteriors[i].Item2.DistanceTo(new Vector3(F(a, 0), F(a, 1), F(a, 2))) < 50f) return i + 1;
+					return 0;
+
+				// Each vehicle carries its plate in its mods (VehicleModCollection.LicensePlate).
+				case Hash.GET_VEHICLE_NUMBER_PLATE_TEXT:
+					return (Ent(a, 0) as Vehicle)?.Mods.LicensePlate;
+				case Hash.SET_VEHICLE_NUMBER_PLATE_TEXT:
+					if (Ent(a, 0) is Vehicle pv) pv.Mods.LicensePlate = a.Length > 1 ? a[1].Text : "";
+					return null;
 
 				// The in-game clock (month 0 = January, day of week 0 = Sunday, as the game counts).
 				case Hash.GET_CLOCK_HOURS: return GameClock.Now.Hour;

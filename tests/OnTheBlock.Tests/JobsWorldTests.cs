@@ -43,12 +43,12 @@ namespace OnTheBlock.Tests
             Assert.True(Me.Health > 120);
         }
 
-        // J30: Shift+R next to a civilian takes his cash.
+        // J30: Shift+R next to a civilian takes his cash (off the gang blocks, where a local may be a member and resist).
         [Fact]
         public void J30_ShiftRRobsTheNearestCivilian()
         {
             var host = ModHost.Start();
-            host.Run("tick 10", "money 0");
+            host.Run("tick 10", "money 0", "move 800 -1000 29.3");
             PedAt(2f);
             host.Run("tick 2", "press Shift+R", "tick 5");
             Assert.True(Game.Player.Money >= 50 && Game.Player.Money <= 500, "money " + Game.Player.Money);
@@ -162,6 +162,28 @@ namespace OnTheBlock.Tests
             host.Run("move 408.2 -1625.9 29.3", "tick 3", "control Context", "tick 3");
             Assert.Equal(0, OtbImpoundSystem.Count);
             Assert.True(Game.Player.Money < 10000);
+        }
+
+        // J38: phone More > Vehicle services registers the car at hand for $600, each car by its own plate.
+        [Fact]
+        public void J38_DmvRegistersTwoCarsEachByItsOwnPlate()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 30", "money 1300");
+            var cars = new Vehicle[2];
+            for (int c = 0; c < 2; c++)
+            {
+                System.Threading.Thread.Sleep(400); // the phone drops toggles closer than 350 ms apart
+                host.Run("move " + c * 150 + " -1700 29.3", "vehicle sultan 4", "press Left", "tick 3");
+                cars[c] = World.GetClosestVehicle(Me.Position, 8f);
+                // The first open walks through the phone's 3 intro pages, then Tabs to More.
+                for (int i = 0; i < (c == 0 ? 9 : 6); i++) host.Run("press Tab", "tick 2");
+                for (int i = 0; i < 11; i++) host.Run("press Down", "tick 1");
+                host.Run("press Enter", "tick 3", "press Down", "tick 1", "press Enter", "tick 3", "press Escape", "tick 2");
+            }
+            Assert.All(cars, v => Assert.True(OtbVehicleRegistry.IsRegisteredToPlayer(v)));
+            Assert.NotEqual(cars[0].Mods.LicensePlate, cars[1].Mods.LicensePlate);
+            Assert.Equal(100, Game.Player.Money);
         }
 
         // J40: E at a Fleeca counter opens the bank; depositing moves cash into the saved balance.
