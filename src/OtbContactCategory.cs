@@ -46,7 +46,7 @@ namespace RaldaLia
                 };
 
                 // 3) Steady — high-interest girlfriends.
-                bool isFem = string.Equals(rec.Gender, "female", StringComparison.OrdinalIgnoreCase);
+                bool isFem = string.Equals(rec.Gender, "f", StringComparison.OrdinalIgnoreCase);
                 // The thresholds split the tiers: Interest 80 or above gives Steady, 40 to 79
                 // gives Romance, and 39 or below falls through.
                 if (isFem && rec.Interest >= 80) return new CategoryInfo

@@ -427,7 +427,6 @@ namespace RaldaLia
             try { grudges.Clear(); } catch { }
             try { offenses.Clear(); } catch { }
             try { lastOffenseAtGameTime.Clear(); } catch { }
-            try { creditedKillHandles.Clear(); } catch { }
             try { attackedHandlesThisLife.Clear(); } catch { }
             try { knockedOutHandlesThisLife.Clear(); } catch { }
             try { jackedVehicleHandles.Clear(); } catch { }

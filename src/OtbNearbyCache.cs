@@ -417,7 +417,7 @@ namespace RaldaLia
                 string g = (rec.Gender ?? "").ToLowerInvariant();
                 // The check is case-insensitive. A null or any other gender value falls back to
                 // the default pool.
-                string[] pool = (g == "female") ? FemaleOpenerPool : OpenerPool;
+                string[] pool = (g == "f") ? FemaleOpenerPool : OpenerPool;
                 string opener = pool[rng.Next(pool.Length)];
                 // Every "{name}" occurrence is replaced. Openers without the token come out
                 // unchanged.

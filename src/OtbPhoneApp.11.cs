@@ -38,7 +38,7 @@ namespace RaldaLia
                 {
                     Fingerprint = rec.Fingerprint ?? "",
                     DisplayName = string.IsNullOrEmpty(rec.AssignedName) ? "Unknown" : rec.AssignedName,
-                    IsFemale = rec.Gender == "female",
+                    IsFemale = rec.Gender == "f",
                     EncounterCount = rec.EncounterCount,
                     CharismaTier = rec.Tier ?? "Stranger",
                     BootyTier = booty,

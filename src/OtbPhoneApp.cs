@@ -908,7 +908,7 @@ namespace RaldaLia
                         Interest = rec.Interest,
                         Tier = rec.Tier ?? "Stranger",
                         LastSeenGameTime = rec.LastSeenGameTime,
-                        IsFemale = rec.Gender == "female"
+                        IsFemale = rec.Gender == "f"
                     });
                 }
                 // Most-recently-seen first.

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace OnTheBlock.Tests
 {
-    // Jobs J17-J28 (police, the law, gangs, kill aftermath), driven through LSL as the script host ticks it.
+    // Jobs J17-J28 (police, the law, gangs, kill aftermath) and J42's reset of the kill tallies, driven through LSL as the script host ticks it.
     public class JobsLawGangTests
     {
         // A ped of this model stands near the player, then the player kills it.
@@ -155,6 +155,23 @@ namespace OnTheBlock.Tests
             KillNear(host, "g_m_y_ballasout_01");
             Assert.Equal(before + 1, OtbBodyCount.TotalGangKills);
             Assert.True(ModHost.Logged("Body count~s~:"));
+        }
+
+        // J42: after two kills a reset zeroes the body count; the bodies still lying there are not counted again.
+        [Fact]
+        public void J42_ResetDoesNotCountTheSameBodiesAgain()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5");
+            int before = OtbBodyCount.CivilianKills;
+            KillNear(host, "a_m_y_downtown_01");
+            KillNear(host, "a_m_y_downtown_01");
+            Assert.Equal(before + 2, OtbBodyCount.CivilianKills);
+            OtbFactionGrudges.Reset();
+            OtbBodyCount.Reset();
+            Thread.Sleep(1100);
+            host.Run("tick 2");
+            Assert.Equal(0, OtbBodyCount.CivilianKills);
         }
 
         // J22: E beside an on-foot officer, then pointing someone out, passes a tip and pays.

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using GTA;
 using GTA.Math;
@@ -29,7 +31,7 @@ namespace OnTheBlock.Tests
             Assert.Contains(rec.AssignedName, save);
         }
 
-        // J09: a named ped who likes the player walks up: "X is trying to get your attention."
+        // J09: a named woman who likes the player walks up: "X is trying to get your attention.", her opener from the women's lines.
         [Fact]
         public void J09_NamedPedWhoLikesThePlayerApproaches()
         {
@@ -37,13 +39,17 @@ namespace OnTheBlock.Tests
             host.Run("tick 5");
             for (int k = 0; k < 6; k++)
             {
-                Ped p = World.CreatePed(new Model("a_m_y_downtown_01"), Game.Player.Character.Position + new Vector3(3 + k, 2, 0), 0f);
+                Ped p = World.CreatePed(new Model("a_f_y_beach_01"), Game.Player.Character.Position + new Vector3(3 + k, 2, 0), 0f);
                 var rec = OtbCore.GetOrCreateRecord(p);
-                rec.AssignedName = "Dre" + k;
+                rec.AssignedName = "Keisha";
                 rec.Interest = 20;
             }
             for (int i = 0; i < 60 && !ModHost.Logged("is trying to get your attention"); i++) { host.Run("tick 2"); Thread.Sleep(500); }
             Assert.True(ModHost.Logged("~s~ is trying to get your attention."), string.Join("\n", StubHost.LogLines));
+            const BindingFlags Priv = BindingFlags.NonPublic | BindingFlags.Static;
+            var said = (Dictionary<int, string>)typeof(PremiumLiveDialog).GetField("openerSeedByPed", Priv).GetValue(null);
+            var pool = (string[])typeof(OtbNpcApproach).GetField("FemaleOpenerPool", Priv).GetValue(null);
+            Assert.Contains(pool, l => said.ContainsValue(l.Replace("{name}", "Keisha")));
         }
 
         // J11: between 08:00 and 11:00 game time the @HoodMorningBrief posts the night's summary.

@@ -17,6 +17,8 @@ namespace OnTheBlock.Tests
         {
             StubHost.Reset();
             if (freshSave) File.Delete(Path.Combine(Dir, "RaldaLiaSave.xml"));
+            // A fresh stand-in world numbers its handles from 1 again, so bodies the kill scan credited in the last world are stale.
+            ((System.Collections.Generic.HashSet<int>)typeof(RaldaLia.OtbFactionGrudges).GetField("creditedKillHandles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
             var host = new ScriptHost.Host();
             host.Load(Dir);
             return host;
