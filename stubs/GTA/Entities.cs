@@ -393,11 +393,7 @@ namespace GTA
 			: base(model, position, heading, 1000)
 		{
 			Mods = new VehicleModCollection();
-			Plate = "LS" + Handle.ToString("D6");
 		}
-
-		/// <summary>The number plate text (the game gives every car one).</summary>
-		internal string Plate;
 
 		public string DisplayName => Model.ToString().ToUpperInvariant();
 

@@ -526,11 +526,6 @@ namespace GTA.Native
 					e = Ent(a, 0);
 					if (e != null) e.Delete();
 					return null;
-				case Hash.GET_VEHICLE_NUMBER_PLATE_TEXT:
-					return (Ent(a, 0) as Vehicle)?.Plate;
-				case Hash.SET_VEHICLE_NUMBER_PLATE_TEXT:
-					if (Ent(a, 0) is Vehicle plated) plated.Plate = a.Length > 1 ? a[1].Text : "";
-					return null;
 				case Hash.CREATE_PED_INSIDE_VEHICLE:
 					Ped seated = (Ent(a, 0) as Vehicle)?.CreatePedOnSeat((VehicleSeat)I(a, 3), new Model(I(a, 2)));
 					return seated != null ? seated.Handle : 0;
