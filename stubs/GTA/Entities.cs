@@ -44,7 +44,6 @@ namespace GTA
 			Relationships.Clear();
 			RelationshipGroups.Clear();
 			LoadedModels.Clear();
-			NextHandle = 1;
 			NextBlipHandle = 1;
 			MaxWantedLevel = 5;
 			Weather = default(Weather);

@@ -140,16 +140,21 @@ namespace OnTheBlock.Tests
             Assert.True(ModHost.Logged("Autodrive off."));
         }
 
-        // J38: a car in the Mission Row impound is signed out with E at the clerk for its fee.
+        // J38: surrendering (H held 2 real seconds) with witnesses to a killing on file gets the player arrested,
+        // which impounds their last car; E at the Mission Row clerk signs it out for its fee.
         [Fact]
-        public void J38_ImpoundedCarIsReleasedAtTheClerk()
+        public void J38_ArrestImpoundsTheCarAndTheClerkReleasesIt()
         {
             var host = ModHost.Start();
-            host.Run("tick 5", "money 10000");
-            OtbImpoundSystem.Wipe();
-            OtbImpoundSystem.ImpoundVehicle(World.CreateVehicle(new Model("sultan"), Me.Position + Me.ForwardVector * 5f, 0f), "test tow");
-            Assert.Equal(1, OtbImpoundSystem.Count);
-            host.Run("move 408.2 -1625.9 29.3", "tick 3", "control Context", "tick 3");
+            host.Run("tick 5", "move -800 -150 38", "vehicle sultan 2", "control 23", "control 23",
+                "ped a_f_y_hipster_01 10", "ped a_m_y_hipster_01 12", "ped a_f_y_tourist_01 8", "ped a_m_y_downtown_01 4", "tick 2");
+            System.Threading.Thread.Sleep(1100);
+            host.Run("tick 2", "kill");
+            System.Threading.Thread.Sleep(1100);
+            host.Run("tick 2", "wanted 2", "hold H");
+            for (int i = 0; i < 8 && OtbImpoundSystem.Count == 0; i++) { System.Threading.Thread.Sleep(800); host.Run("tick 2"); }
+            Assert.True(ModHost.Logged("is being taken to Mission Row impound"), string.Join("\n", StubHost.LogLines));
+            host.Run("release H", "money 10000", "move 408.2 -1625.9 29.3", "tick 3", "control Context", "tick 3");
             Assert.Equal(0, OtbImpoundSystem.Count);
             Assert.True(Game.Player.Money < 10000);
         }
