@@ -61,12 +61,12 @@ namespace OnTheBlock.Tests
             finally { OtbK9Unit.Enabled = false; OtbSpawnQuota.Enabled = true; }
         }
 
-        // J18: passers-by downtown see a killing; one calls 911 and dispatch puts out a BOLO.
+        // J18: passers-by off the gang blocks (where most witnesses keep quiet) see a killing; one calls 911 and dispatch puts out a BOLO.
         [Fact]
         public void J18_WitnessCalls911AndABoloIsIssued()
         {
             var host = ModHost.Start();
-            host.Run("tick 5", "move 200 -850 30", "ped a_f_y_hipster_01 10", "ped a_m_y_hipster_01 12", "ped a_f_y_tourist_01 8");
+            host.Run("tick 5", "move -800 -150 38", "ped a_f_y_hipster_01 10", "ped a_m_y_hipster_01 12", "ped a_f_y_tourist_01 8", "ped a_m_y_hipster_01 6");
             KillNear(host, "a_m_y_downtown_01");
             // The crime scans are paced on real time as well as game time.
             for (int i = 0; i < 24 && !ModHost.Logged("BOLO ISSUED:"); i++) { host.Run("wait 5000"); Thread.Sleep(300); }
@@ -161,7 +161,7 @@ namespace OnTheBlock.Tests
         public void J42_ResetDoesNotCountTheSameBodiesAgain()
         {
             var host = ModHost.Start();
-            host.Run("tick 5");
+            host.Run("tick 5", "move 800 -1000 29.3"); // off the gang blocks, where a local counts as a set member
             int before = OtbBodyCount.CivilianKills;
             KillNear(host, "a_m_y_downtown_01");
             KillNear(host, "a_m_y_downtown_01");

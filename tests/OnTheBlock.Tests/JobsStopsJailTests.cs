@@ -9,12 +9,13 @@ namespace OnTheBlock.Tests
 {
     public class JobsStopsJailTests
     {
-        // J19: a 2-star chase escaped in a car puts a BOLO warrant on its plate; a patrol car within sight runs the plate (LPR) and pulls the player over.
+        // J19: a warrant on the player's name (court fees: identity known); a patrol car within sight runs the plate (LPR) and pulls the player over.
         [Fact]
         public void J19_WarrantIsHitByThePlateReaderAndAPatrolPullsYouOver()
         {
             var host = ModHost.Start();
-            host.Run("tick 5", "vehicle sultan 2", "control 23", "wanted 2", "wait 10000", "wanted 0", "tick 5");
+            host.Run("tick 5", "vehicle sultan 2", "control 23");
+            OtbWarrantSystem.AddWarrant("Unpaid court fees (Disorderly Conduct)", 400, "");
             host.Run("vehicle police 40 s_m_y_cop_01", "speed 10");
             for (int i = 0; i < 10 && !ModHost.Logged("LPR HIT"); i++) { Thread.Sleep(600); host.Run("tick 2"); }
             Assert.True(ModHost.Logged("LPR HIT"), string.Join("\n", StubHost.LogLines));

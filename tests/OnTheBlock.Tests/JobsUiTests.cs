@@ -5,7 +5,7 @@ using Xunit;
 
 namespace OnTheBlock.Tests
 {
-    // Jobs J01 (phone), J02 (contacts), J04 (help) and J05 (status HUD), driven through the host.
+    // Jobs J01 (phone), J02 (contacts), J04 (help), J05 (status HUD) and J38's phone DMV, driven through the host.
     // J05's premium HUD gate (F6, control 167) is JobsWorldTests.J44's: its notice shows once per session.
     public class JobsUiTests
     {
@@ -68,6 +68,28 @@ namespace OnTheBlock.Tests
             System.Threading.Thread.Sleep(50); // the panel redraws at most every 30 ms of real time
             host.Run("hold Tab", "tick 1");
             Assert.True(Drawn("OnTheBlock STATS") && Drawn("BODY COUNT"));
+        }
+
+        // J38: phone More > Vehicle services registers the car at hand for $600, each car by its own plate
+        // (here, not beside JobsWorldTests' arrest: the phone stays shut while a sentence is under way).
+        [Fact]
+        public void DmvRegistersTwoCarsEachByItsOwnPlate()
+        {
+            var host = StartWithSave(onboarded: true);
+            host.Run("tick 30", "money 1300");
+            var cars = new Vehicle[2];
+            for (int c = 0; c < 2; c++)
+            {
+                System.Threading.Thread.Sleep(400); // the phone drops toggles closer than 350 ms apart
+                host.Run("move " + c * 150 + " -1700 29.3", "vehicle sultan 4", "press Left", "tick 3");
+                cars[c] = World.GetClosestVehicle(Game.Player.Character.Position, 8f);
+                for (int i = 0; i < 6; i++) host.Run("press Tab", "tick 2");
+                for (int i = 0; i < 11; i++) host.Run("press Down", "tick 1");
+                host.Run("press Enter", "tick 3", "press Down", "tick 1", "press Enter", "tick 3", "press Escape", "tick 2");
+            }
+            Assert.All(cars, v => Assert.True(RaldaLia.OtbVehicleRegistry.IsRegisteredToPlayer(v)));
+            Assert.NotEqual(cars[0].Mods.LicensePlate, cars[1].Mods.LicensePlate);
+            Assert.Equal(100, Game.Player.Money);
         }
     }
 }

@@ -140,40 +140,23 @@ namespace OnTheBlock.Tests
             Assert.True(ModHost.Logged("Autodrive off."));
         }
 
-        // J38: a car in the Mission Row impound is signed out with E at the clerk for its fee.
+        // J38: surrendering (H held 2 real seconds) with witnesses to a killing on file gets the player arrested,
+        // which impounds their last car; E at the Mission Row clerk signs it out for its fee.
         [Fact]
-        public void J38_ImpoundedCarIsReleasedAtTheClerk()
+        public void J38_ArrestImpoundsTheCarAndTheClerkReleasesIt()
         {
             var host = ModHost.Start();
-            host.Run("tick 5", "money 10000");
-            OtbImpoundSystem.Wipe();
-            OtbImpoundSystem.ImpoundVehicle(World.CreateVehicle(new Model("sultan"), Me.Position + Me.ForwardVector * 5f, 0f), "test tow");
-            Assert.Equal(1, OtbImpoundSystem.Count);
-            host.Run("move 408.2 -1625.9 29.3", "tick 3", "control Context", "tick 3");
+            host.Run("tick 5", "move -800 -150 38", "vehicle sultan 2", "control 23", "control 23",
+                "ped a_f_y_hipster_01 10", "ped a_m_y_hipster_01 12", "ped a_f_y_tourist_01 8", "ped a_m_y_downtown_01 4", "tick 2");
+            System.Threading.Thread.Sleep(1100);
+            host.Run("tick 2", "kill");
+            System.Threading.Thread.Sleep(1100);
+            host.Run("tick 2", "wanted 2", "hold H");
+            for (int i = 0; i < 8 && OtbImpoundSystem.Count == 0; i++) { System.Threading.Thread.Sleep(800); host.Run("tick 2"); }
+            Assert.True(ModHost.Logged("is being taken to Mission Row impound"), string.Join("\n", StubHost.LogLines));
+            host.Run("release H", "money 10000", "move 408.2 -1625.9 29.3", "tick 3", "control Context", "tick 3");
             Assert.Equal(0, OtbImpoundSystem.Count);
             Assert.True(Game.Player.Money < 10000);
-        }
-
-        // J38: phone More > Vehicle services registers the car at hand for $600, each car by its own plate.
-        [Fact]
-        public void J38_DmvRegistersTwoCarsEachByItsOwnPlate()
-        {
-            var host = ModHost.Start();
-            host.Run("tick 30", "money 1300");
-            var cars = new Vehicle[2];
-            for (int c = 0; c < 2; c++)
-            {
-                System.Threading.Thread.Sleep(400); // the phone drops toggles closer than 350 ms apart
-                host.Run("move " + c * 150 + " -1700 29.3", "vehicle sultan 4", "press Left", "tick 3");
-                cars[c] = World.GetClosestVehicle(Me.Position, 8f);
-                // The first open walks through the phone's 3 intro pages, then Tabs to More.
-                for (int i = 0; i < (c == 0 ? 9 : 6); i++) host.Run("press Tab", "tick 2");
-                for (int i = 0; i < 11; i++) host.Run("press Down", "tick 1");
-                host.Run("press Enter", "tick 3", "press Down", "tick 1", "press Enter", "tick 3", "press Escape", "tick 2");
-            }
-            Assert.All(cars, v => Assert.True(OtbVehicleRegistry.IsRegisteredToPlayer(v)));
-            Assert.NotEqual(cars[0].Mods.LicensePlate, cars[1].Mods.LicensePlate);
-            Assert.Equal(100, Game.Player.Money);
         }
 
         // J40: E at a Fleeca counter opens the bank; depositing moves cash into the saved balance.
