@@ -39,7 +39,7 @@ namespace OnTheBlock.Tests
         public void ContactMeetupGivesToastAndTextingIsRefused()
         {
             var host = StartWithSave(onboarded: true,
-                "<R fp=\"JU-KEISHA\" name=\"Keisha\" nd=\"true\" phone=\"555-0123\" tier=\"Friend\" g=\"female\" />");
+                "<R fp=\"JU-KEISHA\" name=\"Keisha\" nd=\"true\" phone=\"555-0123\" tier=\"Friend\" g=\"f\" />");
             host.Run("tick 30", "press Left", "tick 3", "press Tab", "tick 2", "press Tab", "tick 2");
             Assert.True(Drawn("Keisha") && Drawn("555-0123"));
             host.Run("press M", "tick 3");
