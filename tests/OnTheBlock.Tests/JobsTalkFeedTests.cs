@@ -15,11 +15,6 @@ namespace OnTheBlock.Tests
         const BindingFlags S = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         const string PremiumNotice = "Live AI Dialog~s~ requires ~y~OnTheBlock Premium";
 
-        // The premium notice is throttled per feature for 5 minutes; every test starts with it last shown 5 minutes ago,
-        // whatever the machine's uptime (Environment.TickCount).
-        static void ClearUpsellThrottle() =>
-            ((IDictionary)typeof(OtbEdition).GetField("_lastUpsellAtMs", S).GetValue(null))["Live AI Dialog"] = Environment.TickCount - 300000;
-
         static T Pld<T>(string field) => (T)typeof(PremiumLiveDialog).GetField(field, S).GetValue(null);
         static object CallPld(string method, params object[] args) => typeof(PremiumLiveDialog).GetMethod(method, S).Invoke(null, args);
 
@@ -33,7 +28,7 @@ namespace OnTheBlock.Tests
         public void PressingNNearAPedShowsThePremiumNoticeAndStartsNoConversation()
         {
             var host = ModHost.Start();
-            ClearUpsellThrottle();
+            ModHost.ForgetUpsells();
             host.Run("tick 30", "ped a_m_y_downtown_01 3", "tick 2", "press N", "tick 5");
             Assert.True(ModHost.Logged(PremiumNotice));
             Assert.False(PremiumLiveDialog.IsConversationActive());
@@ -43,7 +38,7 @@ namespace OnTheBlock.Tests
         public void TypedDialogControlIsRefusedBeforeAnyKeyboardOpens()
         {
             var host = ModHost.Start();
-            ClearUpsellThrottle();
+            ModHost.ForgetUpsells();
             host.Run("tick 30", "ped a_m_y_downtown_01 3", "tick 2", "control 121", "tick 5");
             Assert.True(ModHost.Logged(PremiumNotice));
             Assert.DoesNotContain(GTA.StubHost.LogLines, l => l.StartsWith("[keyboard]"));

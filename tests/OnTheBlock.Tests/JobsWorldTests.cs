@@ -53,7 +53,7 @@ namespace OnTheBlock.Tests
         public void J31_TalkingToAPedForAJobIsRefusedByTheGate()
         {
             var host = ModHost.Start();
-            ForgetUpsells();
+            ModHost.ForgetUpsells();
             PedAt(2f);
             host.Run("tick 10", "press N", "tick 10", "wait 5000");
             Assert.True(ModHost.Logged("Live AI Dialog~s~ requires ~y~OnTheBlock Premium"));
@@ -90,7 +90,7 @@ namespace OnTheBlock.Tests
         public void J34_TypedDialogWithAWomanIsRefusedByTheGate()
         {
             var host = ModHost.Start();
-            ForgetUpsells();
+            ModHost.ForgetUpsells();
             PedAt(2f, "a_f_y_hipster_01");
             host.Run("tick 5", "control 121", "tick 5");
             Assert.True(ModHost.Logged("Live AI Dialog~s~ requires ~y~OnTheBlock Premium"));
@@ -249,11 +249,5 @@ namespace OnTheBlock.Tests
 
         private static void SetStatic(System.Type t, string field, object value)
             => t.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
-
-        private static void ForgetUpsells()
-        {
-            var f = typeof(OtbEdition).GetField("_lastUpsellAtMs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            ((System.Collections.IDictionary)f.GetValue(null))["Live AI Dialog"] = System.Environment.TickCount - 300000;
-        }
     }
 }

@@ -28,5 +28,11 @@ namespace OnTheBlock.Tests
         }
 
         public static bool Logged(string text) => StubHost.LogLines.Any(l => l.Contains(text));
+
+        // The premium notice is throttled per feature for 5 minutes: it is made last shown 5 minutes ago,
+        // whatever the machine's uptime (Environment.TickCount).
+        public static void ForgetUpsells() =>
+            ((System.Collections.IDictionary)typeof(RaldaLia.OtbEdition).GetField("_lastUpsellAtMs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .GetValue(null))["Live AI Dialog"] = System.Environment.TickCount - 300000;
     }
 }
