@@ -282,7 +282,8 @@ namespace RaldaLia
 
                 if (now - _scene.StartedAtMs > TOTAL_TIMEOUT_MS)
                 {
-                    VerdictByEvidenceOnly("total_timeout");
+                    if (_scene.Phase == Phase.WrapUp) Finish("total_timeout");
+                    else VerdictByEvidenceOnly("total_timeout");
                     return;
                 }
 
