@@ -559,6 +559,18 @@ namespace RaldaLia
                 {
                     try { OtbAdaptiveOppAI.NoteHunterExpired(carHandle); } catch { }
                     try { RemoveConeBlip(state); } catch { }   // SearchConeHUD: take the cone down with the search
+                    VehicleSeat[] crewSeats = new[] { VehicleSeat.Driver, VehicleSeat.Passenger, VehicleSeat.LeftRear, VehicleSeat.RightRear };
+                    foreach (var seat in crewSeats)
+                    {
+                        try
+                        {
+                            Ped crew = veh.GetPedOnSeat(seat);
+                            if (crew == null || !crew.Exists() || !_activeHunterHandles.Contains(crew.Handle)) continue;
+                            _activeHunterHandles.Remove(crew.Handle);
+                            crew.MarkAsNoLongerNeeded();
+                        }
+                        catch { }
+                    }
                     try { veh.MarkAsNoLongerNeeded(); } catch { }
                     _hunterVehicleStates.Remove(carHandle);
                     continue;
