@@ -332,8 +332,8 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // Cop family: ped types 6, 18 and 20.
-                if (pedType == 6 || pedType == 18 || pedType == 20) return armed ? Context.CopArmed : Context.CopOnFoot;
+                // Cop family: ped types 6, 27 and 29.
+                if (pedType == 6 || pedType == 27 || pedType == 29) return armed ? Context.CopArmed : Context.CopOnFoot;
 
                 // Model name via the hash -> name map.
                 bool gangNamedModel = false;
