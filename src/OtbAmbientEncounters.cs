@@ -23,13 +23,13 @@ namespace RaldaLia
         private const int GLOBAL_COOLDOWN_MS = 240000;
         private const int APPROACH_TIMEOUT_MS = 25000;
 
-        private static int _lastEncounterAtMs = 0;
-        private static int _lastPollMs = 0;
+        private static int _lastEncounterAtMs = Environment.TickCount - GLOBAL_COOLDOWN_MS;
+        private static int _lastPollMs = Environment.TickCount - POLL_INTERVAL_MS;
 
         private static readonly System.Random _lineRng = new System.Random();
         private static PendingApproach _pending = null;
         private const int TRAFFIC_VIOLATION_COOLDOWN_MS = 180000;
-        private static int _lastViolationAtMs = 0;
+        private static int _lastViolationAtMs = Environment.TickCount - TRAFFIC_VIOLATION_COOLDOWN_MS;
         private static bool _trafficStopActive = false;
         private static int _trafficCopVehHandle = 0;
         private static int _trafficCopPedHandle = 0;
@@ -55,8 +55,8 @@ namespace RaldaLia
         private static int _lastRedLightStopAtMs = 0;
         private static int _lastRedLightVehHandle = 0;
         private static Vector3 _lastRedLightStopPos = Vector3.Zero;
-        private static int _lastWeaponContactAtMs = 0;
-        private static int _lastFlashyStopAtMs = 0; // expensive-car-in-poor-area pretext
+        private static int _lastWeaponContactAtMs = Environment.TickCount - WEAPON_CONTACT_COOLDOWN_MS;
+        private static int _lastFlashyStopAtMs = Environment.TickCount - FLASHY_STOP_COOLDOWN_MS; // expensive-car-in-poor-area pretext
         private const int WEAPON_CONTACT_COOLDOWN_MS = 90000;
         private const int FLASHY_STOP_COOLDOWN_MS = 240000;
 
@@ -1188,7 +1188,7 @@ namespace RaldaLia
                         {
                         }
                     }
-                    else if (nowMs - _lastCopWalkupTaskAtMs > 1800)
+                    else if (_lastCopWalkupTaskAtMs == 0 || nowMs - _lastCopWalkupTaskAtMs > 1800)
                     {
                         _lastCopWalkupTaskAtMs = nowMs;
                         try
@@ -1200,7 +1200,7 @@ namespace RaldaLia
                         }
                     }
                 }
-                else if (dist > 3.0f && nowMs - _lastCopWalkupTaskAtMs > 2200)
+                else if (dist > 3.0f && (_lastCopWalkupTaskAtMs == 0 || nowMs - _lastCopWalkupTaskAtMs > 2200))
                 {
                     _lastCopWalkupTaskAtMs = nowMs;
                     try
@@ -1611,7 +1611,10 @@ namespace RaldaLia
                 {
                 }
                 if (tickChance > 60) tickChance = 60;
-                return rng.Next(100) < tickChance;
+                if (rng.Next(100) < tickChance) return true;
+                // A missed roll waits out the same cooldown as a fired stop.
+                _lastFlashyStopAtMs = nowMs;
+                return false;
             }
             catch
             {
@@ -2074,7 +2077,7 @@ namespace RaldaLia
                     return;
                 }
 
-                if (nowMs - _lastFollowReissueAtMs > 1800)
+                if (_lastFollowReissueAtMs == 0 || nowMs - _lastFollowReissueAtMs > 1800)
                 {
                     _lastFollowReissueAtMs = nowMs;
                     try
@@ -3037,7 +3040,7 @@ namespace RaldaLia
 
                             // Re-issue follow on a slow cadence so we don't continuously
                             // re-engage AI each tick.
-                            if (nowMs - _lastFollowReissueAtMs > 800)
+                            if (_lastFollowReissueAtMs == 0 || nowMs - _lastFollowReissueAtMs > 800)
                             {
                                 _lastFollowReissueAtMs = nowMs;
                                 // Project (cop - player) onto the player's heading vector.
@@ -3166,7 +3169,7 @@ namespace RaldaLia
                             if (_copBailedOnFoot && !copPed.IsInVehicle())
                             {
                                 float distCopToPlayer = player.Position.DistanceTo(copPed.Position);
-                                if (distCopToPlayer > 8.0f && nowMs - _lastFollowReissueAtMs > 1500)
+                                if (distCopToPlayer > 8.0f && (_lastFollowReissueAtMs == 0 || nowMs - _lastFollowReissueAtMs > 1500))
                                 {
                                     _lastFollowReissueAtMs = nowMs;
                                     try
@@ -3209,7 +3212,7 @@ namespace RaldaLia
                         // Still too far: park behind the player.
                         if (distV2V > 18f)
                         {
-                            if (nowMs - _lastFollowReissueAtMs > 1000)
+                            if (!_copBailedOnFoot && (_lastFollowReissueAtMs == 0 || nowMs - _lastFollowReissueAtMs > 1000))
                             {
                                 _lastFollowReissueAtMs = nowMs;
                                 IssueParkBehindTask(copPed, copVeh2, player);
@@ -3563,6 +3566,7 @@ namespace RaldaLia
                 _copWalkupTaskIssued = true;
                 _lastCopWalkupTaskAtMs = nowMs;
                 _lastCopWalkupTarget = windowPos;
+                _copWalkupNotClosingSinceMs = 0;
 
                 float playerHeading = player.Heading;
                 // The cop is told to finish facing opposite the player's heading.
