@@ -253,9 +253,9 @@ namespace RaldaLia
                     _records[fp] = rec;
                 }
                 rec.RawCount++;
-                // The stored score is the raw sum of weights. Decay is applied only when the score
-                // is read, so each new bump adds onto the undecayed total.
-                rec.WeightedScore += weight;
+                // The stored score is decayed to the current game time before each new weight is
+                // added, and decay is applied again when the score is read.
+                rec.WeightedScore = CurrentWeightedScore(rec) + weight;
                 rec.LastNoticedAtGameTime = SafeGameTime();
                 // An empty zone keeps the previous zone instead of erasing it.
                 if (!string.IsNullOrEmpty(zone)) rec.LastNoticedZone = zone;
