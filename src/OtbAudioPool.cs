@@ -1,6 +1,7 @@
 namespace RaldaLia
 {
     using System;
+    using System.Collections.Generic;
     using System.IO;
     using NAudio.CoreAudioApi;
     using NAudio.Wave;
@@ -34,6 +35,11 @@ namespace RaldaLia
         /// once.
         /// </summary>
         private static Action _currentOnPlaybackStopped;
+        /// <summary>
+        /// Callbacks of preempted clips, in stop order; each pending stop event takes the
+        /// oldest one instead of the current clip's callback.
+        /// </summary>
+        private static readonly Queue<Action> _preemptedOnPlaybackStopped = new Queue<Action>();
 
         // Telemetry — surfaces in /diag and the audio test pages.
         public static int  TotalClipsPlayed        = 0;
@@ -49,9 +55,8 @@ namespace RaldaLia
         ///      wait for PlaybackStopped before swapping readers.
         ///   3. Dispose the PREVIOUS reader+stream, then bind the new reader
         ///      to _output.
-        ///   4. Wire the per-clip onPlaybackStopped callback (overwriting any
-        ///      previous one — the previous clip's PlaybackStopped path has
-        ///      either fired already or will be a no-op since we stopped it).
+        ///   4. Wire the per-clip onPlaybackStopped callback (a preempted
+        ///      clip's callback is queued for its own pending stop event).
         ///   5. Init + Play.
         ///
         /// Returns true if Play() was issued. The callback fires from the
@@ -78,6 +83,10 @@ namespace RaldaLia
                         // Stop only, with no Dispose, so the pooled device stays alive for the
                         // next clip.
                         try { _output.Stop(); } catch { }
+                        // Its stop event cannot run until _lock is released, so it is
+                        // handed the old callback through the queue.
+                        _preemptedOnPlaybackStopped.Enqueue(_currentOnPlaybackStopped);
+                        _currentOnPlaybackStopped = null;
                         // Spin up to 200 ms for PlaybackStopped to fire so the
                         // upstream Free_Talk loop / END-frame watchdog / hold
                         // timer see the boundary cleanly.
@@ -106,9 +115,8 @@ namespace RaldaLia
                     _output.Init(reader);
                     _currentReader = reader;
                     _currentStream = mp3Stream;
-                    // Storing the new callback after the stop wait means a PlaybackStopped that
-                    // fires late, still inside the wait, hands the old callback to the old clip
-                    // and not to this one.
+                    // The old clip's late PlaybackStopped takes its queued callback, not this
+                    // one.
                     _currentOnPlaybackStopped = onPlaybackStopped;
                     _output.Play();
                     TotalClipsPlayed++;
@@ -230,11 +238,18 @@ namespace RaldaLia
             // exceptions off the audio thread.
             lock (_lock)
             {
-                cb = _currentOnPlaybackStopped;
-                // Clear callback so a duplicate stop event (rare but seen
-                // under WasapiOut when Stop() is called) doesn't fire the
-                // listener twice.
-                _currentOnPlaybackStopped = null;
+                if (_preemptedOnPlaybackStopped.Count > 0)
+                {
+                    cb = _preemptedOnPlaybackStopped.Dequeue();
+                }
+                else
+                {
+                    cb = _currentOnPlaybackStopped;
+                    // Clear callback so a duplicate stop event (rare but seen
+                    // under WasapiOut when Stop() is called) doesn't fire the
+                    // listener twice.
+                    _currentOnPlaybackStopped = null;
+                }
             }
 
             try { OtbConvoLog.Log("AudioPool.playbackStopped",
