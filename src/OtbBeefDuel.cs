@@ -1121,6 +1121,10 @@ namespace RaldaLia
             // Loading replaces every in-memory thread, even when x is null.
             threads.Clear();
             if (x == null) return;
+            // Saved stamps come from an earlier session's timer, so they are capped against the
+            // current game time to keep a restarted game from waiting on them.
+            int nowGT = 0;
+            try { nowGT = GTA.Game.GameTime; } catch { }
             try
             {
                 foreach (var tx in x.Elements("T"))
@@ -1131,7 +1135,7 @@ namespace RaldaLia
                         OppGang = (string)tx.Attribute("g") ?? "",
                         State = (BeefState)((int?)tx.Attribute("s") ?? 0),
                         RepliesFromOpp = (int?)tx.Attribute("r") ?? 0,
-                        NextStepAtGameTime = (int?)tx.Attribute("ns") ?? 0,
+                        NextStepAtGameTime = Math.Min((int?)tx.Attribute("ns") ?? 0, nowGT + BACK_AND_FORTH_REPLY_GAP_MAX),
                         OriginalTweetId = (string)tx.Attribute("ot") ?? "",
                         OriginalTweetBody = (string)tx.Attribute("ob") ?? "",
                         LocationAnchor = new Vector3(
@@ -1139,7 +1143,7 @@ namespace RaldaLia
                             (float?)tx.Attribute("ly") ?? 0,
                             (float?)tx.Attribute("lz") ?? 0),
                         LocationLabel = (string)tx.Attribute("ll") ?? "",
-                        LocationDroppedAt = (int?)tx.Attribute("ld") ?? 0
+                        LocationDroppedAt = Math.Min((int?)tx.Attribute("ld") ?? 0, nowGT)
                     };
                     foreach (var h in tx.Elements("h")) t.OppHandles.Add(h.Value);
                     threads.Add(t);
