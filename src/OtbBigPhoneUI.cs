@@ -334,8 +334,8 @@ namespace RaldaLia
                 if (!OtbTwitterFeed.OnboardingComplete) { AdvanceOnboarding(); }
                 else SwitchTab(+1);
             }
-            HandleScrollInput();
-            if (OtbInput.PageUpPressed())
+            if (!_moreMenuOpen) HandleScrollInput();
+            if (OtbInput.PageUpPressed() && !_moreMenuOpen)
             {
                 NoteInput();
                 // Page keys move the feed focus by 6, which equals FeedVisibleWindow, so one press
@@ -345,7 +345,7 @@ namespace RaldaLia
                 else if (_currentTab == Tab.DMs && _selectedDmIndex>=0) _dmThreadScroll   = Math.Max(0, _dmThreadScroll   - 5);
                 else if (_currentTab == Tab.Contacts)    _contactsScrollOffset = Math.Max(0, _contactsScrollOffset - 5);
             }
-            if (OtbInput.PageDownPressed())
+            if (OtbInput.PageDownPressed() && !_moreMenuOpen)
             {
                 NoteInput();
                 if (_currentTab == Tab.Feed)             MoveFeedFocus(+6);
@@ -756,7 +756,7 @@ namespace RaldaLia
                 }
                 // With a thread open its index wins. In list view the top visible row is used. An
                 // out-of-range index falls back to the first thread.
-                int idx = _selectedDmIndex >= 0 ? _selectedDmIndex : _dmListScrollOffset;
+                int idx = _selectedDmIndex >= 0 ? _selectedDmIndex : Math.Min(_dmListScrollOffset, threads.Count - 1);
                 if (idx < 0 || idx >= threads.Count) idx = 0;
                 th = threads[idx];
             }
@@ -1441,9 +1441,9 @@ namespace RaldaLia
             DrawRect(profX, profY + profSize - 1, profSize, 1, BorderDark);
             DrawRect(profX, profY, 1, profSize, BorderDark);
             DrawRect(profX + profSize - 1, profY, 1, profSize, BorderDark);
-            // The length check is on the coalesced name, so a null Name gives "?" and never
-            // reaches Substring.
-            string initial = (t.Name ?? "?").Length > 0 ? t.Name.Substring(0, 1).ToUpper() : "?";
+            // The length check and Substring both use the coalesced name, so a null Name gives
+            // "?".
+            string initial = (t.Name ?? "?").Length > 0 ? (t.Name ?? "?").Substring(0, 1).ToUpper() : "?";
             DrawText(initial, profX + profSize / 2, profY + 14, 0.70f, TextPrimary, Font.ChaletComprimeCologne, Alignment.Center);
 
             // Author name + verified badge
