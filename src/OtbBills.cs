@@ -92,8 +92,8 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Environment.TickCount wraps to negative after about 24.8 days; the subtraction
                 // still gives the right elapsed time across the wrap. A first tick always runs
-                // because the last tick time starts at 0.
-                if ((now - _lastTickAtMs) < TICK_MS) return;
+                // because a last tick time of 0 skips the elapsed check.
+                if (_lastTickAtMs != 0 && (now - _lastTickAtMs) < TICK_MS) return;
                 _lastTickAtMs = now;
 
                 int today = TodayStamp();
@@ -125,7 +125,7 @@ namespace RaldaLia
 
                 // Saves are throttled to one per 5 seconds. _dirty stays set until a save actually
                 // runs, so a change made inside the throttle window is saved later, not lost.
-                if (_dirty && (now - _lastPersistAtMs) >= PERSIST_THROTTLE_MS)
+                if (_dirty && (_lastPersistAtMs == 0 || (now - _lastPersistAtMs) >= PERSIST_THROTTLE_MS))
                 {
                     _lastPersistAtMs = now;
                     _dirty = false;
@@ -148,7 +148,7 @@ namespace RaldaLia
                 if (!Enabled || HasValidGunPermit) return false;
                 // The cooldown timestamp is set only when a stop fires, so gates that fail later
                 // do not use up the cooldown.
-                if ((nowMs - _lastPermitPretextStopAtMs) < PERMIT_STOP_COOLDOWN_MS) return false;
+                if (_lastPermitPretextStopAtMs != 0 && (nowMs - _lastPermitPretextStopAtMs) < PERMIT_STOP_COOLDOWN_MS) return false;
                 if (player == null || !player.Exists()) return false;
                 if (player.Weapons == null || player.Weapons.Current == null
                     || player.Weapons.Current.Hash == WeaponHash.Unarmed) return false;
