@@ -195,6 +195,11 @@ namespace RaldaLia
                             // same tick if the player is within SPAWN_RANGE.
                             if (existing == null || !existing.Exists() || existing.IsDead)
                             {
+                                if (existing != null && existing.Exists())
+                                {
+                                    try { existing.AttachedBlip?.Delete(); } catch { }
+                                    try { existing.MarkAsNoLongerNeeded(); } catch { }
+                                }
                                 boss.CurrentPedHandle = 0;
                                 existing = null;
                             }
