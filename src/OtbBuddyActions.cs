@@ -31,7 +31,7 @@ namespace RaldaLia
         private const int PER_NPC_COOLDOWN_MS = 45000;
         private const int PLAYER_COOLDOWN_MS = 10000;
         private const float MAX_PED_DISTANCE = 4.5f;
-        private static int _lastPlayerActionAtMs = 0;
+        private static int _lastPlayerActionAtMs = Environment.TickCount - PLAYER_COOLDOWN_MS;
         private static readonly Dictionary<int, int> _lastActionPerPedAtMs = new Dictionary<int, int>();
         private static readonly Random _rng = new Random(Environment.TickCount ^ 28417);
 
@@ -573,9 +573,9 @@ namespace RaldaLia
             try { int h = ((PoolObject)npc).Handle; if (h != 0) _lastActionPerPedAtMs[h] = now; } catch { }
         }
         /// <summary>
-        /// Places the npc short of the midpoint, half the offset from it toward the npc side,
-        /// facing the player. The player turns toward the npc. For example, peds 4 m apart with
-        /// offset 1.0 put the npc 0.5 m past the midpoint, which is 2.5 m from the player.
+        /// Places the npc at the offset distance from the player, on the npc side, facing the
+        /// player. The player turns toward the npc. For example, peds 4 m apart with offset 1.0
+        /// put the npc 1 m from the player.
         /// </summary>
         private static void FacePedsAtOffset(GTA.Ped player, GTA.Ped npc, float offset)
         {
@@ -583,13 +583,12 @@ namespace RaldaLia
             {
                 Vector3 p = player.Position;
                 Vector3 n = npc.Position;
-                Vector3 mid = (p + n) * 0.5f;
                 Vector3 dir = n - p;
                 // Z is zeroed so the height difference between the peds does not tilt the
                 // direction or shrink the spacing.
                 dir.Z = 0f;
                 try { dir = dir.Normalized; } catch { dir = new Vector3(1f, 0f, 0f); }
-                Vector3 npcPos = mid + dir * (offset * 0.5f);
+                Vector3 npcPos = p + dir * offset;
                 try { npc.Task.GoStraightTo(npcPos, 2000, HeadingFromVector(-dir), 0.1f); } catch { }
                 try { Function.Call(Hash.TASK_ACHIEVE_HEADING, player, HeadingFromVector(dir), 1200); } catch { }
             }
