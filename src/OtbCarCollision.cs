@@ -56,6 +56,7 @@ namespace RaldaLia
         private static int _lastPlayerVehHealth;
         private static float _lastPlayerVehSpeed;
         private static Vector3 _lastPlayerVehPos;
+        private static bool _promptKeyHeld;
         private const int BONE_TAG_PH_R_HAND = 60309;
         public static bool Enabled = true;
         private static int _minSpeedMps = MIN_SPEED_MPS_DEFAULT;
@@ -726,14 +727,20 @@ namespace RaldaLia
             {
                 ShowPrompt(now);
 
-                if (Game.IsKeyPressed(Keys.E))
+                bool ePressed = Game.IsKeyPressed(Keys.E);
+                bool nPressed = Game.IsKeyPressed(Keys.N);
+                if (!_promptKeyHeld)
                 {
-                    TryPayDamages();
+                    if (ePressed)
+                    {
+                        TryPayDamages();
+                    }
+                    else if (nPressed)
+                    {
+                        OpenNegotiation();
+                    }
                 }
-                else if (Game.IsKeyPressed(Keys.N))
-                {
-                    OpenNegotiation();
-                }
+                _promptKeyHeld = ePressed || nPressed;
             }
         }
 
@@ -1297,7 +1304,7 @@ namespace RaldaLia
 
         /// <summary>
         /// Stores the baseline that the next tick's health drop and previous speed are measured
-        /// against.
+        /// against, and clears damage records so only contact after this sample counts.
         /// </summary>
         private static void SamplePlayerVehicle(Vehicle pveh)
         {
@@ -1307,8 +1314,25 @@ namespace RaldaLia
                 _lastPlayerVehHealth = SafeHealth(pveh);
                 _lastPlayerVehSpeed = SafeSpeed(pveh);
                 _lastPlayerVehPos = SafePos(pveh);
+                ClearDamageFlags(pveh);
             }
             catch { ResetVehicleSample(); }
+        }
+
+        private static void ClearDamageFlags(Vehicle pveh)
+        {
+            try
+            {
+                if (pveh == null) return;
+                try { Function.Call(Hash.CLEAR_ENTITY_LAST_DAMAGE_ENTITY, pveh); } catch { }
+                var near = World.GetNearbyVehicles(SafePos(pveh), _detectRadiusM);
+                if (near == null) return;
+                for (int i = 0; i < near.Length; i++)
+                {
+                    try { if (near[i] != null) Function.Call(Hash.CLEAR_ENTITY_LAST_DAMAGE_ENTITY, near[i]); } catch { }
+                }
+            }
+            catch { }
         }
 
         private static void ResetVehicleSample()
