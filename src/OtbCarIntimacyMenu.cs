@@ -116,9 +116,11 @@ namespace RaldaLia
                     if ((now - _carStoppedSinceMs) < MIN_STOPPED_MS) return;
                     int agreed = 0;
                     try { agreed = OtbMaterialistic.GetAgreedPrice(partner); } catch { }
-                    if (!(agreed > 0)) return;
                     bool began = false;
-                    try { began = OtbCarServiceNegotiation.BeginNegotiation(partner); } catch { }
+                    if (agreed > 0)
+                    {
+                        try { began = OtbCarServiceNegotiation.BeginNegotiation(partner); } catch { }
+                    }
                     if (began)
                     {
                         _menuActive = false;
