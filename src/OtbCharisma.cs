@@ -1074,9 +1074,9 @@ namespace RaldaLia {
                 StashHouse stashHome = ownHome.HasValue ? null : FindPlayerStashHome();
                 bool atPlayerHome = ownHome.HasValue || stashHome != null;
                 bool atPlayerStashInterior = !ownHome.HasValue && stashHome != null;
-                // Own-home and stash-interior coordinates are used as-is. Only her outdoor spot is
-                // ground-snapped.
-                bool skipGroundSnap = ownHome.HasValue || atPlayerStashInterior;
+                // Own-home coordinates with a set Z and stash-interior coordinates are used as-is.
+                // Other destinations are ground-snapped.
+                bool skipGroundSnap = (ownHome.HasValue && ownHome.Value.Z != 0f) || atPlayerStashInterior;
 
                 ResidentialSpot fallback;
                 bool hasHomeSpot = !string.IsNullOrEmpty(rec.HomeSpotZone) &&
