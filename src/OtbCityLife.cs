@@ -180,9 +180,9 @@ namespace RaldaLia
             EnsureLoaded();
             int now = Environment.TickCount;
             // Environment.TickCount wraps, but the subtraction in int still gives the right
-            // elapsed time across the wrap. The first tick runs right away because _lastTickAtMs
-            // starts at 0.
-            if (now - _lastTickAtMs < TICK_GAP_MS) return;
+            // elapsed time across the wrap. The first tick runs right away while _lastTickAtMs
+            // is still at its 0 start value.
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_GAP_MS) return;
             _lastTickAtMs = now;
             try
             {
@@ -194,7 +194,7 @@ namespace RaldaLia
                     // Each clinger has her own 30-minute gap on top of the 5-minute tick gap, so
                     // she acts at most twice an hour. LastBehaviorAtMs is not saved, so after
                     // loading it is 0.
-                    if (now - c.LastBehaviorAtMs < CLING_BEHAVIOR_GAP_MS) continue;
+                    if (c.LastBehaviorAtMs != 0 && now - c.LastBehaviorAtMs < CLING_BEHAVIOR_GAP_MS) continue;
                     c.LastBehaviorAtMs = now;
                     // The 100-way roll splits into 40% tweet (0–39), 30% text notification (40–69)
                     // and 30% nothing (70–99).
@@ -216,7 +216,7 @@ namespace RaldaLia
             catch (Exception ex) { try { OtbCrashTrail.Log("Cling.tick.ex", ex.Message); } catch { } }
             // The file is saved at most once a minute, and only on passes that get past the
             // 5-minute gate, so in practice about every 5 minutes.
-            if (now - _lastPersistAtMs > 60000) { _lastPersistAtMs = now; try { Persist(); } catch { } }
+            if (_lastPersistAtMs == 0 || now - _lastPersistAtMs > 60000) { _lastPersistAtMs = now; try { Persist(); } catch { } }
         }
 
         /// <summary>Called when a payment lands at T3+. If the fingerprint
@@ -458,7 +458,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // Recompute runs at most every 500 ms, no matter how many callers there are. Calls in
             // between get the cached value.
-            if (now - _lastComputeMs >= ComputeIntervalMs)
+            if (_lastComputeMs == 0 || now - _lastComputeMs >= ComputeIntervalMs)
             {
                 _lastComputeMs = now;
                 Recompute(now);
