@@ -64,7 +64,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // Runs the body at most once every 1500 ms; subtraction of TickCount values stays
             // correct across its wraparound. The field interview above still ticks every frame.
-            if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             _lastTickAtMs = now;
 
             try
@@ -275,7 +275,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // A 20 s cooldown after any re-acquire stops repeated triggers while the player
                 // stays in view.
-                if (now - _lastReacquireAtMs < REACQUIRE_COOLDOWN_MS) return;
+                if (_lastReacquireAtMs != 0 && now - _lastReacquireAtMs < REACQUIRE_COOLDOWN_MS) return;
 
                 // Only act if we still have an active suspect profile.
                 bool hasProfile = false;
