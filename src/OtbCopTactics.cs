@@ -181,7 +181,7 @@ namespace RaldaLia
                         try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, h, 2); } catch { }
                         try { Function.Call(Hash.SET_PED_ACCURACY, h, 75); } catch { }
                         try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 56, true); } catch { }
-                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 17, true); } catch { }
+                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 17, false); } catch { }
                         // Tactical peds get a HP buff so they don't go down too fast.
                         try { p.MaxHealth = 280; p.Health = 280; } catch { }
                         try { OtbCrashTrail.Log("CopTactics.tactical", "h=" + h); } catch { }
