@@ -40,6 +40,15 @@ namespace RaldaLia
                     if (roster[i].Fingerprint == fingerprint)
                     {
                         try { UI.Notify("~o~Crew~s~: " + roster[i].Name + " dismissed."); } catch { }
+                        Ped body = TryFindByHandle(roster[i].LastSpawnedHandle);
+                        if (body != null)
+                        {
+                            try { Function.Call(Hash.REMOVE_PED_FROM_GROUP, body); } catch { }
+                            try { body.BlockPermanentEvents = false; } catch { }
+                            try { body.AlwaysKeepTask = false; } catch { }
+                            try { body.Task.ClearAll(); } catch { }
+                            try { body.MarkAsNoLongerNeeded(); } catch { }
+                        }
                         roster.RemoveAt(i);
                         return true;
                     }
@@ -356,8 +365,8 @@ namespace RaldaLia
                         // respawned.
                         try { d = p.Position.DistanceTo(pp); } catch { d = 999; }
                         // Living members within 100 units are only retasked. A member beyond that
-                        // range is spawned afresh and its handle overwritten, so the old body is
-                        // no longer tracked by the roster.
+                        // range is spawned afresh and its handle overwritten; the old body is
+                        // released once the new one exists.
                         if (d < 100f)
                         {
                             try { ConfigureCrewPed(p, m, player); } catch { }
@@ -386,6 +395,12 @@ namespace RaldaLia
                     m.ModelName = EnsureSetModel(m.ModelName);
                     Ped np = SpawnPed(m.ModelName, pos);
                     if (np == null) continue;
+                    if (p != null)
+                    {
+                        try { Function.Call(Hash.REMOVE_PED_FROM_GROUP, p); } catch { }
+                        try { p.AlwaysKeepTask = false; } catch { }
+                        try { p.MarkAsNoLongerNeeded(); } catch { }
+                    }
                     // The handle is the only link from a roster row to its body in the world.
                     // Every lookup by TryFindByHandle depends on it.
                     m.LastSpawnedHandle = np.Handle;
