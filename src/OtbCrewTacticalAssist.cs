@@ -340,6 +340,7 @@ namespace RaldaLia
                     {
                         if (!ValidPed(p)) continue;
                         if (OtbCrew.IsInCrewPed(p)) continue;
+                        try { if (LSL.player != null && p == LSL.player.Character) continue; } catch { }
                         try { if (LsFunctions.IsPolice(p)) continue; } catch { }
                         bool active = IsActiveThreat(p, u);
                         if (!active) continue;
