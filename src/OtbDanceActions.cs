@@ -102,7 +102,7 @@ namespace RaldaLia
         private static readonly Dictionary<int, int> _lastActionPerPedAtMs = new Dictionary<int, int>();
 
         // Player's last action timestamp (rate-limit).
-        private static int _lastPlayerActionAtMs = 0;
+        private static int _lastPlayerActionAtMs = unchecked(Environment.TickCount - PLAYER_COOLDOWN_MS);
 
         // RNG for dance variety.
         private static readonly Random _rng = new Random(unchecked(Environment.TickCount ^ 17628));
