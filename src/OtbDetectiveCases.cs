@@ -692,9 +692,14 @@ namespace RaldaLia
                     {
                         var ped = GTA.Entity.FromHandle(c.DetectivePedHandle) as Ped;
                         // A ped that no longer exists counts as despawned, not killed, so only a
-                        // live handle reporting IsDead triggers the murder response.
+                        // live handle killed by the player triggers the murder response.
                         if (ped == null || !ped.Exists()) deadByEntity = false; // despawned naturally, not killed
-                        else deadByEntity = ped.IsDead;
+                        else
+                        {
+                            Ped killer = ped.IsDead ? LsFunctions.GetKiller(ped) : null;
+                            Ped playerPed = Game.Player.Character;
+                            deadByEntity = killer != null && playerPed != null && killer.Handle == playerPed.Handle;
+                        }
                     }
                     catch { }
 
@@ -1100,6 +1105,8 @@ namespace RaldaLia
                 if (all == null) return null;
                 int detectiveHandle = 0;
                 try { detectiveHandle = detective.Handle; } catch { }
+                int playerHandle = 0;
+                try { playerHandle = Game.Player.Character.Handle; } catch { }
                 Ped best = null;
                 // The 999 m start is beaten by any ped within the 20 m limit below, so null means
                 // no candidate in range.
@@ -1112,7 +1119,7 @@ namespace RaldaLia
                     if (!exists) continue;
                     int h = 0;
                     try { h = p.Handle; } catch { }
-                    if (h == 0 || h == detectiveHandle) continue;
+                    if (h == 0 || h == detectiveHandle || h == playerHandle) continue;
                     if (c.InterviewedBystanders.Contains(h)) continue;
                     // Skip law enforcement peds.
                     try
