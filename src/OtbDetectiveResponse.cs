@@ -61,9 +61,9 @@ namespace RaldaLia
             try
             {
                 // A second press while the menu is visible only hides it and does not rebuild it.
-                if (_root != null && _root.Visible)
+                if (_pool != null && _pool.IsAnyMenuOpen())
                 {
-                    _root.Visible = false;
+                    _pool.CloseAllMenus();
                     return;
                 }
                 // The menu is rebuilt on every open so the case list and plea price match the
@@ -210,7 +210,7 @@ namespace RaldaLia
                         else if (item == ghost)   OtbDetectiveCases.ApplyResponse(c.Id, "ghost");
                         // Close the panel after a real action so the player
                         // sees the result instead of just a stale menu.
-                        try { _root.Visible = false; } catch { }
+                        try { _pool.CloseAllMenus(); } catch { }
                     }
                     catch (Exception ex)
                     {

@@ -41,6 +41,11 @@ namespace NativeUI
 			return false;
 		}
 
+		public void CloseAllMenus()
+		{
+			foreach (var m in _menus) m.Visible = false;
+		}
+
 		public void ProcessMenus()
 		{
 			Input.Update();
