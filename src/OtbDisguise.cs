@@ -272,6 +272,7 @@ namespace RaldaLia
                     _lastHeadPropDrawable = headPropDrawable;
                     _lastMaskDrawable     = maskDrawable;
                     _lastMaskTexture      = maskTexture;
+                    _maskOn               = false;
                     _maskOn               = IsPedFaceCovered(player);
                 }
             }
