@@ -250,7 +250,7 @@ namespace RaldaLia {
                 if (wound == null || !wound.Exists()) return;
 
                 // Attach to the head bone, offset to the entry or exit side.
-                int headBone = BONE_HEAD;
+                int headBone = Function.Call<int>(Hash.GET_PED_BONE_INDEX, p, BONE_HEAD);
                 float xOff = 0.0f;
                 // Entry and exit props sit 0.16 m apart on the bone's Y axis.
                 float yOff = isExit ? -0.08f : 0.08f; // nudge along the neck axis
