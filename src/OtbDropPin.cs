@@ -16,7 +16,7 @@ namespace RaldaLia
         public static bool Enabled = true;
         private const int FIRE_COOLDOWN_MS = 8000;
         private static bool _comboHeldLastFrame = false;
-        private static int _lastFireAtMs = 0;
+        private static int _lastFireAtMs = Environment.TickCount - FIRE_COOLDOWN_MS;
         private static readonly string[] FALLBACK_OPP_POOL = new string[]
         {
             "Ballas", "Vagos", "Marabunta Grande", "The Lost MC"
