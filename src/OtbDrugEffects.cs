@@ -248,6 +248,7 @@ namespace RaldaLia
         }
 
         private static int lastHpDrainTickAt = 0;
+        private static float hpDrainCarry = 0f;
 
         public static void OnTick()
         {
@@ -314,9 +315,8 @@ namespace RaldaLia
                     }
                 }
 
-                // Returns without resetting the multipliers when the last dose expires this tick,
-                // so the last values applied stay in effect.
-                if (active.Count == 0) return;
+                // When the last dose expires this tick, the multipliers are reset to normal.
+                if (active.Count == 0) { ClearAll(); return; }
 
                 // Player sprint + move-rate multipliers are re-applied every tick.
                 try { GTA.Native.Function.Call(NativeHashHelper.FromLong(7905078105765137929L), Game.Player.Handle, sprintMultFactor); } catch { }
@@ -334,9 +334,11 @@ namespace RaldaLia
                 {
                     try
                     {
-                        // Fractional drains round per second. For example, Meth's high drain of
-                        // -0.3 rounds to 0 and never hurts, while -0.8 rounds to 1 HP per second.
-                        int dmg = (int)Math.Round(-hpDrain);
+                        // Fractional drains accumulate across seconds. For example, Meth's high
+                        // drain of -0.3 costs 1 HP roughly every three to four seconds.
+                        hpDrainCarry += -hpDrain;
+                        int dmg = (int)Math.Floor(hpDrainCarry);
+                        hpDrainCarry -= dmg;
                         // The health floor of 1 means drains never kill the player.
                         if (dmg > 0) p.Health = Math.Max(1, p.Health - dmg);
                     }
