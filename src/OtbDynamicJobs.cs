@@ -404,7 +404,7 @@ namespace RaldaLia
                             e.Attribute("tz") != null ? (float?)e.Attribute("tz") ?? 0f : 0f),
                         TargetZone = (string)e.Attribute("z") ?? "",
                         AcceptedAtGameTime = e.Attribute("at") != null ? (int?)e.Attribute("at") ?? 0 : 0,
-                        ExpiresAtGameTime = e.Attribute("ex") != null ? (int?)e.Attribute("ex") ?? Game.GameTime + DEFAULT_EXPIRY_MIN * 60 * 1000 : Game.GameTime + DEFAULT_EXPIRY_MIN * 60 * 1000
+                        ExpiresAtGameTime = Math.Min((int?)e.Attribute("ex") ?? int.MaxValue, Game.GameTime + DEFAULT_EXPIRY_MIN * 60 * 1000)
                     };
                     active.Add(j);
                 }
