@@ -779,17 +779,22 @@ namespace RaldaLia
                     if (playerVeh != null && playerVeh.Exists())
                     {
                         int vh = playerVeh.Handle;
-                        // Each vehicle the player sits in is checked once, whether or not a gang
+                        // Each vehicle the player drives is checked once, whether or not a gang
                         // driver is found, so returning to it later never counts as a second jack.
-                        if (!jackedVehicleHandles.Contains(vh))
+                        if (!jackedVehicleHandles.Contains(vh)
+                            && Function.Call<Ped>(Hash.GET_PED_IN_VEHICLE_SEAT, playerVeh, -1) == player)
                         {
                             Ped prevDriver = null;
                             try
                             {
-                                // Seat -1 is the driver seat. The code counts any driver other
-                                // than the player as robbed.
-                                prevDriver = Function.Call<Ped>(Hash.GET_PED_IN_VEHICLE_SEAT,
-                                    playerVeh, -1);
+                                // The player now holds the driver seat. A nearby ped whose last
+                                // vehicle is this one, and who is out of it, counts as robbed.
+                                foreach (Ped q in peds)
+                                {
+                                    if (q == null || q == player || !q.Exists() || q.IsInVehicle(playerVeh)) continue;
+                                    Vehicle lastVeh = Function.Call<Vehicle>(Hash.GET_VEHICLE_PED_IS_IN, q, true);
+                                    if (lastVeh != null && lastVeh == playerVeh) { prevDriver = q; break; }
+                                }
                             }
                             catch { }
                             if (prevDriver != null && prevDriver != player
