@@ -157,6 +157,12 @@ namespace RaldaLia
                     }
                 }
 
+                // A raid counts as over once the player's wanted level has cleared.
+                if (_raidActive && Game.Player.WantedLevel == 0)
+                {
+                    _raidActive = false;
+                }
+
                 if (_raidScheduledAtGT != 0 && now >= _raidScheduledAtGT && !_raidActive)
                 {
                     // The schedule is cleared before starting. StartRaid sets it again if it has
