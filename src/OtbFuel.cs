@@ -347,7 +347,7 @@ namespace RaldaLia
                 bool trainerInvincibility = false;
                 try { trainerInvincibility = veh.IsInvincible; } catch { }
                 bool autoHeal = false;
-                try { autoHeal = Function.Call<bool>(Hash.GET_ENTITY_CAN_BE_DAMAGED, (InputArgument)(Entity)veh); } catch { }
+                try { autoHeal = !Function.Call<bool>(Hash.GET_ENTITY_CAN_BE_DAMAGED, (InputArgument)(Entity)veh); } catch { }
 
                 // Refill is considered only when the tank is below 99.9 and the car is fully
                 // healthy right now. A damaged or already full car never triggers it.

@@ -474,6 +474,14 @@ namespace GTA.Native
 				case Hash.IS_ENTITY_DEAD:
 					e = Ent(a, 0);
 					return e != null && e.IsDead;
+				// The stand-in keeps no damage-proofing: every entity can be damaged.
+				case Hash.GET_ENTITY_CAN_BE_DAMAGED:
+					return Ent(a, 0) != null;
+				case Hash.IS_VEHICLE_ENGINE_RUNNING:
+					return Ent(a, 0) is Vehicle ev && ev.IsEngineRunning;
+				// The stand-in models no petrol tank damage: a vehicle's tank is whole.
+				case Hash.GET_VEHICLE_PETROL_TANK_HEALTH:
+					return Ent(a, 0) is Vehicle ? 1000f : 0f;
 				case Hash.HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY:
 					e = Ent(a, 0);
 					return e != null && e.HasBeenDamagedBy(Ent(a, 1));
