@@ -402,9 +402,9 @@ namespace RaldaLia
             try
             {
                 Model m = new Model(modelName);
-                // Request does not block, so a model that is not already resident makes this spawn
-                // return null.
-                if (!m.IsLoaded) { try { m.Request(); } catch { } }
+                // Request waits up to one second, so a model that still is not resident after that
+                // makes this spawn return null.
+                if (!m.IsLoaded) { try { m.Request(1000); } catch { } }
                 if (!m.IsLoaded) { try { m.MarkAsNoLongerNeeded(); } catch { } return null; }
                 Ped px = World.CreatePed(m, pos, 0f);
                 // The model is released once the ped exists; the ped keeps its own reference.
@@ -541,8 +541,8 @@ namespace RaldaLia
                             (float?)f.Attribute("x") ?? 0f,
                             (float?)f.Attribute("y") ?? 0f,
                             (float?)f.Attribute("zc") ?? 0f),
-                        FireAtGameTime = (int?)f.Attribute("fa") ?? 0,
-                        ExpiresAtGameTime = (int?)f.Attribute("ex") ?? 0,
+                        FireAtGameTime = Math.Min((int?)f.Attribute("fa") ?? 0, Game.GameTime + FUNERAL_DELAY_MAX_MS),
+                        ExpiresAtGameTime = Math.Min((int?)f.Attribute("ex") ?? 0, Game.GameTime + FUNERAL_DELAY_MAX_MS + FUNERAL_ACTIVE_WINDOW_MS),
                         Spawned = ((int?)f.Attribute("sp") ?? 0) == 1,
                         IsCop = ((int?)f.Attribute("cop") ?? 0) == 1,
                     });
