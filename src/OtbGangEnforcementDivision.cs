@@ -455,9 +455,8 @@ namespace RaldaLia
         private static void TickFieldInterviewApproach(int detHandle, int startedAtMs)
         {
             int age = Environment.TickCount - startedAtMs;
-            // On timeout or a missing or dead detective the chain just stops. The ped stays
-            // persistent and its _gedApproachRetaskAtMs entry is never removed.
-            if (age > 20000) return; // gave up
+            // On timeout, or when the detective is dead or gone, the detective is released.
+            if (age > 20000) { ReleaseGedDetective(detHandle); return; } // gave up
             try
             {
                 Ped player = LSL.player?.Character;
@@ -465,7 +464,7 @@ namespace RaldaLia
                 // Entity.FromHandle can return null or a non-ped for a reused handle, and the
                 // pattern match rejects both.
                 if (player == null || !(e is Ped det)) return;
-                if (!det.Exists() || det.IsDead) return;
+                if (!det.Exists() || det.IsDead) { ReleaseGedDetective(detHandle); return; }
                 float d = player.Position.DistanceTo(det.Position);
                 if (d > 3.5f)
                 {
@@ -480,9 +479,9 @@ namespace RaldaLia
                 string opener = PickFieldInterviewOpener();
                 try { PremiumLiveDialog.PublicSpeakAsPed(det, opener); } catch { }
                 try { PremiumLiveDialog.TryStartHandsfreeWithPed(det); } catch { }
-                // The throttle entry is dropped only on successful contact, and ped handles can be
+                // The throttle entry is dropped on contact or timeout, and ped handles can be
                 // reused by the game.
-                _gedApproachRetaskAtMs.Remove(detHandle);
+                ReleaseGedDetective(detHandle);
                 try { OtbCrashTrail.Log("GED.interview.opened", ""); } catch { }
             }
             catch (Exception ex) { try { OtbCrashTrail.Log("GED.interview.approach.ex", ex.Message); } catch { } }
@@ -507,6 +506,17 @@ namespace RaldaLia
                 Function.Call(Hash.TASK_LOOK_AT_ENTITY, det, player, 3500, 2048, 3);
             }
             catch { }
+        }
+
+        private static void ReleaseGedDetective(int detHandle)
+        {
+            try
+            {
+                Ped p = Entity.FromHandle(detHandle) as Ped;
+                if (p != null && p.Exists()) { p.IsPersistent = false; p.MarkAsNoLongerNeeded(); }
+            }
+            catch { }
+            _gedApproachRetaskAtMs.Remove(detHandle);
         }
 
         private static string PickFieldInterviewOpener()
@@ -578,11 +588,11 @@ namespace RaldaLia
             try
             {
                 int age = Environment.TickCount - startedAtMs;
-                if (age > 20000) return;
+                if (age > 20000) { ReleaseGedDetective(detHandle); return; }
                 Ped player = LSL.player?.Character;
                 Entity e = Entity.FromHandle(detHandle);
                 if (player == null || !(e is Ped det)) return;
-                if (!det.Exists() || det.IsDead) return;
+                if (!det.Exists() || det.IsDead) { ReleaseGedDetective(detHandle); return; }
                 float d = player.Position.DistanceTo(det.Position);
                 if (d > 3.5f)
                 {
@@ -596,7 +606,7 @@ namespace RaldaLia
                 string opener = PickCorruptionOpener();
                 try { PremiumLiveDialog.PublicSpeakAsPed(det, opener); } catch { }
                 try { PremiumLiveDialog.TryStartHandsfreeWithPed(det); } catch { }
-                _gedApproachRetaskAtMs.Remove(detHandle);
+                ReleaseGedDetective(detHandle);
                 try { OtbCrashTrail.Log("GED.corruption.opened", ""); } catch { }
             }
             catch { }
