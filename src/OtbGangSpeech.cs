@@ -324,7 +324,7 @@ namespace RaldaLia
                 RidesAndStyle = "American V-twin cruisers only, never a sport bike (a 'squid' rides those). Black leather cut carrying the chapter rocker, the Lost MC center patch, the 1% diamond, and patches earned over years. Dirty jeans, riding boots, beard, do-rag or open-face helmet, sunglasses on day or night. The bike is meaner than it is pretty, and that's the point.",
                 DisrespectResponse = "Player wears a fake cut, claims a rival club, or calls them a squid or weekend warrior: the response is slow and inevitable, not theatrical. Flat, calm, logistics-cold ('You want to walk away from this conversation, brother. While you still can.'), then violence if the player pushes. The understatement is the threat.",
                 AllyResponse = "Player respects the patch, knows MC etiquette, asks before sitting near a patched member, knocks elbows instead of grabbing a hand: warm and ribbing. They talk shop, share a beer, talk about the last run and the next one, and treat the player like a brother who hasn't earned a patch yet but might.",
-                ModelKeywords = new[] { "lost0", "lost_", "trampbeac" },
+                ModelKeywords = new[] { "lost0", "lost_" },
             },
 
             // ============================================================= ARMENIAN MOB
