@@ -631,7 +631,8 @@ namespace RaldaLia
             }
         }
 
-        /// <summary>Fight the nearest live enemy; with none around, go after the player.</summary>
+        /// <summary>Fight the nearest live enemy; with none around, a rival goes after the player
+        /// and a crew member fights hated targets nearby.</summary>
         private static void TaskOntoNearestEnemy(Ped p, int side)
         {
             try
@@ -669,7 +670,7 @@ namespace RaldaLia
                 if (player == null || !player.Exists()) return;
 
                 // With no enemy body around, a rival goes through the gang intent system at the
-                // player's position and a crew member is sent at the player.
+                // player's position and a crew member fights any hated targets in range.
                 if (side == 1)
                 {
                     try { OtbGangIntent.Register(p, _war.SideBGang, player.Position); }
@@ -677,7 +678,7 @@ namespace RaldaLia
                 }
                 else
                 {
-                    try { p.Task.Combat(player); } catch { }
+                    try { Function.Call(Hash.TASK_COMBAT_HATED_TARGETS_AROUND_PED, p, 220f, 0); } catch { }
                 }
             }
             catch { }
