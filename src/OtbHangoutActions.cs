@@ -48,7 +48,7 @@ namespace RaldaLia
         private const float FACE_OFFSET_DRINK = 1.2f;
 
         private static readonly Dictionary<int, int> _lastActionPerPedAtMs = new Dictionary<int, int>();
-        private static int _lastPlayerActionAtMs = 0;
+        private static int _lastPlayerActionAtMs = unchecked(Environment.TickCount - PLAYER_COOLDOWN_MS);
         /// <summary>
         /// Edge detection: holding Shift+H fires once, and the combo must be released before it can
         /// fire again.
