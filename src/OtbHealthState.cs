@@ -243,8 +243,8 @@ namespace RaldaLia
                 if (HasStiActive && PendingCureAtGameTime > 0)
                 {
                     int now = SafeGameTime();
-                    // Compares game time, so a cure scheduled before a reload can complete
-                    // immediately if the restored game clock is already past it.
+                    // Compares game time; a cure loaded from the file has been shifted onto the
+                    // current game clock.
                     if (now >= PendingCureAtGameTime)
                     {
                         HasStiActive = false;
@@ -478,6 +478,25 @@ namespace RaldaLia
                         }
                         // Later lines for the same fingerprint overwrite earlier ones.
                         _pregnancies[r.Fingerprint] = r;
+                    }
+                }
+                // Saved times come from an earlier session's game clock, which restarts each
+                // session; when the newest past stamp sits ahead of now, all are shifted back so
+                // it lands on now and relative ages are kept.
+                int nowGT = SafeGameTime();
+                int newest = int.MinValue;
+                if (StiContractedAtGameTime != 0) newest = StiContractedAtGameTime;
+                if (PendingCureAtGameTime > 0) newest = Math.Max(newest, PendingCureAtGameTime - CURE_WAIT_GAME_MS);
+                foreach (var r in _pregnancies.Values) newest = Math.Max(newest, r.ConceivedAtGameTime);
+                if (newest > nowGT)
+                {
+                    int shift = nowGT - newest;
+                    if (StiContractedAtGameTime != 0) StiContractedAtGameTime += shift;
+                    if (PendingCureAtGameTime > 0) PendingCureAtGameTime = Math.Max(1, PendingCureAtGameTime + shift);
+                    foreach (var r in _pregnancies.Values)
+                    {
+                        r.ConceivedAtGameTime += shift;
+                        r.DueAtGameTime += shift;
                     }
                 }
             }
