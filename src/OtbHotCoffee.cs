@@ -77,6 +77,13 @@ namespace RaldaLia
                         lastKeyAtMs = now;
                         EndScene(cancelled: true);
                     }
+                    // Shift is excluded so that Shift+B, which opens the drug menu, does not
+                    // also start or advance a scene.
+                    else if (Game.IsKeyPressed(ActivateKey) && !Game.IsKeyPressed(Keys.ShiftKey))
+                    {
+                        lastKeyAtMs = now;
+                        if (sceneActive) NextStage(); else TryStartScene();
+                    }
                 }
                 // Auto-progress: stage 2 after 5s, end after 14s
                 if (sceneActive)
@@ -655,10 +662,9 @@ namespace RaldaLia
                     if (p.IsInVehicle()) continue;
                     string m = "";
                     try { m = p.Model.ToString().ToLowerInvariant(); } catch { }
-                    // Only these model name fragments count as targets. The set differs from the
-                    // stripper check in TryStartScene, which tests "stripper", while this one
-                    // tests "strper".
-                    if (!m.Contains("a_f_") && !m.Contains("hooker") && !m.Contains("strpb") && !m.Contains("strper"))
+                    // Only these model name fragments count as targets. The stripper fragments
+                    // match the stripper check in TryStartScene.
+                    if (!m.Contains("a_f_") && !m.Contains("hooker") && !m.Contains("strpb") && !m.Contains("stripper"))
                         continue;
                     float d = p.Position.DistanceTo(ply.Position);
                     if (d < bestDist) { best = p; bestDist = d; }
