@@ -195,6 +195,25 @@ namespace RaldaLia
                     // read.
                     if (!string.IsNullOrEmpty(z.ZoneName)) _zones[z.ZoneName] = z;
                 }
+                // Stamps from an earlier session can sit ahead of the current game timer; shift
+                // them back so the newest one lands on now and relative ages are kept.
+                int nowMs = Game.GameTime;
+                int maxMs = int.MinValue;
+                foreach (var z in _zones.Values)
+                {
+                    maxMs = Math.Max(maxMs, Math.Max(z.LastCrimeAtGameTime, z.HotSinceGameTime));
+                    foreach (int t in z.CrimeTimes) maxMs = Math.Max(maxMs, t);
+                }
+                if (maxMs > nowMs)
+                {
+                    int shift = nowMs - maxMs;
+                    foreach (var z in _zones.Values)
+                    {
+                        z.LastCrimeAtGameTime += shift;
+                        z.HotSinceGameTime += shift;
+                        for (int i = 0; i < z.CrimeTimes.Count; i++) z.CrimeTimes[i] += shift;
+                    }
+                }
             }
             catch { }
         }
