@@ -53,6 +53,7 @@ namespace RaldaLia
         private const int PLAYER_COOLDOWN_MS = 8_000;
 
         private static int _lastPlayerActionAtMs = 0;
+        private static bool _playerActionStamped = false;
         /// <summary>
         /// Keyed by ped handle, with the value being the TickCount of that ped's last action.
         /// Entries are only added or overwritten in this class, so the count reported by
@@ -147,7 +148,7 @@ namespace RaldaLia
                 int nowMs = Environment.TickCount;
                 // The player-wide cooldown is checked first, so a rapid repeat is turned away
                 // before any ped state is read and only the "Give it a sec" notice shows.
-                if (nowMs - _lastPlayerActionAtMs < PLAYER_COOLDOWN_MS)
+                if (_playerActionStamped && nowMs - _lastPlayerActionAtMs < PLAYER_COOLDOWN_MS)
                 {
                     try { UI.Notify("~y~Give it a sec.~s~"); } catch { }
                     return false;
@@ -467,6 +468,7 @@ namespace RaldaLia
             int nowMs = Environment.TickCount;
             // The player-wide stamp is set even when the partner handle can't be read.
             _lastPlayerActionAtMs = nowMs;
+            _playerActionStamped = true;
             try
             {
                 int h = partner.Handle;
