@@ -898,6 +898,7 @@ namespace RaldaLia
                 try { GTA.Game.Player.Wanted.SetPoliceIgnorePlayer(false); } catch { }
                 try { GTA.Game.Player.Wanted.SetEveryoneIgnorePlayer(false); } catch { }
                 try { GTA.Game.MaxWantedLevel = 5; } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.DO_SCREEN_FADE_IN, 800); } catch { }
             }
             else
             {
