@@ -192,15 +192,33 @@ namespace RaldaLia
             return sb.ToString();
         }
 
+        /// <summary>"balla_orig_01_g_m_y" → "g_m_y_ballaorig_01", the game's own
+        /// model-name layout, used only for matching.</summary>
+        private static string ToMatchKey(string modelName)
+        {
+            string lc = modelName.ToLowerInvariant();
+            string[] parts = lc.Split('_');
+            int n = parts.Length;
+            if (n < 4 || parts[n - 1].Length != 1 || parts[n - 2].Length != 1 || parts[n - 3].Length != 1)
+                return lc;
+            var sb = new System.Text.StringBuilder(parts[n - 3] + "_" + parts[n - 2] + "_" + parts[n - 1] + "_");
+            for (int i = 0; i < n - 3; i++)
+            {
+                if (i > 0 && parts[i].Length > 0 && char.IsDigit(parts[i][0])) sb.Append('_');
+                sb.Append(parts[i]);
+            }
+            return sb.ToString();
+        }
+
         /// <summary>Best-effort humanised variant. Looks for well-known
         /// substrings in the model name to produce a flavour-rich string,
         /// falling back to the raw name. Used for the toast line.</summary>
         public static string HumanReadableVariant(string modelName, string factionHint)
         {
-            // Matching is by substring on the snake-case name. Order matters: a specific key must
+            // Matching is by substring on the game-style model name. Order matters: a specific key must
             // come before any broader key it contains.
             if (string.IsNullOrEmpty(modelName)) return "Unknown Ped";
-            string lc = modelName.ToLowerInvariant();
+            string lc = ToMatchKey(modelName);
 
             // Specific gang hints (highest specificity first).
             if (lc.Contains("ballasout"))     return "Ballas Outcast";
@@ -280,7 +298,7 @@ namespace RaldaLia
         public static string FactionFromModel(string modelName)
         {
             if (string.IsNullOrEmpty(modelName)) return "";
-            string lc = modelName.ToLowerInvariant();
+            string lc = ToMatchKey(modelName);
             if (lc.Contains("balla"))                            return "Ballas";
             // Unlike HumanReadableVariant, "pologoon" maps to the Vagos faction here. The variant
             // and faction checks are separate lists and can disagree.
