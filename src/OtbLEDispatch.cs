@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using GTA;
 using GTA.Math;
 using RaldaLia.Compat;
@@ -127,7 +128,7 @@ namespace RaldaLia
                 // Severity alone can select NOOSE, but a federal keyword checked above still wins.
                 if (r.Contains("noose") || r.Contains("swat") || k.Contains("noose") || severity >= 5)
                     return LEAgency.NOOSE;
-                if (r.Contains("ged") || k.Contains("ged"))
+                if (Regex.IsMatch(r, "(?<![a-z0-9])ged(?![a-z0-9])") || Regex.IsMatch(k, "(?<![a-z0-9])ged(?![a-z0-9])"))
                     return LEAgency.GED;
                 string zone = "";
                 // Zone and street lookups fail quietly to empty strings, so a failed lookup falls
