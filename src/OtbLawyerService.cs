@@ -336,7 +336,7 @@ namespace RaldaLia
                         BuyOffCase(sel.Id);
                     // The held flags update only while a row exists. With no open cases they keep
                     // their last values.
-                    _hkLHeldLastFrame = lKey;
+                    _hkLHeldLastFrame = ll;
                     _hkWHeldLastFrame = wKey;
                     _hkBHeldLastFrame = bKey;
                 }
