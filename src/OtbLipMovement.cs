@@ -30,10 +30,10 @@ namespace RaldaLia
         private static readonly object talkingUntilLock = new object();
 
         /// <summary>
-        /// Compared with wrap-safe subtraction, so the first Tick after start scans as soon as
-        /// TickCount is at least 200.
+        /// Compared with wrap-safe subtraction; starts one interval back so the first Tick after
+        /// start scans at once, whatever the sign of TickCount.
         /// </summary>
-        private static int lastScanAtMs = 0;
+        private static int lastScanAtMs = Environment.TickCount - SCAN_INTERVAL_MS;
         private const int SCAN_INTERVAL_MS = 200;
 
         // Player's own lip sync window (separate so we can ALSO drive player's
