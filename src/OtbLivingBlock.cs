@@ -244,6 +244,7 @@ namespace RaldaLia
                 // Vehicle model is released right after creation; the cops below still spawn only
                 // if their own model loads, else the car stays empty.
                 if (v == null) return false;
+                try { v.IsPersistent = false; } catch { }
                 try { Function.Call(Hash.SET_VEHICLE_SIREN, v, false); } catch { }
                 try { Function.Call(Hash.SET_VEHICLE_LIGHTS, v, 1); } catch { }
 
@@ -256,6 +257,7 @@ namespace RaldaLia
                     {
                         Ped cop = World.CreatePed(copModel, roadPos, 0.0f);
                         if (cop == null) continue;
+                        try { cop.IsPersistent = false; } catch { }
                         try { Function.Call(Hash.SET_PED_AS_COP, cop, true); } catch { }
                         try
                         {
@@ -385,6 +387,7 @@ namespace RaldaLia
                 Vehicle van = World.CreateVehicle(vanModel, roadPos, 0.0f);
                 try { vanModel.MarkAsNoLongerNeeded(); } catch { }
                 if (van == null) return false;
+                try { van.IsPersistent = false; } catch { }
                 try { Function.Call(Hash.SET_VEHICLE_COLOURS, van, 111, 0); } catch { }
                 // Lock state 4 keeps the player from entering the van.
                 try { Function.Call(Hash.SET_VEHICLE_DOORS_LOCKED, van, 4); } catch { }
