@@ -320,6 +320,7 @@ namespace RaldaLia
                 };
 
                 // Only peds that actually exist count; no tweet or blip without them.
+                _activeBait = bait;
                 int squadSize = 2 + _rng.Next(3); // 2-4
                 // Each ped is offset up to ±3m in X and Y from spawnPos, at the same Z.
                 for (int i = 0; i < squadSize; i++)
@@ -341,6 +342,7 @@ namespace RaldaLia
                     // Every model in the pool failed to load. Short-backoff retry
                     // so the next roll re-picks a fresh model instead of ratholing
                     // on the same one.
+                    _activeBait = null;
                     _nextBaitAtMs = Environment.TickCount + 15_000;
                     try { OtbCrashTrail.Log("LocLeak.bait.modelPending", bestOpp); } catch { }
                     return;
@@ -364,8 +366,8 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // Set only after peds exist. SpawnOpp runs before this, so it tags peds as
-                // "Unknown Opps" unless some earlier bait is still referenced.
+                // Also set before the spawn loop, so SpawnOpp tags peds with this bait's
+                // faction; it is cleared there again if no ped exists.
                 _activeBait = bait;
 
                 // Tweet from the bait faction — "come find out".
@@ -471,8 +473,8 @@ namespace RaldaLia
                             if (op == null || !op.Exists() || op.IsDead) continue;
                             // Let them react to events again and set them up to fight.
                             try { Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, op, false); } catch { }
-                            try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, op, 17, true); } catch { }
-                            try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, op, 46, false); } catch { }
+                            try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, op, 17, false); } catch { }
+                            try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, op, 46, true); } catch { }
                             // Value 2 is the professional ability level.
                             try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, op, 2); } catch { } // professional
                             try { op.Task.FightAgainst(player, -1); } catch { }
@@ -539,8 +541,8 @@ namespace RaldaLia
                 }
                 if (!model.IsLoaded)
                 {
-                    // Releases the pending request.
-                    try { model.MarkAsNoLongerNeeded(); } catch { }
+                    // Keeps the request pending so a later retry can find the model loaded.
+                    try { model.Request(); } catch { }
                     return null;
                 }
 
@@ -560,7 +562,7 @@ namespace RaldaLia
                 try { Function.Call((Hash)0x70A2D1137C8ED7C9, p, 0, false); } catch { }
 
                 // Default weapons: two-thirds pistol, one-third bat for melee flavor.
-                int starter = _rng.Next(3) == 0 ? 324215364 /* bat */ : 453432689 /* pistol */;
+                int starter = _rng.Next(3) == 0 ? unchecked((int)0x958A4A8F) /* bat */ : 453432689 /* pistol */;
                 // Gives 200 ammo. The last two arguments control hidden and equip-now.
                 try { Function.Call(Hash.GIVE_WEAPON_TO_PED, p, starter, 200, false, true); } catch { }
 
