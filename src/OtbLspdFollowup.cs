@@ -46,7 +46,7 @@ namespace RaldaLia
         /// </summary>
         private static readonly List<PendingFollowup> pending = new List<PendingFollowup>();
 
-        private static int lastTickAtMs = 0;
+        private static int lastTickAtMs = unchecked(Environment.TickCount - TICK_INTERVAL_MS);
 
         private static readonly string[] DetectiveNames = new[] {
             "Det. Morrison", "Det. Reyes", "Det. Park",
@@ -208,7 +208,7 @@ namespace RaldaLia
                         ZoneLabel = (string)f.Attribute("z") ?? "",
                         CrimeDescription = (string)f.Attribute("d") ?? "",
                         Severity = (int?)f.Attribute("s") ?? 0,
-                        FireAtGameTime = (int?)f.Attribute("at") ?? 0,
+                        FireAtGameTime = Math.Min((int?)f.Attribute("at") ?? 0, GTA.Game.GameTime + 120000 + 120000),
                         DetectiveName = (string)f.Attribute("dn") ?? "Det. Morrison",
                         PrecinctName = (string)f.Attribute("pn") ?? "the precinct"
                     });
