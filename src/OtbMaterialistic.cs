@@ -249,7 +249,8 @@ namespace RaldaLia
                     return ("street prostitute", 30, 120);
 
                 // (2) Addicts / drug-context.
-                if (m.Contains("junkie") || m.Contains("hippy") || m.Contains("methhead"))
+                if (m.Contains("junkie") || m.Contains("hippy") || m.Contains("methhead")
+                    || m.Contains("hippie") || m.Contains("skidrow") || m.Contains("trampbeac") || m.Contains("juggalo_"))
                     return ("addict / drug-context", 20, 80);
 
                 // (3) Club / dancer workers
