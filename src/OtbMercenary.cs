@@ -649,16 +649,16 @@ namespace RaldaLia
             }
             if (s.Contains("sawn") || s.Contains("sawed") || s.Contains("sawnoff"))   return WeaponHash.SawnOffShotgun;
             if (s.Contains("pump") || s.Contains("shotgun") || s.Contains("buckshot"))return WeaponHash.PumpShotgun;
-            if (s.Contains("ak") || s.Contains("assault") || s.Contains("rifle"))     return WeaponHash.AssaultRifle;
             if (s.Contains("carbine"))                                                 return WeaponHash.CarbineRifle;
+            if (s.Contains("sniper") || s.Contains("scoped"))                         return WeaponHash.SniperRifle;
+            if (s.Contains("ak") || s.Contains("assault") || s.Contains("rifle"))     return WeaponHash.AssaultRifle;
             if (s.Contains("micro") || s.Contains("smg") || s.Contains("uzi"))         return WeaponHash.MicroSMG;
             if (s.Contains("mac") || s.Contains("machine_pistol") || s.Contains("machine pistol")) return WeaponHash.MachinePistol;
-            if (s.Contains("sniper") || s.Contains("scoped"))                         return WeaponHash.SniperRifle;
             if (s.Contains("rpg") || s.Contains("rocket"))                            return WeaponHash.RPG;
             if (s.Contains("grenade"))                                                 return WeaponHash.Grenade;
             if (s.Contains("knife") || s.Contains("blade"))                           return WeaponHash.Knife;
-            if (s.Contains("bat") || s.Contains("club"))                              return WeaponHash.Bat;
             if (s.Contains("pistol") || s.Contains("strap") || s.Contains("piece") || s.Contains("burner")) return WeaponHash.Pistol;
+            if (s.Contains("bat") || s.Contains("club"))                              return WeaponHash.Bat;
             if (s.Contains("gun"))                                                    return WeaponHash.Pistol;
             // Text that matches nothing gives a MicroSMG when defaulting and Unarmed otherwise,
             // the same as the empty-choice branch.
@@ -1138,7 +1138,7 @@ namespace RaldaLia
                     }
                     // Runs even for a merc whose target was cleared earlier in this same tick, so
                     // the idle logic below can add to the return order issued above.
-                    if (hs.CurrentTarget == null && player != null && player.Exists() && !player.IsDead)
+                    if (hs.CurrentTarget == null && hs.PendingCombatTarget == null && player != null && player.Exists() && !player.IsDead)
                     {
                         try
                         {
