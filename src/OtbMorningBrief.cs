@@ -28,8 +28,9 @@ namespace RaldaLia {
         public static void OnTick() {
             if (!Enabled) return;
             int now = Environment.TickCount;
-            // The check runs every 30 s on Environment.TickCount. The first check waits until
-            // TickCount reaches 30 s, because the stamp starts at 0.
+            // The check runs every 30 s on Environment.TickCount. The first check waits 30 s
+            // after the first tick, because the stamp is taken on that tick.
+            if (_lastTickAtMs == 0) _lastTickAtMs = now;
             if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             _lastTickAtMs = now;
             try {
