@@ -407,8 +407,10 @@ namespace RaldaLia
                         "gestures@m@standing@casual");
                     // The dictionary is requested but not waited on. On a cold load the gesture
                     // may not play, which is tolerated by the empty catch.
-                    p.Task.PlayAnimation("gestures@m@standing@casual", "gesture_come_here_soft",
-                        8f, 2500, GTA.AnimationFlags.UpperBodyOnly);
+                    // Flags 16 (upper body) | 32 (secondary) so the walk task keeps running.
+                    GTA.Native.Function.Call(unchecked((GTA.Native.Hash)(-1565002832890405996L)) /* TASK_PLAY_ANIM */,
+                        p.Handle, "gestures@m@standing@casual", "gesture_come_here_soft",
+                        8f, -8f, 2500, 16 | 32, 0f, false, false, false);
                 }
                 catch { }
 
