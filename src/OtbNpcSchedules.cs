@@ -92,9 +92,8 @@ namespace RaldaLia
                 int nowMs = Environment.TickCount;
                 // Subtracting before comparing keeps the interval check correct when
                 // Environment.TickCount wraps to negative after about 24.9 days of uptime.
-                // lastTickAtMs starts at 0, so the first pass can be skipped if the machine has
-                // been up for less than 15s.
-                if (nowMs - lastTickAtMs < TICK_INTERVAL_MS) return;
+                // lastTickAtMs starts at 0, meaning no pass has run yet, so the first pass always runs.
+                if (lastTickAtMs != 0 && nowMs - lastTickAtMs < TICK_INTERVAL_MS) return;
                 lastTickAtMs = nowMs;
 
                 Ped player = null;
@@ -177,7 +176,8 @@ namespace RaldaLia
         {
             try
             {
-                Model m = new Model(sched.ModelName);
+                PedHash ph;
+                Model m = Enum.TryParse(sched.ModelName, out ph) ? new Model(ph) : new Model(sched.ModelName);
                 m.Request(800);
                 int guard = 0;
                 // Polls at most 30 times at 20ms intervals, about 600ms in all, after the 800ms
