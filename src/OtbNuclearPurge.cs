@@ -67,13 +67,14 @@ namespace RaldaLia
         /// <summary>Quiet period armed for 60s after a purge.</summary>
         public const int QUIET_PERIOD_MS = 60000;
         private static int _quietUntilMs = 0;
+        private static bool _quietArmed = false;
 
         /// <summary>
         /// Other systems can poll this to stay idle after a purge. It is only ever armed by
         /// Purge().
         /// </summary>
         public static bool IsInQuietPeriod =>
-            System.Environment.TickCount < _quietUntilMs;
+            _quietArmed && _quietUntilMs - System.Environment.TickCount > 0;
 
         public static void OnTick()
         {
@@ -126,9 +127,8 @@ namespace RaldaLia
                 {
                     int sweepNow = Environment.TickCount;
                     // The subtraction form keeps working when TickCount wraps. Because
-                    // _lastPropSweepAtMs starts at 0, the first sweep normally happens on the
-                    // first tick.
-                    if (sweepNow - _lastPropSweepAtMs > PROP_SWEEP_INTERVAL_MS)
+                    // _lastPropSweepAtMs starts at 0, the first sweep happens on the first tick.
+                    if (_lastPropSweepAtMs == 0 || sweepNow - _lastPropSweepAtMs > PROP_SWEEP_INTERVAL_MS)
                     {
                         // Stamped before the work starts, so a sweep that fails still waits a full
                         // interval before the next try.
@@ -419,6 +419,7 @@ namespace RaldaLia
                 try { LSL.PersistRaldaLiaSave(); } catch { }
                 // Arm the global quiet period.
                 _quietUntilMs = System.Environment.TickCount + QUIET_PERIOD_MS;
+                _quietArmed = true;
                 try
                 {
                     OtbCrashTrail.Danger("NuclearPurge.done",
