@@ -264,7 +264,7 @@ namespace RaldaLia
                 if (p == null) return null;
 
                 // The peds are made persistent so the game does not despawn them mid-fight.
-                // Nothing here releases them afterwards, because Clear only deletes the blip.
+                // Clear releases them afterwards.
                 try { p.IsPersistent = true; } catch { }
                 // Blocking permanent events keeps ambient reactions such as fleeing from
                 // overriding the fight or combat task.
@@ -396,10 +396,24 @@ namespace RaldaLia
                 {
                     try { new Blip(_active.BlipHandle).Delete(); } catch { }
                 }
+                if (_active != null)
+                {
+                    foreach (int h in _active.PedHandles)
+                    {
+                        try
+                        {
+                            Ped p = Entity.FromHandle(h) as Ped;
+                            if (p == null || !p.Exists()) continue;
+                            p.AttachedBlip?.Delete();
+                            p.IsPersistent = false;
+                        }
+                        catch { }
+                    }
+                }
             }
             catch { }
             // _active is nulled even if deleting the blip fails, so a stale challenge can never
-            // stay stuck. The spawned peds are not removed here.
+            // stay stuck. The spawned peds are released here and their blips deleted.
             _active = null;
         }
 
