@@ -306,7 +306,7 @@ namespace RaldaLia
             // paused. The subtraction stays correct across TickCount wrap. Saves happen at most
             // once per 60 s.
             int sysT = Environment.TickCount;
-            if (sysT - _lastPersistAtMs > 60000)
+            if (unchecked((uint)(sysT - _lastPersistAtMs)) > 60000u)
             {
                 _lastPersistAtMs = sysT;
                 try { Persist(); } catch { }
