@@ -40,6 +40,7 @@ namespace RaldaLia
             public string Detail = "";
             public int Amount = 0;
             public int Priority = 100;
+            public string CaseId = "";
             public Func<bool> Pay;
         }
 
@@ -215,8 +216,12 @@ namespace RaldaLia
                 // within one priority the larger amount first. Example: with $1,000 cash and two
                 // bills of $800 and $300, the $800 bill is paid and the $300 bill is skipped.
                 var rows = CollectAll().OrderBy(r => r.Priority).ThenByDescending(r => r.Amount).ToList();
+                var paidCases = new HashSet<string>();
                 foreach (var row in rows)
                 {
+                    // Only one payment per case is made in a single Pay All; the other rows for
+                    // that case were built before it changed.
+                    if (!string.IsNullOrEmpty(row.CaseId) && paidCases.Contains(row.CaseId)) continue;
                     int money = 0;
                     try { money = Game.Player.Money; } catch { }
                     // Cash is re-read for every row because each successful Pay lowers it; a row
@@ -229,6 +234,7 @@ namespace RaldaLia
                     // A Pay that returns false or throws adds nothing to the totals. The loop
                     // moves on, so one failed payment never stops the rows after it.
                     if (!paid) continue;
+                    if (!string.IsNullOrEmpty(row.CaseId)) paidCases.Add(row.CaseId);
                     totalPaid += row.Amount;
                     itemsPaid++;
                     try { OtbCrashTrail.Log("PaymentsHub.payAll.row", row.Category + "|" + row.Label + "|amount=" + row.Amount); } catch { }
@@ -651,6 +657,7 @@ namespace RaldaLia
                         Label = evidenceLabel + " - Saul motion",
                         Amount = System.Math.Max(0, OtbLawyerService.LawyerFeeFor(c)),
                         Priority = 20,
+                        CaseId = caseId,
                         Pay = () => OtbLawyerService.HireSaul(caseId)
                     });
                     rows.Add(new DebtRow
@@ -659,6 +666,7 @@ namespace RaldaLia
                         Label = evidenceLabel + " - witness recant",
                         Amount = System.Math.Max(0, OtbLawyerService.WitnessFeeFor(c)),
                         Priority = 21,
+                        CaseId = caseId,
                         Pay = () => OtbLawyerService.PayWitnessRecant(caseId)
                     });
                 }
@@ -668,6 +676,7 @@ namespace RaldaLia
                     Label = evidenceLabel + " - full buyoff",
                     Amount = System.Math.Max(0, OtbLawyerService.BuyOffFeeFor(c)),
                     Priority = 22,
+                    CaseId = caseId,
                     Pay = () => OtbLawyerService.BuyOffCase(caseId)
                 });
             }
