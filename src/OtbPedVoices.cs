@@ -109,7 +109,7 @@ namespace RaldaLia
                 // "a_f_y_business" resolves here before a later profile that lists a longer name
                 // with the same prefix.
                 Archetype   = "Young affluent SoCal woman (Vinewood/Rockford Hills)",
-                ModelKeywords = new string[] { "vinewood", "bevhills", "scdressy", "a_f_y_business", "fitness", "a_f_y_golfer", "a_f_y_tennis" },
+                ModelKeywords = new string[] { "a_f_y_vinewood", "a_f_y_bevhills", "scdressy", "a_f_y_business", "a_f_y_golfer", "a_f_y_tennis" },
                 AreaHints   = "Vinewood Hills, Rockford Hills, Richman, Eclipse Blvd boutiques, Del Perro Heights, juice bars and Pilates studios. Use this profile for generic young women spawned in those zones.",
                 Gender      = "female",
                 Age         = "young (18-30)",
@@ -194,7 +194,7 @@ namespace RaldaLia
             new PedVoiceProfile()
             {
                 Archetype   = "Wealthy older society woman / trophy wife (Richman/Rockford)",
-                ModelKeywords = new string[] { "a_f_m_bevhills", "a_f_m_business", "a_f_m_fatcult", "a_f_y_business_02", "fatwhite" },
+                ModelKeywords = new string[] { "a_f_m_bevhills", "a_f_y_business_02", "fatwhite" },
                 AreaHints   = "Richman estate sidewalks, Rockford Hills boutiques and salons, tennis and country club, charity venues, valet and spa entrances.",
                 Gender      = "female",
                 Age         = "middle (30-55)",
@@ -278,7 +278,7 @@ namespace RaldaLia
             new PedVoiceProfile()
             {
                 Archetype   = "Surfer / stoner beach dude (Vespucci / Del Perro)",
-                ModelKeywords = new string[] { "surfer", "a_m_y_beach", "beachvesp", "skater", "musclbeac", "sunbathe", "jetski", "a_m_m_beach" },
+                ModelKeywords = new string[] { "surfer", "a_m_y_beach", "beachvesp", "musclbeac", "sunbathe", "jetski", "a_m_m_beach" },
                 AreaHints   = "Vespucci Beach, Del Perro Pier, Vespucci Canals, the boardwalk, beachfront parking lots, board-rental shacks, the skate park.",
                 Gender      = "male",
                 Age         = "young (18-30)",
@@ -306,7 +306,7 @@ namespace RaldaLia
             new PedVoiceProfile()
             {
                 Archetype   = "Aging boardwalk beach-bum / drifter (older male)",
-                ModelKeywords = new string[] { "a_m_o_beach", "trampbeac", "a_m_o_genstreet" },
+                ModelKeywords = new string[] { "a_m_o_beach", "trampbeac" },
                 AreaHints   = "Del Perro Pier benches, Vespucci boardwalk, under the pier, beach parking lots, bus stops near the coast. Use for old men spawned along the coast.",
                 Gender      = "male",
                 Age         = "old (55+)",
@@ -362,7 +362,7 @@ namespace RaldaLia
             new PedVoiceProfile()
             {
                 Archetype   = "Young hood man (South-LS, non-gang, AAVE)",
-                ModelKeywords = new string[] { "a_m_y_soucent", "a_m_y_genstreet", "a_m_y_stbla", "a_m_m_afriamer", "a_m_y_skater_01" },
+                ModelKeywords = new string[] { "a_m_y_soucent", "a_m_y_genstreet", "a_m_y_stbla", "a_m_y_skater_01" },
                 AreaHints   = "Strawberry, Davis, Chamberlain Hills, Forum Drive corners, South LS parks and corner stores. NON-gang neighborhood residents.",
                 Gender      = "male",
                 Age         = "young (18-30)",
@@ -530,7 +530,7 @@ namespace RaldaLia
             new PedVoiceProfile()
             {
                 Archetype   = "Sandy Shores / Grapeseed country man (older redneck)",
-                ModelKeywords = new string[] { "hillbilly", "a_m_m_salton", "a_m_o_salton", "rurmeth", "farmer", "stwhi", "cntrybar", "ammucountry", "a_m_m_genfat", "a_m_m_mlcrisis" },
+                ModelKeywords = new string[] { "hillbilly", "a_m_m_salton", "a_m_o_salton", "farmer", "stwhi", "cntrybar", "ammucountry", "a_m_m_genfat", "a_m_m_mlcrisis" },
                 AreaHints   = "Sandy Shores, Grapeseed, Alamo Sea, Harmony, the desert trailer lots, gas stations, Yellow Jack Inn.",
                 Gender      = "male",
                 Age         = "middle (30-55)",
@@ -612,7 +612,7 @@ namespace RaldaLia
             new PedVoiceProfile()
             {
                 Archetype   = "Paleto Bay / small-town rural local",
-                ModelKeywords = new string[] { "mexcntry", "a_m_m_genfat_02", "trucker", "a_m_m_salton_03" },
+                ModelKeywords = new string[] { "a_m_m_genfat_02", "a_m_m_salton_03" },
                 AreaHints   = "Paleto Bay town, the lumber yard, the docks, the diner, the highway through town, Mount Chiliad foothills.",
                 Gender      = "any",
                 Age         = "middle (30-55)",
@@ -639,7 +639,7 @@ namespace RaldaLia
             new PedVoiceProfile()
             {
                 Archetype   = "Urban blue-collar tradesman (construction / trades)",
-                ModelKeywords = new string[] { "construct", "dockwork", "autoshop", "xmech", "armymech", "garbage", "factory", "gaffer", "grip", "gardener", "s_m_m_trucker" },
+                ModelKeywords = new string[] { "construct", "dockwork", "xmech", "armymech", "garbage", "factory", "gaffer", "grip", "s_m_m_trucker" },
                 AreaHints   = "Downtown and East LS construction sites, Cypress Flats, the docks, industrial yards, food trucks at lunch, Mirror Park renovations.",
                 Gender      = "male",
                 Age         = "any",
