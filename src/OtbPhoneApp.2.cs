@@ -196,7 +196,8 @@ namespace RaldaLia
                 bool nKeyEnter = false, nKeyEsc   = false;
                 bool nKeyT     = false, nKeyTab   = false;
 
-                try { if (Game.IsControlJustPressed(GTA.Control.PhoneRight)) nKeyUp = true;   } catch { }
+                try { nKeyUp    = Game.IsControlJustPressed(GTA.Control.PhoneUp);      } catch { }
+                try { nKeyRight = Game.IsControlJustPressed(GTA.Control.PhoneRight);   } catch { }
                 try { nKeyDown  = Game.IsControlJustPressed(GTA.Control.PhoneDown);    } catch { }
                 try { nKeyEnter = Game.IsControlJustPressed(GTA.Control.PhoneSelect); } catch { }
                 try { nKeyEsc   = Game.IsControlJustPressed(GTA.Control.PhoneCancel);     } catch { }
@@ -208,6 +209,7 @@ namespace RaldaLia
                 try
                 {
                     bool fTab = Game.IsKeyPressed(System.Windows.Forms.Keys.Up);
+                    if (fTab && !upKeyHeldLastFrame) { nKeyUp = true; }
                     upKeyHeldLastFrame = fTab;
                 }
                 catch { }
@@ -223,13 +225,14 @@ namespace RaldaLia
                 try
                 {
                     bool fG = Game.IsKeyPressed(System.Windows.Forms.Keys.Left);
+                    if (fG && !leftKeyHeldLastFrame) { nKeyLeft = true; }
                     leftKeyHeldLastFrame = fG;
                 }
                 catch { }
                 try
                 {
                     bool fC = Game.IsKeyPressed(System.Windows.Forms.Keys.Right);
-                    if (fC && !rightKeyHeldLastFrame) { nKeyUp = true; }
+                    if (fC && !rightKeyHeldLastFrame) { nKeyRight = true; }
                     rightKeyHeldLastFrame = fC;
                 }
                 catch { }
