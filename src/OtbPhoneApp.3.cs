@@ -29,6 +29,7 @@ namespace RaldaLia
                 int listTopY = 200;
                 int visibleRows = (V4_H - listTopY) / V4_ROW_H;
                 selectedIdx = Math.Max(0, Math.Min(selectedIdx, Math.Max(0, n - 1)));
+                int firstShown = Math.Max(0, Math.Min(n - visibleRows, selectedIdx - visibleRows / 2));
                 if (n == 0)
                 {
                     V4T("No numbers yet.", 550, listTopY + 100, 0.5f, V4_Fg2, GTA.UI.Alignment.Center);
@@ -36,10 +37,10 @@ namespace RaldaLia
                     return;
                 }
                 var palette = new Color[] { V4_Blue, V4_Gold, V4_Teal, V4_Purple, V4_Fg2, V4_Red };
-                for (int i = 0; i < Math.Min(n, visibleRows); i++)
+                for (int i = firstShown; i < Math.Min(n, firstShown + visibleRows); i++)
                 {
                     var c = contacts[i];
-                    int y = listTopY + i * V4_ROW_H;
+                    int y = listTopY + (i - firstShown) * V4_ROW_H;
                     bool sel = (i == selectedIdx);
                     string first = (c.DisplayName ?? "?").Split(' ')[0];
                     string letter = string.IsNullOrEmpty(first) ? "?" : first.Substring(0, 1).ToUpperInvariant();
