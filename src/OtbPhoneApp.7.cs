@@ -12,7 +12,7 @@ namespace RaldaLia
         /// <summary>
         /// Opens the game's on-screen keyboard and blocks the calling script, yielding one frame
         /// per poll, until the keyboard reports a non-zero state. Returns the trimmed text, or an
-        /// empty string on cancel, timeout or any exception, so callers only need an IsNullOrEmpty
+        /// empty string on cancel or any exception, so callers only need an IsNullOrEmpty
         /// check.
         /// </summary>
         private static string ReadOnScreenKeyboard(string title, string prefill, int maxLen)
@@ -32,10 +32,10 @@ namespace RaldaLia
                     // A cancelled keyboard normally yields no result, so the later read comes back
                     // empty and the caller posts nothing.
                     if (s != 0) break;
-                    // Caps the wait at 1500 polls. With one Wait(0) per poll that is 1500 frames,
-                    // about 25 seconds at 60 fps, after which an empty string is returned and the
-                    // keyboard state is left as it is.
-                    if (++t > 1500) { try { OtbCrashTrail.Log("Phone.kbTimeout", title ?? ""); } catch { } return ""; }
+                    // Logs once after 1500 polls. With one Wait(0) per poll that is 1500 frames,
+                    // about 25 seconds at 60 fps; the wait then carries on until the player
+                    // confirms or cancels.
+                    if (++t == 1500) { try { OtbCrashTrail.Log("Phone.kbTimeout", title ?? ""); } catch { } }
                     // Wait(0) yields the script for one frame so the game can draw the keyboard
                     // and take input; without it the loop would freeze the game.
                     GTA.Script.Wait(0);
@@ -58,7 +58,7 @@ namespace RaldaLia
                 // The 280 limit is passed to the keyboard as its maximum length, so the player
                 // cannot type past it.
                 string result = ReadOnScreenKeyboard("FMMC_KEY_TIP9", "", 280);
-                // An empty result covers cancel, timeout and errors, so nothing is posted and no
+                // An empty result covers cancel and errors, so nothing is posted and no
                 // notification is shown in those cases.
                 if (!string.IsNullOrEmpty(result))
                 {
