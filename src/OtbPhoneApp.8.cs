@@ -315,12 +315,13 @@ namespace RaldaLia
                     return;
                 }
                 Color[] avColors = new Color[]{V4_Gold, V4_Blue, V4_Teal, V4_Purple, V4_Red, V4_Fg2};
-                // Rows are drawn from index 0 with no scroll offset, so only the first "visible"
-                // threads ever appear.
-                for (int i = 0; i < Math.Min(total, visible); i++)
+                // Rows are drawn from the first index that keeps the selected thread inside the
+                // "visible" window.
+                int first = Math.Max(0, dmListSelectedIdx - visible + 1);
+                for (int i = first; i < Math.Min(total, first + visible); i++)
                 {
                     var t = threads[i];
-                    int y = listY + i * rowH;
+                    int y = listY + (i - first) * rowH;
                     bool sel = i == dmListSelectedIdx;
                     // A null Name makes the lifted comparison false, so the letter falls back to
                     // "?" instead of throwing.
