@@ -1515,11 +1515,11 @@ namespace RaldaLia
                 }
 
                 bool padUpNav   = false, padDownNav  = false, padEnterNav  = false;
-                try { padUpNav = GTA.Game.IsControlJustPressed(GTA.Control.PhoneRight) || GTA.Game.IsControlJustPressed(GTA.Control.FrontendUp); } catch { }
+                try { padUpNav = GTA.Game.IsControlJustPressed(GTA.Control.PhoneUp) || GTA.Game.IsControlJustPressed(GTA.Control.FrontendUp); } catch { }
                 try { padDownNav = GTA.Game.IsControlJustPressed(GTA.Control.PhoneDown) || GTA.Game.IsControlJustPressed(GTA.Control.FrontendDown); } catch { }
                 try { padEnterNav = GTA.Game.IsControlJustPressed(GTA.Control.PhoneSelect) || GTA.Game.IsControlJustPressed(GTA.Control.FrontendAccept); } catch { }
                 // Moving the highlight is not blocked by justOpened. Only cancel and pick are.
-                if (padUpNav || GTA.Game.IsKeyPressed(System.Windows.Forms.Keys.Right) || GTA.Game.IsKeyPressed(System.Windows.Forms.Keys.D))
+                if (padUpNav || GTA.Game.IsKeyPressed(System.Windows.Forms.Keys.Up) || GTA.Game.IsKeyPressed(System.Windows.Forms.Keys.W))
                 { _spSelected = Math.Max(0, _spSelected - 1); _spLastNavMs = now; }
                 else if (padDownNav || GTA.Game.IsKeyPressed(System.Windows.Forms.Keys.Down) || GTA.Game.IsKeyPressed(System.Windows.Forms.Keys.S))
                 { _spSelected = Math.Min(6, _spSelected + 1); _spLastNavMs = now; }
