@@ -588,8 +588,9 @@ namespace RaldaLia
                 // Reset runs before booking but _charge, _confiscatedGrams and the toast have
                 // already been read; Reset clears _charge to "", so reading it after Reset would
                 // book an empty charge.
+                string charge = _charge;
                 Reset(restoreControl: false);
-                OtbCriminalRecord.BookAndServeFixed(_charge, felony, 0, toast);
+                OtbCriminalRecord.BookAndServeFixed(charge, felony, 0, toast);
             }
             catch (Exception ex)
             {
