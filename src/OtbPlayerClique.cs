@@ -776,7 +776,10 @@ namespace RaldaLia
                     if (p == player) continue;
                     string model = "";
                     try { model = ((PedHash)p.Model.Hash).ToString(); } catch { }
-                    // Only peds whose model enum name starts with G_M_ are considered before the
+                    // Enum names such as "Famca01GMY" are turned into "G_M_Y_Famca01" form.
+                    if (model.Length > 3 && (model.EndsWith("GMY", StringComparison.Ordinal) || model.EndsWith("GMM", StringComparison.Ordinal)))
+                        model = "G_M_" + model.Substring(model.Length - 1) + "_" + model.Substring(0, model.Length - 3);
+                    // Only peds whose model name starts with G_M_ are considered before the
                     // faction check.
                     if (string.IsNullOrEmpty(model) || !model.StartsWith("G_M_", StringComparison.OrdinalIgnoreCase)) continue;
                     if (!IsRecruitable(model)) continue;
@@ -3458,9 +3461,10 @@ namespace RaldaLia
                     {
                         string fp = (string)t.Attribute("fp") ?? "";
                         int v = (int?)t.Attribute("t") ?? 0;
-                        // A zero timestamp means "never tweeted" and is skipped. The per-member
-                        // cooldown then starts open after load.
-                        if (!string.IsNullOrEmpty(fp) && v > 0)
+                        // A zero timestamp means "never tweeted" and is skipped. Stamps ahead of
+                        // the current game timer are skipped too. The per-member cooldown then
+                        // starts open after load.
+                        if (!string.IsNullOrEmpty(fp) && v > 0 && v <= SafeGameTime())
                             _memberLastTweetAt[fp] = v;
                     }
                     catch { }
