@@ -121,7 +121,7 @@ namespace RaldaLia
                     card.Race = "Black";
                     card.Sex = "M"; card.Height = "5'11\""; card.Weight = "182 lbs"; card.EyeColor = "BRN";
                 }
-                else if (pedHash == -1686040670)  // Michael
+                else if (pedHash == unchecked((int)PedHash.Michael))  // Michael
                 {
                     card.FullName = "Michael De Santa";
                     card.FirstName = "Michael";
@@ -132,7 +132,7 @@ namespace RaldaLia
                     card.Race = "White";
                     card.Sex = "M"; card.Height = "5'10\""; card.Weight = "210 lbs"; card.EyeColor = "BLU";
                 }
-                else if (pedHash == -1693462005)  // Trevor
+                else if (pedHash == unchecked((int)PedHash.Trevor))  // Trevor
                 {
                     card.FullName = "Trevor Philips";
                     card.FirstName = "Trevor";
