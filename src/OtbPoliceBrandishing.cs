@@ -26,6 +26,7 @@ namespace RaldaLia
         private static int _firstSeenArmedAtMs = 0;
         private static int _lastWarningAtMs = 0;
         private static int _lastEscalatedAtMs = 0;
+        private static int _lastInvestigatedAtMs = 0;
         private static int _lastWitnessCopHandle = 0;
         private static bool _warningActive = false;
         private static int _lastTipAtMs = 0;
@@ -136,9 +137,9 @@ namespace RaldaLia
 
                 if (now - _firstSeenArmedAtMs >= WARNING_HOLD_MS)
                 {
-                    // Called every tick after the hold. It shares _lastEscalatedAtMs with
-                    // Escalate, so one investigation also blocks an aimed-gun escalation for 25 s,
-                    // and the reverse.
+                    // Called every tick after the hold. It keeps its own 25 s cooldown, and a
+                    // recent escalation also holds it back; an investigation never blocks an
+                    // aimed-gun escalation.
                     DispatchInvestigation(player, cop, "brandishing a firearm");
                 }
             }
@@ -153,9 +154,10 @@ namespace RaldaLia
             try
             {
                 ResetObservation();
-                // ResetObservation leaves the cooldown alone. Only Wipe clears it, so after a wipe
+                // ResetObservation leaves the cooldowns alone. Only Wipe clears them, so after a wipe
                 // the next escalation can fire at once.
                 _lastEscalatedAtMs = 0;
+                _lastInvestigatedAtMs = 0;
             }
             catch { }
         }
@@ -344,7 +346,7 @@ namespace RaldaLia
             try
             {
                 int now = Environment.TickCount;
-                // Throttled for 25 s through the timestamp shared with DispatchInvestigation.
+                // Throttled for 25 s through its own escalation timestamp.
                 if (now - _lastEscalatedAtMs < ESCALATE_COOLDOWN_MS) return;
                 _lastEscalatedAtMs = now;
 
@@ -431,7 +433,8 @@ namespace RaldaLia
             {
                 int now = Environment.TickCount;
                 if (now - _lastEscalatedAtMs < ESCALATE_COOLDOWN_MS) return;
-                _lastEscalatedAtMs = now;
+                if (now - _lastInvestigatedAtMs < ESCALATE_COOLDOWN_MS) return;
+                _lastInvestigatedAtMs = now;
 
                 Vector3 scene = player.Position;
                 try { OtbPoliceKnowledge.ReportCrimeScene(scene, reason, true); } catch { }
