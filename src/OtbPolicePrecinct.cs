@@ -506,6 +506,7 @@ namespace RaldaLia
                             try { cop.Task.TurnTo(w); } catch { }
                             try { var wp = w as Ped; if (wp != null) wp.Task.TurnTo(cop); } catch { }
                             u.InterviewStartedAtMs = now;
+                            u.WitnessReplied = false;
                             u.InterviewPhase = 2;
                         }
                     }
@@ -515,10 +516,11 @@ namespace RaldaLia
                 {
                     // After 3s of speaking, witness responds, cop records, moves on
                     int dt = now - u.InterviewStartedAtMs;
-                    // The reply fires only while 3000–3500 ms have passed since phase 2 began. Any
-                    // tick in that window can trigger it.
-                    if (dt >= 3000 && dt < 3500)
+                    // The reply fires only while 3000–3500 ms have passed since phase 2 began. The
+                    // first tick in that window triggers it, once.
+                    if (!u.WitnessReplied && dt >= 3000 && dt < 3500)
                     {
+                        u.WitnessReplied = true;
                         // Witness responds — pick a generic reply line
                         try
                         {
@@ -803,6 +805,7 @@ namespace RaldaLia
             /// </summary>
             public int CurrentWitnessHandle;              // 0 = none being interviewed
             public int InterviewStartedAtMs;              // start of the current interview phase
+            public bool WitnessReplied;                   // witness reply already given in phase 2
             /// <summary>
             /// Every new unit starts in phase 0, which is the int default.
             /// </summary>
