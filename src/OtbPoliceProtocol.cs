@@ -83,6 +83,8 @@ namespace RaldaLia
         // Helicopter asset (WL4+)
         private static int _heliVehicleHandle = 0;
         private static int _heliSpawnedAtMs = 0;
+        private static int _heliPilotHandle = 0;
+        private static int _heliGunnerHandle = 0;
 
         // Surrender state (H held outside car)
         private static int _surrenderHoldStartMs = 0;
@@ -93,7 +95,7 @@ namespace RaldaLia
         // block surrender if the player tries to H mid-firefight.
         private static int _lastShotsFiredByCopAtMs = 0;
         private static int _lastTickAtMs = 0;
-        // Cleanup runs once per wanted=0 transition, NOT every tick.
+        // Cleanup runs per wanted=0 transition until all tagged cops are released, NOT every tick.
         private static bool _cleanupDoneForCurrentZero = true;
         // Distinguishes "wanted was 0 at save-load" from "wanted dropped to 0
         // after a real chase". Cleanup at session-start preserves vanilla
@@ -128,7 +130,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // Subtracting before comparing keeps this throttle correct when Environment.TickCount
             // wraps to negative.
-            if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             _lastTickAtMs = now;
             try { EnsureAnimsLoaded(); } catch { }
 
@@ -157,8 +159,8 @@ namespace RaldaLia
                     // session. Without that, a load at WL0 would release ambient cops that this
                     // class never tasked.
                     if (wanted > 0) _haveSeenWantedAboveZero = true;
-                    // This runs on every wanted change, so a later drop to 0 triggers exactly one
-                    // CleanupAll pass.
+                    // This runs on every wanted change, so a later drop to 0 triggers CleanupAll
+                    // until every tagged cop is released.
                     if (_haveSeenWantedAboveZero) _cleanupDoneForCurrentZero = false;
                     try {
                         OtbCrashTrail.Danger("PoliceProtocol.transitionStart", "→" + wanted);
@@ -188,7 +190,7 @@ namespace RaldaLia
                     try { OtbCrashTrail.Log("PoliceProtocol.dismount.ex", ex2.Message); } catch { }
                 }
 
-                // ---------- clean state when wanted=0 (ONLY ONCE per transition) ----------
+                // ---------- clean state when wanted=0 (once per transition, until all tagged cops are released) ----------
                 if (wanted == 0)
                 {
                     if (!_cleanupDoneForCurrentZero)
@@ -199,7 +201,7 @@ namespace RaldaLia
                             OtbCrashTrail.Log("PoliceProtocol.cleanupDone","");
                         }
                         catch (Exception ex2) { try { OtbCrashTrail.Log("PoliceProtocol.cleanup.ex", ex2.Message); } catch {} }
-                        _cleanupDoneForCurrentZero = true;
+                        _cleanupDoneForCurrentZero = _copState.Count == 0;
                     }
                     // At WL0 the cordon, helicopter and cop tasking are all skipped for this tick.
                     return;
@@ -327,13 +329,13 @@ namespace RaldaLia
                 s.InVehicle = copInVeh;
                 if (copCanSeePlayer) s.LastSeenPlayerAtMs = now;
 
-                // --------- armed cop that was not just damaged by the player:
+                // --------- armed cop that was just damaged by the player:
                 //           goes straight to combat. The damage record is
                 //           cleared every pass.
                 bool isOutranked = false;
                 try {
                     if (Function.Call<bool>(Hash.IS_PED_ARMED, cop) &&
-                        !Function.Call<bool>(Hash.HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY, cop, player, true))
+                        Function.Call<bool>(Hash.HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY, cop, player, true))
                         { isOutranked = true; }
                     Function.Call(Hash.CLEAR_ENTITY_LAST_DAMAGE_ENTITY, cop);
                 }
@@ -1236,9 +1238,9 @@ namespace RaldaLia
                 {
                     var v = (Vehicle)Entity.FromHandle(_heliVehicleHandle);
                     if (v != null && v.Exists() && !v.IsDead) return;
-                    _heliVehicleHandle = 0;
+                    ReleaseHelicopter();
                 }
-                catch { _heliVehicleHandle = 0; }
+                catch { ReleaseHelicopter(); }
             }
             // There is at most one helicopter spawn attempt per 30 s. The timestamp is set before
             // loading, so a failed load also waits the full 30 s.
@@ -1283,6 +1285,7 @@ namespace RaldaLia
                     if (pilot != null)
                     {
                         try { pilot.IsPersistent = true; } catch { }
+                        _heliPilotHandle = pilot.Handle;
                         try { Function.Call(Hash.SET_PED_AS_COP, pilot, true); } catch { }
                         try { pilot.SetIntoVehicle(heli, VehicleSeat.Driver); } catch { }
                         try
@@ -1296,6 +1299,7 @@ namespace RaldaLia
                     if (gunner != null)
                     {
                         try { gunner.IsPersistent = true; } catch { }
+                        _heliGunnerHandle = gunner.Handle;
                         try { Function.Call(Hash.SET_PED_AS_COP, gunner, true); } catch { }
                         try { Function.Call(Hash.GIVE_WEAPON_TO_PED, gunner, (uint)WeaponHash.CarbineRifle, 500, false, true); } catch { }
                         try { gunner.SetIntoVehicle(heli, VehicleSeat.Passenger); } catch { }
@@ -1309,6 +1313,24 @@ namespace RaldaLia
             catch { }
         }
 
+        private static void ReleaseHelicopter()
+        {
+            int[] handles = { _heliPilotHandle, _heliGunnerHandle, _heliVehicleHandle };
+            foreach (var h in handles)
+            {
+                if (h == 0) continue;
+                try
+                {
+                    var e = Entity.FromHandle(h);
+                    if (e != null && e.Exists()) e.IsPersistent = false;
+                }
+                catch { }
+            }
+            _heliPilotHandle = 0;
+            _heliGunnerHandle = 0;
+            _heliVehicleHandle = 0;
+        }
+
         // ============================================================
         // Cleanup
         // ============================================================
@@ -1318,6 +1340,7 @@ namespace RaldaLia
             try
             {
                 CleanupCordon();
+                try { ReleaseHelicopter(); } catch { }
                 try { OtbPursuit.Reset(); } catch { }
                 int releasedCount = 0;
                 int totalTagged = 0;
@@ -1336,11 +1359,13 @@ namespace RaldaLia
 
                 // Snapshot keys so we can iterate safely
                 var keys = new List<int>(_copState.Keys);
+                var handled = new List<int>();
                 foreach (var handle in keys)
                 {
-                    // At most 12 cops are released per pass. The state map is still cleared fully,
-                    // so any tagged cops beyond the first 12 keep their last tasks.
+                    // At most 12 cops are released per pass. Tagged cops beyond the first 12
+                    // stay in the state map and are released on a later pass.
                     if (releasedCount >= 12) break;   // cap releases per pass
+                    handled.Add(handle);
                     try
                     {
                         var cop = (Ped)Entity.FromHandle(handle);
@@ -1357,7 +1382,7 @@ namespace RaldaLia
                     catch { }
                 }
                 try { OtbCrashTrail.Log("PoliceProtocol.pacified", "wanted=0 n=" + releasedCount + "/" + totalTagged); } catch { }
-                _copState.Clear();
+                foreach (var h in handled) _copState.Remove(h);
 
                 // Reset surrender + guard flags
                 _isSurrendering = false;
