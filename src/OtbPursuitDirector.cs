@@ -874,8 +874,9 @@ namespace RaldaLia
                     // Hot-update target with the freshest search center.
                     Vector3 cone = OtbPoliceKnowledge.GetSearchCenter(player.Position);
                     // Peds more than 220m from the current search center keep their last task;
-                    // only nearer ones are re-tasked every tick.
+                    // only nearer ones that have stopped moving are re-tasked.
                     if (p.Position.DistanceTo(cone) > 220f) continue;
+                    if (!p.IsStopped) continue;
                     try
                     {
                         if (OtbPoliceKnowledge.HasRecentVisual)
@@ -955,8 +956,8 @@ namespace RaldaLia
             {
                 Model m = new Model(modelName);
                 if (!RequestModel(m, 100)) return;
-                // Lateral offset is perpendicular to heading.
-                Vector3 right = HeadingRight(heading);
+                // Lateral offset runs across the road, which lies 90 degrees off the vehicle heading.
+                Vector3 right = HeadingRight(heading - 90f);
                 Vector3 spawn = center + right * lateral;
                 Vehicle v = World.CreateVehicle(m, spawn, heading);
                 try { m.MarkAsNoLongerNeeded(); } catch { }

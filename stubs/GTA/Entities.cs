@@ -336,6 +336,8 @@ namespace GTA
 
 		public Vehicle LastVehicle { get; private set; }
 
+		public bool IsStopped => Speed < 0.1f;
+
 		public bool IsInVehicle()
 		{
 			return CurrentVehicle != null;
