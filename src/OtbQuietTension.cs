@@ -426,6 +426,7 @@ namespace RaldaLia
                                 player.CurrentVehicle, 15f, 786603, 25);
                         }
                         catch { }
+                        try { driver.IsPersistent = false; } catch { }
                     }
                     try { dm.MarkAsNoLongerNeeded(); } catch { }
                 }
