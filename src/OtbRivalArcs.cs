@@ -223,6 +223,7 @@ namespace RaldaLia
             else if (rv.Stage == Stage.TitForTat && gangKills >= 15)
             {
                 rv.Stage = Stage.DropLocation;
+                rv.DropExpired = false;
                 DropLocation(rv);
                 // DropLocation posts its own tweet and sets LastTweetAtGameTime, so the threat
                 // switch is skipped on this pass.
@@ -380,10 +381,10 @@ namespace RaldaLia
                 Model m = new Model(modelName);
                 if (!m.IsLoaded)
                 {
-                    try { m.Request(); } catch { }
+                    try { m.Request(1000); } catch { }
                 }
-                // The model is requested once and not waited on. If it is still not loaded after
-                // that one request, no ped spawns for this drop.
+                // The model request waits up to one second. If it is still not loaded after
+                // that wait, no ped spawns for this drop.
                 if (!m.IsLoaded) { try { m.MarkAsNoLongerNeeded(); } catch { } return; }
                 Ped ped = World.CreatePed(m, rv.DropLocation, 0f);
                 try { m.MarkAsNoLongerNeeded(); } catch { }
