@@ -397,6 +397,7 @@ namespace RaldaLia
                             if (n == null || !n.Exists()) continue;
                             if (n.IsDead) continue;
                             if (n.IsPlayer) continue;
+                            if (!n.IsHuman || n.IsInVehicle()) continue;
                             try { if (LsFunctions.IsPolice(n)) continue; } catch { }
                             // Skip peds holding any weapon other than their fists.
                             try { if (n.Weapons != null && n.Weapons.Current != null && n.Weapons.Current.Hash != WeaponHash.Unarmed) continue; } catch { }
