@@ -651,7 +651,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // The subtraction stays correct when TickCount wraps past int.MaxValue, because int
             // arithmetic wraps the same way.
-            if (now - lastFlushAtMs < FLUSH_INTERVAL_MS) return;
+            if (unchecked((uint)(now - lastFlushAtMs)) < FLUSH_INTERVAL_MS) return;
             lastFlushAtMs = now;
             try { FlushDirty(); } catch { }
         }
