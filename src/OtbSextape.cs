@@ -213,6 +213,8 @@ namespace RaldaLia
                 {
                     if (!t.Leaked || t.RetaliationFired) continue;
                     int elapsed = now - t.LeakedAtGameTime;
+                    // Game timer restarted since the leak was saved: count the delay from now.
+                    if (elapsed < 0) { t.LeakedAtGameTime = now; elapsed = 0; }
                     // The delay comes from the fingerprint hash, so it is the same on every tick.
                     // It falls from one game day up to just under three.
                     int retaliateAt = RETALIATION_MIN_MS + (Math.Abs(t.PartnerFingerprint.GetHashCode()) % (RETALIATION_MAX_MS - RETALIATION_MIN_MS));
