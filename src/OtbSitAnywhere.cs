@@ -8,7 +8,7 @@ namespace RaldaLia
 {
     /// <summary>
     /// OtbSitAnywhere — sit down on a wall/bench/stoop from the Actions menu.
-    /// Uses TASK_START_SCENARIO_IN_PLACE to play a built-in seated scenario
+    /// Uses TASK_START_SCENARIO_AT_POSITION to play a built-in seated scenario
     /// without needing to find a chair prop. Moving (W/A/S/D), sprinting or
     /// jumping stands back up. Not available in a vehicle or during combat.
     /// </summary>
@@ -68,7 +68,7 @@ namespace RaldaLia
                 Vector3 pos = ply.Position;
                 float h = ply.Heading;
                 // Z is lowered by 0.5 from the standing position to place the seated scenario.
-                Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, ply, scenario, pos.X, pos.Y, pos.Z - 0.5f, h, 0, true, true);
+                Function.Call(Hash.TASK_START_SCENARIO_AT_POSITION, ply, scenario, pos.X, pos.Y, pos.Z - 0.5f, h, 0, true, true);
                 isSitting = true;
                 sitStartedAtMs = Game.GameTime;
                 UI.Notify("~b~Sat down.~s~ Press T to stand. Sprint/jump also stands.");
