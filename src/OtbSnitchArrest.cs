@@ -207,7 +207,7 @@ namespace RaldaLia
                 int now = NowMs();
                 // Subtracting TickCount values stays correct across the wrap from int.MaxValue to
                 // negative, because int arithmetic is unchecked by default.
-                if (now - _lastTickMs < TICK_MS) return;
+                if ((uint)(now - _lastTickMs) < TICK_MS) return;
                 _lastTickMs = now;
                 try
                 {
