@@ -54,7 +54,10 @@ namespace RaldaLia
                 List<string> beefs = null;
                 try { beefs = OtbFactionGrudges.GetActiveBeefedGangs(TRAP_CHANCE_PCT); } catch { }
                 if (beefs == null || beefs.Count == 0) return;
-                // At most 2 tips are held in active at once.
+                // At most 2 tips are held in active at once. A tip with no living spawned ped left
+                // is dropped first.
+                active.RemoveAll(t => !t.SpawnedPedHandles.Exists(h =>
+                    Function.Call<bool>(Hash.DOES_ENTITY_EXIST, h) && !Function.Call<bool>(Hash.IS_ENTITY_DEAD, h)));
                 if (active.Count >= 2) return;
 
                 string gang = beefs[rng.Next(beefs.Count)];
