@@ -171,7 +171,10 @@ namespace RaldaLia
                         try
                         {
                             if (!candidate.Exists() || candidate.IsDead) continue;
-                            if (Function.Call<int>(Hash.GET_PED_TYPE, candidate) == 6) continue; // animal
+                            // Cops (type 6), the officer being tipped among them, are not
+                            // offered as tip targets, and neither are animals (type 28).
+                            int candidateType = Function.Call<int>(Hash.GET_PED_TYPE, candidate);
+                            if (candidateType == 6 || candidateType == 28) continue;
                             if (!Function.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, pc, candidate, 17)) continue;
 
                             Vector3 toC = candidate.Position - playerPos;
@@ -468,7 +471,7 @@ namespace RaldaLia
                     try
                     {
                         if (!p.Exists() || p.IsDead) continue;
-                        if (Function.Call<int>(Hash.GET_PED_TYPE, p) == 6) continue; // animal
+                        if (Function.Call<int>(Hash.GET_PED_TYPE, p) == 28) continue; // animal
                         PremiumNightlife.GangProfile gp = PremiumNightlife.GetGangProfile(p);
                         if (gp == null || string.IsNullOrEmpty(gp.Name)) continue;
                         // They must have LOS to the player.
