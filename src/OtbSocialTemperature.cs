@@ -293,7 +293,7 @@ namespace RaldaLia
         }
 
         // ---- decay -------------------------------------------------
-        private static int _lastTickAtMs = 0;
+        private static int _lastTickAtMs = Environment.TickCount - TICK_GAP_MS;
         private const int TICK_GAP_MS = 1000;
 
         public static void OnTick()
@@ -304,7 +304,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // Subtracting two int tick counts stays correct when Environment.TickCount wraps past
             // int.MaxValue, because C# int arithmetic is unchecked by default. The first call
-            // always passes the gap check unless the machine has been up for less than a second.
+            // always passes the gap check, because _lastTickAtMs starts one gap behind.
             if (now - _lastTickAtMs < TICK_GAP_MS) return;
             _lastTickAtMs = now;
             try
@@ -345,7 +345,7 @@ namespace RaldaLia
             }
         }
 
-        private static int _lastPersistAtMs = 0;
+        private static int _lastPersistAtMs = Environment.TickCount;
 
         // ---- read API ----------------------------------------------
         public static float Get(string zone, Mood mood)
