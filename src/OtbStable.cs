@@ -488,6 +488,10 @@ namespace RaldaLia
                     // use the current culture.
                     int.TryParse(p[5], out m.RecruitedAtGameTime);
                     int.TryParse(p[6], out m.LastPayoutAtGameTime);
+                    // Saved times from an earlier session can be ahead of the current game clock.
+                    int gtNow = SafeGameTime();
+                    if (m.RecruitedAtGameTime > gtNow) m.RecruitedAtGameTime = gtNow;
+                    if (m.LastPayoutAtGameTime > gtNow) m.LastPayoutAtGameTime = gtNow;
                     int.TryParse(p[7], out m.LifetimeEarnings);
                     bool.TryParse(p[8], out m.IsMain);
                     // A later line with the same fingerprint replaces the earlier one.
