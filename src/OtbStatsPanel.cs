@@ -45,7 +45,8 @@ namespace RaldaLia
         /// </summary>
         public static bool Enabled = true;
         /// <summary>
-        /// Draws are throttled to one every 30 real ms at most, however often the tick runs.
+        /// HUD draws last one frame, so the panel is drawn on every tick while shown; the
+        /// timestamp below is only refreshed at most once every 30 real ms.
         /// </summary>
         private const int REPEAT_MS = 30;
         private static int _lastDrawAtMs = 0;
@@ -88,8 +89,7 @@ namespace RaldaLia
 
                 int now = Environment.TickCount;
                 // TickCount subtraction, which stays correct across the counter's wraparound.
-                if ((now - _lastDrawAtMs) < REPEAT_MS) return;
-                _lastDrawAtMs = now;
+                if ((now - _lastDrawAtMs) >= REPEAT_MS) _lastDrawAtMs = now;
                 Draw();
             }
             catch { }
