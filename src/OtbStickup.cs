@@ -126,6 +126,8 @@ namespace RaldaLia
         
         private static OtbStickup.Encounter _enc;
         
+        private static bool _complyLatched;
+        
         static OtbStickup()
         {
             OtbStickup.Enabled = false;
@@ -169,6 +171,10 @@ namespace RaldaLia
         
         public static void OnTick()
         {
+            if (OtbStickup._enc != null && OtbStickup._enc.State == OtbStickup.Phase.React && OtbStickup.IsComplyPressed())
+            {
+                OtbStickup._complyLatched = true;
+            }
             if (!OtbStickup.Enabled)
             {
                 return;
@@ -962,6 +968,7 @@ namespace RaldaLia
                 e.Spawned = spawned;
                 e.Score = score;
                 OtbStickup._enc = e;
+                OtbStickup._complyLatched = false;
                 OtbStickup._activeRobberHandle = robberHandle;
                 OtbStickup._activeRobberSpawned = spawned;
                 
@@ -1229,8 +1236,9 @@ namespace RaldaLia
                     OtbStickup.ShowStickupHelp();
                     // Comply is checked before resistance, so pressing context on the same poll as
                     // aiming counts as complying.
-                    if (OtbStickup.IsComplyPressed())
+                    if (OtbStickup._complyLatched || OtbStickup.IsComplyPressed())
                     {
+                        OtbStickup._complyLatched = false;
                         e.State = (OtbStickup.Phase.ResolveComply);
                         e.StateAtMs = now;
                         return true;
