@@ -98,9 +98,10 @@ namespace RaldaLia
             {
                 int now = Environment.TickCount;
                 // Subtraction of two TickCount values stays correct across the int wraparound,
-                // unlike comparing now against a stored deadline; with lastTickAtMs starting at 0
-                // the first pass runs on the first tick.
-                if (now - lastTickAtMs < TICK_INTERVAL_MS) return;
+                // unlike comparing now against a stored deadline; a lastTickAtMs of 0 marks the
+                // first pass, which runs on the first tick whatever the sign of now.
+                if (lastTickAtMs != 0 && now - lastTickAtMs < TICK_INTERVAL_MS) return;
+                if (lastTickAtMs == 0) nextSpawnAtMs = now;
                 lastTickAtMs = now;
                 // The quota is claimed before the dialog check and the TTL sweep, so a pass
                 // skipped for a running conversation has already spent its claim and also delays
