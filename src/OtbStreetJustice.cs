@@ -1302,12 +1302,14 @@ namespace RaldaLia
                 foreach (var q in x.Elements("Q"))
                 {
                     // Entries are added with no MAX_QUEUE check and no dedupe; they come back
-                    // exactly as saved.
+                    // as saved, apart from the fire time.
                     pending.Add(new PendingRevenge
                     {
                         GangName = (string)q.Attribute("g") ?? "",
                         VictimName = (string)q.Attribute("v") ?? "",
-                        FireAtGameTime = (int?)q.Attribute("t") ?? 0,
+                        // A fire time from an earlier session's clock is pulled in to the
+                        // longest delay, so the revenge does not wait hours.
+                        FireAtGameTime = Math.Min((int?)q.Attribute("t") ?? 0, Game.GameTime + DELAY_MAX_MS),
                         WarnedPlayer = ((int?)q.Attribute("w") ?? 0) == 1,
                     });
                 }
