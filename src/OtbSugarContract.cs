@@ -351,6 +351,8 @@ namespace RaldaLia
                     int.TryParse(p[1], out c.WeeklyRate);
                     int.TryParse(p[2], out c.SignedAtGameTime);
                     int.TryParse(p[3], out c.NextDueAtGameTime);
+                    int loadNow = SafeGameTime();
+                    if (c.NextDueAtGameTime - loadNow > GAME_WEEK_MS) c.NextDueAtGameTime = loadNow + GAME_WEEK_MS;
                     int.TryParse(p[4], out c.PaymentsMade);
                     bool.TryParse(p[5], out c.Active);
                     // A later line with the same fingerprint overwrites an earlier one.
