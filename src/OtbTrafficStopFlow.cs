@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using GTA;
 using GTA.Math;
 using GTA.Native;
@@ -47,6 +48,8 @@ namespace RaldaLia
             public bool TicketSettled = false;
             public bool ArrestRequired = false;
             public Vector3 CruiserAnchor = Vector3.Zero;
+            public bool WalkBackPending = false;
+            public bool DepartEnterIssued = false;
         }
 
         private enum Phase
@@ -172,8 +175,8 @@ namespace RaldaLia
                 if (target == null || !target.Exists()) return;
                 if (target.Handle != _active.CopPedHandle) return;
                 if (string.IsNullOrEmpty(playerText)) return;
-                // Matching is done on lowercased substrings, so a listed phrase counts anywhere
-                // inside a longer sentence.
+                // Matching is done on lowercased text, so a listed phrase counts anywhere inside
+                // a longer sentence; a handover phrase only as whole words.
                 string lower = playerText.ToLowerInvariant();
 
                 // Handover phrases — broad cover of "handing over ID" patterns.
@@ -181,7 +184,7 @@ namespace RaldaLia
                 {
                     foreach (string hp in HANDOVER_PHRASES)
                     {
-                        if (lower.Contains(hp))
+                        if (Regex.IsMatch(lower, @"\b" + Regex.Escape(hp) + @"\b"))
                         {
                             OnHandoverDetected();
                             // Returning here skips the refusal scan. A sentence that contains both
@@ -330,6 +333,8 @@ namespace RaldaLia
                             // The leave task uses the stored handle directly, so it needs
                             // CopVehHandle to still point at the cruiser he boarded.
                             try { Function.Call(Hash.TASK_LEAVE_VEHICLE, cop.Handle, _active.CopVehHandle, 256); } catch { }
+                            _active.WalkBackPending = true;
+                            break;
                         }
                         // The window point is computed from the player's position at this moment.
                         // OnTick recomputes it every tick, so the arrival check follows a player
@@ -409,6 +414,11 @@ case Phase.Departing:
 
                     case Phase.WalkBack_WithVerdict:
                         Vector3 driverWindow = ComputeDriverWindowPos(player);
+                        if (_active.WalkBackPending && !cop.IsInVehicle())
+                        {
+                            _active.WalkBackPending = false;
+                            WalkCopTo(cop, driverWindow, 2.0f);
+                        }
                         float dist2 = cop.Position.DistanceTo(driverWindow);
                         // The cop counts as at the window within 2.5 m, or after 15 s regardless
                         // of where he is.
@@ -475,10 +485,11 @@ case Phase.Departing:
                         Vehicle cruiser = ResolveCruiser();
                         if (cruiser != null && cruiser.Exists())
                         {
-                            // The enter task is re-issued every tick while the cop is near the
+                            // The enter task is issued once, when the cop is first near the
                             // cruiser and not yet inside it.
-                            if (!cop.IsInVehicle() && cop.Position.DistanceTo(cruiser.Position) < 3.0f)
+                            if (!_active.DepartEnterIssued && !cop.IsInVehicle() && cop.Position.DistanceTo(cruiser.Position) < 3.0f)
                             {
+                                _active.DepartEnterIssued = true;
                                 try { Function.Call(Hash.TASK_ENTER_VEHICLE, cop.Handle, cruiser.Handle, 8000, -1, 1.5f, 1, 0); } catch { }
                             }
                             if (cop.IsInVehicle())
