@@ -423,9 +423,18 @@ namespace RaldaLia
             {
                 if (_defends.Count == 0) return;
                 int now = NowMs();
-                if (now - _lastDefendTickMs < DEFEND_TICK_MS) return;
+                int elapsed = now - _lastDefendTickMs;
+                if (elapsed < DEFEND_TICK_MS) return;
                 _lastDefendTickMs = now;
-                try { if (OtbPoliceProtocol.IsSurrenderTransitionActive || OtbCriminalRecord.IsSentenceTransitionActive) return; } catch { }
+                bool transition = false;
+                try { transition = OtbPoliceProtocol.IsSurrenderTransitionActive || OtbCriminalRecord.IsSentenceTransitionActive; } catch { }
+                if (transition)
+                {
+                    // The hold timer does not run during a transition.
+                    foreach (DefendJob held in _defends)
+                        held.StartedAtMs += Math.Min(elapsed, Math.Max(0, now - held.StartedAtMs));
+                    return;
+                }
                 // Walking backwards lets finished jobs be removed without skipping the next one.
                 for (int i = _defends.Count - 1; i >= 0; i--)
                 {
@@ -583,7 +592,7 @@ namespace RaldaLia
 
         private static int NowMs()
         {
-            try { return Environment.TickCount; } catch { return 0; }
+            try { return Game.GameTime; } catch { return 0; }
         }
 
         private static Ped GetPed(int h)
