@@ -115,8 +115,9 @@ internal static class OtbTweetFallbacks {
             // Order matters in this chain because string.Replace is ordinal and case-sensitive,
             // and each step works on the output of the one before it. The longer phrases have to
             // come before the bare "shot" at the end, or that final step would consume them first.
-            // For example, "shots fired" must be replaced before "shot", or it would become verb +
-            // "s fired". "fatal shooting" must come before "shooting" so it becomes "fatal
+            // The final step replaces only the whole word "shot", and skips it after "a " or "your ".
+            // For example, "shot up" must be replaced before "shot", or it would become verb +
+            // " up". "fatal shooting" must come before "shooting" so it becomes "fatal
             // killing" rather than the generic form. Once "shooting" has run, "shootings" already
             // reads "killings", so the "shootings" step finds nothing. Uppercase forms such as
             // "SHOT" are never touched. Example with verb "stabbed" and hoodVerb "cut up": "got
@@ -132,8 +133,8 @@ internal static class OtbTweetFallbacks {
                 .Replace("being shot", "being " + v)
                 .Replace("fatally shot", v)
                 .Replace("shot dead", v + " dead")
-                .Replace("shot up", hv)
-                .Replace("shot", v);
+                .Replace("shot up", hv);
+            r = System.Text.RegularExpressions.Regex.Replace(r, @"(?<!\b(?:a|your) )\bshot\b", m => v);
             return r;
         } catch {
             return s ?? "";
@@ -231,8 +232,8 @@ internal static class OtbTweetFallbacks {
 
     /// <summary>
     /// Survivor posts that promise retaliation. Lines here use "shot" wording, so with a non-gun
-    /// verb they are rewritten the same way as every other pool, for example "caught a shot"
-    /// becomes "caught a " + verb.
+    /// verb they are rewritten the same way as every other pool, for example "bro really shot me"
+    /// becomes "bro really " + verb + " me".
     /// </summary>
     public static readonly string[] GangSurvivorGetbackPool = new string[] {
         "caught a shot from {HANDLE} on {ZONE} n i'm STILL here. on bro it's on now.",
