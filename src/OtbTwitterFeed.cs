@@ -384,7 +384,18 @@ namespace RaldaLia
         static readonly List<DirectMessage> dms = new List<DirectMessage>();
         static int bonusFollowerCount = 0;
         static int lastIdleTickAtGameTime = 0;
-        static readonly Random rng = new Random(Environment.TickCount + 17);
+        static readonly Random rng = new LockedRandom(Environment.TickCount + 17);
+
+        /// <summary>Random whose draws are serialized so worker threads can share it.</summary>
+        private sealed class LockedRandom : Random
+        {
+            public LockedRandom(int seed) : base(seed) { }
+            public override int Next() { lock (this) return base.Next(); }
+            public override int Next(int maxValue) { lock (this) return base.Next(maxValue); }
+            public override int Next(int minValue, int maxValue) { lock (this) return base.Next(minValue, maxValue); }
+            public override double NextDouble() { lock (this) return base.NextDouble(); }
+            public override void NextBytes(byte[] buffer) { lock (this) base.NextBytes(buffer); }
+        }
         static readonly Queue<string> recentBodyFingerprints = new Queue<string>();
         // Sliding window of recent post timestamps (env ms) — used to detect
         // post storms and defer the overflow into _deferredPosts.
@@ -1428,20 +1439,28 @@ namespace RaldaLia
                 try { aMsg = AskLlmForSimple("background_gang_taunt", nameA, archA, gangA, ctx, ""); }
                 catch { }
                 if (string.IsNullOrWhiteSpace(aMsg)) aMsg = "them " + gangB.ToLowerInvariant() + " keep talkin online but don't come outside";
-                var tA = Post(handleA, nameA, aMsg, archA, gangA, null, false, false, fpA, null, false, false);
-                // If the taunt was deferred, marshalled or deduplicated, Post returns null and no
-                // reply is posted.
-                if (tA == null) return;
+                OtbMainThread.ScheduleOnMainThread(() =>
+                {
+                    Tweet tA = null;
+                    try { tA = Post(handleA, nameA, aMsg, archA, gangA, null, false, false, fpA, null, false, false); } catch { }
+                    // If the taunt was deferred or deduplicated, Post returns null and no
+                    // reply is posted.
+                    if (tA == null) return;
+                    string tAId = tA.Id;
 
-                // Sleeping 2.5–5.5 s on the worker thread spaces the reply after the taunt without
-                // blocking the game.
-                try { System.Threading.Thread.Sleep(2500 + rng.Next(0, 3000)); } catch { }
-                string bMsg = "";
-                try { bMsg = AskLlmForSimple("background_gang_reply", nameB, archB, gangB, ctx, aMsg); }
-                catch { }
-                if (string.IsNullOrWhiteSpace(bMsg)) bMsg = "we already in yall hood right now where you at " + handleA;
-                // The reply is threaded under the taunt's id and always marked hostile.
-                Post(handleB, nameB, bMsg, archB, gangB, tA.Id, true, false, fpB, null, false, false);
+                    System.Threading.Tasks.Task.Run(() =>
+                    {
+                        // Sleeping 2.5–5.5 s on the worker thread spaces the reply after the taunt without
+                        // blocking the game.
+                        try { System.Threading.Thread.Sleep(2500 + rng.Next(0, 3000)); } catch { }
+                        string bMsg = "";
+                        try { bMsg = AskLlmForSimple("background_gang_reply", nameB, archB, gangB, ctx, aMsg); }
+                        catch { }
+                        if (string.IsNullOrWhiteSpace(bMsg)) bMsg = "we already in yall hood right now where you at " + handleA;
+                        // The reply is threaded under the taunt's id and always marked hostile.
+                        Post(handleB, nameB, bMsg, archB, gangB, tAId, true, false, fpB, null, false, false);
+                    });
+                });
             });
         }
 
