@@ -885,7 +885,7 @@ namespace RaldaLia
                 // Environment.TickCount wraps to negative after about 24.9 days of uptime; the
                 // subtraction still yields the elapsed span because int arithmetic wraps the same
                 // way.
-                if (nowMs - _lastTickAtMs < 1000) return;
+                if (_lastTickAtMs != 0 && nowMs - _lastTickAtMs < 1000) return;
                 // The first tick after start or Wipe counts as one second, since there is no
                 // previous stamp to diff against.
                 int dtMs = _lastTickAtMs == 0 ? 1000 : nowMs - _lastTickAtMs;
@@ -930,6 +930,7 @@ namespace RaldaLia
                     // that to take effect.
                     if (ReportStolenEnabled
                         && !r.Reported
+                        && !r.FakeTag
                         && !IsRegisteredToPlayer(veh))
                     {
                         ReportStolenVehicle(veh, r, plate);
@@ -1129,7 +1130,7 @@ namespace RaldaLia
         {
             try
             {
-                return Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, veh) ?? "";
+                return NormalizePlate(Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, veh) ?? "");
             }
             catch { return ""; }
         }
