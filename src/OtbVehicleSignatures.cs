@@ -538,6 +538,10 @@ namespace RaldaLia
 
         private static VehSig SigFromXml(XElement s)
         {
+            int at = (int?)s.Attribute("at") ?? 0;
+            // A time later than the current session clock was taken in an earlier session whose
+            // clock is unrelated; treat it as stale so the recency cutoff drops it.
+            if (at > Game.GameTime) at = int.MinValue;
             return new VehSig
             {
                 ModelHash = (int?)s.Attribute("mh") ?? 0,
@@ -545,7 +549,7 @@ namespace RaldaLia
                 SecondaryColor = (int?)s.Attribute("sc") ?? 0,
                 Plate = (string)s.Attribute("pl") ?? "",
                 Context = (string)s.Attribute("ctx") ?? "",
-                RecordedAtGameTime = (int?)s.Attribute("at") ?? 0,
+                RecordedAtGameTime = at,
             };
         }
     }
