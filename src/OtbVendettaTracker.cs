@@ -44,7 +44,7 @@ namespace RaldaLia {
                 // Environment.TickCount wraps after about 24.9 days, but the subtraction still
                 // gives the right elapsed time across the wrap as long as intervals stay under
                 // about 24 days. Reset sets the timestamp to 0, so the next tick runs at once.
-                if (now - _lastTickMs < TickMs) return;
+                if (_lastTickMs != 0 && now - _lastTickMs < TickMs) return;
                 _lastTickMs = now;
 
                 DetectRecentAggressors(now);
@@ -331,7 +331,7 @@ namespace RaldaLia {
         private static void DetectRecentAggressors(int now) {
             try {
                 // The scan runs at most every 1500 ms, on top of the 500 ms tick gate in OnTick.
-                if (now - _lastDamageScanMs < DamageScanMs) return;
+                if (_lastDamageScanMs != 0 && now - _lastDamageScanMs < DamageScanMs) return;
                 _lastDamageScanMs = now;
 
                 Ped player = LSL.player?.Character;
