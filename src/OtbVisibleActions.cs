@@ -7,7 +7,7 @@ namespace RaldaLia
 {
     internal static class OtbVisibleActions
     {
-        private const int BONE_TAG_PH_R_HAND = 60309;
+        private const int BONE_TAG_PH_R_HAND = 28422;
         private const int BONE_TAG_PH_L_HAND = 18905;
 
         /// <summary>
