@@ -16,6 +16,7 @@ namespace RaldaLia
         private static string _lastQuestion = "";
         private static string _lastContext = "";
         private static int _lastCaptureAt = 0;
+        private static int _lastContextAt = 0;
 
         public static void LoadFromIni(GTA.ScriptSettings ini)
         {
@@ -85,9 +86,9 @@ namespace RaldaLia
             try
             {
                 string q = (playerText ?? "").Trim();
-                // The same question within 12 s of the last capture reuses the previous answer
+                // The same question within 12 s of the last answer reuses the previous answer
                 // instead of sending the new frame again.
-                if (!string.IsNullOrEmpty(_lastContext) && string.Equals(_lastQuestion, q, StringComparison.OrdinalIgnoreCase) && (Environment.TickCount - _lastCaptureAt) < 12000)
+                if (!string.IsNullOrEmpty(_lastContext) && string.Equals(_lastQuestion, q, StringComparison.OrdinalIgnoreCase) && (Environment.TickCount - _lastContextAt) < 12000)
                 {
                     return _lastContext;
                 }
@@ -152,6 +153,7 @@ namespace RaldaLia
                 // The cache is updated only after success, so failures are never replayed.
                 _lastQuestion = q;
                 _lastContext = ctx;
+                _lastContextAt = Environment.TickCount;
                 try { OtbCrashTrail.Log("Vision.ai.ok", "chars=" + txt.Length); } catch { }
                 return ctx;
             }
