@@ -208,7 +208,7 @@ namespace RaldaLia
                         : "Open paperwork. Traffic stops can turn serious.";
                 string footer = (activeWarrants > 0 ? activeWarrants + " active warrant" + (activeWarrants == 1 ? "" : "s") : "no open warrant hit")
                                 + "  |  details in F9";
-                DrawCard(CardX, PoliceY, CardW, PoliceY, "POLICE PRESSURE", body, footer, OtbDesign.Info, 0.94f);
+                DrawCard(CardX, PoliceY, CardW, 104, "POLICE PRESSURE", body, footer, OtbDesign.Info, 0.94f);
             }
             catch { }
         }
