@@ -804,12 +804,12 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // The int subtraction stays correct across TickCount wraparound. The first call
                 // always passes because the stamps start at 0.
-                if (now - _lastLprTickAtMs < LPR_INTERVAL_MS) return;
+                if (_lastLprTickAtMs != 0 && now - _lastLprTickAtMs < LPR_INTERVAL_MS) return;
                 // The interval stamp advances before the empty-list and cooldown checks, so a scan
                 // slot is spent even when nothing is checked.
                 _lastLprTickAtMs = now;
                 if (_warrants.Count == 0) return;
-                if (now - _lastFireLprStopAtMs < LPR_COOLDOWN_MS) return;
+                if (_lastFireLprStopAtMs != 0 && now - _lastFireLprStopAtMs < LPR_COOLDOWN_MS) return;
                 Ped player = Game.Player?.Character;
                 if (player == null || !player.Exists() || !player.IsAlive) return;
                 if (!player.IsInVehicle()) return;
@@ -868,7 +868,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Throttled to once per 5 s of TickCount, and wrap-safe for the same reason as the
                 // LPR tick.
-                if (now - _lastBoloEvadeCheckAtMs < 5000) return;
+                if (_lastBoloEvadeCheckAtMs != 0 && now - _lastBoloEvadeCheckAtMs < 5000) return;
                 _lastBoloEvadeCheckAtMs = now;
                 if (_warrants.Count == 0) return;
 
