@@ -346,6 +346,10 @@ namespace RaldaLia {
             if (LSL.player.Character.IsDead) {
                 // Player died en route to return point: cargo lost, but the
                 // run is over either way.
+                try {
+                    int current = LSL.GetPlayerInventoryAmount(DrugKey);
+                    LSL.TrySetPlayerInventoryAmount(DrugKey, Math.Max(0, current - UnitsPerTrip));
+                } catch { }
                 try { UI.Notify("~r~Smuggling run:~s~ cargo lost. You died on the return. Cooldown applies anyway."); } catch { }
                 FinishRun(success: false, despawnPursuit: true);
             } else if (distFromCargo > DespawnDistanceM) {
