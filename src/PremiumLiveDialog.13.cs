@@ -578,10 +578,12 @@ namespace RaldaLia
                     "call me ", "i go by ", "i'm ", "im ", "i am ", "it's ", "its " };
                 foreach (string cueMarker in cueMarkers)
                 {
-                    // Only the first place each cue appears is checked. The index taken from the
+                    // Only the first place each cue starts a word is checked. The index taken from the
                     // lowercased copy is used to cut the original text, so the name keeps its
                     // case.
                     int idx = lower.IndexOf(cueMarker, StringComparison.Ordinal);
+                    while (idx > 0 && char.IsLetter(lower[idx - 1]))
+                        idx = lower.IndexOf(cueMarker, idx + 1, StringComparison.Ordinal);
                     if (idx < 0) continue;
                     string tail = text.Substring(idx + cueMarker.Length);
                     string normalized = NormalizeNpcNameCandidate(tail);
