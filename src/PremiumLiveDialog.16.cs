@@ -640,8 +640,8 @@ namespace RaldaLia
                 sb.AppendLine("If target/action is unclear, ask one brief in-character question with action=talk_only.");
                 sb.AppendLine();
                 // The compact scene is capped by both the compact char budget and
-                // SCENE_MAX_TAKE_AMOUNT, whichever is smaller.
-                sb.Append(TrimForPrompt(dynamicScene ?? "", Math.Min(LlmCompactSceneChars, SCENE_MAX_TAKE_AMOUNT)));
+                // 2200 chars, whichever is smaller.
+                sb.Append(TrimForPrompt(dynamicScene ?? "", Math.Min(LlmCompactSceneChars, 2200)));
                 return sb.ToString();
             }
             sb.AppendLine("You are a specific human NPC in GTA V Los Santos. Not a chatbot. Stay in character.");
