@@ -599,7 +599,7 @@ namespace RaldaLia
                         pedSpeaking = true;
                         pedSpeakingSetAtMs = Environment.TickCount;
                         // Fallback timer in case PlaybackStopped never fires
-                        ScheduleIn(7000, delegate { pedSpeaking = false; });
+                        ScheduleIn(7000, delegate { try { if (object.ReferenceEquals(currentTtsOutput, output) && output.PlaybackState != PlaybackState.Playing) pedSpeaking = false; } catch { } });
                         GTA.Ped lipSyncPed = speakingPed;
                         int estDur = EstimateSpeechDurationMs(text);
                         if (lipSyncPed != null)
