@@ -50,6 +50,7 @@ namespace RaldaLia
 
             string model = ElevenLabsModel ?? "eleven_turbo_v2_5";
             bool modelRetried = false;
+            bool retryNow = false;
             // The loop runs once. It repeats only through the continue below, when the model is
             // swapped for a single retry.
             while (true)
@@ -323,6 +324,7 @@ namespace RaldaLia
                     if (modelUnavailable && isV3Alpha && !modelRetried)
                     {
                         modelRetried = true;
+                        retryNow = true;
                         model = "eleven_turbo_v2_5";
                         NotifyOnMainThread("~o~ElevenLabs v3 not available on this plan — auto-falling back to turbo_v2_5. Set ELEVENLABS_MODEL=eleven_turbo_v2_5 in INI to silence this warning.");
                         continue;
@@ -357,8 +359,12 @@ namespace RaldaLia
                 }
                 finally
                 {
-                    try { ReleaseTtsLock(); } catch { }
-                    try { OtbCrashTrail.Log("ElevenLabs.lock_release", ""); } catch { }
+                    if (!retryNow)
+                    {
+                        try { ReleaseTtsLock(); } catch { }
+                        try { OtbCrashTrail.Log("ElevenLabs.lock_release", ""); } catch { }
+                    }
+                    retryNow = false;
                 }
                 break;
             }
