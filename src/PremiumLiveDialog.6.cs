@@ -414,7 +414,7 @@ namespace RaldaLia
             var webReq = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(postUrl);
             webReq.Method = "POST";
             webReq.Headers.Add("Authorization", "Bearer " + apiKey);
-            webReq.Headers.Add("Accept", "application/json");
+            webReq.Accept = "application/json";
             webReq.ContentType = "multipart/form-data; boundary=" + boundary;
             webReq.Timeout = 20000;
             webReq.ReadWriteTimeout = 20000;
