@@ -323,11 +323,22 @@ namespace RaldaLia
         }
 
         // Local ResolveModelName → lowercase short-name path.
-        // Cheap: direct Model.ToString + colon strip.
+        // Cheap: the model hash is looked up among the hashed names of the model sets first,
+        // else Model.ToString + colon strip.
+        private static Dictionary<int, string> _setModelNameByHash;
         private static string ResolveModelName(Ped p)
         {
             try
             {
+                if (_setModelNameByHash == null)
+                {
+                    var d = new Dictionary<int, string>();
+                    foreach (HashSet<string> set in new[] { StripperModels, HookerModels, BartenderModels, VendorModels })
+                        foreach (string n in set) d[Game.GenerateHash(n)] = n;
+                    _setModelNameByHash = d;
+                }
+                string known;
+                if (_setModelNameByHash.TryGetValue(p.Model.Hash, out known)) return known;
                 var m = p.Model;
                 string s = m.ToString();
                 if (s == null) return "";
