@@ -44,6 +44,8 @@ namespace RaldaLia
         /// Starts at 0, so the first fire after the grace period is not held back by the interval.
         /// </summary>
         private static int lastTickGameTime = 0;
+        // The most recently spawned regular; released when the next one is spawned.
+        private static Ped lastSpawnedRegular = null;
         // Keyed by "{modelHash}:{archetypeKey}" so the same ped model fired as a different archetype gets separate memory.
         private static readonly Dictionary<string, LastSeenRecord> lastSeenByCustomerKey
             = new Dictionary<string, LastSeenRecord>(StringComparer.Ordinal);
@@ -219,8 +221,10 @@ namespace RaldaLia
                 }
                 try
                 {
-                    // Persistent, so the game keeps the ped. BlockPermanentEvents stops ambient
+                    // Persistent until the next regular spawns, so the game keeps the ped. BlockPermanentEvents stops ambient
                     // events from overriding the walk task.
+                    if (lastSpawnedRegular != null && lastSpawnedRegular.Exists()) lastSpawnedRegular.MarkAsNoLongerNeeded();
+                    lastSpawnedRegular = ped;
                     ped.IsPersistent = true;
                     ped.BlockPermanentEvents = true;
                     // Walk to a position near the player on the sidewalk so the ped reads as "approaching".
