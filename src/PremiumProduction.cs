@@ -1680,6 +1680,10 @@ namespace RaldaLia
                         RaidStartedGameTime = (int?)f.Attribute("raidStartedAt") ?? 0,
                         FlexCursor = (int?)f.Attribute("flexCursor") ?? 0,
                     };
+                    // Saved timestamps come from an earlier game clock; keep them from lying ahead of this one.
+                    int loadNow = Game.GameTime;
+                    if (s.LastProductionTickGameTime > loadNow) s.LastProductionTickGameTime = loadNow;
+                    if (s.RaidStartedGameTime > loadNow) s.RaidStartedGameTime = loadNow;
                     foreach (XElement st in f.Elements("Stock"))
                     {
                         string dk = (string)st.Attribute("drug") ?? "";
