@@ -189,7 +189,7 @@ namespace RaldaLia
 
             try
             {
-                int today = Compat.WorldCompat.CurrentDayTime.Days;
+                int today = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_CLOCK_DAY_OF_MONTH);
                 // The first run only records the current day, so no income is paid for a day that
                 // was already in progress.
                 if (lastDailyIncomeGameDay < 0) lastDailyIncomeGameDay = today;
