@@ -507,8 +507,8 @@ namespace RaldaLia
                 return;
             }
 
-            // With two or more drive-bys already active, the patrol backs off 12 s.
-            if (LSL.driveByHandler.AmountOfDriveBy(false) >= 2)
+            // With MaxActivePatrols or more drive-bys already active, the patrol backs off 12 s.
+            if (LSL.driveByHandler.AmountOfDriveBy(false) >= MaxActivePatrols)
             {
                 state.NextPatrolTime = Game.GameTime + 12000;
                 return;
@@ -518,9 +518,9 @@ namespace RaldaLia
             PostRivalTicker("Patrol units circling ~y~" + areaName + "~s~â€”stay sharp.", true, true, "Text_Arrive_Tone", "Phone_SoundSet_Default");
             LsFunctions.SpawnDriveBy(Game.Player.Character, false);
             // Each escalation level stretches the patrol by 10 s and the gap to the next one by 15
-            // s. For example, level 2 gives 90 s active and a 120 s wait.
+            // s. For example, with the default interval, level 2 gives 90 s active and a 120 s wait.
             state.PatrolActiveUntil = Game.GameTime + PATROL_ACTIVE_DURATION_MS + state.EscalationLevel * 10000;
-            state.NextPatrolTime = Game.GameTime + 90000 + state.EscalationLevel * 15000;
+            state.NextPatrolTime = Game.GameTime + PatrolIntervalMs + state.EscalationLevel * 15000;
         }
 
         // Called when the rival dealer has been spawned for the area
@@ -584,9 +584,8 @@ namespace RaldaLia
 
         private static void TryTriggerAmbush(Area area, LsFunctions.SaleEconomy economy)
         {
-            // Uses a fixed 180 s rather than AmbushCooldownMs, so the INI setting has no effect
-            // here.
-            if (Game.GameTime < _lastAmbushTime + 180000) return;
+            // Uses the configured AmbushCooldownMs from the INI.
+            if (Game.GameTime < _lastAmbushTime + AmbushCooldownMs) return;
             if (area.TerritoryControl < 0.65f)
                 return;
 
@@ -619,8 +618,8 @@ namespace RaldaLia
 
         private static void TryTriggerProbe(Area area, LsFunctions.SaleEconomy economy, Customer customer)
         {
-            // Uses a fixed 240 s rather than ProbeCooldownMs.
-            if (Game.GameTime < _lastProbeTime + 240000) return;
+            // Uses the configured ProbeCooldownMs.
+            if (Game.GameTime < _lastProbeTime + ProbeCooldownMs) return;
             if (area.TerritoryControl > 0.5f)
                 return;
 
@@ -702,10 +701,10 @@ namespace RaldaLia
 
             if (repeatRetaliation)
             {
-                // This cap of 3 is fixed and ignores MaxEscalationLevel. Each level adds 0.06
+                // The cap is MaxEscalationLevel. Each level adds 0.06
                 // pressure and 30 s of forcing; for example, level 2 on a probe gives 0.40 and 240
                 // s.
-                state.EscalationLevel = Math.Min(state.EscalationLevel + 1, 3);
+                state.EscalationLevel = Math.Min(state.EscalationLevel + 1, MaxEscalationLevel);
                 applyGain += 0.06f * state.EscalationLevel;
                 applyDuration += 30000 * state.EscalationLevel; // Longer forcing at higher escalation
                 PostRivalTicker($"Escalation ~o~Level {state.EscalationLevel}~s~ in ~y~{area.Name}~s~! Rival crews are doubling down.", true, true, "Text_Arrive_Tone", "Phone_SoundSet_Default");
