@@ -172,7 +172,7 @@ namespace RaldaLia
                 // The ambient roll is gated to one pass per 90 s window, but search-car and
                 // bailout ticks above run every frame; moving this check up would freeze
                 // spotted/bailout logic between windows.
-                if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+                if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
                 _lastTickAtMs = now;
                 // When the player is already in a gunfight, skip both the ambient rouse and the turf ambush this tick
                 // so new spawns don't pile onto the sustained combat.
@@ -223,7 +223,7 @@ namespace RaldaLia
                 try
                 {
                     // Co-spawning two rival sets only happens when two-gang war is enabled.
-                    if (OtbFactionHeat.TwoGangWarEnabled && now - _lastCoSpawnAtMs >= 480000
+                    if (OtbFactionHeat.TwoGangWarEnabled && (_lastCoSpawnAtMs == 0 || now - _lastCoSpawnAtMs >= 480000)
                         && _activeHunterHandles.Count == 0 && OtbFactionHeat.ShouldCoSpawn(out var cA, out var cB))
                     {
                         _lastCoSpawnAtMs = now;
@@ -1032,7 +1032,7 @@ namespace RaldaLia
             {
                 int now = Environment.TickCount;
                 // One taunt per 14 s across all gangs, since the timer is shared.
-                if (now - _lastTauntAtMs < 14000) return;
+                if (_lastTauntAtMs != 0 && now - _lastTauntAtMs < 14000) return;
                 if (opp == null || !opp.Exists()) return;
                 if (((Entity)opp).IsDead) return;
 
