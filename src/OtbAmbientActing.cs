@@ -97,8 +97,8 @@ namespace RaldaLia
 
             int now = Environment.TickCount;
             // Subtraction keeps the gap right when Environment.TickCount wraps past int.MaxValue.
-            // The first tick runs once now is 2000 ms or more past zero.
-            if (now - _lastTickAtMs < TICK_GAP_MS) return;
+            // The first tick runs right away while _lastTickAtMs is still at its 0 start value.
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_GAP_MS) return;
             _lastTickAtMs = now;
 
             // The per-ped budget check measures time from here, so the time spent culling and
