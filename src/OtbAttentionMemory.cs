@@ -96,8 +96,8 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // Subtraction rather than comparing absolute values keeps this correct when TickCount
             // wraps past int.MaxValue. The first tick after start always persists, because
-            // _lastPersistAtMs begins at 0.
-            if (now - _lastPersistAtMs > PERSIST_GAP_MS)
+            // _lastPersistAtMs is still at its 0 start value.
+            if (_lastPersistAtMs == 0 || now - _lastPersistAtMs > PERSIST_GAP_MS)
             {
                 _lastPersistAtMs = now;
                 // The stamp is set before Persist, so a failing write is retried only after the
