@@ -115,7 +115,7 @@ namespace RaldaLia
                 // Subtraction rather than a direct compare keeps the throttle working across the
                 // Environment.TickCount wrap, because int overflow in the difference still gives
                 // the elapsed milliseconds.
-                if (now - lastTickAtMs < TICK_INTERVAL_MS) return;
+                if (lastTickAtMs != 0 && now - lastTickAtMs < TICK_INTERVAL_MS) return;
                 lastTickAtMs = now;
 
                 // Suppress beef advancement during active NPC conversations
