@@ -173,7 +173,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // The stamp is set before the quota claim. A refused quota still costs the full 4 s
             // wait.
-            if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             _lastTickAtMs = now;
             // Spawn quota.
             try { if (!OtbSpawnQuota.TryClaim("blockboss")) return; } catch { }
