@@ -877,12 +877,12 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // While held, the menu steps at most once per 140 ms. Steps are not edge-triggered, so
             // a single long hold keeps moving.
-            if (OtbInput.ScrollUpHeld() && now - _moreMenuLastStepAt > 140)
+            if (OtbInput.ScrollUpHeld() && (_moreMenuLastStepAt == 0 || now - _moreMenuLastStepAt > 140))
             {
                 _moreMenuLastStepAt = now;
                 _moreMenuIndex = Math.Max(0, _moreMenuIndex - 1);
             }
-            else if (OtbInput.ScrollDownHeld() && now - _moreMenuLastStepAt > 140)
+            else if (OtbInput.ScrollDownHeld() && (_moreMenuLastStepAt == 0 || now - _moreMenuLastStepAt > 140))
             {
                 _moreMenuLastStepAt = now;
                 _moreMenuIndex = Math.Min(_moreMenuLabels.Length - 1, _moreMenuIndex + 1);
