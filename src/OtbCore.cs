@@ -1381,8 +1381,8 @@ namespace RaldaLia
                                 GiverDisplayName  = (string)fe.Attribute("gd") ?? "",
                                 Description       = (string)fe.Attribute("desc") ?? "",
                                 Reward            = (int?)fe.Attribute("rw") ?? 0,
-                                OfferedAtGameTime = (int?)fe.Attribute("oat") ?? 0,
-                                ExpiresAtGameTime = (int?)fe.Attribute("eat") ?? 0,
+                                OfferedAtGameTime = Math.Min((int?)fe.Attribute("oat") ?? 0, Game.GameTime),
+                                ExpiresAtGameTime = Math.Min((int?)fe.Attribute("eat") ?? 0, Game.GameTime + FavorTtlGameMin * 2000),
                                 Status            = (string)fe.Attribute("st") ?? "pending"
                             };
                             activeFavors.Add(f);
