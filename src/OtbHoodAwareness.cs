@@ -495,8 +495,8 @@ namespace RaldaLia
                         try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, p, 0, false); } catch { }
                         try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 46, true); } catch { }
                         try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 5, true); } catch { }
-                        // Attribute 17 is set only on zone entry tier 3, not on ambient tier 3.
-                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, true); } catch { }
+                        // Attribute 17 (always flee) is cleared only on zone entry tier 3, not on ambient tier 3.
+                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, false); } catch { }
                         try { Function.Call(Hash.SET_PED_COMBAT_RANGE, p, 2); } catch { }
                         try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, p, 2); } catch { }
                         try
