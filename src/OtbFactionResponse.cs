@@ -84,7 +84,7 @@ namespace RaldaLia
                         Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, npc, 0, false);
                         Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, npc, (int)46, true);
                         Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, npc, (int)5, true);
-                        Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, npc, (int)17, true);
+                        Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, npc, (int)17, false);
                         Function.Call(Hash.SET_PED_COMBAT_RANGE, npc, 2);
                         Function.Call(Hash.SET_PED_COMBAT_ABILITY, npc, 2);
                         try
