@@ -205,7 +205,7 @@ namespace RaldaLia
                 // gives the crew a hostile ped to engage instead of a fleeing one.
                 try { Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, target, LSL.rival_enemy); } catch { }
                 try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, target, 0, false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, target, 17, true); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, target, 17, false); } catch { }
                 int n = 0;
                 foreach (CrewMember m in roster)
                 {
@@ -453,9 +453,9 @@ namespace RaldaLia
             try { Function.Call(Hash.SET_PED_NEVER_LEAVES_GROUP, p, true); } catch { }
             try { Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, p, Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, player)); } catch { }
             try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, p, 0, false); } catch { }
-            try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, true); } catch { }
-            // Combat attribute 17 is turned on and 46 turned off for every crew ped. The target in
-            // CommandAttackTarget is given the same 17 setting.
+            try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, false); } catch { }
+            // Combat attributes 17 (always flee) and 46 are turned off for every crew ped. The target
+            // in CommandAttackTarget has 17 turned off too.
             try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 46, false); } catch { }
             try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, p, 2); } catch { }
             try { p.CanSwitchWeapons = true; } catch { }
