@@ -603,7 +603,7 @@ namespace RaldaLia
             try { target.RelationshipGroup = LSL.rival_enemy; } catch { }
             try { target.BlockPermanentEvents = false; } catch { }
             try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, target, 0, false); } catch { }
-            try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, target, 17, true); } catch { }
+            try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, target, 17, false); } catch { }
         }
 
         private static void PrimeCrewPed(Ped p, OtbCrew.CrewMember member)
@@ -629,7 +629,7 @@ namespace RaldaLia
             try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 0, true); } catch { }
             try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 1, true); } catch { }
             try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 5, true); } catch { }
-            try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, true); } catch { }
+            try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, false); } catch { }
             try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 20, true); } catch { }
             try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 38, false); } catch { }
             try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 41, true); } catch { }
