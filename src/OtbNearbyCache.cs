@@ -271,14 +271,14 @@ namespace RaldaLia
             try
             {
                 int now = Environment.TickCount;
-                // Wrap-safe elapsed check. lastTickAtMs starts at 0, so the first tick may be
-                // delayed until TickCount is 4500ms past the start.
-                if (now - lastTickAtMs < TICK_INTERVAL_MS) return;
+                // Wrap-safe elapsed check. lastTickAtMs starts at 0, meaning no pass has run yet,
+                // so the first pass always runs.
+                if (lastTickAtMs != 0 && now - lastTickAtMs < TICK_INTERVAL_MS) return;
                 lastTickAtMs = now;
 
                 // Global cooldown, then skip while a conversation is active so
                 // an approach doesn't walk an NPC into an ongoing scene.
-                if (now - lastGlobalApproachAtMs < GLOBAL_COOLDOWN_MS) return;
+                if (lastGlobalApproachAtMs != 0 && now - lastGlobalApproachAtMs < GLOBAL_COOLDOWN_MS) return;
                 try
                 {
                     if (PremiumLiveDialog.IsConversationActive()) return;
