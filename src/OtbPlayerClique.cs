@@ -3060,9 +3060,7 @@ namespace RaldaLia
                         (InputArgument)"",
                         (InputArgument)30);   // 30-char max
 
-                    // Poll until the editbox resolves. Capped at 1500 frames;
-                    // on timeout we fall through to the random-pool path below.
-                    int frames = 0;
+                    // Poll until the editbox resolves.
                     while (true)
                     {
                         int status = 0;
@@ -3071,9 +3069,6 @@ namespace RaldaLia
                         // Zero means the editbox is still open. Any other status, including a read
                         // error forced to 2, ends polling.
                         if (status != 0) break;       // 0 = still editing, anything else is done
-                        // About 1500 frames at one wait per frame. On timeout the result is still
-                        // read and may be empty.
-                        if (++frames > 1500) break;
                         // Waiting zero yields exactly one frame, so the keyboard can draw and take
                         // input.
                         Script.Wait(0);
