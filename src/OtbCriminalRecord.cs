@@ -44,7 +44,7 @@ namespace RaldaLia
                     // The guard window is renewed at each stage (240 s, 160 s, 20 s) and set to 6
                     // s after release, so callers see a short grace period once the player is
                     // free.
-                    if (Environment.TickCount < _sentenceTransitionGuardUntilMs) return true;
+                    if (_sentenceTransitionGuardUntilMs != 0 && _sentenceTransitionGuardUntilMs - Environment.TickCount > 0) return true;
                     if (OtbPlayerArrestTransport.IsActive) return true;
                     if (Prison.Started) return true;
                     return OtbJailSystem.IsActive;
