@@ -26,7 +26,8 @@ internal static class OtbTweetFallbacks {
         if (pool == null || pool.Length == 0) pool = BystanderReactPool;
         // rng.Next(n) returns 0 to n-1, so a pool with at least one line always yields a valid
         // index. Each call draws independently, so the same line can repeat back to back.
-        string pick = pool[rng.Next(pool.Length)];
+        string pick;
+        lock (rng) pick = pool[rng.Next(pool.Length)];
         // The rewrite runs before token filling. Wording that comes from the caller's values, such
         // as a victim or zone containing "shot", is therefore never rewritten. Only the template's
         // own text is.
