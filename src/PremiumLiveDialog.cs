@@ -102,7 +102,7 @@ namespace RaldaLia
         private const string LIPSYNC_ANIM = "mic_chatter";
         private const string LIPSYNC_NEUTRAL_DICT = "facials@gen_male@base";
         private const string LIPSYNC_NEUTRAL_ANIM = "mood_normal_1";
-        private const int BONE_TAG_PH_R_HAND = 60309;
+        private const int BONE_TAG_PH_R_HAND = 28422;
         private const int SCENE_MAX_PRIMITIVES = 16;
         private const int SCENE_MAX_TOTAL_MS = 30000;
         private const int SCENE_MAX_ANIM_MS = 15000;
