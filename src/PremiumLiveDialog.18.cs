@@ -285,8 +285,9 @@ namespace RaldaLia
                     pedSpeaking = true;
                     pedSpeakingSetAtMs = Environment.TickCount;
 
-                    // Clears the speaking flag after 7 s even if PlaybackStopped never fires.
-                    ScheduleIn(7000, delegate { pedSpeaking = false; });
+                    // Clears the speaking flag after 7 s if PlaybackStopped never fired for a clip
+                    // that is still current and no longer playing.
+                    ScheduleIn(7000, delegate { try { if (ReferenceEquals(currentTtsOutput, output) && output.PlaybackState != NAudio.Wave.PlaybackState.Playing) pedSpeaking = false; } catch { } });
 
                     GTA.Ped lipSyncPed = speakingPed;
                     // Lip sync runs for the estimate plus MIN_WASAPI_GAP_MS. The 13 s stop is a
@@ -540,7 +541,7 @@ namespace RaldaLia
                     pedSpeakingSetAtMs = Environment.TickCount;
 
                     // Timeout guard: symmetric to SpeakViaCartesia.
-                    ScheduleIn(7000, delegate { pedSpeaking = false; });
+                    ScheduleIn(7000, delegate { try { if (ReferenceEquals(currentTtsOutput, output) && output.PlaybackState != NAudio.Wave.PlaybackState.Playing) pedSpeaking = false; } catch { } });
 
                     GTA.Ped lipSyncPed = speakingPed;
                     int estMsSE = EstimateSpeechDurationMs(text);
