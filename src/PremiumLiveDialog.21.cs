@@ -208,9 +208,9 @@ namespace RaldaLia
                         pedSpeaking = true;
                         pedSpeakingSetAtMs = Environment.TickCount;
                         // Safety timers in case PlaybackStopped never fires. The speaking flag
-                        // clears after 7 s and lip sync stops after 13 s, whatever the clip
-                        // length.
-                        ScheduleIn(7000, () => { pedSpeaking = false; });
+                        // clears after 7 s once this clip, still current, is no longer playing,
+                        // and lip sync stops after 13 s, whatever the clip length.
+                        ScheduleIn(7000, () => { try { if (currentTtsOutput == output && output.PlaybackState != NAudio.Wave.PlaybackState.Playing) pedSpeaking = false; } catch { } });
                         Ped lipSyncPed = speakingPed;
                         if (lipSyncPed != null) ScheduleIn(13000, () => { try { StopLipSync(lipSyncPed); } catch { } });
                         output.PlaybackStopped += delegate (object s, NAudio.Wave.StoppedEventArgs e)
