@@ -45,7 +45,7 @@ namespace RaldaLia
             // Environment.TickCount wraps after about 24.8 days, but the subtraction stays correct
             // across the wrap because int arithmetic wraps the same way. The check limits all work
             // here to about one pass per 5000 ms.
-            if (now - _lastTickAtMs < TICK_GAP_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_GAP_MS) return;
             _lastTickAtMs = now;
 
             try
@@ -58,7 +58,7 @@ namespace RaldaLia
 
                 // Only low-volume roaming. Enough to feel real; not a police invasion.
                 if (_units.Count >= MAX_UNITS) return;
-                if (now - _lastSpawnAtMs < SPAWN_GAP_MS) return;
+                if (_lastSpawnAtMs != 0 && now - _lastSpawnAtMs < SPAWN_GAP_MS) return;
 
                 bool driving = false;
                 try { driving = player.IsInVehicle(); } catch { }
@@ -802,7 +802,7 @@ namespace RaldaLia
             try
             {
                 if (u == null || player == null) return;
-                if (now - u.LastLookAtMs < 6000) return;
+                if (u.LastLookAtMs != 0 && now - u.LastLookAtMs < 6000) return;
                 u.LastLookAtMs = now;
 
                 Ped d = ResolveDriver(u);

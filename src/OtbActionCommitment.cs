@@ -414,7 +414,7 @@ namespace RaldaLia
                 }
                 // A retry is allowed at most once per 2.5 s, which lets a fresh EnterVehicle task
                 // register before the next status check.
-                if (now - c.LastRetaskAtMs < 2500) return;
+                if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                 c.LastRetaskAtMs = now;
                 c.RetaskCount++;
 
@@ -459,7 +459,7 @@ namespace RaldaLia
                         try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, (GTA.Native.InputArgument)(GTA.Entity)p, (GTA.Native.InputArgument)1148975570); } catch { }
                         if (taskStatus == 0 || taskStatus == 1) return;
 
-                        if (now - c.LastRetaskAtMs < 2500) return;
+                        if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                         c.LastRetaskAtMs = now;
                         try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
                         try { p.Task.EnterVehicle(pv, PickFreeSeat(pv), -1, 2.0f, EnterVehicleFlags.None); } catch { }
@@ -471,7 +471,7 @@ namespace RaldaLia
                 try { taskStatus2 = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, (GTA.Native.InputArgument)(GTA.Entity)p, (GTA.Native.InputArgument)810214447); } catch { }
                 if (taskStatus2 == 0 || taskStatus2 == 1) return;
 
-                if (now - c.LastRetaskAtMs < 2500) return;
+                if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                 c.LastRetaskAtMs = now;
                 try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
                 try { p.Task.FollowToOffsetFromEntity(player, new Vector3(0f, -1f, 0f), 2.5f, -1, 1.5f, true); } catch { }
@@ -501,7 +501,7 @@ namespace RaldaLia
                     // other status leaves it as it is.
                     if (taskStatus == 1)
                     {
-                        if (now - c.LastRetaskAtMs < 2500) return;
+                        if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                         c.LastRetaskAtMs = now;
                         try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
                         try { p.Task.StandStill(-1); } catch { }
@@ -509,7 +509,7 @@ namespace RaldaLia
                     return;
                 }
 
-                if (now - c.LastRetaskAtMs < 2500) return;
+                if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                 c.LastRetaskAtMs = now;
                 try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
                 try { p.Task.FollowNavMeshTo(c.TargetCoord, null, -1, 0.25f, FollowNavMeshFlags.Default, 40000f); } catch { }
@@ -547,7 +547,7 @@ namespace RaldaLia
                     return;
                 }
 
-                if (now - c.LastRetaskAtMs < 2500) return;
+                if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                 c.LastRetaskAtMs = now;
                 c.RetaskCount++;
                 try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
@@ -619,7 +619,7 @@ namespace RaldaLia
                         _by.Remove(c.PedHandle);
                         return;
                     }
-                    if (now - c.LastRetaskAtMs < 2500) return;
+                    if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                     c.LastRetaskAtMs = now;
                     c.RetaskCount++;
 
@@ -642,7 +642,7 @@ namespace RaldaLia
                 try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, (GTA.Native.InputArgument)(GTA.Entity)p, (GTA.Native.InputArgument)810214447); } catch { }
                 if (taskStatus == 0 || taskStatus == 1) return;
 
-                if (now - c.LastRetaskAtMs < 2500) return;
+                if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                 c.LastRetaskAtMs = now;
                 try { p.Task.FollowToOffsetFromEntity(player, new Vector3(0f, -1f, 0f), 2.2f, -1, 1.5f, true); } catch { }
             }

@@ -69,7 +69,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // Environment.TickCount wraps to negative after about 24.9 days; the subtraction still
             // gives the right gap across the wrap, so compare differences and never raw values.
-            if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             _lastTickAtMs = now;
 
             try
@@ -150,7 +150,7 @@ namespace RaldaLia
 
                 // The 11 s gap keeps the drive task from being reissued every tick. A new session
                 // starts with LastTaskAtMs 0, so it gets a task at once.
-                if (now - s.LastTaskAtMs < 11000) return;
+                if (s.LastTaskAtMs != 0 && now - s.LastTaskAtMs < 11000) return;
 
                 Vector3 pPos = player.Position;
                 Vector3 searchCenter = pPos;
@@ -204,7 +204,7 @@ namespace RaldaLia
 
                 s.LastTaskAtMs = now;
                 float d = vehicle.Position.DistanceTo(pPos);
-                if (d < 75f && now - s.LastPressureAtMs > 12000)
+                if (d < 75f && (s.LastPressureAtMs == 0 || now - s.LastPressureAtMs > 12000))
                 {
                     s.LastPressureAtMs = now;
                     // Pressure reward is earned at most once every 12 s and is capped at 0.65. A
@@ -232,7 +232,7 @@ namespace RaldaLia
 
                 // Officers on foot are retasked every 9 s at most, which is shorter than the 11 s
                 // for vehicles.
-                if (now - s.LastTaskAtMs < 9000) return;
+                if (s.LastTaskAtMs != 0 && now - s.LastTaskAtMs < 9000) return;
 
                 Vector3 pPos = player.Position;
                 Vector3 cPos = cop.Position;

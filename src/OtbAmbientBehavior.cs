@@ -172,7 +172,7 @@ namespace RaldaLia
             // Integer subtraction keeps this gap correct when Environment.TickCount wraps from
             // positive to negative. The stamp is updated before any work, so a tick that returns
             // early still waits the full 6 s before the next attempt.
-            if (now - _lastTickAtMs < TICK_GAP_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_GAP_MS) return;
             _lastTickAtMs = now;
             // Start stamp for the 20 ms budget checked inside the ped loop.
             int pass1Ms = now;

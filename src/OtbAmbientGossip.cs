@@ -128,9 +128,9 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Environment.TickCount wraps to negative after about 24.9 days; the subtraction
                 // still gives the right elapsed time across the wrap because int arithmetic is
-                // unchecked by default. Starting lastTickAtMs at 0 makes the first tick wait up to
-                // 12s after TickCount reaches 12000.
-                if (now - lastTickAtMs < TICK_INTERVAL_MS) return;
+                // unchecked by default. A lastTickAtMs of 0 means never ticked, so the first tick
+                // runs at once.
+                if (lastTickAtMs != 0 && now - lastTickAtMs < TICK_INTERVAL_MS) return;
                 // The timer is stamped before any early return, so a tick with no player, no peds
                 // or no valid pair still waits a full 12s before the next scan.
                 lastTickAtMs = now;

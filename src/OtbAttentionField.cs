@@ -187,7 +187,7 @@ namespace RaldaLia
             int nowT = Environment.TickCount;
             // The subtraction tolerates TickCount wraparound. The stamp is set before the work, so
             // a throwing tick still waits the full gap.
-            if (nowT - _lastTickAtMs < TICK_GAP_MS) return;
+            if (_lastTickAtMs != 0 && nowT - _lastTickAtMs < TICK_GAP_MS) return;
             _lastTickAtMs = nowT;
             int start = nowT;
             try

@@ -213,7 +213,7 @@ internal static class OtbAutoDrive
         _keyWasDown = kb;
         // Keyboard and pad taps share _lastToggleMs, so a second toggle from either source within
         // 600 ms of the last one is ignored.
-        if (kbTap && now - _lastToggleMs >= 600) { _lastToggleMs = now; return 1; }
+        if (kbTap && (_lastToggleMs == 0 || now - _lastToggleMs >= 600)) { _lastToggleMs = now; return 1; }
 
         bool padArmed = PadChordArmed(inVehicle);
         // RB+Left: released before the hold time is a tap (start/stop),
@@ -233,7 +233,7 @@ internal static class OtbAutoDrive
             // style never also starts or stops Autodrive.
             bool tap = !_padLeftStyleFired;
             _padLeftDownAtMs = 0; _padLeftStyleFired = false;
-            if (tap && now - _lastToggleMs >= 600) { _lastToggleMs = now; return 1; }   // RB+LEFT tap -> start/stop
+            if (tap && (_lastToggleMs == 0 || now - _lastToggleMs >= 600)) { _lastToggleMs = now; return 1; }   // RB+LEFT tap -> start/stop
         }
 
         // The optional style control is checked only after the RB+Left logic, so a tap or hold

@@ -359,7 +359,7 @@ namespace RaldaLia
                 int nowMs = Environment.TickCount;
                 // Subtracting TickCount values still gives the elapsed time across the int wrap,
                 // because int arithmetic is unchecked by default.
-                if (nowMs - _lastTickAtMs < TICK_MS) return;
+                if (_lastTickAtMs != 0 && nowMs - _lastTickAtMs < TICK_MS) return;
                 _lastTickAtMs = nowMs;
                 int today = TodayStamp();
 
@@ -408,7 +408,7 @@ namespace RaldaLia
 
                 // Saving is throttled: a dirty flag set inside the window is saved on a later tick
                 // instead of being lost.
-                if (_dirty && nowMs - _lastPersistAtMs >= PERSIST_THROTTLE_MS)
+                if (_dirty && (_lastPersistAtMs == 0 || nowMs - _lastPersistAtMs >= PERSIST_THROTTLE_MS))
                 {
                     _lastPersistAtMs = nowMs;
                     _dirty = false;

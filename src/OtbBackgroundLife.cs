@@ -37,9 +37,8 @@ namespace RaldaLia
             {
                 int now = Environment.TickCount;
                 // Integer subtraction keeps the interval correct when TickCount wraps negative.
-                // Because lastTickAtMs starts at 0, the first pass runs as soon as TickCount
-                // reaches 60000.
-                if (now - lastTickAtMs < TICK_INTERVAL_MS) return;
+                // Because lastTickAtMs starts at 0 (never run), the first pass runs at once.
+                if (lastTickAtMs != 0 && now - lastTickAtMs < TICK_INTERVAL_MS) return;
                 lastTickAtMs = now;
                 tickCounter++;
 

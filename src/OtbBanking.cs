@@ -119,7 +119,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Throttles all work to one pass per 250 ms, except on the frame E is pressed. Subtracting TickCount values keeps
                 // the check correct when the counter wraps past int.MaxValue.
-                if (now - _lastTickAtMs < TICK_MS && !Pressed()) return;
+                if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_MS && !Pressed()) return;
                 _lastTickAtMs = now;
 
                 Ped pc = LSL.player?.Character;
@@ -703,7 +703,7 @@ namespace RaldaLia
                 // Saves at most once every 5 seconds. The flag is cleared before the save call, so
                 // if the save throws, the change is not tried again until something else marks the
                 // state dirty.
-                if (!_dirty || now - _lastPersistAtMs < PERSIST_THROTTLE_MS) return;
+                if (!_dirty || (_lastPersistAtMs != 0 && now - _lastPersistAtMs < PERSIST_THROTTLE_MS)) return;
                 _dirty = false;
                 _lastPersistAtMs = now;
                 LSL.PersistRaldaLiaSave();

@@ -224,7 +224,7 @@ namespace RaldaLia
             if (now - _pursuitStartMs < PURSUIT_BACKUP_DELAY_MS) return;
             // The cooldown is stamped only when at least one cruiser spawned, so a wave where
             // nothing spawned retries on the next tick.
-            if (now - _lastBackupDispatchMs < BACKUP_COOLDOWN_MS) return;
+            if (_lastBackupDispatchMs != 0 && now - _lastBackupDispatchMs < BACKUP_COOLDOWN_MS) return;
 
             int cap = MaxBackupForWanted(wanted);
             int live = CountLiveBackups();

@@ -89,7 +89,7 @@ namespace RaldaLia
             var now = Environment.TickCount;
             // The line is already in the ring, so a throttled call loses no data; it reaches disk
             // at the next flush.
-            if (now - _lastDangerFlushAtMs < DANGER_FLUSH_THROTTLE_MS) return;
+            if (_lastDangerFlushAtMs != 0 && now - _lastDangerFlushAtMs < DANGER_FLUSH_THROTTLE_MS) return;
             _lastDangerFlushAtMs = now;
             FlushNow();
         }
@@ -118,7 +118,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // This timer is separate from the Danger throttle, so HighFreqDanger and Danger
                 // can each flush within the same interval.
-                bool stale = now - lastHfFlushAtMs >= HF_DANGER_INTERVAL_MS;
+                bool stale = lastHfFlushAtMs == 0 || now - lastHfFlushAtMs >= HF_DANGER_INTERVAL_MS;
                 if (stale)
                 {
                     lastHfTag = tag;
@@ -143,12 +143,12 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // The heartbeat is added before the flush check, so it is written out on the next
                 // periodic flush.
-                if (now - lastHeartbeatAtMs >= HEARTBEAT_INTERVAL_MS)
+                if (lastHeartbeatAtMs == 0 || now - lastHeartbeatAtMs >= HEARTBEAT_INTERVAL_MS)
                 {
                     lastHeartbeatAtMs = now;
                     Log("heartbeat", "");
                 }
-                if (now - lastFlushAtMs < FLUSH_INTERVAL_MS) return;
+                if (lastFlushAtMs != 0 && now - lastFlushAtMs < FLUSH_INTERVAL_MS) return;
                 lastFlushAtMs = now;
                 FlushNow();
             }

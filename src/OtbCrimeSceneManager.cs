@@ -267,7 +267,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Subtraction on int TickCount stays correct across wraparound because both values
                 // wrap the same way.
-                if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+                if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
                 _lastTickAtMs = now;
                 try { if (OtbPoliceProtocol.IsSurrenderTransitionActive || OtbCriminalRecord.IsSentenceTransitionActive) return; }
                 catch { }

@@ -70,7 +70,7 @@ namespace RaldaLia
         private static void RefreshIfStale()
         {
             int now = Environment.TickCount;
-            if (now - _lastCheckAtMs < CHECK_INTERVAL_MS) return;
+            if (_lastCheckAtMs != 0 && now - _lastCheckAtMs < CHECK_INTERVAL_MS) return;
             // The timestamp is set before the scan, so a failed scan still waits a full interval
             // before retrying.
             _lastCheckAtMs = now;
