@@ -53,7 +53,7 @@ namespace RaldaLia
                 if (isDead && !_wasDeadLastFrame)
                 {
                     // Player just died
-                    if (now - _lastDeathAtMs > DEATH_COOLDOWN_MS)
+                    if (_lastDeathAtMs == 0 || now - _lastDeathAtMs > DEATH_COOLDOWN_MS)
                     {
                         // Stamped before the burst starts, so a death during a running burst
                         // inside 30s is ignored rather than stacking a second cascade.

@@ -108,7 +108,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // Subtraction stays correct across the tick-count wraparound because int arithmetic
             // wraps; the first check passes at once since the stamp starts at zero.
-            if (now - _lastRefreshAtMs >= REFRESH_GAP_MS)
+            if (_lastRefreshAtMs == 0 || now - _lastRefreshAtMs >= REFRESH_GAP_MS)
             {
                 _lastRefreshAtMs = now;
                 try { RebuildLines(); }

@@ -416,7 +416,7 @@ namespace RaldaLia
             {
                 // Re-tasking is throttled to 2800 ms so the drive task is not restarted every
                 // frame. force bypasses the throttle for first issue.
-                if (!force && _scene != null && now - _scene.LastTaskAtMs < 2800) return;
+                if (!force && _scene != null && _scene.LastTaskAtMs != 0 && now - _scene.LastTaskAtMs < 2800) return;
                 if (_scene != null) _scene.LastTaskAtMs = now;
                 Vector3 pos = VehicleContactPoint(player);
                 try { Function.Call(Hash.SET_VEHICLE_HANDBRAKE, veh, false); } catch { }
@@ -449,7 +449,7 @@ namespace RaldaLia
             {
                 // Same throttle idea as the drive-to, at 2600 ms. SetPhase zeroes LastTaskAtMs, so
                 // the first walk-up after a phase change always issues.
-                if (!force && _scene != null && now - _scene.LastTaskAtMs < 2600) return;
+                if (!force && _scene != null && _scene.LastTaskAtMs != 0 && now - _scene.LastTaskAtMs < 2600) return;
                 if (_scene != null) _scene.LastTaskAtMs = now;
                 Vector3 anchor = InterviewAnchor(player);
                 try { Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD, cop, anchor.X, anchor.Y, anchor.Z, 1.35f, 7000, 0.6f, false, 0f); } catch { }

@@ -41,9 +41,9 @@ namespace RaldaLia
             if (!Enabled) return;
             int now = Environment.TickCount;
             // Environment.TickCount wraps after about 24.9 days, but the unchecked int subtraction
-            // still gives the elapsed time. Because the stamp starts at 0, no track can fire until
-            // TickCount passes 360000, which is six minutes after the machine started.
-            if (now - _lastOppTrackAtMs < OPP_TRACK_COOLDOWN_MS) return;
+            // still gives the elapsed time. A stamp of 0 means no track yet, so the first one may
+            // fire at once.
+            if (_lastOppTrackAtMs != 0 && now - _lastOppTrackAtMs < OPP_TRACK_COOLDOWN_MS) return;
             try
             {
                 // Pick one of the gangs the player is currently beefing with.
@@ -897,7 +897,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // The 90 s gate only throttles the opp track attempt. Name tags are still updated
             // every tick above.
-            if (now - _lastTickAtMs < 90000) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < 90000) return;
             _lastTickAtMs = now;
 
             try { TryFireOppTrack(); } catch { }

@@ -342,7 +342,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // Integer subtraction of TickCount values stays correct across its wrap-around under
             // default unchecked arithmetic.
-            if (now - _lastTickAtMs < TICK_THROTTLE_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_THROTTLE_MS) return;
             _lastTickAtMs = now;
 
             try

@@ -36,7 +36,7 @@ namespace RaldaLia
             try
             {
                 int now = Environment.TickCount;
-                if ((now - lastReinforceAtMs) < REINFORCE_COOLDOWN_MS) return;
+                if (lastReinforceAtMs != 0 && (now - lastReinforceAtMs) < REINFORCE_COOLDOWN_MS) return;
 
                 PremiumNightlife.GangProfile victimGp = null;
                 try { victimGp = PremiumNightlife.GetGangProfile(victim); } catch { }

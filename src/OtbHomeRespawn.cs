@@ -364,8 +364,8 @@ namespace RaldaLia
 
                 int now = Environment.TickCount;
                 // Subtraction keeps working after TickCount wraps negative. With _lastPollAtMs at
-                // 0 the first poll may wait up to 90 s after startup.
-                if (now - _lastPollAtMs < POLL_INTERVAL_MS) return;
+                // 0 (never polled) the first poll runs at once.
+                if (_lastPollAtMs != 0 && now - _lastPollAtMs < POLL_INTERVAL_MS) return;
                 _lastPollAtMs = now;
 
                 // Gate: player must have a clique (otherwise no one cares)
@@ -373,7 +373,7 @@ namespace RaldaLia
                 // Gate: crew not at cap
                 if (OtbCrew.Count >= 4) return;
                 // Gate: cooldown between recruit-offer events (rate-limit)
-                if (now - _lastOfferAtMs < OFFER_COOLDOWN_MS) return;
+                if (_lastOfferAtMs != 0 && now - _lastOfferAtMs < OFFER_COOLDOWN_MS) return;
 
                 Ped player = LSL.player?.Character;
                 if (player == null || !player.Exists() || player.IsDead) return;

@@ -64,7 +64,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Environment.TickCount wraps after about 24.9 days, but the subtraction stays
                 // correct across the wrap because int arithmetic wraps the same way.
-                if (now - lastTickAtMs < TICK_INTERVAL_MS) return;
+                if (lastTickAtMs != 0 && now - lastTickAtMs < TICK_INTERVAL_MS) return;
                 lastTickAtMs = now;
 
                 Ped player = null;
@@ -365,7 +365,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // One shared stamp limits all ambient press notices, so with two presses in the
                 // same tick only the first is shown.
-                if (now - lastAmbientPressToastAtMs < 7000) return;
+                if (lastAmbientPressToastAtMs != 0 && now - lastAmbientPressToastAtMs < 7000) return;
                 lastAmbientPressToastAtMs = now;
                 UI.Notify(msg);
             }

@@ -813,7 +813,7 @@ namespace RaldaLia
             catch
             {
                 // Throttle the failure log to once every 30 seconds.
-                if (Environment.TickCount - _lastNotifyAtMs > 30000)
+                if (_lastNotifyAtMs == 0 || Environment.TickCount - _lastNotifyAtMs > 30000)
                 {
                     _lastNotifyAtMs = Environment.TickCount;
                     try { OtbCrashTrail.Log("Impound.blip.fail", "could not create blip"); } catch { }

@@ -107,7 +107,7 @@ namespace RaldaLia
         {
             if (!Enabled) return;
             int tick = Environment.TickCount;
-            if (tick - _lastPruneAtMs < PRUNE_INTERVAL_MS) return;
+            if (_lastPruneAtMs != 0 && tick - _lastPruneAtMs < PRUNE_INTERVAL_MS) return;
             _lastPruneAtMs = tick;
             int now = Now();
             lock (_lock) _incidents.RemoveAll(i => now - i.RecordedAtMs > RETAIN_MS);

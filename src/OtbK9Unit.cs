@@ -187,7 +187,7 @@ namespace RaldaLia
                 int now = NowMs();
                 // This throttles work to roughly 4 Hz. The subtraction keeps working when
                 // TickCount wraps around.
-                if (now - _lastTickMs < TICK_MS) return;
+                if (_lastTickMs != 0 && now - _lastTickMs < TICK_MS) return;
                 _lastTickMs = now;
                 // Hold while a surrender or sentence transition is running.
                 try { if (OtbPoliceProtocol.IsSurrenderTransitionActive || OtbCriminalRecord.IsSentenceTransitionActive) return; }

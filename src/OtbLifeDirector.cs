@@ -49,7 +49,7 @@ namespace RaldaLia
             // The ledger is ticked on every call, and only beat delivery is throttled to TICK_MS.
             try { OtbIncidentLedger.OnTick(); } catch { }
             int now = Environment.TickCount;
-            if (now - _lastTickAtMs < TICK_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_MS) return;
             _lastTickAtMs = now;
             try
             {

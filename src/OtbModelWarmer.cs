@@ -94,9 +94,9 @@ namespace RaldaLia {
             try {
                 int now = Environment.TickCount;
                 // Subtracting ticks before comparing keeps the check correct when
-                // Environment.TickCount wraps negative. With the stamp starting at 0, the first
-                // refresh waits until the tick count reaches the 5-minute mark.
-                if (now - _lastRefreshAtMs < REFRESH_INTERVAL_MS) return;
+                // Environment.TickCount wraps negative. With the stamp at 0 (no refresh yet), the
+                // first refresh runs at once.
+                if (_lastRefreshAtMs != 0 && now - _lastRefreshAtMs < REFRESH_INTERVAL_MS) return;
                 _lastRefreshAtMs = now;
                 WarmAll();
             } catch { }

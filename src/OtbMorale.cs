@@ -42,7 +42,7 @@ namespace RaldaLia {
                     if (OtbCriminalRecord.IsSentenceTransitionActive) return;
                 } catch { }
                 int now = Environment.TickCount;
-                if (now - _lastTickMs < TICK_MS) return;
+                if (_lastTickMs != 0 && now - _lastTickMs < TICK_MS) return;
                 _lastTickMs = now;
                 Ped player = LSL.player?.Character;
                 if (player == null || !player.Exists() || player.IsDead) return;
