@@ -160,7 +160,7 @@ namespace RaldaLia {
 
             // Disk writes are batched to at most one every 2 s; lines still pending wait for a
             // later frame, so the last few seconds may never be written.
-            if (_pending.Length > 0 && (nowMs - _lastWriteMs) >= WRITE_THROTTLE_MS) {
+            if (_pending.Length > 0 && (_lastWriteMs == 0 || (nowMs - _lastWriteMs) >= WRITE_THROTTLE_MS)) {
                 _lastWriteMs = nowMs;
                 FlushPending();
             }

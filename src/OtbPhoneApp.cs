@@ -66,7 +66,7 @@ namespace RaldaLia
         {
             int now = Environment.TickCount;
             // The subtraction keeps working when TickCount wraps past int.MaxValue.
-            if ((now - lastHeadshotPumpAtMs) < 200) return;
+            if (lastHeadshotPumpAtMs != 0 && (now - lastHeadshotPumpAtMs) < 200) return;
             lastHeadshotPumpAtMs = now;
 
             if (!ENABLE_CONTACT_HEADSHOT_GENERATION)

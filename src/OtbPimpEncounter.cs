@@ -198,7 +198,7 @@ namespace RaldaLia
             // Uses wall-clock TickCount rather than game time, so saving keeps happening while
             // game time is paused. The subtraction stays correct when TickCount wraps.
             int ms = Environment.TickCount;
-            if (ms - _lastPersistAtMs > 60_000) { _lastPersistAtMs = ms; try { Persist(); } catch { } }
+            if (_lastPersistAtMs == 0 || ms - _lastPersistAtMs > 60_000) { _lastPersistAtMs = ms; try { Persist(); } catch { } }
         }
 
         private static void SpawnPimpRevenge(PendingRevenge p)

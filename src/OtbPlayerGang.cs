@@ -349,7 +349,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Returns before any ped checks. A call inside the 60-second window does nothing
                 // at all.
-                if (now - _lastColorAppliedAtMs < COLOR_REAPPLY_THROTTLE_MS) return;
+                if (_lastColorAppliedAtMs != 0 && now - _lastColorAppliedAtMs < COLOR_REAPPLY_THROTTLE_MS) return;
                 // The timestamp moves even when the ped is missing or the faction has no tint, so
                 // those cases also wait a full 60 s before the next try.
                 _lastColorAppliedAtMs = now;

@@ -116,8 +116,8 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// Starts at zero, so the first post can come as soon as TickCount passes the rolled
-        /// cooldown after the player reaches 5 bodies.
+        /// Starts at zero, meaning never posted, so the first post can come as soon as the
+        /// player reaches 5 bodies.
         /// </summary>
         private static int _lastAmbientAtMs = 0;
         private static readonly System.Random _ambRng = new System.Random();
@@ -136,7 +136,7 @@ namespace RaldaLia
                 // Environment.TickCount is a signed int that wraps; subtracting before comparing
                 // keeps the elapsed time correct across the wrap. The cooldown is re-rolled every
                 // tick, so the wait before each post varies between 180,000 and 419,999 ms.
-                if (now - _lastAmbientAtMs < cooldown) return;
+                if (_lastAmbientAtMs != 0 && now - _lastAmbientAtMs < cooldown) return;
                 _lastAmbientAtMs = now;
                 FireAmbientRepTweet(total);
             }

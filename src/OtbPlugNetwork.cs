@@ -46,7 +46,7 @@ namespace RaldaLia
         {
             if (!Enabled) return;
             int now = Environment.TickCount;
-            if (now - _lastScanAtMs < SCAN_GAP_MS) return;
+            if (_lastScanAtMs != 0 && now - _lastScanAtMs < SCAN_GAP_MS) return;
             _lastScanAtMs = now;
             try
             {

@@ -141,7 +141,7 @@ namespace RaldaLia
             {
                 // Death scans cost native calls per nearby ped, so they run about every 1.5 s.
                 // Witness timers and wanted suppression still run every tick.
-                if ((now - lastScanAtMs) >= SCAN_INTERVAL_MS)
+                if (lastScanAtMs == 0 || (now - lastScanAtMs) >= SCAN_INTERVAL_MS)
                 {
                     lastScanAtMs = now;
                     try { DetectNewCrimes(); } catch { }
@@ -1023,7 +1023,7 @@ namespace RaldaLia
             try
             {
                 int hudNow = Environment.TickCount;
-                if (anyReported && activeBolos.Count > 0 && (hudNow - lastBoloHudShownAt) >= BOLO_HUD_INTERVAL_MS)
+                if (anyReported && activeBolos.Count > 0 && (lastBoloHudShownAt == 0 || (hudNow - lastBoloHudShownAt) >= BOLO_HUD_INTERVAL_MS))
                 {
                     lastBoloHudShownAt = hudNow;
                     Bolo latest = activeBolos[activeBolos.Count - 1];
@@ -1106,7 +1106,7 @@ namespace RaldaLia
             {
                 int _now = Environment.TickCount;
                 // Real-time throttle of 250 ms, separate from the scan timer.
-                if ((_now - lastWantedCleanupAt) < 250) return;
+                if (lastWantedCleanupAt != 0 && (_now - lastWantedCleanupAt) < 250) return;
                 lastWantedCleanupAt = _now;
                 int level = 0;
                 try { level = Game.Player.WantedLevel; }

@@ -149,7 +149,7 @@ namespace RaldaLia
             {
                 // Subtracting before comparing keeps the 8 s gate working when TickCount wraps.
                 int now = System.Environment.TickCount;
-                if (now - lastTickAtMs < TICK_INTERVAL_MS) return;
+                if (lastTickAtMs != 0 && now - lastTickAtMs < TICK_INTERVAL_MS) return;
                 lastTickAtMs = now;
 
                 int gt = Game.GameTime;

@@ -196,7 +196,7 @@ namespace RaldaLia
             // Runs at most once per 800 ms regardless of how often the host calls it; the
             // timestamp is taken before processing, so a slow tick still waits a full gap before
             // the next one.
-            if (now - _lastTickAtMs < TICK_GAP_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_GAP_MS) return;
             _lastTickAtMs = now;
             int startMs = now;
             try
@@ -244,7 +244,7 @@ namespace RaldaLia
         // Native IS_BULLET_IN_AREA — poll near the player.
         static void PollGunshot(int now)
         {
-            if (now - _lastBulletPollAtMs < BULLET_POLL_GAP_MS) return;
+            if (_lastBulletPollAtMs != 0 && now - _lastBulletPollAtMs < BULLET_POLL_GAP_MS) return;
             _lastBulletPollAtMs = now;
             try
             {
@@ -257,7 +257,7 @@ namespace RaldaLia
                 {
                     // A bullet seen within 1 s of the last publish is ignored, but the poll timer
                     // has already advanced, so the next check is still 500 ms away.
-                    if (now - _lastBulletPublishAtMs < BULLET_DEDUP_GAP_MS) return;
+                    if (_lastBulletPublishAtMs != 0 && now - _lastBulletPublishAtMs < BULLET_DEDUP_GAP_MS) return;
                     _lastBulletPublishAtMs = now;
                     // Origin handle 0 means no ped is excluded as the source. The 40 m radius is
                     // wider than the 35 m area probed, so peds just outside the bullet area also

@@ -172,9 +172,9 @@ namespace RaldaLia {
                 // The decay cadence uses wall-clock TickCount, while the 2h freshness test uses
                 // GameTime, so the two clocks are compared separately and never mixed.
                 int now = Environment.TickCount;
-                // The first call after start does not decay at once unless TickCount already
-                // exceeds 30000, because _lastDecayTickAtMs starts at 0.
-                if (now - _lastDecayTickAtMs < DECAY_TICK_INTERVAL_MS) return;
+                // The first call after start decays at once, because _lastDecayTickAtMs starts at
+                // 0, which means never.
+                if (_lastDecayTickAtMs != 0 && now - _lastDecayTickAtMs < DECAY_TICK_INTERVAL_MS) return;
                 _lastDecayTickAtMs = now;
                 int gt = TryGameTime();
                 foreach (Axis a in Enum.GetValues(typeof(Axis))) {

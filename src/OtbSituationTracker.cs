@@ -85,7 +85,7 @@ namespace RaldaLia
                 // The difference form keeps working when Environment.TickCount wraps past
                 // int.MaxValue into negative values, where a plain "now >= last + interval" test
                 // would stall.
-                if (now - _lastCollectAtMs >= CollectIntervalMs)
+                if (_lastCollectAtMs == 0 || now - _lastCollectAtMs >= CollectIntervalMs)
                 {
                     _lastCollectAtMs = now;
                     Collect(now);

@@ -102,7 +102,7 @@ namespace RaldaLia
 
                 // The nearby-ped query runs at most once per poll interval; between polls the
                 // cached count is reused.
-                if (now - _lastSceneCheckMs > ScenePollIntervalMs)
+                if (_lastSceneCheckMs == 0 || now - _lastSceneCheckMs > ScenePollIntervalMs)
                 {
                     _lastSceneCheckMs = now;
                     try
