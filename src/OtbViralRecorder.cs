@@ -92,7 +92,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // The int subtraction still gives the right elapsed time when TickCount wraps past
             // int.MaxValue.
-            if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             _lastTickAtMs = now;
             try
             {

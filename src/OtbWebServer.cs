@@ -113,7 +113,7 @@ namespace RaldaLia
                 // Subtracting before comparing keeps the 10 s interval working when
                 // Environment.TickCount wraps past int.MaxValue to negative, because the int
                 // difference wraps with it.
-                if (now - _lastHealthCheckAtMs < HEALTH_CHECK_INTERVAL_MS) return;
+                if (_lastHealthCheckAtMs != 0 && now - _lastHealthCheckAtMs < HEALTH_CHECK_INTERVAL_MS) return;
                 _lastHealthCheckAtMs = now;
 
                 bool portHealthy = false;

@@ -126,7 +126,7 @@ namespace RaldaLia
             // Uses Environment.TickCount for the throttle but Game.GameTime for report deadlines,
             // so pausing the game does not advance report timers.
             int now = Environment.TickCount;
-            if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             _lastTickAtMs = now;
 
             try

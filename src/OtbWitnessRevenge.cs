@@ -210,13 +210,13 @@ namespace RaldaLia
                 // Environment.TickCount is signed and wraps; the subtraction still gives the right
                 // elapsed time across the wrap, which a direct comparison against a deadline would
                 // not. Both timers start at zero, so the first tick after startup runs at once.
-                if (now - lastTickAtMs < TICK_INTERVAL_MS) return;
+                if (lastTickAtMs != 0 && now - lastTickAtMs < TICK_INTERVAL_MS) return;
                 lastTickAtMs = now;
                 // The tick timestamp is taken before the cooldown check, so during a cooldown the
                 // next look is still a full TICK_INTERVAL_MS away. With 4500 and 8000, an
                 // engagement is followed by one skipped tick and a second idle one, and the
                 // earliest next engagement lands at about 13.5 s.
-                if (now - lastEngageAtMs < GLOBAL_ENGAGE_COOLDOWN_MS) return;
+                if (lastEngageAtMs != 0 && now - lastEngageAtMs < GLOBAL_ENGAGE_COOLDOWN_MS) return;
                 // Don't engage while a conversation is active.
                 try { if (PremiumLiveDialog.IsConversationActive()) return; } catch { }
                 Ped player = null; try { player = LSL.player?.Character; } catch { }

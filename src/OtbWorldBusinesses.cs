@@ -171,7 +171,7 @@ namespace RaldaLia
             {
                 int now = Environment.TickCount;
                 TickActiveBackroom(now);
-                if ((now - _lastTickAtMs) < TICK_MS && !Pressed()) return;
+                if (_lastTickAtMs != 0 && (now - _lastTickAtMs) < TICK_MS && !Pressed()) return;
                 // The backroom raid is ticked above this throttle on purpose: its pickup marker,
                 // help text and key press need every frame, while the business scan below only
                 // runs once per TICK_MS (250 ms). Subtracting TickCount values keeps the interval

@@ -124,7 +124,7 @@ namespace RaldaLia
         {
             if (_scenes.Count == 0) return;
             int now = Environment.TickCount;
-            if (now - _lastCheckAtMs < CHECK_GAP_MS) return;
+            if (_lastCheckAtMs != 0 && now - _lastCheckAtMs < CHECK_GAP_MS) return;
             _lastCheckAtMs = now;
             try
             {

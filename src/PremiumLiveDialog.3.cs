@@ -59,7 +59,7 @@ using System.Net; using System.Text; using System.Threading; using System.Speech
    // Throttled on Environment.TickCount at 250 ms. Int subtraction handles the wrap after about
    // 24.8 days of uptime. Example: TickCount 1000 after a refresh at 700 gives 300, which is at
    // least 250, so it refreshes.
-   if(__nowMs - _lastStateCacheRefreshAtMs >= 250){
+   if(_lastStateCacheRefreshAtMs == 0 || __nowMs - _lastStateCacheRefreshAtMs >= 250){
     _lastStateCacheRefreshAtMs = __nowMs;
     try{ OtbWebServer.RefreshStateCache(); }catch{}
    }
@@ -89,7 +89,7 @@ using System.Net; using System.Text; using System.Threading; using System.Speech
    {
     // Both feed groups use their own timestamps. The interval comes from the performance mode,
     // with the literal or constant passed in as the base.
-    if(__nowMs - _lastFeedLogicAtMs >= OtbPerformanceMode.FeedLogicIntervalMs(250)){
+    if(_lastFeedLogicAtMs == 0 || __nowMs - _lastFeedLogicAtMs >= OtbPerformanceMode.FeedLogicIntervalMs(250)){
      _lastFeedLogicAtMs = __nowMs;
      try{ OtbLspdFollowup.OnTick(); }catch{}
      try{ OtbTwitterFeed.OnTick(); }catch{}
@@ -97,7 +97,7 @@ using System.Net; using System.Text; using System.Threading; using System.Speech
      try{ OtbSocialFeed.OnTick(); }catch{}
     }
 
-    if(__nowMs - _lastSlowFeedLogicAtMs >= OtbPerformanceMode.SlowFeedLogicIntervalMs(SLOW_FEED_LOGIC_REFRESH_MS)){
+    if(_lastSlowFeedLogicAtMs == 0 || __nowMs - _lastSlowFeedLogicAtMs >= OtbPerformanceMode.SlowFeedLogicIntervalMs(SLOW_FEED_LOGIC_REFRESH_MS)){
      _lastSlowFeedLogicAtMs = __nowMs;
      try{ OtbBackgroundLife.OnTick(); }catch{}
      try{ OtbSemanticMemory.OnTick(); }catch{}

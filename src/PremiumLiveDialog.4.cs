@@ -313,7 +313,7 @@ internal static partial class PremiumLiveDialog
             // FACE_PLAYER_REFRESH_MS as its duration, so it runs out about when the next refresh
             // is due.
             int nowMs = Environment.TickCount;
-            if (nowMs - _lastFacePlayerAtMs > FACE_PLAYER_REFRESH_MS)
+            if (_lastFacePlayerAtMs == 0 || nowMs - _lastFacePlayerAtMs > FACE_PLAYER_REFRESH_MS)
             {
                 _lastFacePlayerAtMs = nowMs;
                 try
@@ -571,7 +571,7 @@ internal static partial class PremiumLiveDialog
                 // silent for longer than MicStallMs. A lastMicAudioMs of 0 means no audio has been
                 // seen yet, so a fresh session is not treated as stalled. The 5000 ms gap keeps
                 // re-arms at most one per five seconds, however long the stall lasts.
-                if ((!whisperRecording || (lastMicAudioMs != 0 && nowMs - lastMicAudioMs > MicStallMs)) && nowMs - lastMicRearmMs > 5000)
+                if ((!whisperRecording || (lastMicAudioMs != 0 && nowMs - lastMicAudioMs > MicStallMs)) && (lastMicRearmMs == 0 || nowMs - lastMicRearmMs > 5000))
                 {
                     lastMicRearmMs = nowMs;
                     micRearmFailCount++;

@@ -773,7 +773,7 @@ namespace RaldaLia
             {
                 int now = Environment.TickCount;
                 // In handsfree mode, diagnostics are logged at most once per SCENE_MAX_TOTAL_MS.
-                if (now - _diagLastLogAtMs > SCENE_MAX_TOTAL_MS)
+                if (_diagLastLogAtMs == 0 || now - _diagLastLogAtMs > SCENE_MAX_TOTAL_MS)
                 {
                     _diagLastLogAtMs = now;
                     try
@@ -1031,7 +1031,7 @@ namespace RaldaLia
                         // A flush that comes within 600 ms of the last one is cancelled. The
                         // utterance stays open and keeps recording, so the audio is not lost; it
                         // is flushed on a later buffer.
-                        if (now - vadLastFlushAt < 600)
+                        if (vadLastFlushAt != 0 && now - vadLastFlushAt < 600)
                         {
                             flush = false;
                         }
