@@ -179,7 +179,7 @@ namespace RaldaLia
                 }
 
                 // Periodic nudge while she waits
-                if (now - _lastHelpAtMs > 7000)
+                if (_lastHelpAtMs == 0 || now - _lastHelpAtMs > 7000)
                 {
                     _lastHelpAtMs = now;
                     try
