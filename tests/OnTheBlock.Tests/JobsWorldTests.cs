@@ -114,6 +114,27 @@ namespace OnTheBlock.Tests
             Assert.True(ModHost.Logged("Cancelled."));
         }
 
+        // J35: with the negotiation on (the default) and no price agreed, the stop still falls back
+        // to the 1/2/3 car menu. The menu's timers are set by hand: stopped 1.6 s ago, and no 30 s
+        // reshow gap left over from J35 above or for it.
+        [Fact]
+        public void J35_NoAgreedPriceFallsBackToTheCarMenu()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5");
+            OtbCarIntimacyMenu.LiveDialogNegotiationEnabled = OtbCarServiceNegotiation.Enabled = true;
+            host.Run("vehicle sultan 2 - a_f_y_hipster_01", "control 23", "speed 5", "tick 2", "speed 0", "tick 2");
+            SetCarMenuTimer("_carStoppedSinceMs", System.Environment.TickCount - 1600);
+            SetCarMenuTimer("_lastShownAtMs", 0);
+            host.Run("tick 2");
+            Assert.True(ModHost.Logged("1~s~ Hand $"));
+            host.Run("speed 5", "tick 2");
+            SetCarMenuTimer("_lastShownAtMs", 0);
+        }
+
+        private static void SetCarMenuTimer(string field, int value) =>
+            typeof(OtbCarIntimacyMenu).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
+
         // J36: Shift+D next to a ped walks both into a dance and warms the ped up to the player.
         [Fact]
         public void J36_ShiftDDancesWithTheNearestPed()
