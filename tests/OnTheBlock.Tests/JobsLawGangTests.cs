@@ -83,6 +83,33 @@ namespace OnTheBlock.Tests
             Assert.True(ModHost.Logged("[menu] Detective Responses"));
         }
 
+        // J21: a detective on scene who dies at someone else's hands is not pinned on the player.
+        [Fact]
+        public void J21_DetectiveKilledBySomeoneElseIsNotPinnedOnThePlayer()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5");
+            Ped me = Game.Player.Character;
+            OtbDetectiveCases.QueueCaseForKill(me.Position + new Vector3(8, 0, 0), "homicide", "", "");
+            var c = OtbDetectiveCases.AllCases().Last();
+            c.InvestigateAtGameTime = Game.GameTime;
+            // The spawn budget is shared with the street events of the fresh world: keep it out of the way.
+            OtbSpawnQuota.Enabled = false;
+            try
+            {
+                Thread.Sleep(4100);
+                host.Run("tick 2");
+                Ped det = (Ped)Entity.FromHandle(c.DetectivePedHandle);
+                StubHost.Damage(det, World.CreatePed(new Model("a_m_y_downtown_01"), det.Position + new Vector3(2, 0, 0), 0f), 1000);
+                Thread.Sleep(4100);
+                host.Run("tick 2");
+                Assert.True(det.IsDead);
+            }
+            finally { OtbSpawnQuota.Enabled = true; }
+            Assert.False(ModHost.Logged("YOU KILLED"));
+            Assert.True(Game.Player.WantedLevel < 5);
+        }
+
         // J23: killing a Ballas member costs standing with the Ballas.
         [Fact]
         public void J23_KillingAGangMemberRaisesThatGangsGrudge()
