@@ -161,6 +161,17 @@ namespace OnTheBlock.Tests
             Assert.True(ModHost.Logged("Autodrive off."));
         }
 
+        // J37: a tank below full drains while the player drives an ordinary car (no trainer refill).
+        [Fact]
+        public void J37_FuelDrainsWhileDriving()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5", "vehicle sultan 2", "control 23", "tick 2");
+            OtbFuel.SetVehicleFuel(Me.CurrentVehicle, 50f);
+            host.Run("speed 20", "tick 30");
+            Assert.True(Me.CurrentVehicle.FuelLevel < 50f, "fuel " + Me.CurrentVehicle.FuelLevel);
+        }
+
         // J38: surrendering (H held 2 real seconds) with witnesses to a killing on file gets the player arrested,
         // which impounds their last car; E at the Mission Row clerk signs it out for its fee.
         [Fact]
