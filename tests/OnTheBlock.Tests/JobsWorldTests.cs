@@ -135,6 +135,18 @@ namespace OnTheBlock.Tests
         private static void SetCarMenuTimer(string field, int value) =>
             typeof(OtbCarIntimacyMenu).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
 
+        // J35: B next to a hooker starts a Hot Coffee scene: she names her price, it is paid, the scene slides in.
+        [Fact]
+        public void J35_BNextToAHookerStartsAHotCoffeeScene()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5", "money 5000");
+            PedAt(1.5f, "a_f_y_hooker_01");
+            host.Run("tick 2", "press B", "tick 2");
+            Assert.True(ModHost.Logged("Sliding to"), string.Join("\n", StubHost.LogLines));
+            Assert.True(Game.Player.Money < 5000);
+        }
+
         // J36: Shift+D next to a ped walks both into a dance and warms the ped up to the player.
         [Fact]
         public void J36_ShiftDDancesWithTheNearestPed()
