@@ -183,6 +183,16 @@ namespace OnTheBlock.Tests
             Assert.True(ModHost.Logged("Ballas down. ~o~Cause:~s~ gunshot wounds."));
         }
 
+        // J28: the kill tally names a dead officer by his model's variant.
+        [Fact]
+        public void J28_AKilledCopIsNamedByHisVariant()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5");
+            KillNear(host, "s_m_y_cop_01");
+            Assert.True(ModHost.Logged("Dropped:~s~ ~y~LSPD Patrol"), string.Join("\n", StubHost.LogLines));
+        }
+
         // J42: after two kills a reset zeroes the body count; the bodies still lying there are not counted again.
         [Fact]
         public void J42_ResetDoesNotCountTheSameBodiesAgain()
