@@ -217,6 +217,19 @@ namespace OnTheBlock.Tests
             Assert.Contains("Banking", LSL.RaldaLiaSave.Root.Elements().Select(e => e.Name.LocalName));
         }
 
+        // J40: F9's Pay All settles an open case with one fee; the case's other rows were priced before it changed.
+        [Fact]
+        public void J40_PayAllPaysOneFeeForAnOpenCase()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5", "money 100000");
+            OtbDetectiveCases.FromXml(System.Xml.Linq.XElement.Parse("<DetectiveCases><C id=\"T1\" k=\"shooting\" ev=\"3\" it=\"999999999\" /></DetectiveCases>"));
+            host.Run("press F9", "tick 1", "press Up", "tick 1", "press Up", "tick 1", "press Up", "tick 1", "press Enter", "tick 2");
+            Assert.Equal(100000 - 12000, Game.Player.Money);
+            host.Run("press Escape", "tick 1");
+            OtbDetectiveCases.Reset();
+        }
+
         // J41: E at Burger Shot opens the counter menu; a quick meal costs cash and heals.
         [Fact]
         public void J41_QuickMealAtBurgerShotHeals()
