@@ -39,6 +39,21 @@ namespace OnTheBlock.Tests
             Assert.True(OtbWarrantSystem.HasWarrantReason("Unpaid court fees (Failure to Comply)"));
         }
 
+        // J20: a drug-contraband arrest (the call a car search makes) books the player on its drug charge.
+        [Fact]
+        public void J20_DrugArrestIsBookedOnItsCharge()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5", "ped s_m_y_cop_01 3");
+            var cop = World.GetNearbyPeds(Game.Player.Character, 5f).First();
+            Assert.True(OtbPlayerArrestTransport.BeginDrugContrabandArrest(cop, null, 60));
+            host.Run("tick 2", "wait 111000", "tick 2");
+            Assert.Contains("Possession with intent to distribute", OtbCriminalRecord.BuildPriorsString());
+            // Ends the sentence (the transport's real-time limit, then the intake) for the tests after this one.
+            typeof(Prison).GetField("_startedAtMs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, System.Environment.TickCount - 200000);
+            for (int i = 0; i < 20 && !ModHost.Logged("Released from Bolingbroke"); i++) { Thread.Sleep(500); host.Run("tick 2", "control Context"); }
+        }
+
         // J39: the player's car, moving, hits a car with a driver in it; the driver demands damages and E pays them.
         [Fact]
         public void J39_CrashIntoADrivenCarStartsACollisionIncident()
