@@ -48,6 +48,21 @@ namespace OnTheBlock.Tests
             Assert.True(ModHost.Logged("~g~+$" + Game.Player.Money));
         }
 
+        // J30: a driver seated in his car beside the player is not a street robbery target.
+        [Fact]
+        public void J30_ShiftRDoesNotRobADriverInHisCar()
+        {
+            var host = ModHost.Start();
+            // The 1.5 s gap after a robbery counts on real time: forget an earlier test's robbery.
+            SetStatic(typeof(OtbRobberyTracker), "_lastRobAtMs", System.Environment.TickCount - 60000);
+            host.Run("tick 10", "money 0", "move 800 -1000 29.3", "vehicle asea 2 a_m_y_downtown_01", "tick 2", "hold Shift+R");
+            // The key check itself: an earlier test's jail sentence may still hold the world's ticks back.
+            OtbRobberyTracker.OnTick();
+            host.Run("release Shift+R", "tick 5");
+            Assert.Equal(0, Game.Player.Money);
+            Assert.True(ModHost.Logged("No one to rob nearby."));
+        }
+
         // J31 (premium): NPC jobs come only out of Live AI Dialog; N next to a ped is refused.
         [Fact]
         public void J31_TalkingToAPedForAJobIsRefusedByTheGate()
