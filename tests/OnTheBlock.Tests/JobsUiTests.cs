@@ -70,6 +70,19 @@ namespace OnTheBlock.Tests
             Assert.True(Drawn("OnTheBlock STATS") && Drawn("BODY COUNT"));
         }
 
+        // A HUD draw lasts one frame, so the held panel is drawn on every frame, however fast they come.
+        [Fact]
+        public void TabHoldDrawsStatsPanelOnEveryFrame()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 30", "hold Tab");
+            for (int i = 0; i < 5; i++)
+            {
+                host.Run("tick 1");
+                Assert.True(Drawn("OnTheBlock STATS"));
+            }
+        }
+
         // J38: phone More > Vehicle services registers the car at hand for $600, each car by its own plate
         // (here, not beside JobsWorldTests' arrest: the phone stays shut while a sentence is under way).
         [Fact]
