@@ -104,5 +104,24 @@ namespace OnTheBlock.Tests
             Assert.NotEqual(cars[0].Mods.LicensePlate, cars[1].Mods.LicensePlate);
             Assert.Equal(100, Game.Player.Money);
         }
+
+        // J38: a fake tag fitted from the phone to the car at hand clears its stolen flags; driving it
+        // then does not report it stolen again.
+        [Fact]
+        public void FakeTaggedCarIsNotReportedStolenWhenDriven()
+        {
+            var host = StartWithSave(onboarded: true);
+            host.Run("tick 30", "money 1000", "move 0 -1700 29.3", "vehicle sultan 4", "press Left", "tick 3");
+            Vehicle car = World.GetClosestVehicle(Game.Player.Character.Position, 8f);
+            for (int i = 0; i < 6; i++) host.Run("press Tab", "tick 2");
+            for (int i = 0; i < 11; i++) host.Run("press Down", "tick 1");
+            host.Run("press Enter", "tick 3");
+            for (int i = 0; i < 5; i++) host.Run("press Down", "tick 1");
+            host.Run("press Enter", "tick 3", "press Escape", "tick 2", "control 23");
+            System.Threading.Thread.Sleep(1100); // the registry checks the car once a real second
+            host.Run("tick 3");
+            Assert.True(ModHost.Logged("Fake tag fitted") && Game.Player.Character.IsInVehicle());
+            Assert.False(RaldaLia.OtbVehicleRegistry.IsStolen(car));
+        }
     }
 }
