@@ -414,7 +414,7 @@ namespace RaldaLia
 
                         // The prompt is re-shown every 1.5 s with a 1.6 s duration, so consecutive
                         // subtitles overlap and the prompt stays on screen.
-                        if (now - _scene.LastPromptAtMs > 1500)
+                        if (_scene.LastPromptAtMs == 0 || now - _scene.LastPromptAtMs > 1500)
                         {
                             _scene.LastPromptAtMs = now;
                             try { UI.ShowSubtitle("~b~Officer:~s~ Your side. ~g~1~s~ tell the truth  ~o~2~s~ blame the other driver  ~y~3~s~ say nothing", 1600); }

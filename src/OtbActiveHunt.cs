@@ -580,7 +580,7 @@ namespace RaldaLia
                 {
                     float playerDist = veh.Position.DistanceTo(player.Position);
                     // Pressure is noted at most every 15 s within 65 m, heavier inside 35 m.
-                    if (playerDist < 65f && now - state.LastPressureAtMs > 15000)
+                    if (playerDist < 65f && (state.LastPressureAtMs == 0 || now - state.LastPressureAtMs > 15000))
                     {
                         state.LastPressureAtMs = now;
                         OtbAdaptiveOppAI.NoteHunterPressure(carHandle, playerDist < 35f ? 0.18f : 0.09f, "close");
@@ -589,7 +589,7 @@ namespace RaldaLia
                 catch { }
 
                 // Sight is polled every 1.2 s per car, not every frame.
-                if (now - state.LastLosCheckAtMs > 1200)
+                if (state.LastLosCheckAtMs == 0 || now - state.LastLosCheckAtMs > 1200)
                 {
                     state.LastLosCheckAtMs = now;
                     if (HunterCarHasLos(veh, player))
@@ -720,7 +720,7 @@ namespace RaldaLia
                 if (v == null || state == null || state.Engaged) return;
                 int now = Environment.TickCount;
                 // Re-routes at most every 14 s unless forced.
-                if (!force && now - state.LastRouteAtMs < 14000) return;
+                if (!force && state.LastRouteAtMs != 0 && now - state.LastRouteAtMs < 14000) return;
                 Ped drv = v.Driver;
                 if (drv == null || !drv.Exists()) return;
 

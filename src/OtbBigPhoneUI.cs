@@ -187,7 +187,7 @@ namespace RaldaLia
                 // Subtraction of two TickCount values stays correct across the wrap of
                 // Environment.TickCount, so the debounce survives long sessions. Toggles closer
                 // together than 350 ms are dropped.
-                if (_toggleNow - _lastToggleAtMs >= TOGGLE_DEBOUNCE_MS)
+                if (_lastToggleAtMs == 0 || _toggleNow - _lastToggleAtMs >= TOGGLE_DEBOUNCE_MS)
                     {
                     _lastToggleAtMs = _toggleNow;
                     bool deferredInVehicle = false;

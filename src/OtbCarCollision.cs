@@ -709,7 +709,7 @@ namespace RaldaLia
                     try { OtbActionCommitment.CommitWaitHere(driver, 60000); } catch { }
                     SpeakDemand(driver);
                 }
-                else if (now - _active.LastApproachAtMs > 3500)
+                else if (_active.LastApproachAtMs == 0 || now - _active.LastApproachAtMs > 3500)
                 {
                     _active.LastApproachAtMs = now;
                     try
@@ -751,7 +751,7 @@ namespace RaldaLia
                 if (_active == null) return;
                 // The subtitle is refreshed at most every 1.5 s and shown for 1.6 s, so it stays
                 // on screen without flicker.
-                if (now - _active.LastPromptAtMs < 1500) return;
+                if (_active.LastPromptAtMs != 0 && now - _active.LastPromptAtMs < 1500) return;
                 _active.LastPromptAtMs = now;
 
                 string w = _active.CopsBeingCalled ? " ~r~Cops soon.~s~" : "";

@@ -49,8 +49,8 @@ namespace RaldaLia
         // timers.
         private const int    PHASE_OFFSET_MS  = 1200;
         /// <summary>
-        /// Starting at minus the phase offset means the first pass runs as soon as TickCount
-        /// reaches 4000 - 1200 = 2800 ms, not at 4000.
+        /// This start value and the 0 that Wipe sets both mean no pass yet, so the next tick runs
+        /// a pass at once.
         /// </summary>
         private static int _lastTickAtMs = -PHASE_OFFSET_MS;
         private static int _lastPruneAtMs = 0;
@@ -66,7 +66,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // Subtraction of TickCount values stays correct across its wrap to negative, because
             // the difference is taken in unchecked int arithmetic.
-            if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != -PHASE_OFFSET_MS && _lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             // The timestamp is stamped before any early return, so a pass with no player or no
             // cops still waits the full 4s.
             _lastTickAtMs = now;
@@ -80,12 +80,12 @@ namespace RaldaLia
                 // Nothing to do when no wanted level and nothing tagged.
                 if (wanted == 0 && _tagged.Count == 0)
                 {
-                    if (now - _lastPruneAtMs > TAG_TTL_MS) { _lastPruneAtMs = now; PruneStaleTags(); }
+                    if (_lastPruneAtMs == 0 || now - _lastPruneAtMs > TAG_TTL_MS) { _lastPruneAtMs = now; PruneStaleTags(); }
                     return;
                 }
                 // Pruning runs at most once per 30s whether or not a wanted level is active, so
                 // tags of dead or despawned cops never outlive that window by more than one tick.
-                if (now - _lastPruneAtMs > TAG_TTL_MS) { _lastPruneAtMs = now; PruneStaleTags(); }
+                if (_lastPruneAtMs == 0 || now - _lastPruneAtMs > TAG_TTL_MS) { _lastPruneAtMs = now; PruneStaleTags(); }
 
                 Ped[] all = OtbNearbyCache.GetCached(SCAN_RADIUS_M);
                 if (all == null) return;
@@ -235,8 +235,7 @@ namespace RaldaLia
             try
             {
                 _tagged.Clear();
-                // Wipe resets the tick clock to 0 rather than the phase offset, so after a wipe
-                // the next pass waits until TickCount is past 4000.
+                // Wipe resets the tick clock to 0, so the next tick runs a pass at once.
                 _lastTickAtMs = 0;
                 _lastPruneAtMs = 0;
             }
