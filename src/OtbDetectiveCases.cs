@@ -617,7 +617,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // Environment.TickCount is signed and wraps; the subtraction still yields the right
             // elapsed time across a wrap because it is done in int arithmetic.
-            if (now - lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (lastTickAtMs != 0 && now - lastTickAtMs < TICK_INTERVAL_MS) return;
             lastTickAtMs = now;
             // Per-tick spawn budget shared with other systems.
             if (!OtbSpawnQuota.TryClaim("detectivecases")) return;
@@ -1538,7 +1538,7 @@ namespace RaldaLia
             int nowMs = Environment.TickCount;
             // Cooldown is 10 minutes of wall-clock time; the stamp starts at 0, so the first offer
             // can appear as soon as 10+ cases are open.
-            if ((nowMs - _lastPleaAtMs) < PLEA_COOLDOWN_MS) return;
+            if (_lastPleaAtMs != 0 && (nowMs - _lastPleaAtMs) < PLEA_COOLDOWN_MS) return;
             _lastPleaAtMs = nowMs;
             try
             {
@@ -1833,7 +1833,7 @@ namespace RaldaLia
             int nowMs = Environment.TickCount;
             // Cooldown is 8 minutes of wall-clock time and is stamped before a target is found, so
             // a tick with no eligible case still waits the full cooldown.
-            if ((nowMs - lastCheckinAtMs) < CHECKIN_COOLDOWN_MS) return;
+            if (lastCheckinAtMs != 0 && (nowMs - lastCheckinAtMs) < CHECKIN_COOLDOWN_MS) return;
             lastCheckinAtMs = nowMs;
             try { OtbFederalEscalation.OnOpenCasesOverflow(OpenCaseCount); } catch { }
 

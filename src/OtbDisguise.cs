@@ -141,7 +141,7 @@ namespace RaldaLia
             int nowMs = Environment.TickCount;
             // Subtracting TickCount values keeps this working when the count wraps to negative
             // after about 24.8 days.
-            if (nowMs - _lastMaskToggleAtMs < MASK_TOGGLE_COOLDOWN_MS) return;
+            if (_lastMaskToggleAtMs != 0 && nowMs - _lastMaskToggleAtMs < MASK_TOGGLE_COOLDOWN_MS) return;
             _lastMaskToggleAtMs = nowMs;
             ToggleMask();
         }
@@ -152,7 +152,7 @@ namespace RaldaLia
             int nowMs = Environment.TickCount;
             // Runs at most once every 1.5 s. Changes made between samples are only seen as the net
             // difference.
-            if (nowMs - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && nowMs - _lastTickAtMs < TICK_INTERVAL_MS) return;
             _lastTickAtMs = nowMs;
 
             try

@@ -152,7 +152,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Throttles the work to once every 4 s of real time. Subtracting the
                 // Environment.TickCount values stays correct after the counter wraps.
-                if ((now - lastTickAtMs) < TICK_INTERVAL_MS) return;
+                if (lastTickAtMs != 0 && (now - lastTickAtMs) < TICK_INTERVAL_MS) return;
                 lastTickAtMs = now;
 
                 Ped pp = null;

@@ -566,7 +566,7 @@ namespace RaldaLia
             // Scans are paced on real milliseconds from Environment.TickCount, while decay above
             // runs on game time. Pausing the game freezes decay but not the scan timer.
             int now = Environment.TickCount;
-            if (now - lastScanAtMs < SCAN_INTERVAL_MS) return;
+            if (lastScanAtMs != 0 && now - lastScanAtMs < SCAN_INTERVAL_MS) return;
             lastScanAtMs = now;
 
             try

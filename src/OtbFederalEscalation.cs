@@ -139,7 +139,7 @@ namespace RaldaLia
             {
                 int nowMs = Environment.TickCount;
                 // Runs at most once every 5 seconds of real time.
-                if ((nowMs - _lastTickAtMs) < TICK_INTERVAL_MS) return;
+                if (_lastTickAtMs != 0 && (nowMs - _lastTickAtMs) < TICK_INTERVAL_MS) return;
                 _lastTickAtMs = nowMs;
 
                 int now = Game.GameTime;

@@ -164,7 +164,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Integer subtraction keeps this comparison correct when TickCount wraps past
                 // int.MaxValue.
-                if (now - lastTickAtMs < TICK_INTERVAL_MS) return;
+                if (lastTickAtMs != 0 && now - lastTickAtMs < TICK_INTERVAL_MS) return;
                 lastTickAtMs = now;
                 try { if (PremiumLiveDialog.IsConversationActive()) return; } catch { }
                 // The quota is claimed on every throttled tick that gets this far, whether or not

@@ -93,8 +93,8 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Subtraction handles TickCount wraparound, because the difference of two ints
                 // stays correct across the sign flip. _lastPollMs starts at 0, so the first poll
-                // fires as soon as TickCount is at least 30s past zero.
-                if (now - _lastPollMs < POLL_INTERVAL_MS) return;
+                // fires at once.
+                if (_lastPollMs != 0 && now - _lastPollMs < POLL_INTERVAL_MS) return;
                 _lastPollMs = now;
                 Ped player = LSL.player?.Character;
                 if (player == null || !player.Exists() || player.IsDead) return;
@@ -139,17 +139,17 @@ namespace RaldaLia
                 int corruptChance = Math.Min(18, Math.Max(0, (pressure - 40) / 4));
 
                 // 1) Corruption knock
-                if (corruptChance > 0 && roll < corruptChance && (now - _dossier.LastCorruptionOfferAtMs) > CORRUPTION_COOLDOWN_MS)
+                if (corruptChance > 0 && roll < corruptChance && (_dossier.LastCorruptionOfferAtMs == 0 || (now - _dossier.LastCorruptionOfferAtMs) > CORRUPTION_COOLDOWN_MS))
                 {
                     TryCorruptionOffer(player, now);
                 }
                 // 2) Field interview
-                else if (interviewChance > 0 && roll < corruptChance + interviewChance && (now - _dossier.LastFieldInterviewAtMs) > FIELD_INTERVIEW_COOLDOWN_MS)
+                else if (interviewChance > 0 && roll < corruptChance + interviewChance && (_dossier.LastFieldInterviewAtMs == 0 || (now - _dossier.LastFieldInterviewAtMs) > FIELD_INTERVIEW_COOLDOWN_MS))
                 {
                     TryFieldInterview(player, now);
                 }
                 // 3) Surveillance detail
-                else if (roll < corruptChance + interviewChance + surveilChance && (now - _dossier.LastSurveillanceAtMs) > SURVEIL_COOLDOWN_MS)
+                else if (roll < corruptChance + interviewChance + surveilChance && (_dossier.LastSurveillanceAtMs == 0 || (now - _dossier.LastSurveillanceAtMs) > SURVEIL_COOLDOWN_MS))
                 {
                     TrySurveillance(player, now);
                 }

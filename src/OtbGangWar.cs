@@ -197,7 +197,7 @@ namespace RaldaLia
             if (_war == null) return;
             int now = Environment.TickCount;
             // Throttle: _lastTickMs is 0 after Wipe, so the first tick of a new war runs at once.
-            if ((now - _lastTickMs) < TICK_MS) return;
+            if (_lastTickMs != 0 && (now - _lastTickMs) < TICK_MS) return;
             _lastTickMs = now;
             try
             {
