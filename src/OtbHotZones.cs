@@ -123,7 +123,7 @@ namespace RaldaLia
             // The throttle uses real time (TickCount), while the cutoffs below use game time.
             // Fewer than 60 s of real time between calls does nothing.
             int nowMs = Environment.TickCount;
-            if (nowMs - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && nowMs - _lastTickAtMs < TICK_INTERVAL_MS) return;
             _lastTickAtMs = nowMs;
             try
             {

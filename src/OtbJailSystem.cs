@@ -211,7 +211,7 @@ namespace RaldaLia
                 MaintainGuards(now);
                 DrawCustodyMarker();
 
-                if (now - _lastHelpAtMs > 2400)
+                if (_lastHelpAtMs == 0 || now - _lastHelpAtMs > 2400)
                 {
                     _lastHelpAtMs = now;
                     // Integer division floors the remainder to whole seconds, and Max keeps the
@@ -287,7 +287,7 @@ namespace RaldaLia
 
                     int now = Environment.TickCount;
                     // Logs the missing-map notice at most once every 180 s.
-                    if (now - _lastMissingMapToastAtMs > 180000)
+                    if (_lastMissingMapToastAtMs == 0 || now - _lastMissingMapToastAtMs > 180000)
                     {
                         _lastMissingMapToastAtMs = now;
                         try { OtbCrashTrail.Log("Jail.map.missing", "No Jail.xml/h5.xml/PT1.xml/p7.xml custom jail map found; using vanilla custody fallback"); } catch { }
@@ -789,7 +789,7 @@ namespace RaldaLia
         /// </summary>
         private static void MaintainGuards(int now)
         {
-            if (now - _lastRetaskAtMs < 3500) return;
+            if (_lastRetaskAtMs != 0 && now - _lastRetaskAtMs < 3500) return;
             _lastRetaskAtMs = now;
             // Iterates backwards so RemoveAt does not skip the next entry.
             for (int i = _guards.Count - 1; i >= 0; i--)

@@ -56,7 +56,7 @@ namespace RaldaLia
             public int LastHotPatrolSpawnAtMs;
             /// <summary>
             /// These stamps hold Environment.TickCount values, not game time; a zero stamp lets the
-            /// first spawn through once TickCount exceeds the cooldown.
+            /// first spawn through at once.
             /// </summary>
             public int LastRivalCirclingAtMs;
             public int LastNewsVanAtMs;
@@ -115,7 +115,7 @@ namespace RaldaLia
             if (OtbSafeMode.ShouldSkip("livingblock")) return;
             if (OtbCombatPressure.IsHotOrGrace()) return;
             int now = Environment.TickCount;
-            if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             // Stamp is set before the quota claim and player checks, so a failed claim or missing
             // player still waits a full 60 s.
             _lastTickAtMs = now;
@@ -154,7 +154,7 @@ namespace RaldaLia
                 if (!_zones.TryGetValue(playerZone, out st)) return;
 
                 // 1) Hot-block patrol boost (>=3 kills)
-                if (st.RecentKillCount >= 3 && now - st.LastHotPatrolSpawnAtMs > HOT_PATROL_COOLDOWN_MS)
+                if (st.RecentKillCount >= 3 && (st.LastHotPatrolSpawnAtMs == 0 || now - st.LastHotPatrolSpawnAtMs > HOT_PATROL_COOLDOWN_MS))
                 {
                     // Cooldown is stamped only on a successful spawn, so a failed attempt retries
                     // on the next 60 s pass.
@@ -162,19 +162,19 @@ namespace RaldaLia
                 }
 
                 // 3) Vigil - a popular victim was hit; folks drift to the scene
-                if (st.HasPopularVictimRecent && now - st.LastMemorialSpawnAtMs > MEMORIAL_COOLDOWN_MS)
+                if (st.HasPopularVictimRecent && (st.LastMemorialSpawnAtMs == 0 || now - st.LastMemorialSpawnAtMs > MEMORIAL_COOLDOWN_MS))
                 {
                     if (TrySpawnMemorialMourner(player, pp, st)) st.LastMemorialSpawnAtMs = now;
                 }
 
                 // 5) Public-facing dead kill - LSNews van on scene
-                if (st.HasPopularVictimRecent && now - st.LastNewsVanAtMs > NEWS_VAN_COOLDOWN_MS)
+                if (st.HasPopularVictimRecent && (st.LastNewsVanAtMs == 0 || now - st.LastNewsVanAtMs > NEWS_VAN_COOLDOWN_MS))
                 {
                     if (TrySpawnNewsVan(player, pp, st)) st.LastNewsVanAtMs = now;
                 }
 
                 // 6) Factional consequence - rival gang car near the player's block
-                if (now - st.LastRivalCirclingAtMs > RIVAL_CIRCLING_COOLDOWN_MS)
+                if (st.LastRivalCirclingAtMs == 0 || now - st.LastRivalCirclingAtMs > RIVAL_CIRCLING_COOLDOWN_MS)
                 {
                     List<string> beefed = null;
                     try { beefed = OtbFactionGrudges.GetActiveBeefedGangs(30); } catch { }

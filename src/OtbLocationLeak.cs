@@ -138,7 +138,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // The subtraction stays correct across an Environment.TickCount wrap, where a
                 // direct comparison of times would not.
-                if (now - _lastLeakAtMs < LEAK_COOLDOWN_MS) return;
+                if (_lastLeakAtMs != 0 && now - _lastLeakAtMs < LEAK_COOLDOWN_MS) return;
 
                 // Looks for the photo marker in two encodings: the raw literal here, and the emoji
                 // below. Either one counts.

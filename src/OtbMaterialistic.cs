@@ -1188,7 +1188,7 @@ namespace RaldaLia
             int now = System.Environment.TickCount;
             // Same wrap-safe subtraction as the TTL checks. The whole score table is rewritten at
             // most once a minute.
-            if (now - _lastPersistAtMs > PERSIST_GAP_MS)
+            if (_lastPersistAtMs == 0 || now - _lastPersistAtMs > PERSIST_GAP_MS)
             {
                 _lastPersistAtMs = now;
                 try { Persist(); } catch { }
