@@ -41,9 +41,8 @@ namespace RaldaLia
             if (!Enabled) return;
             int now = Environment.TickCount;
             // Throttles the scan to one pass per 700 ms. TickCount subtraction stays correct
-            // across wraparound. _lastTickAtMs starts at 0, so the first pass runs only if
-            // TickCount is already at least 700.
-            if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            // across wraparound. _lastTickAtMs starts at 0, so the first pass runs at once.
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             _lastTickAtMs = now;
 
             try
@@ -347,7 +346,7 @@ namespace RaldaLia
             {
                 int now = Environment.TickCount;
                 // Throttled for 25 s through its own escalation timestamp.
-                if (now - _lastEscalatedAtMs < ESCALATE_COOLDOWN_MS) return;
+                if (_lastEscalatedAtMs != 0 && now - _lastEscalatedAtMs < ESCALATE_COOLDOWN_MS) return;
                 _lastEscalatedAtMs = now;
 
                 Vector3 scene = player.Position;
@@ -432,8 +431,8 @@ namespace RaldaLia
             try
             {
                 int now = Environment.TickCount;
-                if (now - _lastEscalatedAtMs < ESCALATE_COOLDOWN_MS) return;
-                if (now - _lastInvestigatedAtMs < ESCALATE_COOLDOWN_MS) return;
+                if (_lastEscalatedAtMs != 0 && now - _lastEscalatedAtMs < ESCALATE_COOLDOWN_MS) return;
+                if (_lastInvestigatedAtMs != 0 && now - _lastInvestigatedAtMs < ESCALATE_COOLDOWN_MS) return;
                 _lastInvestigatedAtMs = now;
 
                 Vector3 scene = player.Position;
@@ -458,7 +457,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // Reached every tick once the hold passes. Stamping the cooldown on a failed roll
                 // too means each 30 s window gets one 55% roll.
-                if (now - _lastTipAtMs < TIP_COOLDOWN_MS) return;
+                if (_lastTipAtMs != 0 && now - _lastTipAtMs < TIP_COOLDOWN_MS) return;
                 // Random chance per roll decides how often a tip actually fires;
                 // the cooldown just stops back-to-back re-rolls.
                 if (_rng.Next(100) >= TIP_CHANCE_PERCENT)

@@ -350,7 +350,7 @@ namespace RaldaLia
                 {
                     // A shooter override still skips normal tasking while it waits out
                     // RETASK_GAP_MS, because of the continue below.
-                    if (now - s.LastTaskedAtMs >= RETASK_GAP_MS)
+                    if (s.LastTaskedAtMs == 0 || now - s.LastTaskedAtMs >= RETASK_GAP_MS)
                     {
                         try { Function.Call(Hash.SET_PED_AS_COP, cop, true); } catch { }
                         try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, cop, 46, true); } catch { }
@@ -410,7 +410,7 @@ namespace RaldaLia
                 catch { }
 
                 // Re-task only if intent changed OR enough time has passed
-                if (s.Intent == desired && now - s.LastTaskedAtMs < RETASK_GAP_MS)
+                if (s.Intent == desired && s.LastTaskedAtMs != 0 && now - s.LastTaskedAtMs < RETASK_GAP_MS)
                     continue;
 
                 s.Intent = desired;
@@ -632,7 +632,7 @@ namespace RaldaLia
                 return;
             }
 
-            if (now - _lastDismountAtMs < 30000) return;
+            if (_lastDismountAtMs != 0 && now - _lastDismountAtMs < 30000) return;
 
             float playerSpeed = 0f;
             try
@@ -753,7 +753,7 @@ namespace RaldaLia
             }
             // Recent-shots-fired gate: cops engaged within last 8s = firefight.
             // 8s window so a one-off engagement doesn't lock surrender forever.
-            if (Environment.TickCount - _lastShotsFiredByCopAtMs < 8000)
+            if (_lastShotsFiredByCopAtMs != 0 && Environment.TickCount - _lastShotsFiredByCopAtMs < 8000)
             {
                 if (_surrenderHoldStartMs != 0)
                 {
@@ -804,7 +804,7 @@ namespace RaldaLia
 
             // Show hint when there are cops nearby
             if (!_isSurrendering && _surrenderHoldStartMs == 0
-                && Environment.TickCount - _lastSurrenderHintMs > 6000)
+                && (_lastSurrenderHintMs == 0 || Environment.TickCount - _lastSurrenderHintMs > 6000))
             {
                 bool copsNearby = false;
                 try
@@ -858,7 +858,7 @@ namespace RaldaLia
             {
                 // Surrender interrupted
                 if (hPressed && !unarmed
-                    && Environment.TickCount - _lastSurrenderHintMs > 3000)
+                    && (_lastSurrenderHintMs == 0 || Environment.TickCount - _lastSurrenderHintMs > 3000))
                 {
                     _lastSurrenderHintMs = Environment.TickCount;
                     try { UI.Notify("~y~Put your weapon away first,~s~ then hold ~b~H~s~ to give up."); } catch { }
@@ -1244,7 +1244,7 @@ namespace RaldaLia
             }
             // There is at most one helicopter spawn attempt per 30 s. The timestamp is set before
             // loading, so a failed load also waits the full 30 s.
-            if (now - _heliSpawnedAtMs < 30000) return;
+            if (_heliSpawnedAtMs != 0 && now - _heliSpawnedAtMs < 30000) return;
             _heliSpawnedAtMs = now;
 
             // POLMAV police maverick

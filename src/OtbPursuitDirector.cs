@@ -262,7 +262,7 @@ namespace RaldaLia
             {
                 // The cooldown is measured from the last shove, so at most one PIT per 30s; every
                 // bail-out path zeroes the hold timer, so the 10s hold must be continuous.
-                if (wanted < 2 || (now - _lastPitAtMs) < PIT_COOLDOWN_MS)
+                if (wanted < 2 || (_lastPitAtMs != 0 && (now - _lastPitAtMs) < PIT_COOLDOWN_MS))
                 {
                     _pitBehindSinceMs = 0;
                     return;
@@ -657,7 +657,7 @@ namespace RaldaLia
                     catch { }
                 }
                 // Tracking callouts are throttled to one per 20s, and only while the heli is kept.
-                if ((now - _lastHeliCalloutAtMs) < 20000) return;
+                if (_lastHeliCalloutAtMs != 0 && (now - _lastHeliCalloutAtMs) < 20000) return;
                 _lastHeliCalloutAtMs = now;
                 try
                 {
