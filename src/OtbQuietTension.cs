@@ -46,7 +46,7 @@ namespace RaldaLia
             int now = System.Environment.TickCount;
             // Subtracting before comparing keeps the interval check correct when
             // Environment.TickCount wraps negative after about 24.8 days of uptime.
-            if (now - _lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_INTERVAL_MS) return;
             // The minute timer restarts even when a later guard returns, so a failed eligibility
             // check waits a full minute before the next try.
             _lastTickAtMs = now;
@@ -84,7 +84,7 @@ namespace RaldaLia
                 // s, and from score 120 down it would hit the 120 s floor, so with the cap at 100
                 // the floor is reached only at 100 itself (600000 - 400000 = 200 s).
                 int cooldownMs = Math.Max(120000, 600000 - score * 4000);
-                if (now - _lastEventAtMs < cooldownMs) return;
+                if (_lastEventAtMs != 0 && now - _lastEventAtMs < cooldownMs) return;
                 // The event timestamp is set before the event runs, so an event that finds no
                 // suitable ped still consumes the cooldown.
                 _lastEventAtMs = now;

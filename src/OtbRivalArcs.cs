@@ -183,7 +183,7 @@ namespace RaldaLia
             if (OtbCombatPressure.IsHotOrGrace()) return;
             int nowMs = Environment.TickCount;
             // At most one pass every 30 real seconds, no matter how often OnTick is called.
-            if ((nowMs - _lastTickAtMs) < TICK_INTERVAL_MS) return;
+            if (_lastTickAtMs != 0 && (nowMs - _lastTickAtMs) < TICK_INTERVAL_MS) return;
             _lastTickAtMs = nowMs;
             // The 30-second window is used up before the spawn quota is claimed, so when the claim
             // fails the next try is a full interval later.

@@ -341,7 +341,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // This is a 1.5 s gap between successful robberies. _lastRobAtMs is only set when
                 // a robbery actually starts, so failed attempts don't start the cooldown.
-                if (now - _lastRobAtMs < ROB_COOLDOWN_MS) return;
+                if (_lastRobAtMs != 0 && now - _lastRobAtMs < ROB_COOLDOWN_MS) return;
 
                 Ped player = LSL.player?.Character;
                 if (player == null || !player.Exists()) return;

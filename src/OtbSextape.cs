@@ -228,7 +228,7 @@ namespace RaldaLia
 
             int tickMs = Environment.TickCount;
             // Persists on the real-time gap even when no tape changed.
-            if (tickMs - _lastPersistAtMs > PERSIST_GAP_MS) { _lastPersistAtMs = tickMs; try { Persist(); } catch { } }
+            if (_lastPersistAtMs == 0 || tickMs - _lastPersistAtMs > PERSIST_GAP_MS) { _lastPersistAtMs = tickMs; try { Persist(); } catch { } }
         }
 
         private static void SpawnRetaliation(TapeRecord tape)

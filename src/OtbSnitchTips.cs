@@ -44,7 +44,7 @@ namespace RaldaLia
             // The random extra delay is drawn again on every call, not once per interval. A tip
             // fires on the first tick where the elapsed time beats a fresh draw, so the real gap
             // clusters near the 480s end, not evenly across 480 to 900s.
-            if (now - _lastTickAtMs < TICK_MIN_GAP_MS + rng.Next(420_000)) return; // ~8-15 min
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < TICK_MIN_GAP_MS + rng.Next(420_000)) return; // ~8-15 min
             // The timer resets before any checks below. A tip skipped for having no beef, a full
             // cap or no road node still uses up the whole interval.
             _lastTickAtMs = now;
