@@ -294,10 +294,10 @@ namespace RaldaLia
             int now = System.Environment.TickCount;
             // Income passes run at most once per real minute. Calls in between only handle saving,
             // so a save never happens on the same call as an income pass.
-            if (now - _lastTickAtMs < 60000) // every 60s real = 0.5 game hour.
+            if (_lastTickAtMs != 0 && now - _lastTickAtMs < 60000) // every 60s real = 0.5 game hour.
             {
                 // Save state every 60s.
-                if (now - _lastPersistAtMs > 60000)
+                if (_lastPersistAtMs == 0 || now - _lastPersistAtMs > 60000)
                 {
                     _lastPersistAtMs = now;
                     try { Persist(); } catch { }
@@ -352,7 +352,7 @@ namespace RaldaLia
                     catch { }
                 }
                 // Rival-attack roll: at most one per real 30 min while stable non-empty.
-                if (now - _lastRivalAttackAtMs > RIVAL_ATTACK_GAP_MS && memberCount > 0)
+                if ((_lastRivalAttackAtMs == 0 || now - _lastRivalAttackAtMs > RIVAL_ATTACK_GAP_MS) && memberCount > 0)
                 {
                     // A 20% chance per income pass, checked at most once a minute, and only after
                     // the 30-minute gap has passed.

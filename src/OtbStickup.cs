@@ -197,7 +197,7 @@ namespace RaldaLia
                 // Environment.TickCount differences stay correct across the int wraparound,
                 // because subtraction wraps the same way. Comparing absolute values would break
                 // after about 24.8 days.
-                if (now - OtbStickup._lastTickMs < OtbStickup.TICK_INTERVAL_MS)
+                if (OtbStickup._lastTickMs != 0 && now - OtbStickup._lastTickMs < OtbStickup.TICK_INTERVAL_MS)
                 {
                     return;
                 }
@@ -211,11 +211,11 @@ namespace RaldaLia
                 }
                 // EndEncounter stamps _lastStickupAtMs, so the cooldown (at least 10 s, default
                 // 120 s) counts from the end of the last encounter, not from its start.
-                if (now - OtbStickup._lastStickupAtMs < OtbStickup._playerRobCooldownMs)
+                if (OtbStickup._lastStickupAtMs != 0 && now - OtbStickup._lastStickupAtMs < OtbStickup._playerRobCooldownMs)
                 {
                     return;
                 } 
-                if (now - OtbStickup._lastSpawnAtMs < OtbStickup.GLOBAL_DEBOUNCE_MS)
+                if (OtbStickup._lastSpawnAtMs != 0 && now - OtbStickup._lastSpawnAtMs < OtbStickup.GLOBAL_DEBOUNCE_MS)
                 {
                     return;
                 }
@@ -425,7 +425,7 @@ namespace RaldaLia
         
         /// <summary>
         /// Clears the encounter and all timers. Zeroing _lastStickupAtMs lets the next tick pass
-        /// the cooldown check as soon as enough uptime has passed. Statistics are kept.
+        /// the cooldown check at once. Statistics are kept.
         /// </summary>
         public static void Reset()
         {

@@ -223,7 +223,7 @@ namespace RaldaLia
             // Environment.TickCount is compared by subtraction, so the gate still works when the
             // tick counter wraps past int.MaxValue. The first call always passes because
             // lastTickAtMs starts at 0.
-            if (nowMs - lastTickAtMs < TICK_INTERVAL_MS) return;
+            if (lastTickAtMs != 0 && nowMs - lastTickAtMs < TICK_INTERVAL_MS) return;
             lastTickAtMs = nowMs;
             try { OtbCrashTrail.DangerForce("StreetJustice.tick.begin", "active=" + active.Count + " pending=" + pending.Count); } catch { }
 
@@ -548,10 +548,9 @@ namespace RaldaLia
                 try
                 {
                     int _now = Environment.TickCount;
-                    // The subtraction on TickCount handles wraparound. Because _lastTelegraphAtMs
-                    // starts at 0, the first telegraph after boot can be suppressed if TickCount
-                    // is still under 60000.
-                    if (_now - _lastTelegraphAtMs >= TELEGRAPH_MIN_GAP_MS)
+                    // The subtraction on TickCount handles wraparound. A _lastTelegraphAtMs of 0
+                    // lets the first telegraph through.
+                    if (_lastTelegraphAtMs == 0 || _now - _lastTelegraphAtMs >= TELEGRAPH_MIN_GAP_MS)
                     {
                         _lastTelegraphAtMs = _now;
                         TelegraphStrike(gangName);

@@ -268,7 +268,7 @@ namespace RaldaLia
             int nowMs = Environment.TickCount;
             // Runs even if the payment loop threw, so any state changed before the throw still
             // gets saved.
-            if (nowMs - _lastPersistAtMs > PERSIST_GAP_MS)
+            if (_lastPersistAtMs == 0 || nowMs - _lastPersistAtMs > PERSIST_GAP_MS)
             {
                 _lastPersistAtMs = nowMs;
                 try { Persist(); } catch { }
