@@ -185,7 +185,7 @@ namespace RaldaLia
                 // Environment.TickCount wraps, but int subtraction still gives the right elapsed
                 // time across the wrap. Calls within 3000 ms of the last toast are dropped
                 // entirely, not queued.
-                if (now - _lastChimeAtMs < CHIME_THROTTLE_MS) return;
+                if (_lastChimeAtMs != 0 && now - _lastChimeAtMs < CHIME_THROTTLE_MS) return;
                 _lastChimeAtMs = now;
                 try
                 {
@@ -3762,7 +3762,7 @@ namespace RaldaLia
             if (_deferredPosts.Count == 0) return;
             int now = Environment.TickCount;
             // At most one deferred post per 1500 ms of real time.
-            if (now - _lastDeferredDrainAtMs < DEFERRED_DRAIN_GAP_MS) return;
+            if (_lastDeferredDrainAtMs != 0 && now - _lastDeferredDrainAtMs < DEFERRED_DRAIN_GAP_MS) return;
 
             // Posts queued more than 300000 ms (5 real minutes) ago are discarded before anything
             // is posted.

@@ -1499,7 +1499,7 @@ namespace RaldaLia
             {
                 // Registration and car-note billing run at most every 7 seconds; insurance has its
                 // own 5-second timer.
-                if (now - _lastVehicleAdminAtMs < 7000) return;
+                if (_lastVehicleAdminAtMs != 0 && now - _lastVehicleAdminAtMs < 7000) return;
                 _lastVehicleAdminAtMs = now;
                 int today = TodayStamp();
 
@@ -1568,7 +1568,7 @@ namespace RaldaLia
         {
             try
             {
-                if (now - _lastInsuranceBillAtMs < 5000) return;
+                if (_lastInsuranceBillAtMs != 0 && now - _lastInsuranceBillAtMs < 5000) return;
                 _lastInsuranceBillAtMs = now;
                 int today = TodayStamp();
 
@@ -1624,7 +1624,7 @@ namespace RaldaLia
             {
                 // Runs at most every 4 seconds; respawning also requires a saved model hash and
                 // the Parked flag.
-                if (player == null || now - _lastOwnedSweepAtMs < OWNED_SWEEP_MS) return;
+                if (player == null || (_lastOwnedSweepAtMs != 0 && now - _lastOwnedSweepAtMs < OWNED_SWEEP_MS)) return;
                 _lastOwnedSweepAtMs = now;
 
                 foreach (RegInfo r in OwnedVehicles().ToList())

@@ -65,7 +65,7 @@ namespace RaldaLia
                 int now = Environment.TickCount;
                 // TickCount subtraction stays correct across wraparound. The timestamp is set
                 // before capture, so a failed capture still uses up the interval.
-                if (now - _lastCaptureAt < MinIntervalMs) return "";
+                if (_lastCaptureAt != 0 && now - _lastCaptureAt < MinIntervalMs) return "";
                 _lastCaptureAt = now;
                 return OtbPhotoCapture.CaptureFrameForVision();
             }
