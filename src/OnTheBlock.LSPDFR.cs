@@ -96,7 +96,7 @@ namespace RaldaLia
                     // A claim lasts 180000 ms from the moment it is made. Until then the unit is
                     // skipped here, in observation claims, and in TickUnits, so the ambient patrol
                     // never overrides the stop task.
-                    if (u.ClaimedUntilMs > now) continue; // already busy with another stop
+                    if (u.ClaimedUntilMs != 0 && u.ClaimedUntilMs > now) continue; // already busy with another stop
 
                     Vehicle v = ResolveVehicle(u);
                     Ped d     = ResolveDriver(u);
@@ -190,7 +190,7 @@ namespace RaldaLia
                 foreach (Unit u in _units)
                 {
                     if (u == null) continue;
-                    if (u.ClaimedUntilMs > now) continue;
+                    if (u.ClaimedUntilMs != 0 && u.ClaimedUntilMs > now) continue;
 
                     Vehicle v = ResolveVehicle(u);
                     Ped d     = ResolveDriver(u);
@@ -472,7 +472,7 @@ namespace RaldaLia
                 {
                     // Claimed units are left alone so that the stop's driving task is not replaced
                     // by a wander or orbit task.
-                    if (u.ClaimedUntilMs > now) continue; // on a traffic stop
+                    if (u.ClaimedUntilMs != 0 && u.ClaimedUntilMs > now) continue; // on a traffic stop
 
                     Vehicle v = ResolveVehicle(u);
                     Ped d     = ResolveDriver(u);

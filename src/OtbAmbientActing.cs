@@ -165,7 +165,7 @@ namespace RaldaLia
                     ActState state;
                     if (_actors.TryGetValue(h, out state))
                     {
-                        if (now < state.NextActAtMs) continue;
+                        if (state.NextActAtMs != 0 && now < state.NextActAtMs) continue;
                     }
                     else
                     {

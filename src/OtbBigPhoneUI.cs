@@ -1223,7 +1223,7 @@ namespace RaldaLia
             int _now = Environment.TickCount;
             // The unread sum refreshes at most once per second. The snapshot is not walked every
             // frame.
-            if (_now > _navUnreadRefreshAtMs)
+            if (_navUnreadRefreshAtMs == 0 || _now > _navUnreadRefreshAtMs)
             {
                 _navUnreadRefreshAtMs = _now + 1000;
                 int sum = 0;
@@ -1789,7 +1789,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // A refresh is forced by setting the refresh time to 0 after a payment, so paid rows
             // disappear on the next frame.
-            if (now >= _moneyRowsRefreshAt)
+            if (_moneyRowsRefreshAt == 0 || now >= _moneyRowsRefreshAt)
             {
                 _moneyRowsRefreshAt = now + 500;
                 try { _moneyRows = OtbPaymentsHub.CollectAll() ?? new List<OtbPaymentsHub.DebtRow>(); }

@@ -675,7 +675,7 @@ namespace RaldaLia
             // the police dispatch runs after the player had
             // time to see the call happening.
             if (_active.PhoneCallStarted &&
-                _active.PoliceDispatchAtMs > 0 &&
+                _active.PoliceDispatchAtMs != 0 &&
                 now >= _active.PoliceDispatchAtMs)
             {
                 // This is checked before the cops timer. The timer stays due on later ticks, but
@@ -685,7 +685,7 @@ namespace RaldaLia
                 return;
             }
 
-            if (_active.CopsBeingCalled && _active.CopsCallAtMs > 0 && now >= _active.CopsCallAtMs)
+            if (_active.CopsBeingCalled && _active.CopsCallAtMs != 0 && now >= _active.CopsCallAtMs)
             {
                 CallCopsAndResolve("timer");
                 return;
