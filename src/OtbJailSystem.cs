@@ -200,7 +200,7 @@ namespace RaldaLia
                 // suppression above.
                 if (_stage < 1) return;
 
-                if (_freezePlayerUntilMs > 0)
+                if (_freezePlayerUntilMs != 0)
                 {
                     try { GTA.Native.Function.Call(Hash.FREEZE_ENTITY_POSITION, player, now < _freezePlayerUntilMs); } catch { }
                     if (now >= _freezePlayerUntilMs) _freezePlayerUntilMs = 0;

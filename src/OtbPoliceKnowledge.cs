@@ -74,7 +74,7 @@ namespace RaldaLia
                 _reason = reason ?? "";
                 // A strong description gives at least 3.5 s of visual and never shortens a longer
                 // grace already set.
-                if (strongDescription) _visualUntilMs = Math.Max(_visualUntilMs, now + 3500);
+                if (strongDescription) _visualUntilMs = _visualUntilMs == 0 ? now + 3500 : Math.Max(_visualUntilMs, now + 3500);
                 try { OtbCrashTrail.Log("PoliceKnowledge.scene", _reason + " pos=" + scene.ToString()); } catch { }
             }
             catch { }

@@ -276,7 +276,7 @@ namespace RaldaLia
                 int nowTick = Environment.TickCount;
                 // A value of 0 means dispatch is not suppressed, so the re-enable call runs only
                 // once per suppression.
-                if (vanillaDispatchSuppressedUntilMs > 0 && nowTick > vanillaDispatchSuppressedUntilMs)
+                if (vanillaDispatchSuppressedUntilMs != 0 && nowTick > vanillaDispatchSuppressedUntilMs)
                 {
                     vanillaDispatchSuppressedUntilMs = 0;
                     SuppressVanillaDispatch(false);
