@@ -146,9 +146,9 @@ namespace RaldaLia
                 foreach (string key in _transient.Keys.ToList())
                 {
                     var s = _transient[key];
-                    // An entry with ExpiresAtMs of zero or less is kept on every collect; Register
+                    // An entry with ExpiresAtMs of zero is kept on every collect; Register
                     // itself always sets a positive offset from now.
-                    if (s == null || (s.ExpiresAtMs > 0 && now > s.ExpiresAtMs))
+                    if (s == null || (s.ExpiresAtMs != 0 && now > s.ExpiresAtMs))
                     {
                         _transient.Remove(key);
                         continue;
@@ -210,7 +210,7 @@ namespace RaldaLia
                 }
                 // Arms the five-minute pulse when the signature is unchanged but no pulse is
                 // scheduled yet.
-                if (_nextPulseAtMs <= 0) _nextPulseAtMs = now + PulseIntervalMs;
+                if (_nextPulseAtMs == 0) _nextPulseAtMs = now + PulseIntervalMs;
             }
             catch { }
         }
@@ -222,7 +222,7 @@ namespace RaldaLia
                 if (_snapshot.Count <= 0) return false;
                 // The first call after a reset schedules a pulse instead of firing one
                 // immediately.
-                if (_nextPulseAtMs <= 0) _nextPulseAtMs = now + PulseIntervalMs;
+                if (_nextPulseAtMs == 0) _nextPulseAtMs = now + PulseIntervalMs;
                 // Each pulse opens a 12 s window and schedules the next one 300 s later. Outside a
                 // window nothing is drawn, even with a full snapshot.
                 if (now >= _nextPulseAtMs)
@@ -230,7 +230,7 @@ namespace RaldaLia
                     _visibleUntilMs = now + PulseVisibleMs;
                     _nextPulseAtMs = now + PulseIntervalMs;
                 }
-                return now <= _visibleUntilMs;
+                return _visibleUntilMs != 0 && now <= _visibleUntilMs;
             }
             catch { return false; }
         }

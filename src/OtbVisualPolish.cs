@@ -162,7 +162,7 @@ namespace RaldaLia
                 catch { }
 
                 // Count active warrants ONCE per second.
-                if (now - _warrantCountAtMs > 1000)
+                if (_warrantCountAtMs == 0 || now - _warrantCountAtMs > 1000)
                 {
                     _warrantCountAtMs = now;
                     try { _warrantCountCache = OtbWarrantSystem.OutstandingCount; }
@@ -196,7 +196,7 @@ namespace RaldaLia
                         _pressureShowUntilMs = now + PRESSURE_TOAST_MS;
                 }
 
-                if (now >= _pressureShowUntilMs) return;
+                if (_pressureShowUntilMs == 0 || now >= _pressureShowUntilMs) return;
                 // An open warrant alone can keep a toast that is already running on screen, but
                 // warrants never start one because they are not part of the signature.
                 if (!questioning && wanted <= 0 && !(activeWarrants > 0)) return; // nothing to toast
@@ -291,7 +291,7 @@ namespace RaldaLia
 
         private static void DrawMemory(int now)
         {
-            if (now > _memoryUntilMs) return;
+            if (_memoryUntilMs == 0 || now > _memoryUntilMs) return;
             string zone = string.IsNullOrEmpty(_memoryZone) ? "city memory" : _memoryZone;
             DrawCard(CardX, MemoryY, CardW, 104,
                      string.IsNullOrEmpty(_memoryTitle) ? "CITY MEMORY" : _memoryTitle.ToUpperInvariant(),
@@ -301,10 +301,10 @@ namespace RaldaLia
 
         private static void DrawCaseFile(int now)
         {
-            if (now > _caseUntilMs) return;
+            if (_caseUntilMs == 0 || now > _caseUntilMs) return;
             // When a city memory card is still up, the case file drops 122 px below it, which is
             // the memory card's 104 px height plus an 18 px gap, so the two never overlap.
-            int y = now <= _memoryUntilMs ? MemoryY + 122 : MemoryY;
+            int y = _memoryUntilMs != 0 && now <= _memoryUntilMs ? MemoryY + 122 : MemoryY;
             DrawCard(CardX, y, CardW, 112,
                      string.IsNullOrEmpty(_caseTitle) ? "CASE FILE" : _caseTitle.ToUpperInvariant(),
                      _caseBody, _caseFooter, OtbDesign.Info,
@@ -318,7 +318,7 @@ namespace RaldaLia
                 // Nearby peds are re-scanned about every 700 ms. Each hit keeps the tag for 1400
                 // ms, so the tag survives one missed scan before it disappears. A scan that finds
                 // nothing clears it at once.
-                if (now - _lastNpcScanAtMs > 700)
+                if (_lastNpcScanAtMs == 0 || now - _lastNpcScanAtMs > 700)
                 {
                     _lastNpcScanAtMs = now;
                     _tagRecord = FindEarnedRecord();

@@ -871,7 +871,7 @@ namespace RaldaLia
             int now = Environment.TickCount;
             // During the grace period after TTS, onset counting is reset and no frame is buffered.
             // This keeps the tail of the ped's own voice from being treated as speech.
-            if (now < vadPostTtsGraceUntil)
+            if (vadPostTtsGraceUntil != 0 && now < vadPostTtsGraceUntil)
             {
                 lock (vadLock)
                 {
