@@ -286,7 +286,7 @@ namespace RaldaLia
                 try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_COMBAT_ATTRIBUTES,
                     (GTA.Native.InputArgument)(GTA.Entity)ped,
                     (GTA.Native.InputArgument)17,
-                    (GTA.Native.InputArgument)true); } catch { }
+                    (GTA.Native.InputArgument)false); } catch { }
                 try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS,
                     (GTA.Native.InputArgument)(GTA.Entity)ped,
                     (GTA.Native.InputArgument)true); } catch { }

@@ -446,7 +446,7 @@ namespace RaldaLia
                 if (ShooterOk())
                     try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, hs.Ped, 0, false); } catch { }
                 if (ShooterOk())
-                    try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, hs.Ped, 17, true); } catch { }
+                    try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, hs.Ped, 17, false); } catch { }
                 if (ShooterOk())
                     try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, hs.Ped, 20, true); } catch { }
                 if (ShooterOk())

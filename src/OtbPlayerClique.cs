@@ -1371,7 +1371,7 @@ namespace RaldaLia
                     // react to the fight around them.
                     try { p.BlockPermanentEvents = false; } catch { }
                     try { Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)p, (InputArgument)736523883, (InputArgument)250, (InputArgument)false, (InputArgument)true); } catch { }
-                    try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)true); } catch { }
+                    try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)false); } catch { }
                     try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)46, (InputArgument)true); } catch { }
                     try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)p, (InputArgument)0, (InputArgument)false); } catch { }
                     try { OtbThreatTier.Apply(p, OtbThreatTier.Tier.PlayerHireLow); } catch { }
@@ -1488,7 +1488,7 @@ namespace RaldaLia
                     try { Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)p, (InputArgument)relHash); } catch { }
                 }
                 try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)p, (InputArgument)0, (InputArgument)false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)true); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)false); } catch { }
                 try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)46, (InputArgument)true); } catch { }
                 // The primary target gets the higher combat ability. Lookouts get the lower one.
                 try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, (InputArgument)p, (InputArgument)(isPrimary ? 2 : 1)); } catch { }
@@ -2585,7 +2585,7 @@ namespace RaldaLia
                         string displayName = DisplayNameForRivalIdentity(ident, rival, i == 0 ? "target" : "defender");
                         try { Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)p, (InputArgument)453432689, (InputArgument)200, (InputArgument)false, (InputArgument)true); }
                         catch { }
-                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)true); }
+                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)false); }
                         catch { }
                         try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)p, (InputArgument)0, (InputArgument)false); }
                         catch { }
@@ -2627,7 +2627,7 @@ namespace RaldaLia
                         try { p.IsPersistent = true; } catch { }
                         try { Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)p, (InputArgument)736523883, (InputArgument)250, (InputArgument)false, (InputArgument)true); }
                         catch { }
-                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)true); }
+                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)false); }
                         catch { }
                         try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)46, (InputArgument)false); }
                         catch { }

@@ -464,7 +464,7 @@ namespace RaldaLia
                 // Combat attributes, ability, movement and range for a melee
                 // brawl, no fleeing, extra health, and keep the task.
                 try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)5, (InputArgument)true); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)17, (InputArgument)true); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)17, (InputArgument)false); } catch { }
                 try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)46, (InputArgument)false); } catch { }
                 try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)1, (InputArgument)false); } catch { }
                 try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)0, (InputArgument)false); } catch { }
@@ -573,7 +573,7 @@ namespace RaldaLia
                 try { p.IsPersistent = true; } catch { }
                 try { Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)(Entity)p, (InputArgument)true); } catch { }
                 try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)(Entity)p, (InputArgument)0, (InputArgument)false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)p, (InputArgument)17, (InputArgument)true); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)p, (InputArgument)17, (InputArgument)false); } catch { }
                 // Dress them and give them a voice. Gang-flavored models
                 // get gang voices.
                 try
