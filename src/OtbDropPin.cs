@@ -51,7 +51,7 @@ namespace RaldaLia
                 {
                     if (!IsTextInputBlocking()) TryDropPin();
                 }
-                _comboHeldLastFrame = combo;
+                _comboHeldLastFrame = pHeld;
             }
             catch (Exception ex) { try { OtbCrashTrail.Log("DropPin.tick.ex", ex.Message); } catch { } }
         }

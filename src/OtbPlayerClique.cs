@@ -3005,7 +3005,7 @@ namespace RaldaLia
                 _nKeyHeldLast = nHeld;
                 _rKeyHeldLast = rHeld;
                 _dKeyHeldLast = dHeld;
-                _cKeyHeldLast = cKey;
+                _cKeyHeldLast = cHeld;
                 _xKeyHeldLast = xKey;
                 _hKeyHeldLast = hKey;
                 _tKeyHeldLast = tKey;
