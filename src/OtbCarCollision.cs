@@ -57,7 +57,7 @@ namespace RaldaLia
         private static float _lastPlayerVehSpeed;
         private static Vector3 _lastPlayerVehPos;
         private static bool _promptKeyHeld;
-        private const int BONE_TAG_PH_R_HAND = 60309;
+        private const int BONE_TAG_PH_R_HAND = 28422;
         public static bool Enabled = true;
         private static int _minSpeedMps = MIN_SPEED_MPS_DEFAULT;
         private static int _minHealthDrop = MIN_HEALTH_DROP_DEFAULT;

@@ -455,7 +455,7 @@ namespace RaldaLia
     internal static class OtbNpcDrugs
     {
         // Bone tag the consumption prop is attached to.
-        private const int BONE_TAG_PH_R_HAND = 60309;
+        private const int BONE_TAG_PH_R_HAND = 28422;
 
         // Drug profile packs animation dict + clip name + prop + offset for
         // the CONSUMPTION phase separately from the high-state SCENARIO so
