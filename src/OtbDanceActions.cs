@@ -734,7 +734,7 @@ namespace RaldaLia
                     try
                     {
                         int pt = Function.Call<int>(Hash.GET_PED_TYPE, p);
-                        if (pt == 6 || pt == 18 || pt == 20) continue; // COP / FIREMAN / MEDIC
+                        if (pt == 6 || pt == 21 || pt == 20) continue; // COP / FIREMAN / MEDIC
                     }
                     catch { }
                     // Skip armed peds.
@@ -1158,7 +1158,7 @@ namespace RaldaLia
                     try
                     {
                         int pt = Function.Call<int>(Hash.GET_PED_TYPE, p);
-                        if (pt == 6 || pt == 18 || pt == 20) continue;
+                        if (pt == 6 || pt == 21 || pt == 20) continue;
                     }
                     catch { }
                     dancers.Add(p);
