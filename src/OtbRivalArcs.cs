@@ -618,8 +618,10 @@ namespace RaldaLia
                         Backstory = (string)el.Attribute("bs") ?? "",
                         Stage = (Stage)((int?)el.Attribute("s") ?? 0),
                         CreatedAtGameTime = (int?)el.Attribute("ca") ?? 0,
-                        LastTweetAtGameTime = (int?)el.Attribute("lt") ?? 0,
-                        DropLocationAtGameTime = (int?)el.Attribute("dt") ?? 0,
+                        // Stamps from an earlier session's clock are capped at now, so tweets and
+                        // the drop expiry do not wait for the restarted timer to catch up.
+                        LastTweetAtGameTime = Math.Min((int?)el.Attribute("lt") ?? 0, Game.GameTime),
+                        DropLocationAtGameTime = Math.Min((int?)el.Attribute("dt") ?? 0, Game.GameTime),
                         DropLocation = new Vector3((float?)el.Attribute("dx") ?? 0, (float?)el.Attribute("dy") ?? 0, (float?)el.Attribute("dz") ?? 0),
                         DropLabel = (string)el.Attribute("dl") ?? "",
                         DropExpired = ((int?)el.Attribute("ex") ?? 0) != 0,
