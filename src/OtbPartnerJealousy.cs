@@ -605,6 +605,8 @@ namespace RaldaLia
                     int.TryParse(f[6], out p.FoundOutAtGameTime);
                     bool.TryParse(f[7], out p.RetaliationFired);
                     int.TryParse(f[8], out p.RetaliationFireAtGameTime);
+                    // A fire time from an earlier session's clock is pulled in to the longest delay.
+                    if (p.RetaliationFireAtGameTime != 0) p.RetaliationFireAtGameTime = Math.Min(p.RetaliationFireAtGameTime, SafeGameTime() + RETALIATION_MAX_MS);
                     bool.TryParse(f[9], out p.Killed);
                     if (f.Length >= 11) int.TryParse(f[10], out p.KilledAtGameTime);
                     if (f.Length >= 12) Enum.TryParse<ReactionStyle>(f[11], out p.Reaction);
