@@ -2180,10 +2180,12 @@ namespace RaldaLia
                         CrimeKind = (string)xc.Attribute("k") ?? "incident",
                         VictimGang = (string)xc.Attribute("vg") ?? "",
                         VictimName = (string)xc.Attribute("vn") ?? "",
-                        KilledAtGameTime = (int?)xc.Attribute("kt") ?? 0,
-                        InvestigateAtGameTime = (int?)xc.Attribute("it") ?? 0,
+                        // Stamps from an earlier session's clock are capped against the current
+                        // game time, so a restarted game does not wait on them; DM 0 stays unsent.
+                        KilledAtGameTime = Math.Min((int?)xc.Attribute("kt") ?? 0, Game.GameTime),
+                        InvestigateAtGameTime = Math.Min((int?)xc.Attribute("it") ?? 0, Game.GameTime + INVESTIGATION_DELAY_MAX_MS),
                         OnsceneUntilGameTime = (int?)xc.Attribute("ou") ?? 0,
-                        DmSentAtGameTime = (int?)xc.Attribute("dm") ?? 0,
+                        DmSentAtGameTime = Math.Min((int?)xc.Attribute("dm") ?? 0, Math.Max(1, Game.GameTime)),
                         CheckinFired = ((int?)xc.Attribute("ci") ?? 0) != 0,
                         Closed = ((int?)xc.Attribute("cl") ?? 0) != 0,
                         DetectiveName = (string)xc.Attribute("dn") ?? "Det. Morrison",
