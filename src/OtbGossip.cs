@@ -52,7 +52,7 @@ namespace RaldaLia
             /// </summary>
             public int Severity;       // 1=minor, 2=moderate, 3=notable, 4=rare/legendary
             /// <summary>
-            /// Game.GameTime in milliseconds; saved and compared raw against later GameTime values.
+            /// Game.GameTime in milliseconds; saved raw and moved onto the current clock on load.
             /// </summary>
             public int GameTimeReceived;
         }
@@ -318,6 +318,11 @@ namespace RaldaLia
                     // than 8 until the next broadcast.
                     if (list.Count > 0) gossipByFingerprint[fp] = list;
                 }
+                // Times from an earlier session's clock are shifted back so the newest lands on
+                // now and relative ages are kept, letting old gossip expire.
+                int now = Game.GameTime;
+                int newest = gossipByFingerprint.Values.SelectMany(l => l).Select(g => g.GameTimeReceived).DefaultIfEmpty(now).Max();
+                if (newest > now) foreach (var g in gossipByFingerprint.Values.SelectMany(l => l)) g.GameTimeReceived += now - newest;
             }
             catch { }
         }
