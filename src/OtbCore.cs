@@ -1288,11 +1288,13 @@ namespace RaldaLia
                                 HomeSpotZ         = (float?)re.Attribute("hpz") ?? 0f,
                                 HomeSpotHeading   = (float?)re.Attribute("hph") ?? 0f,
                                 HomeSpotZone      = (string)re.Attribute("hpzo") ?? "",
-                                LastInboundTextAtGameTime = (int?)re.Attribute("lit") ?? 0,
-                                PendingInviteUntilGameTime = (int?)re.Attribute("piu") ?? 0,
+                                // These stamps come from the saved session's game clock, which
+                                // restarts each session; they are capped against the current one.
+                                LastInboundTextAtGameTime = Math.Min((int?)re.Attribute("lit") ?? 0, Game.GameTime),
+                                PendingInviteUntilGameTime = Math.Min((int?)re.Attribute("piu") ?? 0, Game.GameTime + 1800000),
                                 OnDrugName        = (string)re.Attribute("odn") ?? "",
                                 OnDrugAmount      = (int?)re.Attribute("oda") ?? 0,
-                                OnDrugUntilGameTime = (int?)re.Attribute("odu") ?? 0,
+                                OnDrugUntilGameTime = Math.Min((int?)re.Attribute("odu") ?? 0, Game.GameTime + 120000),
                                 SoulArchetype     = (string)re.Attribute("sat") ?? "",
 								GangAffiliationName = (string)re.Attribute("gan") ?? "",
 								GangAffiliationColor = (string)re.Attribute("gac") ?? "",
