@@ -86,8 +86,9 @@ namespace RaldaLia
                     // are for NPCs who've been OUT of frame for a while.
                     int age = GTA.Game.GameTime - rec.LastSeenGameTime;
                     // The value is in game-time milliseconds: 300000 ms is 5 minutes. A record
-                    // seen at 10:00 is first eligible for a background event at 10:05.
-                    if (age < 300000) continue;             // 5 min — gives player time to spot it
+                    // seen at 10:00 is first eligible for a background event at 10:05. A negative
+                    // age is a stamp from an earlier session's clock, so that record is not recent.
+                    if (age >= 0 && age < 300000) continue; // 5 min — gives player time to spot it
 
                     // Drift mood over time — this is the "everyone eventually cools off" simulation.
                     try
