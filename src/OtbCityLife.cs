@@ -248,9 +248,9 @@ namespace RaldaLia
                         int ts;
                         if (!int.TryParse(stamp, out ts)) continue;
                         // The window is measured in game time, and 7 × 2,880,000 = 20,160,000 ms.
-                        // Timestamps later than now give a negative difference and are still
-                        // counted.
-                        if (now - ts > CLING_WINDOW_GAME_MS) continue;
+                        // Timestamps later than now come from an earlier session's clock and are
+                        // not counted.
+                        if (ts > now || now - ts > CLING_WINDOW_GAME_MS) continue;
                         paidCount++;
                     }
                 }

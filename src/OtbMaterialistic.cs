@@ -518,7 +518,8 @@ namespace RaldaLia
                 int at = 0;
                 if (int.TryParse(atStr, out at))
                 {
-                    if (at > lastJumpAt) lastJumpAt = at;
+                    // A time later than now comes from an earlier session's clock and is skipped.
+                    if (at > lastJumpAt && at <= last) lastJumpAt = at;
                 }
             }
             // No parsable paid jump or accepted counter means first of the day.
