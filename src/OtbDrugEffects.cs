@@ -461,6 +461,12 @@ namespace RaldaLia
                             InComedown = (bool?)kid.Attribute("ic") ?? false,
                             ActiveScreenEffect = (string)kid.Attribute("se") ?? ""
                         };
+                        // A dose stamped on an earlier session's clock is moved to start now, so
+                        // it does not last until the restarted timer catches up.
+                        int shift = Math.Min(0, Game.GameTime - eff.StartedAtGameTime);
+                        eff.StartedAtGameTime += shift;
+                        eff.HighEndsAt += shift;
+                        eff.ComedownEndsAt += shift;
                         // An entry with an empty drug name is skipped, but its screen effect is
                         // still started below, and nothing tracks it afterwards.
                         if (!string.IsNullOrEmpty(eff.DrugName)) active.Add(eff);
