@@ -280,9 +280,8 @@ namespace RaldaLia
             try
             {
                 int nowGT = SafeGameTime();
-                // Clamped to 0 because game time can be lower than the stored stamp, for example
-                // after loading records saved in a later session. In that case the full score is
-                // returned undecayed.
+                // Clamped to 0 in case game time is lower than the stored stamp; stamps loaded
+                // from an earlier session are capped at load time.
                 int elapsedMs = Math.Max(0, nowGT - rec.LastNoticedAtGameTime);
                 // half-life 90 game-minutes = 5,400,000 ms so stale
                 // noticed-the-player marks fade before they accumulate
@@ -406,6 +405,8 @@ namespace RaldaLia
                     // decimal point survives locales that use a comma.
                     float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out rec.WeightedScore);
                     int.TryParse(parts[3], out rec.LastNoticedAtGameTime);
+                    // A stamp from an earlier session's clock is capped at now, so decay starts.
+                    rec.LastNoticedAtGameTime = Math.Min(rec.LastNoticedAtGameTime, SafeGameTime());
                     lock (_lock) _records[rec.Fingerprint] = rec;
                 }
                 try { OtbCrashTrail.Log("AttMem.load", "records=" + _records.Count); } catch {}
