@@ -241,6 +241,12 @@ namespace RaldaLia
                     }
                     catch { }
                 }
+                // Times from an earlier session's clock are shifted back so the newest lands on
+                // now and relative ages are kept, letting old headlines expire.
+                int newest = int.MinValue;
+                foreach (Headline x in headlines) newest = Math.Max(newest, x.OccurredAtGameTime);
+                int now = Game.GameTime;
+                if (newest > now) foreach (Headline x in headlines) x.OccurredAtGameTime += now - newest;
             }
             catch { }
         }
