@@ -157,7 +157,7 @@ namespace RaldaLia
                 {
                     if (n == null || n.Delivered) continue;
                     // Deliver times are in GameTime; after a load the game clock may differ from
-                    // when they were saved, so items can fire early or wait longer.
+                    // when they were saved, so items can fire early (later ones are capped on load).
                     if (gt < n.DeliverAtGameTime) continue;
                     // Marked delivered before posting, so a failed post is never retried.
                     n.Delivered = true;
@@ -225,7 +225,9 @@ namespace RaldaLia
                         Headline = (string)n.Attribute("h") ?? "",
                         Body = (string)n.Attribute("b") ?? "",
                         CreatedAtGameTime = (int?)n.Attribute("c") ?? 0,
-                        DeliverAtGameTime = (int?)n.Attribute("d") ?? 0,
+                        // A deliver time from an earlier session's clock is pulled in to the
+                        // longest delay.
+                        DeliverAtGameTime = Math.Min((int?)n.Attribute("d") ?? 0, Game.GameTime + 180000),
                         Delivered = ((int?)n.Attribute("dl") ?? 0) == 1,
                         Severity = (string)n.Attribute("s") ?? "report"
                     });
