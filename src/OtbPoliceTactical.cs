@@ -962,7 +962,8 @@ namespace RaldaLia
                 int now = Game.GameTime;
                 foreach (var el in x.Elements("B"))
                 {
-                    int expires = (int?)el.Attribute("e") ?? 0;
+                    // An expiry from an earlier session's clock is capped at one BOLO lifetime.
+                    int expires = Math.Min((int?)el.Attribute("e") ?? 0, now + BOLO_TTL_MS);
                     // Times are compared against Game.GameTime at load. A missing "e" attribute
                     // reads as 0 and is skipped whenever game time is above 0.
                     if (expires <= now) continue;  // skip expired
