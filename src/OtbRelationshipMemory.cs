@@ -310,10 +310,10 @@ namespace RaldaLia
                     string act = colon >= 0 ? rest.Substring(colon + 1) : "";
                     int ts;
                     if (!int.TryParse(tsStr, out ts)) continue;
-                    // Example: a sighting 8,640,000 ms ago gives 3 days; int subtraction can go
-                    // negative if GameTime wrapped, which still passes the 14-day filter.
+                    // Example: a sighting 8,640,000 ms ago gives 3 days. A time later than now
+                    // comes from an earlier session's clock and is skipped like an old one.
                     int daysAgo = (int)((now - ts) / GAME_DAY_MS);
-                    if (daysAgo > 14) continue; // ignore anything older than 2 weeks
+                    if (ts > now || daysAgo > 14) continue; // ignore anything older than 2 weeks
                     jealousies.Add(new KeyValuePair<int, string>(daysAgo, act));
                 }
                 if (jealousies.Count == 0) return "";
