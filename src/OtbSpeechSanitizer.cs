@@ -6,7 +6,7 @@ namespace RaldaLia
     /// <summary>
     /// Cleans model text before it is spoken, shown as a subtitle or stored as a reply. The
     /// prompt asks for words only, with [[laugh]] / [[sigh]] as the one allowed markup for an
-    /// audible laugh or sigh (PremiumLiveDialog.12). Sanitize drops everything else the model
+    /// audible laugh or sigh (PremiumLiveDialog.Anthropic.cs). Sanitize drops everything else the model
     /// slips in (stage directions in (), [] or **, markdown, wrapping quotes) and keeps those
     /// markers; at playback they are either removed (StripNonverbal) or turned into the Cartesia
     /// engine's own tag (CartesiaNonverbal).
