@@ -6,7 +6,7 @@ using GTA.Native;
 
 namespace RaldaLia
 {
-    // v46.5: Ambient NPC gossip. Every ~12s picks an NPC within 8m of the
+    // Ambient NPC gossip. Every ~12s picks an NPC within 8m of the
     // player and a second NPC within 3.5m of that one, neither in a vehicle
     // and the pair not having just had a conversation, and fires one line of
     // their archetype's flavor of gossip as a chat-style subtitle. Reads

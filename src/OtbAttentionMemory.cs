@@ -9,7 +9,7 @@ namespace RaldaLia
     using GTA.Native;
 
     /// <summary>
-    /// Feature 16 — NPC Attention Memory (M22 phase 4).
+    /// NPC Attention Memory.
     /// Synthetic-witness mechanism: when a canon-fact is broadcast near a
     /// scene, bumps "noticed-the-player" counters on every nearby NPC who
     /// had clear LOS to the scene. Counters decay over time. When an NPC
@@ -51,18 +51,18 @@ namespace RaldaLia
         private static int _lastPersistAtMs = 0;
         /// <summary>Spatial radius around the ANCHOR (player) for witness gathering.
         /// Tightened from 50 → 30 m so we catch only the immediate 1-2 NPCs near
-        /// the player, not the whole neighborhood. M22 phase 4 v2.</summary>
+        /// the player, not the whole neighborhood.</summary>
         private const float PROXIMITY_RADIUS_TO_PLAYER = 30f;
         /// <summary>Soft check: scene must be within 50 m of player for this
         /// event to count as "happened around them". If cop raid is at -550
         /// Alta and player is at Strawberry, no bump fires.</summary>
         private const float PROXIMITY_RADIUS_TO_SCENE = 50f;
         /// <summary>Max NPCs to bump per event. Caps DB growth even if dense
-        /// LOS sweep would otherwise return 15 NPCs. M22 phase 4 v2.</summary>
+        /// LOS sweep would otherwise return 15 NPCs.</summary>
         private const int   MAX_NOTICES_PER_EVENT = 6;
         /// <summary>Per-NPC cooldown between bumps. Prevents the same NPC
         /// from being bumped by every cop-AI beat or every retask. Default
-        /// 60 s. M22 phase 4 v2.</summary>
+        /// 60 s.</summary>
         private const int   DOUBLE_BUMP_COOLDOWN_MS = 60000;
         /// <summary>
         /// Gap between disk snapshots, in Environment.TickCount milliseconds (real time, not game
@@ -147,7 +147,7 @@ namespace RaldaLia
                 // Soft check: SCENE must be near PLAYER (within
                 // PROXIMITY_RADIUS_TO_SCENE). If cop raid at Alta St. is fired
                 // while player is working Strawberry, no synthetic witnesses
-                // fire because nobody near them observed anything. M22 phase 4 v2.
+                // fire because nobody near them observed anything.
                 if (f.ScenePos != Vector3.Zero
                     && px.DistanceTo(f.ScenePos) > PROXIMITY_RADIUS_TO_SCENE)
                     return;

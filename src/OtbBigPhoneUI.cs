@@ -10,7 +10,7 @@ using Font = GTA.UI.Font;
 
 namespace RaldaLia
 {
-    // v2.8.6: BIG phone UI. Native GTA rendering -> looks like the in-game MP
+    // BIG phone UI. Native GTA rendering -> looks like the in-game MP
     // phone, NOT DOM/CSS. Sits on top of the OTB Web feed snapshot; same data,
     // different presentation.
     internal static class OtbBigPhoneUI
@@ -19,7 +19,7 @@ namespace RaldaLia
         public static bool CanonicalPhoneEnabled = true;
         private enum Tab { Feed, DMs, Contacts, Rep, Money, Hood, More }
 
-        // ===== v1.0.5 DIRECTION-5 INTERACTIVE UI TOKENS ========================
+        // ===== INTERACTIVE UI TOKENS ========================
         private const float REF_W = 1920f;
         private const float REF_H = 1080f;
 
@@ -77,10 +77,10 @@ namespace RaldaLia
         private static int _dmListScrollOffset = 0;
         private static int _selectedDmIndex = -1;     // -1 = list view, >=0 = thread open
         private static int _dmThreadScroll = 0;       // first message shown in the open thread
-        private static int _contactsScrollOffset = 0; // v2.9.8 Contacts list scroll
+        private static int _contactsScrollOffset = 0; // Contacts list scroll
         private static int _onboardingPanel = 0;      // 0 welcome, 1 DMs, 2 rep -- first-launch walkthrough
 
-        // v2.8.9 QUICK REPLY: number keys 1..6 send a canned reply to the
+        // QUICK REPLY: number keys 1..6 send a canned reply to the
         // open thread. Track per-key held state so each key only fires once
         // per press, not on every Render tick while held.
         private static readonly bool[] _quickReplyKeyHeldLast = new bool[6];
@@ -102,7 +102,7 @@ namespace RaldaLia
         };
         private static int _moreMenuLastStepAt = 0;
 
-        // ===== v2.9 BAND O/P - PUBLIC ROUTER CALLS (bypass IsOpen) ============
+        // ===== PUBLIC ROUTER CALLS (bypass IsOpen) ============
 
         /// <summary>
         /// Force-close during world transitions before a stale UI frame can draw.
@@ -143,7 +143,7 @@ namespace RaldaLia
             catch { }
             try { OtbInput.Tick(); } catch { }
 
-            // v1.0.5 SENTENCE GUARD: while criminal-record start-life/jail
+            // SENTENCE GUARD: while criminal-record start-life/jail
             // transition is active, force-close every phone surface before
             // OnTick can keep the old sentencing UI alive.
             try
@@ -158,7 +158,7 @@ namespace RaldaLia
             }
             catch { }
 
-            // v2.9.9 INPUT-LEAK FIX: Big Phone keyboard handling here was
+            // INPUT-LEAK FIX: Big Phone keyboard handling here was
             // unconditional, so when Payments / Gang / Disguise was open AND
             // the Big Phone was also open (e.g. quest fired and engine auto-
             // opened the phone), W/S/A/D / Tab / Q / E / LB / RB / Up / Down /
@@ -739,7 +739,7 @@ namespace RaldaLia
             OpenTextComposerForFingerprint(th.Fingerprint, th.Name);
         }
 
-        // v3.6: DELETE in the DM list - removes the selected thread outright.
+        // DELETE in the DM list - removes the selected thread outright.
         // One-tap, can't be undone, so the toast announces it plainly.
         // Guards: empty inbox, no valid selection.
         private static void DeleteSelectedDmThread()
@@ -1076,7 +1076,7 @@ namespace RaldaLia
         // ===== HEADER BAND (top search + balance + wanted) ================
         private static void RenderHeader()
         {
-            // v2.9.x: palette-aware so SocialClub and other editions retint.
+            // palette-aware so SocialClub and other editions retint.
             Color btnColor = OtbPhoneSkin.FeedAccent;
             // Header bar gradient
             OtbUiSprites.DrawGradientPanel(0, 0, (int)REF_W, 88, PanelGradient);
@@ -1089,7 +1089,7 @@ namespace RaldaLia
             string brand = OtbPhoneSkin.BrandName;
             DrawText(brand, 32, 22, 0.95f, btnColor, Font.Pricedown, Alignment.Left);
 
-            // ==================== v2.8.8 TOP BAR: SEARCH BOX ====================
+            // ==================== TOP BAR: SEARCH BOX ====================
             int searchX = 520;
             int searchY = 28;
             int searchW = 760;
@@ -1099,10 +1099,10 @@ namespace RaldaLia
             OtbUiSprites.DrawDivider(searchX, searchY + searchH - 2, searchW, Border);
             DrawText("Search the streets...", searchX + 22, searchY + 10, 0.36f, TextDim, Font.ChaletLondon, Alignment.Left);
 
-            // ==================== v2.9.y TOP BAR: BALANCE + WANTED ====================
+            // ==================== TOP BAR: BALANCE + WANTED ====================
             int money = 0; try { money = Game.Player.Money; } catch { }
             int wanted = 0; try { wanted = Game.Player.WantedLevel; } catch { }
-            // === v2.11 G3: handle + followers + popularity tier pill ===
+            // === handle + followers + popularity tier pill ===
             string playerHandleTop = "@choppa_frank";
             try { playerHandleTop = OtbTwitterFeed.PlayerHandle != null ? OtbTwitterFeed.PlayerHandle : playerHandleTop; } catch { }
             int followersTop = 0; try { followersTop = OtbTwitterFeed.FollowerCount; } catch { }
@@ -1127,7 +1127,7 @@ namespace RaldaLia
             }
         }
 
-        // ===== v2.8.4 ONBOARDING PANELS =====================================
+        // ===== ONBOARDING PANELS =====================================
         // First-launch only; three panels (welcome, DMs explainer, rep).
         // Player presses A or RB to advance. On last panel, A / RB marks
         // OnboardingComplete=true and transitions to FEED. Back steps to the
@@ -1288,7 +1288,7 @@ namespace RaldaLia
         private static void DrawTabButton(int x, int y, int w, int h, string label, Tab tab, int badge = 0, Color? accentOverride = null)
         {
             bool sel = _currentTab == tab;
-            // v2.9.x: accent takes its color from the active edition skin
+            // accent takes its color from the active edition skin
             // so SocialClub/Messages retint cleanly.
             Color accent = accentOverride ?? OtbPhoneSkin.FeedAccent;
             Color labelCol = sel ? accent : TextSecondary;
@@ -1499,7 +1499,7 @@ namespace RaldaLia
             OtbUiSprites.DrawDivider(x + 16, actionY, w - 32, Border);
             int rowY = actionY + 14;
 
-            // v1.09 SOCIAL VOICE: palette + verbs narrate the phone you own.
+            // SOCIAL VOICE: palette + verbs narrate the phone you own.
             Color feedAccent = OtbPhoneSkin.FeedAccent;
             string likeNoun   = OtbPhoneSkin.LikeNoun;
             string repostVerb = OtbPhoneSkin.RepostVerb;
@@ -1712,7 +1712,7 @@ namespace RaldaLia
                 // Right side: interest score
                 DrawText("interest " + c.Interest, dmX + 20 + rowW - 16, rowY + 18, 0.32f, c.Interest >= 70 ? Green : TextDim, Font.ChaletLondon, Alignment.Right);
 
-                // v2.8.9: tiny inline hint under name showing 1..3 quick-reply preview
+                // tiny inline hint under name showing 1..3 quick-reply preview
                 // on the selected row only.
                 if (sel)
                 {
@@ -2338,7 +2338,7 @@ namespace RaldaLia
             DrawText(hint, (int)(REF_W / 2), (int)(REF_H - 24), 0.30f, TextDim, Font.ChaletLondon, Alignment.Center);
         }
         /// <summary>
-        /// v2.9 AA empty-state card: headline, wrapped body and optional call to action.
+        /// Empty-state card: headline, wrapped body and optional call to action.
         /// </summary>
         private static void RenderEmptyState(int x, int y, int w, string headline, string body, string cta)
         {
@@ -2399,7 +2399,7 @@ namespace RaldaLia
             return (sec / 86400) + "d";
         }
 
-        // v2.11 G3: K/M compact counter for HUD header. 482 -> "482";
+        // K/M compact counter for HUD header. 482 -> "482";
         // 4821 -> "4.8K"; 482101 -> "482.1K"; 4821010 -> "4.8M".
         private static string FormatSocialCount(int n)
         {

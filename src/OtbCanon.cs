@@ -9,7 +9,7 @@ using GTA.Math;
 namespace RaldaLia
 {
     /// <summary>
-    /// v2.0.0 Canonical Event Log — the SINGLE SOURCE OF TRUTH for "what
+    /// Canonical Event Log — the SINGLE SOURCE OF TRUTH for "what
     /// happened in the world". Every system that reacts to a world event
     /// routes that event through OtbCanon.Publish(); subscribers read the
     /// canonical fact on the game thread.
@@ -73,7 +73,7 @@ namespace RaldaLia
         private const int DRAIN_PER_TICK = 8;
 
         // Bounded ring (cap 500, ~1-2k bytes each = 1 MB).
-        // v2.5.2: bumped 200 -> 500 tier2-batched so a busy session (kill +
+        // bumped 200 -> 500 tier2-batched so a busy session (kill +
         //   robbery + detective cases + block events + arrests, easily 30-60
         //   facts/hour at peak turf storm) doesn't FIFO-evict the canonical
         //   fact attached to a still-reacting emitter before its async LLM
@@ -338,7 +338,7 @@ namespace RaldaLia
         }
 
         private static bool _diskLoaded = false;
-        private const int MAX_DISK_FACTS = 500; // v2.5.2: matches MAX_KEPT_FACTS
+        private const int MAX_DISK_FACTS = 500; // matches MAX_KEPT_FACTS
 
         public static void EnsureLoadedFromDisk()
         {

@@ -9,7 +9,7 @@ using GTA.Native;
 namespace RaldaLia
 {
     /// <summary>
-    /// v3.2.100: DEATH DETECTION + "ALL SIDES.EXE" COVERAGE.
+    /// DEATH DETECTION + "ALL SIDES.EXE" COVERAGE.
     ///   When the player dies in-game, fires a BURST of coverage:
     ///     1. @LSNewsDesk — "BREAKING: [HANDLE] killed in Los Santos"
     ///     2. Rival gang accounts — taunts
@@ -58,7 +58,7 @@ namespace RaldaLia
                         // Stamped before the burst starts, so a death during a running burst
                         // inside 30s is ignored rather than stacking a second cascade.
                         _lastDeathAtMs = now;
-                        // v3.2.234: derive WHO killed the player + record the loss
+                        // derive WHO killed the player + record the loss
                         //           BEFORE coverage fires.
                         try { RecordLossToKiller(player); } catch {}
                         // Loss recording runs first and synchronously on the game thread; the
@@ -73,7 +73,7 @@ namespace RaldaLia
             catch {}
         }
 
-        /// <summary>v3.2.234: take the player's source of death; if it is a ped with
+        /// <summary>take the player's source of death; if it is a ped with
         /// a gang profile, record the loss against that gang in AdaptiveOppAI.</summary>
         private static void RecordLossToKiller(Ped player)
         {

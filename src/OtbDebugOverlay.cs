@@ -9,10 +9,10 @@ using RaldaLia.Compat;
 namespace RaldaLia
 {
     /// <summary>
-    /// v3.2.327: IN-GAME DEBUG OVERLAY.
+    /// IN-GAME DEBUG OVERLAY.
     ///
     /// QA tool: hotkey-toggleable top-left overlay showing live diag of
-    /// the v3.2.300+ subsystems, drawn with text natives. No external tools required.
+    /// the newer subsystems, drawn with text natives. No external tools required.
     ///
     /// HOTKEY COMBO: Shift+F1 cycles modes: OFF -> FULL -> COMPACT -> OFF.
     ///   "Game.IsKeyPressed(Keys.F1) && Game.IsKeyPressed(Keys.ShiftKey)"
@@ -78,7 +78,7 @@ namespace RaldaLia
         {
             if (!Enabled) return;
 
-            // v3.2.329 (was v3.2.327): EDGE-DETECT COMBO. Shift+F1 (or LShift/RShift+F1).
+            // EDGE-DETECT COMBO. Shift+F1 (or LShift/RShift+F1).
             try
             {
                 // Check ANY shift variant before declaring shift held.

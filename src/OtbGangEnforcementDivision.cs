@@ -34,7 +34,7 @@ namespace RaldaLia
             public int LastSurveillanceAtMs;
             public int LastFieldInterviewAtMs;
             public int LastCorruptionOfferAtMs;
-            public int DrugSalesObserved;       // v60: separate counter for facilitating-drugs detection
+            public int DrugSalesObserved;       // separate counter for facilitating-drugs detection
             public int LastDrugInterviewAtMs;
             public string KnownFaction = "";    // best-guess affiliation
             public List<string> RecentZonesActive = new List<string>();
@@ -47,7 +47,7 @@ namespace RaldaLia
         private const int FIELD_INTERVIEW_COOLDOWN_MS = 360000;
         private const int CORRUPTION_COOLDOWN_MS = 900000;
         private static int _lastPollMs = 0;
-        // v60: fires once per save-session to announce GED's presence.
+        // fires once per save-session to announce GED's presence.
         private static bool _firstSightingShown = false;
 
         // Active surveillance vehicle spawn. One active unit per session.
@@ -63,7 +63,7 @@ namespace RaldaLia
         };
         private static readonly int UNMARKED_VEH_HASH = Game.GenerateHash("fugitive"); // black sedan
 
-        // v60: per-ped-handle last live-approach re-task so detectives follow the moving
+        // per-ped-handle last live-approach re-task so detectives follow the moving
         // player instead of walking to a stale snapshot.
         private static readonly Dictionary<int, int> _gedApproachRetaskAtMs = new Dictionary<int, int>();
         private static readonly Random _rng = new Random(Environment.TickCount + 382);
@@ -98,8 +98,8 @@ namespace RaldaLia
                 _lastPollMs = now;
                 Ped player = LSL.player?.Character;
                 if (player == null || !player.Exists() || player.IsDead) return;
-                // v58 FIX: respect active/open dialog.
-                // v59: also skip combat-hot grace window. Ambient GED pressure interrupts gunfight/chase
+                // Respect active/open dialog.
+                // also skip combat-hot grace window. Ambient GED pressure interrupts gunfight/chase
                 // gameplay.
                 {
                     bool convActive = false;
@@ -180,7 +180,7 @@ namespace RaldaLia
             try
             {
                 Vector3 playerPos = player.Position;
-                // v57 STALE-CAR LEAK FIX: dossier cadence (SURVEIL_COOLDOWN_MS) is not enough to stop multiple black
+                // STALE-CAR LEAK FIX: dossier cadence (SURVEIL_COOLDOWN_MS) is not enough to stop multiple black
                 // sedans stacking over a long session. Skip while an existing surveillance unit is still nearby
                 // (ReleaseSurveillanceCar frees the slot).
                 if (_activeSurveillanceVehicleHandle != 0)
@@ -228,7 +228,7 @@ namespace RaldaLia
                 try { Function.Call(Hash.SET_VEHICLE_COLOURS, car, 0, 0); } catch { }
                 try { Function.Call(Hash.SET_VEHICLE_EXTRA_COLOURS, car, 0, 0); } catch { }
                 try { Function.Call(Hash.SET_VEHICLE_WINDOW_TINT, car, 1); } catch { }
-                // v57 UNDERCOVER POSTURE: parked, engine off, handbrake on, lights off, doors locked.
+                // UNDERCOVER POSTURE: parked, engine off, handbrake on, lights off, doors locked.
                 try { Function.Call(Hash.SET_VEHICLE_ENGINE_ON, car, false, true, true); } catch { }
                 try { Function.Call(Hash.SET_VEHICLE_HANDBRAKE, car, true); } catch { }
                 try { Function.Call(Hash.SET_VEHICLE_LIGHTS, car, 1); } catch { } // 1 = force OFF
@@ -250,7 +250,7 @@ namespace RaldaLia
 
                 // Soft notify - vague, deniable
                 try { UI.Notify("~o~Black sedan across the street.~s~ Could be nothing."); } catch { }
-                // v60: one-time GED introduction so it stops being invisible.
+                // one-time GED introduction so it stops being invisible.
                 try { ShowFirstSightingToast(); } catch { }
 
                 // After ~35s, detectives drive off
@@ -268,9 +268,9 @@ namespace RaldaLia
                             try { drv = v.GetPedOnSeat(VehicleSeat.Driver); } catch { }
                             if (drv != null && drv.Exists())
                             {
-                                // v56: start the engine so they actually pull off.
+                                // start the engine so they actually pull off.
                                 try { Function.Call(Hash.SET_VEHICLE_ENGINE_ON, v, true, true, true); } catch { }
-                                // v56 EXIT FIX: real exit node ~110m away in a random direction.
+                                // EXIT FIX: real exit node ~110m away in a random direction.
                                 Vector3 exitTarget = FindSurveillanceExitNode(v.Position);
                                 if (exitTarget != Vector3.Zero)
                                 {
@@ -282,7 +282,7 @@ namespace RaldaLia
                                     try { Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER, drv, v, 12f, 786603); } catch { }
                                 }
                             }
-                            // v57: despawn window widened so the car has time to clear the area before it can vanish.
+                            // despawn window widened so the car has time to clear the area before it can vanish.
                             OtbMainThread.ScheduleIn(18000, () => ReleaseSurveillanceCar(vehHandle));
                         }
                     }
@@ -297,7 +297,7 @@ namespace RaldaLia
             catch (Exception ex) { try { OtbCrashTrail.Log("GED.surveillance.ex", ex.Message); } catch { } }
         }
 
-        // v56: release helper so the crew and car can despawn and the active slot is freed.
+        // release helper so the crew and car can despawn and the active slot is freed.
         private static void ReleaseSurveillanceCar(int vehHandle)
         {
             try
@@ -356,7 +356,7 @@ namespace RaldaLia
             return Vector3.Zero;
         }
 
-        /// <summary>v56 EXIT NODE: find a real road node ~110m away in a random direction, for
+        /// <summary>EXIT NODE: find a real road node ~110m away in a random direction, for
         /// detectives to drive toward and despawn. Returns Vector3.Zero on failure (caller falls back to wander).</summary>
         private static Vector3 FindSurveillanceExitNode(Vector3 carPos)
         {
@@ -449,7 +449,7 @@ namespace RaldaLia
             try { OtbCrashTrail.Log("GED.firstSighting", ""); } catch { }
         }
 
-        // v59: wait until the detective actually reaches conversational distance, then hand off to
+        // wait until the detective actually reaches conversational distance, then hand off to
         // PremiumLiveDialog.PublicSpeakAsPed and start handsfree with the ped. The hail fires ON CONTACT;
         // until then the check re-runs every 0.8s, giving up after 20s.
         private static void TickFieldInterviewApproach(int detHandle, int startedAtMs)
@@ -468,7 +468,7 @@ namespace RaldaLia
                 float d = player.Position.DistanceTo(det.Position);
                 if (d > 3.5f)
                 {
-                    // v60: follow a MOVING player instead of stopping at the stale approach snapshot.
+                    // follow a MOVING player instead of stopping at the stale approach snapshot.
                     RefreshGedApproach(det, player, detHandle);
                     OtbMainThread.ScheduleIn(800, () => TickFieldInterviewApproach(detHandle, startedAtMs));
                     return;
@@ -487,7 +487,7 @@ namespace RaldaLia
             catch (Exception ex) { try { OtbCrashTrail.Log("GED.interview.approach.ex", ex.Message); } catch { } }
         }
 
-        // v60 OFFICER MOVEMENT FIX. Re-issues the go-to task (at most every 2s per detective) so the
+        // OFFICER MOVEMENT FIX. Re-issues the go-to task (at most every 2s per detective) so the
         // detective tracks a moving player, and has them look at the player.
         private static void RefreshGedApproach(Ped det, Ped player, int detHandle)
         {
@@ -562,7 +562,7 @@ namespace RaldaLia
                 if (det == null) return;
                 try { det.IsPersistent = true; det.BlockPermanentEvents = true; } catch { }
 
-                // v57: the approach tick just walks the detective in; the corruption opener fires
+                // the approach tick just walks the detective in; the corruption opener fires
                 // via OtbMainThread.ScheduleIn once the detective is within ~3.5m.
                 try { Function.Call(Hash.TASK_GO_TO_ENTITY, det, player, -1, 1.8f, 1.5f, 0, 0); } catch { }
                 int detHandle = det.Handle;
@@ -582,7 +582,7 @@ namespace RaldaLia
             catch (Exception ex) { try { OtbCrashTrail.Log("GED.corruption.ex", ex.Message); } catch { } }
         }
 
-        // v59: same deferred handoff for the corruption pitch (see TickFieldInterviewApproach note).
+        // same deferred handoff for the corruption pitch (see TickFieldInterviewApproach note).
         private static void TickFieldInterviewApproach_Corruption(int detHandle, int startedAtMs)
         {
             try
@@ -596,7 +596,7 @@ namespace RaldaLia
                 float d = player.Position.DistanceTo(det.Position);
                 if (d > 3.5f)
                 {
-                    // v60: re-task the corruption detective too.
+                    // re-task the corruption detective too.
                     RefreshGedApproach(det, player, detHandle);
                     OtbMainThread.ScheduleIn(800, () => TickFieldInterviewApproach_Corruption(detHandle, startedAtMs));
                     return;
@@ -638,7 +638,7 @@ namespace RaldaLia
             "You're not stupid. We BOTH know how this works. What's in your pocket says how this goes.",
         };
 
-        /// <summary>v58: drug-trafficker pitch variant - picked 60% of the time when player has 5+ DrugSalesObserved.</summary>
+        /// <summary>drug-trafficker pitch variant - picked 60% of the time when player has 5+ DrugSalesObserved.</summary>
         private static readonly string[] DRUG_CORRUPTION_OPENERS = new string[]
         {
             "We been watching your corner. Twenty grand a month and that corner stays open. We protect it.",

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace RaldaLia
 {
     /// <summary>
-    /// v1.5-OTB: Kill-coverage burst orchestrator.
+    /// Kill-coverage burst orchestrator.
     ///
     /// When a kill is reported, this module runs a multi-tweet burst on a
     /// background task and assigns atmosphere tweets by notoriety tier:
@@ -18,7 +18,7 @@ namespace RaldaLia
     ///                  1 hater tweet + 1 speculation tweet
     ///   NOBODY       — at most 1 support tweet
     ///
-    /// Tweets route through the systemic-mirror handle pattern (v1.6/v1.7)
+    /// Tweets route through the systemic-mirror handle pattern
     /// via OtbLlmWorker.GetOrQueueFill so the LLM generates pool content and
     /// static seed lines cover the gap.
     ///
@@ -32,7 +32,7 @@ namespace RaldaLia
         /// </summary>
         public static bool Enabled = true;
 
-        // v27.2.1: per-burst wall-clock cap. The burst's internal sleeps are
+        // per-burst wall-clock cap. The burst's internal sleeps are
         // time-budgeted. The cap here is a SAFETY NET — once the burst has
         // run 12s, it stops emitting.
         private const int BURST_TIME_BUDGET_MS = 12000;
@@ -90,7 +90,7 @@ namespace RaldaLia
         };
 
         /// <summary>
-        /// v27.2.1: process-level dedupe of fired burst fingerprints.
+        /// process-level dedupe of fired burst fingerprints.
         /// Without this, every kill site that calls FireBurst for the same
         /// fingerprint spawns a separate burst. Once the set passes 500
         /// entries it is cleared (cheap upper bound).
@@ -99,7 +99,7 @@ namespace RaldaLia
             new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
 
         /// <summary>
-        /// v27.2.1: single-flight bounding. The semaphore caps live bursts
+        /// single-flight bounding. The semaphore caps live bursts
         /// at 1; concurrent kills drop their spawn instead of stacking.
         /// KillCoverage is atmosphere — losing one to a backed-up gate is
         /// acceptable; piling up is not.
@@ -115,7 +115,7 @@ namespace RaldaLia
         {
             if (!Enabled) return;
             if (string.IsNullOrEmpty(victimFingerprint)) return;
-            // v27.2.1: process-level dedupe by identity. The same NPC often
+            // process-level dedupe by identity. The same NPC often
             // funnels through several distinct death callbacks; first caller
             // wins; subsequent dupes drop silently.
             if (!_fired.Add(victimFingerprint)) return;
@@ -135,7 +135,7 @@ namespace RaldaLia
 
             try { OtbCrashTrail.Log("KillCoverage.fire", d.Nickname + " (" + d.NotorietyTier + ") @ " + zoneLabel); } catch { }
 
-            // v27.2.1: spawn the burst Task only if the gate is free, and
+            // spawn the burst Task only if the gate is free, and
             // release on completion. If the gate's busy (previous burst still
             // in flight — common when LLM latency is high), drop this burst
             // rather than queueing.
@@ -169,7 +169,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// v27.2.1: time-budgeted wait. Returns false if the burst has exceeded
+        /// time-budgeted wait. Returns false if the burst has exceeded
         /// its wall-clock cap — caller should return immediately. Used between
         /// outer-loop tweet sleeps + burst-thread checkpoints.
         /// </summary>
@@ -192,7 +192,7 @@ namespace RaldaLia
             var notor = d.NotorietyTier;
             int supportCount, haterCount, specCount;
 
-            // v27.2.1: outer-loop tweet counts lowered across all tiers.
+            // outer-loop tweet counts lowered across all tiers.
             // High-volume kill chains were piling tweets up 2-3 minutes from
             // their kills, which fights wanted-star / news-feed expectations.
             try
@@ -226,7 +226,7 @@ namespace RaldaLia
                 if (!SleepWithinBudget(burstStartedAt, 400)) return;
             }
 
-            {   // layer 2: systemic-mirror support (v27.2.1: 20-30% fewer tweets per tier)
+            {   // layer 2: systemic-mirror support (20-30% fewer tweets per tier)
                 switch (notor)
                 {
                     // rng.Next(n) returns 0..n-1. Legend gives 4..6 supporters and Popular 3..5.
@@ -245,7 +245,7 @@ namespace RaldaLia
                 }
             }
 
-            {   // layer 3: hater speculation (v27.2.1: 20-30% fewer tweets per tier)
+            {   // layer 3: hater speculation (20-30% fewer tweets per tier)
                 switch (notor)
                 {
                     case OtbVictimBackstory.Notoriety.Legend: haterCount = 3 + rng.Next(3); break;
@@ -261,7 +261,7 @@ namespace RaldaLia
                 }
             }
 
-            {   // layer 4: speculation tweet about WHY (v27.2.1: 20-30% fewer tweets per tier)
+            {   // layer 4: speculation tweet about WHY (20-30% fewer tweets per tier)
                 switch (notor)
                 {
                     case OtbVictimBackstory.Notoriety.Legend: specCount = 3 + rng.Next(2); break;
@@ -467,7 +467,7 @@ namespace RaldaLia
             {
                 OtbTwitterFeed.Post(handle, name, body, archetype, gang, string.IsNullOrEmpty(inReplyToId) ? null : inReplyToId,
                                     hostile, false, fingerprint, null, verified, false);
-                // v26.1 PersonaVoiceBank: record KillCoverage tweets against
+                // PersonaVoiceBank: record KillCoverage tweets against
                 // their handle so later tweets from the same handle can be
                 // diversified against recent bodies.
                 try { OtbPersonaVoice.RecordTweet(handle, body); }

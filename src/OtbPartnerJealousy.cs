@@ -8,7 +8,7 @@ using GTA.Native;
 namespace RaldaLia
 {
     /// <summary>
-    /// Phase 2i — Partner jealousy. Some female NPCs already have a bf/husband
+    /// Partner jealousy. Some female NPCs already have a bf/husband
     /// (deterministic per fingerprint). If the player has intimate contact and
     /// the chance lands, the partner FINDS OUT. Four response styles:
     ///   - Calm:        passive-aggressive DM, becomes cold.

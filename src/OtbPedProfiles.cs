@@ -7,7 +7,7 @@ using GTA.Math;
 namespace RaldaLia
 {
     /// <summary>
-    /// OTB Pass 4E &#8212; ped visual identification + profile prompt blocks.
+    /// Ped visual identification + profile prompt blocks.
     ///
     /// GTA V ped model names are MISLEADING as ethnicity markers. Named story characters get
     /// hand-picked models per scenario, so the model NAME alone is not a reliable identifier.

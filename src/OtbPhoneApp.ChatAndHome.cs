@@ -15,7 +15,7 @@ namespace RaldaLia
     internal static partial class OtbPhoneApp
     {
         // ============================================================
-        // v3.0 — RenderChatView
+        // RenderChatView
         // ============================================================
         private static void RenderChatView()
         {
@@ -584,7 +584,7 @@ namespace RaldaLia
         }
 
         // ============================================================
-        // v4 — unified inbox renderers
+        // unified inbox renderers
         // ============================================================
         private static void RenderHome()
         {

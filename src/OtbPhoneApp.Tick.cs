@@ -33,7 +33,7 @@ namespace RaldaLia
         // key, reads navigation input and renders the current screen.
         public static void OnTick()
         {
-            // v1.3.8 — NUCLEAR WORLD-TRANSITION GUARD.
+            // NUCLEAR WORLD-TRANSITION GUARD.
             try
             {
                 // Checked before the Enabled test so the phone is shut down during a surrender
@@ -70,7 +70,7 @@ namespace RaldaLia
             }
             catch { }
 
-            // v2.1.0 — incoming-text poll.
+            // incoming-text poll.
             try
             {
                 try { OtbCrashTrail.Log("Phone.incomingProbe", ""); } catch { }
@@ -80,7 +80,7 @@ namespace RaldaLia
                 try { OtbCrashTrail.Log("Phone.headshotPump", ""); } catch { }
                 try { PumpHeadshotJobs(); } catch { }
 
-                // v2.3.38 — dictation hold watchdog.
+                // dictation hold watchdog.
                 // Covers menu reopen, chat close/transition, tab switch, or missed V
                 // key-up while dictating. Without this, the mic can remain
                 // marked busy and future dictation attempts get ignored.
@@ -109,7 +109,7 @@ namespace RaldaLia
 
             try
             {
-                // Detect toggle-open request via DUAL polling (v1.2.0).
+                // Detect toggle-open request via DUAL polling.
                 bool hk = false;
 
                 // (1) Native control-just-pressed: phone-toggle (174).
@@ -165,7 +165,7 @@ namespace RaldaLia
                     }
                 }
 
-                // v2.1.10 EMERGENCY F11 FORCE-CLOSE.
+                // EMERGENCY F11 FORCE-CLOSE.
                 // F11 = hardcoded force-close (fixed key, not user-mapped).
                 try
                 {
@@ -203,7 +203,7 @@ namespace RaldaLia
                 try { nKeyEsc   = Game.IsControlJustPressed(GTA.Control.PhoneCancel);     } catch { }
                 try { nKeyT     = Game.IsControlJustPressed(GTA.Control.PhoneExtraOption);  } catch { }
 
-                // v2.2.8 — keyboard NAV (Tab) moved off Character_Wheel.
+                // keyboard NAV (Tab) moved off Character_Wheel.
                 try { nKeyTab = Game.IsControlJustPressed(GTA.Control.PhoneOption); } catch { }
 
                 try
@@ -265,7 +265,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v2.2.9 — DEEP GTA-CONTROL-SIDE BLOCKING.
+                // DEEP GTA-CONTROL-SIDE BLOCKING.
                 // While the OTB phone is open, disable the gameplay controls
                 // that could conflict with phone input, for this frame only.
                 try
@@ -348,7 +348,7 @@ namespace RaldaLia
                     try { bool cur = Game.IsKeyPressed(System.Windows.Forms.Keys.D4); if (cur && !num4KeyHeldLastFrame) num4 = true; num4KeyHeldLastFrame = cur; } catch { }
 
 
-                    // v2.2.1 — number-key launch to specific app
+                    // number-key launch to specific app
                     //   Slot1 = Messages     (contact list)
                     //   Slot2 = Tweets       (Twitter feed; onboarding first if unset)
                     //   Slot3 = Roster       (NPC dossier)
@@ -386,7 +386,7 @@ namespace RaldaLia
                         // Up and down both pressed in one frame cancel out, leaving the selection
                         // where it was.
                         if (sKey || dKey || nKeyDown) homeSelectedIdx = (homeSelectedIdx + 1) % 4;
-                        // App launch (v2.2.1: index 0=Messages, 1=Twitter, 2=Roster, 3=Feed)
+                        // App launch (index 0=Messages, 1=Twitter, 2=Roster, 3=Feed)
                         if (nKeyEnter)
                         {
                             switch (homeSelectedIdx)
@@ -508,7 +508,7 @@ namespace RaldaLia
                         if (yJust && lt != null && !lt.IsPlayer) OtbTwitterFeed.ToggleRetweet(lt);
                     }
 
-                    // v2.40.27 — R = reply to the currently focused tweet on the Feed screen.
+                    // R = reply to the currently focused tweet on the Feed screen.
                     {
                         bool xKey = false;
                         try { xKey = Game.IsKeyPressed(System.Windows.Forms.Keys.R); } catch { }
@@ -587,7 +587,7 @@ namespace RaldaLia
                     if (yJ && loneTweetNow != null && !loneTweetNow.IsPlayer)
                         OtbTwitterFeed.ToggleRetweet(loneTweetNow);
 
-                    // v2.41.21 — F = toggle FOLLOW on the focused tweet's author.
+                    // F = toggle FOLLOW on the focused tweet's author.
                     bool actF = false;
                     try { actF = Game.IsKeyPressed(System.Windows.Forms.Keys.F); } catch { }
                     bool actFJust = actF && !fKeyHeldLastFrame; fKeyHeldLastFrame = actF;
@@ -599,7 +599,7 @@ namespace RaldaLia
                         try { UI.Notify(followed ? "~b~Following~s~ " + loneTweetNow.AuthorHandle : "~o~Unfollowed~s~ " + loneTweetNow.AuthorHandle); } catch { }
                     }
 
-                    // v2.41.21 — M = DMs. v2.41.29 — N = Notifications.
+                    // M = DMs. N = Notifications.
                     bool actMk = false;
                     try { actMk = Game.IsKeyPressed(System.Windows.Forms.Keys.M); } catch { }
                     bool actMjust = actMk && !mKeyHeldLastFrame; mKeyHeldLastFrame = actMk;
@@ -612,7 +612,7 @@ namespace RaldaLia
                         return;
                     }
 
-                    // v2.41.76 — Q = QUOTE-RETWEET on the focused tweet.
+                    // Q = QUOTE-RETWEET on the focused tweet.
                     bool actQ = false;
                     try { actQ = Game.IsKeyPressed(System.Windows.Forms.Keys.Q); } catch { }
                     bool actQJust = actQ && !qKeyHeldLastFrame; qKeyHeldLastFrame = actQ;
@@ -670,7 +670,7 @@ namespace RaldaLia
                         // A draw failure is caught here so the player stays on onboarding instead
                         // of being sent Home by the outer handler.
                         try { RenderTwitterOnboarding(); }
-                        catch (Exception onRenderEx) { try { OtbCrashTrail.Log("Phone.renderOnboardingFail", onRenderEx.Message); } catch { } } // v2.45.262: must not close the phone
+                        catch (Exception onRenderEx) { try { OtbCrashTrail.Log("Phone.renderOnboardingFail", onRenderEx.Message); } catch { } } // must not close the phone
                         return;
                     }
                     catch (Exception onOuterEx)
@@ -777,7 +777,7 @@ namespace RaldaLia
                             activeChatFingerprint = "";
                             try
                             {
-                                // v2.5.1 — text bubble BEFORE the meetup starts so
+                                // text bubble BEFORE the meetup starts so
                                 // the bubble lands in the save even if the meetup
                                 // start/route later throws.
                                 try { AddMessage(gRec.Fingerprint, true, wasInvite ? "yeah, i'm coming." : "pulling up to you rn."); } catch { }
@@ -893,9 +893,9 @@ namespace RaldaLia
                                                 // asked, so it stays in the chat even if the NPC
                                                 // reply fails.
                                                 AddMessage(fpCb, true, cleaned);
-                                                // v2.3.19 — even if the NPC reply fails, the player's line is persisted.
+                                                // even if the NPC reply fails, the player's line is persisted.
                                                 try { OtbMainThread.ScheduleOnMainThread(() => { try { UI.ShowSubtitle("~y~You:~s~ " + cleaned, 4500); } catch { } }); } catch { }
-                                                // v2.3.27 — invite decisions are handled without asking the NPC.
+                                                // invite decisions are handled without asking the NPC.
                                                 if (TryHandlePlayerInviteDecision(recCb, fpCb, cleaned))
                                                 {
                                                     try { OtbMainThread.ScheduleOnMainThread(() => { try { LSL.PersistRaldaLiaSave(); } catch { } }); } catch { }

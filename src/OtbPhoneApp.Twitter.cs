@@ -16,7 +16,7 @@ using Alignment = GTA.UI.Alignment;
 namespace RaldaLia {
     internal static partial class OtbPhoneApp {
         // ==================================================================
-        // v2.0.306 — Streets Twitter
+        // Streets Twitter
         // ==================================================================
         // Most-recent-first tweet list with a COMPOSE card at top. The
         // selected row gets a solid highlight fill.
@@ -229,7 +229,7 @@ namespace RaldaLia {
         }
 
         // ---------------------------------------------------------------
-        // LEGACY v2.0.176 — pre-port flat tweet list (kept for rollback).
+        // LEGACY pre-port flat tweet list (kept for rollback).
         // ---------------------------------------------------------------
         private static void _V175_RenderTwitter() {
             try {
@@ -460,7 +460,7 @@ namespace RaldaLia {
         }
 
         // ---------------------------------------------------------------
-        // LEGACY v2.0.172 — CD port (kept for rollback).
+        // LEGACY CD port (kept for rollback).
         // ---------------------------------------------------------------
         private static void _V174_RenderTwitter() {
             try {

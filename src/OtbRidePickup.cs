@@ -4,7 +4,7 @@ using GTA.Math;
 using GTA.Native;
 
 namespace RaldaLia {
-// v26.47: when a civilian NPC gets into an active Uber-style request, the job
+// when a civilian NPC gets into an active Uber-style request, the job
 // should be physical, not cosmetic. This module owns the rideshare vehicle,
 // makes sure the car can actually reach the NPC, drives it to a road/sidewalk
 // pickup point, requests the boarding tasks, waits, then releases everything
@@ -28,12 +28,12 @@ internal static class OtbRidePickup {
     private enum Phase { EnRoute = 0, Boarding = 1, Leaving = 2 }
 
     private static Job _job;
-    // v26.64: deferred dispatch queue. Summon() only records the NPC and lets
+    // deferred dispatch queue. Summon() only records the NPC and lets
     // the vehicle/driver spawn on a later OnTick, after the dialog cleanup settles,
     // so no vehicle is created mid conversation.
     private static int _queuedNpcHandle;
     private static int _queuedAtMs;
-    // v26.73: give ~4.5s of calm after dialog close before the vehicle/driver burst.
+    // give ~4.5s of calm after dialog close before the vehicle/driver burst.
     private const int DISPATCH_DELAY_MS = 4500;
     private const int TOTAL_TIMEOUT_MS = 130000;
     private const int PHASE_TIMEOUT_MS = 55000;
@@ -54,7 +54,7 @@ internal static class OtbRidePickup {
             // Only one ride exists at a time: a second Summon is ignored while one is queued or
             // running.
             if (_job != null || _queuedNpcHandle != 0) return; // one ride at a time
-            // v26.64: do NOT spawn here. Just record the NPC; the actual
+            // do NOT spawn here. Just record the NPC; the actual
             // vehicle/driver spawn happens in OnTick once DISPATCH_DELAY_MS has elapsed.
             int h = 0;
             try { h = npc.Handle; } catch { }
@@ -85,7 +85,7 @@ internal static class OtbRidePickup {
         if (!Enabled) return;
         try {
             int now = Game.GameTime;
-            // v26.64: Summon() queued the NPC earlier (post-dialog settle). Start the actual vehicle/driver job now, on a clean tick.
+            // Summon() queued the NPC earlier (post-dialog settle). Start the actual vehicle/driver job now, on a clean tick.
             if (_job == null && _queuedNpcHandle != 0) {
                 // Dispatch waits 4.5 s after queuing. Example: queued at 10000 ms, the job starts
                 // on the first tick at or after 14500 ms.

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace RaldaLia
 {
-    /// <summary>v3-Phase2e: the stable. The player runs a crew of working girls.
+    /// <summary>the stable. The player runs a crew of working girls.
     /// <para>
     /// Cap: 5 per pimp.
     /// Over-cap shows "stable full" and refuses; player kicks one to free
@@ -240,7 +240,7 @@ namespace RaldaLia
             catch { return false; }
         }
 
-        /// <summary>v3-Phase3 TRUST MECHANIC: sell her to another pimp for a one-time
+        /// <summary>TRUST MECHANIC: sell her to another pimp for a one-time
         /// bonus. Trust drops on her side (she KNOWS she was sold).</summary>
         public static bool TrySell(Ped p, int otherPimpOffer)
         {
@@ -404,7 +404,7 @@ namespace RaldaLia
             try { return _stable.ContainsKey(fingerprint); } catch { return false; }
         }
 
-        /// <summary>v3-Phase3: Bridge Stable membership → chat prompt. If the target
+        /// <summary>Bridge Stable membership → chat prompt. If the target
         /// NPC is in our pimp's stable, tell the LLM so their voice reflects the relationship.</summary>
         public static string BuildPromptBlock(Ped target)
         {

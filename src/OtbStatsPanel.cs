@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace RaldaLia
 {
-    /// <summary>v3 Phase 5e: OTB STATS PANEL — stylized HUD overlay (Tab-hold + phone App).
+    /// <summary>OTB STATS PANEL — stylized HUD overlay (Tab-hold + phone App).
     /// <para>
     /// DESIGN GOAL: feel like an in-game mobile APP, not debug output. Big clean
     /// dark rectangle with monochrome type and a single accent color for section
@@ -122,7 +122,7 @@ namespace RaldaLia
                 DrawText(handle + "   " + Format(followers) + " followers", panelX + 0.012f, y, 0.35f, 180, 220, 255, bold: false);
                 y += 0.024f;
 
-                // ── v3-Phase5e CONFIRMED FACTION label ──
+                // ── CONFIRMED FACTION label ──
                 // Shows the player's inferred set; if none, falls back to "unaffiliated".
                 // When confirmed, renders in green.
                 string confirmedGang = "";
@@ -236,11 +236,11 @@ namespace RaldaLia
                     int deaths = 0; int grudge = 0;
                     try { deaths = OtbBodyCount.GetCountForGang(gng); } catch { }
                     try { grudge = OtbFactionGrudges.GetGrudge(gng); } catch { }
-                    // v3-Phase4d: skip gangs with 0 deaths AND 0 grudge (no relevance).
+                    // skip gangs with 0 deaths AND 0 grudge (no relevance).
                     if (deaths == 0 && grudge == 0) continue;
                     DrawText(gng, panelX + 0.012f, y, 0.30f, 220, 220, 220);
                     DrawText(deaths.ToString() + " dead", panelX + 0.14f, y, 0.28f, 255, 130, 130);
-                    // v3-Phase4e GRUDGE BAR — horizontal rail. Red bar grows LEFT (negative),
+                    // GRUDGE BAR — horizontal rail. Red bar grows LEFT (negative),
                     // green bar grows RIGHT (positive) from the rail's center.
                     float barX = panelX + 0.205f;           // bar left edge x.
                     float barCy = y + 0.008f;               // align with gang name row.
@@ -276,7 +276,7 @@ namespace RaldaLia
                 }
                 y += 0.008f;
 
-                // v3-Phase6b.11 CASES OPEN — open detective case count.
+                // CASES OPEN — open detective case count.
                 int openCases = 0;
                 try { openCases = OtbDetectiveCases.OpenCaseCount; } catch { }
                 DrawText("CASES OPEN: " + openCases, panelX + 0.012f, y, 0.32f,
@@ -284,7 +284,7 @@ namespace RaldaLia
                     openCases > 0 ? (byte)180 : (byte)200, (byte)80, bold: true);
                 y += 0.022f;
 
-                // v3-Phase5f BEEF W-L — show counts for gangs with at least 1 fight.
+                // BEEF W-L — show counts for gangs with at least 1 fight.
                 try
                 {
                     var beefRecords = OtbBeefStats.AllRecords;
@@ -314,7 +314,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v3-Phase6b.11 FIGHT LOG — entries from OtbAdaptiveOppAI.
+                // FIGHT LOG — entries from OtbAdaptiveOppAI.
                 try
                 {
                     var fightLines = OtbAdaptiveOppAI.AllFightLines();
@@ -332,7 +332,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v3-Phase6c TRENDING ticker — one line at end.
+                // TRENDING ticker — one line at end.
                 try
                 {
                     string trending = OtbTrendingTopics.OneLine();

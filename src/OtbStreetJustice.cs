@@ -26,7 +26,7 @@ namespace RaldaLia
         private static readonly System.Collections.Generic.Dictionary<string, int>
             _gangCooldownUntilGT = new System.Collections.Generic.Dictionary<string, int>(
                 System.StringComparer.OrdinalIgnoreCase);
-        // Vehicle spawn timestamps keyed by vehicle entity handle (v3.1.9).
+        // Vehicle spawn timestamps keyed by vehicle entity handle.
         // Used by SquadIsStuckFar to detect squads whose peds are all far from
         // the player once a tracked vehicle is older than the stuck age.
         // Cleanup pass in DespawnSquad removes vehicle entries when the
@@ -34,7 +34,7 @@ namespace RaldaLia
         private static readonly System.Collections.Generic.Dictionary<int, int>
             _squadVehicleSpawnedAtMs = new System.Collections.Generic.Dictionary<int, int>();
 
-        // v3.2.50 telegraph rate cap: once per 60s total across any trigger.
+        // telegraph rate cap: once per 60s total across any trigger.
         private static int _lastTelegraphAtMs = 0;
         private const int TELEGRAPH_MIN_GAP_MS = 60_000;
 
@@ -44,11 +44,11 @@ namespace RaldaLia
         private const int SQUAD_LIFETIME_MS = 3 * 60_000;
         private const int MAX_ACTIVE_SQUADS = 1;       // ONE retaliation squad max at a time
         private const int MAX_QUEUE = 4;                // can stack 4 pending revenges
-        private const int TICK_INTERVAL_MS = 4_000;     // v3.0.0: was 2s — less frequent
-        private const int MAX_SPAWN_ATTEMPTS = 8;       // give up after N tries (v3.0.18: was 6 → too easy to hit cap)
+        private const int TICK_INTERVAL_MS = 4_000;     // was 2s — less frequent
+        private const int MAX_SPAWN_ATTEMPTS = 8;       // give up after N tries (was 6 → too easy to hit cap)
         private const int PER_GANG_COOLDOWN_MS = 15 * 60_000; // 15 min between same-gang squads
-        private const int VEHICLE_STUCK_AGE_MS = 90_000;       // v3.0.13: was 45s — longer timeout so squads aren't killed mid-pursuit
-        private const float VEHICLE_STUCK_DIST = 100f;         // v3.0.12: was 140m — tightened so squads aren't culled while still pursuing
+        private const int VEHICLE_STUCK_AGE_MS = 90_000;       // was 45s — longer timeout so squads aren't killed mid-pursuit
+        private const float VEHICLE_STUCK_DIST = 100f;         // was 140m — tightened so squads aren't culled while still pursuing
         private const float SPAWN_OFFSET_MIN = 12f;            // fallback step-off floor; also the walk-up engage range
         private const float SPAWN_OFFSET_MAX = 22f;
         private const int SQUAD_SIZE_MIN = 1;
@@ -74,7 +74,7 @@ namespace RaldaLia
             public string GangName;
             public int ExpiresAtGameTime;
             /// <summary>
-            /// v3.0.18: PedHandles instead of Ped refs. A Ped ref can go stale
+            /// PedHandles instead of Ped refs. A Ped ref can go stale
             /// (entity destroyed, handle recycled). Handles let us re-resolve
             /// via Entity.FromHandle each tick and cleanly see when the squad
             /// is actually empty.
@@ -89,7 +89,7 @@ namespace RaldaLia
 
         public static void Reset()
         {
-            // v3.0.79 H2: despawn ALL live retal peds. Old Reset just cleared
+            // despawn ALL live retal peds. Old Reset just cleared
             // the list, leaving spawned hostiles (mid-combat with player)
             // pointing at no ActiveSquad record so the natural cull never
             // ran. Those peds sat at their final tick position forever,
@@ -106,7 +106,7 @@ namespace RaldaLia
             } catch { }
             try { pending.Clear(); } catch { }
             try { active.Clear(); } catch { }
-            // v3.0.12: clear per-gang cooldown + vehicle spawn-time trackers
+            // clear per-gang cooldown + vehicle spawn-time trackers
             try { _gangCooldownUntilGT.Clear(); } catch { }
             try { _squadVehicleSpawnedAtMs.Clear(); } catch { }
             lastTickAtMs = 0;
@@ -137,7 +137,7 @@ namespace RaldaLia
                         return;
                     }
                 }
-                // v3.0.12: per-gang cooldown — don't queue if this gang recently fired a retal
+                // per-gang cooldown — don't queue if this gang recently fired a retal
                 try
                 {
                     // The cooldown is stored in Game.GameTime units. A failed lookup or comparison
@@ -175,7 +175,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// v2.9 REAL-LIB: immediate squad spawn, NO delay. Bypasses the
+        /// Immediate squad spawn, NO delay. Bypasses the
         /// pending-queue and the delayed spawn window.
         /// Despawns any existing squad first (single-squad-at-a-time rule).
         /// </summary>
@@ -227,7 +227,7 @@ namespace RaldaLia
             lastTickAtMs = nowMs;
             try { OtbCrashTrail.DangerForce("StreetJustice.tick.begin", "active=" + active.Count + " pending=" + pending.Count); } catch { }
 
-            // v3.0.91: hot/grace early exit BEFORE IsInVehicle natives.
+            // hot/grace early exit BEFORE IsInVehicle natives.
             try
             {
                 try { OtbCrashTrail.DangerForce("StreetJustice.tick.hotcheck.before", ""); } catch { }
@@ -236,7 +236,7 @@ namespace RaldaLia
                 if (OtbCombatPressure.IsHotOrGrace())
                 {
                     try { OtbCrashTrail.DangerForce("StreetJustice.tick.skip_hot", ""); } catch { }
-                    // v3.0.96: do NOT DespawnSquad on hot-mode skip — just
+                    // do NOT DespawnSquad on hot-mode skip — just
                     // silently skip this tick. Reaping living retal squads
                     // mid-combat caused stalls. Squad will get culled by
                     // SquadIsStuckFar or expiry when pressure clears.
@@ -252,7 +252,7 @@ namespace RaldaLia
             if (PlayerInVehicleForStreetJustice())
             {
                 try { OtbCrashTrail.DangerForce("StreetJustice.tick.skip_vehicle", ""); } catch { }
-                // v3.0.96: do NOT DespawnSquad on vehicle skip either. Same bug
+                // do NOT DespawnSquad on vehicle skip either. Same bug
                 // as hot — reaping living retal peds because the player was in
                 // a vehicle.
                 return;
@@ -262,7 +262,7 @@ namespace RaldaLia
             try
             {
                 try { OtbCrashTrail.DangerForce("StreetJustice.tick.quota.before", ""); } catch { }
-                // v3.1.0 frame-burst fix: this tick can spawn peds + a vehicle
+                // frame-burst fix: this tick can spawn peds + a vehicle
                 // via SpawnSquad. Bail BEFORE SpawnSquad if another spawner
                 // already claimed this tick.
                 if (!OtbSpawnQuota.TryClaim("streetjustice"))
@@ -272,7 +272,7 @@ namespace RaldaLia
                 }
                 else { try { OtbCrashTrail.Log("StreetJustice.tick.quota.after", "ok"); } catch { } }
 
-                // v3.0.18: abort mid-conversation (dialog overlays fight with
+                // abort mid-conversation (dialog overlays fight with
                 // the spawn writes for player stats + attacker tasks).
                 try { if (PremiumLiveDialog.IsConversationActive()) return; } catch { }
                 // If GameTime can't be read, gameNow stays 0. Every squad then looks unexpired and
@@ -289,7 +289,7 @@ namespace RaldaLia
                 // pending queue runs, and the finally block still logs the timing.
                 for (int i = active.Count - 1; i >= 0; i--)
                 {
-                    // v3.1.0 frame-burst fix: per-part budget guard so a big
+                    // frame-burst fix: per-part budget guard so a big
                     // active list can't burn >150ms inside this single tick.
                     if (Environment.TickCount - _sjStart > 150)
                     {
@@ -336,7 +336,7 @@ namespace RaldaLia
                 // entry this tick continues to the next tick.
                 for (int i = pending.Count - 1; i >= 0; i--)
                 {
-                    // v3.1.0 frame-burst fix: per-part budget guard.
+                    // frame-burst fix: per-part budget guard.
                     if (Environment.TickCount - _sjStart > 150)
                     {
                         try { OtbCrashTrail.Log("StreetJustice.tick.budget_pending", "i=" + i); } catch { }
@@ -365,7 +365,7 @@ namespace RaldaLia
                         // Squad already active — keep queue + retry next tick.
                         continue;
                     }
-                    // v3.0.15 SAFETY: don't spawn while the player is dead,
+                    // SAFETY: don't spawn while the player is dead,
                     // in a vehicle, wanted, or busy. If conditions are bad,
                     // retry next tick.
                     bool canSpawn = active.Count == 0 && CanSpawnNow(playerPend);
@@ -380,12 +380,12 @@ namespace RaldaLia
                         try { OtbCrashTrail.Log("StreetJustice.tick.spawn_done", "ok=" + (sq != null)); } catch { }
                         if (sq != null)
                         {
-                            // v3.0.18: don't re-bump FireAtGameTime — that duplicates
+                            // don't re-bump FireAtGameTime — that duplicates
                             // the lifetime and stacks squads. Expiry is set once at
                             // spawn; the cooldown below blocks re-queue for the gang.
                             sq.ExpiresAtGameTime = gameNow + SQUAD_LIFETIME_MS;
                             active.Add(sq);
-                            // v3.0.12: set per-gang cooldown so same gang doesn't spawn another squad for 15 min
+                            // set per-gang cooldown so same gang doesn't spawn another squad for 15 min
                             try { _gangCooldownUntilGT[p.GangName] = gameNow + PER_GANG_COOLDOWN_MS; } catch { }
                             string retaliateWhy = "";
                             try { retaliateWhy = " (" + OtbAdaptiveOppAI.RetaliationLabel(p.GangName) + ")"; } catch { }
@@ -478,7 +478,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// v2.9 REAL-LIB: Squad spawn. Picks a walk-up shooter, bike drive-by,
+        /// Squad spawn. Picks a walk-up shooter, bike drive-by,
         /// car drive-by or safehouse strike; falls back to 1-2 armed peds
         /// 12-22m from the player when the picked path yields nobody.
         /// </summary>
@@ -510,7 +510,7 @@ namespace RaldaLia
                 else
                     kind = 4;                        // procedural 30% (fallback square)
                 ActiveSquad sq = null;
-                // v3.1.10: per-path try/catch so an exception in one path
+                // per-path try/catch so an exception in one path
                 // still falls through to the procedural fallback.
                 switch (kind)
                 {
@@ -519,7 +519,7 @@ namespace RaldaLia
                     case 2: try { sq = SpawnDriveBy(player, gangName, pool); } catch { } break;
                     case 3: try { sq = SpawnSafehouseStrike(player, gangName, pool); } catch { } break;
                 }
-                // v3.1.10 BEEF-FIRST: procedural fallback. If the kind-specific
+                // BEEF-FIRST: procedural fallback. If the kind-specific
                 // path returned null OR consumed zero peds, spawn 1-2 armed
                 // hostiles near the player.
                 if (sq == null || sq.PedHandles.Count == 0)
@@ -540,7 +540,7 @@ namespace RaldaLia
                     if (sq.PedHandles.Count == 0) return null;
                     try { UI.Notify("~r~Slide on you~s~ — " + gangName + " on the block."); } catch { }
                 }
-                // v3.1.14: ambient-peds recruit. Nearby peds of the same gang
+                // ambient-peds recruit. Nearby peds of the same gang
                 // relationship group are armed and join the squad.
                 try { RecruitAmbientPeds(sq, gangName, player.Position, 30f, player); } catch { }
                 // Per-gang telegraph tweet, rate-capped to once per
@@ -557,7 +557,7 @@ namespace RaldaLia
                     }
                 }
                 catch { }
-                // v3.1.13: 10% chance of a follow-up wave scheduled 2-4 min later.
+                // 10% chance of a follow-up wave scheduled 2-4 min later.
                 if (rng.Next(100) < 10)
                 {
                     ScheduleFollowUpWave(gangName);
@@ -569,7 +569,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// v3.1.14: post a per-gang telegraph tweet to the feed, record it for
+        /// post a per-gang telegraph tweet to the feed, record it for
         /// the persona, and toast it so the player reads the squad as a plan.
         /// </summary>
         private static void TelegraphStrike(string gangName)
@@ -604,7 +604,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// v3.1.13: Schedule a follow-up wave 2-4 in-game min later as a new
+        /// Schedule a follow-up wave 2-4 in-game min later as a new
         /// pending revenge for the same gang.
         /// </summary>
         private static void ScheduleFollowUpWave(string gangName)
@@ -627,7 +627,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// LayeredSim v3.1.11: walk-up shooter spawns 30-50m from the player
+        /// walk-up shooter spawns 30-50m from the player
         /// on a safe ped coord, walks toward the player, and engages once
         /// close (see ScheduleWalkUpEngageCheck).
         /// </summary>
@@ -654,7 +654,7 @@ namespace RaldaLia
                 catch { }
                 Ped p = SpawnArmedHostile(pool[rng.Next(pool.Length)], spawnPos, player, gangName);
                 if (p == null) return null;
-                // v3.1.16: walk up first; the engage check flips combat
+                // walk up first; the engage check flips combat
                 // attribute 46 back on once the shooter is close.
                 try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 46, false); } catch { } // UnarmedThreat first
                 try { p.Task.GoTo(player, new Vector3(0f, 10f, 0f), 15000); } catch { }
@@ -673,7 +673,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// LayeredSim v3.4: poll-tick instead of Task.Wait(). Each tick checks
+        /// poll-tick instead of Task.Wait(). Each tick checks
         /// (shooter exists + alive + player exists + alive + within 12m).
         /// Engage once close. Bails silently on lost entities.
         /// </summary>
@@ -708,7 +708,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// v3.1.9: bike drive-by. Pick gang-themed bike (Lost MC = daemon,
+        /// bike drive-by. Pick gang-themed bike (Lost MC = daemon,
         /// everyone else = pcj). Spawn bike on a road node ~80-110m away and
         /// drive at the player.
         /// </summary>
@@ -756,7 +756,7 @@ namespace RaldaLia
                 // The bike is deleted when no rider spawned, so an empty persistent vehicle is not
                 // left behind. It was never tracked, so there is nothing to remove.
                 if (sq.PedHandles.Count == 0) { try { bike.Delete(); } catch { } return null; }
-                // v3.1.13: track bike spawn time keyed by VEHICLE HANDLE
+                // track bike spawn time keyed by VEHICLE HANDLE
                 // (vehicle-keyed cleanup in DespawnSquad).
                 try
                 {
@@ -765,7 +765,7 @@ namespace RaldaLia
                     _squadVehicleSpawnedAtMs[bike.Handle] = unchecked(Environment.TickCount);
                 }
                 catch { }
-                // LayeredSim v3.4: driver drives at the player's position.
+                // driver drives at the player's position.
                 try
                 {
                     Ped drv = bike.Driver;
@@ -782,7 +782,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// v3.1.9: car drive-by in a cheap regular car (no gang lettering).
+        /// car drive-by in a cheap regular car (no gang lettering).
         /// Models: Manana, Primo, Buccaneer, Tornado, Peyote, Voodoo, Chino.
         /// Driver heads for the player; every occupant fires from the car.
         /// </summary>
@@ -817,7 +817,7 @@ namespace RaldaLia
                 // 2 peds max in regular cars (driver + front passenger)
                 int peds = 2;
                 ActiveSquad sq = new ActiveSquad { GangName = gangName };
-                // v3.1.12: set spawn-time BEFORE SpawnArmedHostile creates peds
+                // set spawn-time BEFORE SpawnArmedHostile creates peds
                 // so DespawnSquad cleanup pass can catch this vehicle even if
                 // ped.SetIntoVehicle race-fails mid-loop.
                 try
@@ -891,7 +891,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// v3.1.9: safehouse-attack beat. Spawns 1-2 peds AT the safehouse
+        /// safehouse-attack beat. Spawns 1-2 peds AT the safehouse
         /// position itself, NOT near the player. Reads as "someone scoping
         /// my pad" — a personal attack vector different from street-walk
         /// retaliation.
@@ -927,7 +927,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// v3.1.14: when a retal squad triggers near the player, scan ambient
+        /// when a retal squad triggers near the player, scan ambient
         /// peds in radius for the matching gang relationship group, arm them
         /// and turn them on the player. Capped at 1 recruit per squad so we
         /// don't blow the threat budget.
@@ -981,7 +981,7 @@ namespace RaldaLia
             catch { }
         }
 
-        /// <summary>v3.1.9: external update path for safehouse pos (called
+        /// <summary>external update path for safehouse pos (called
         /// on safehouse-entry events).
         /// </summary>
         public static void NoteSafehouseEntered(Vector3 pos)
@@ -993,7 +993,7 @@ namespace RaldaLia
             catch { }
         }
 
-        /// <summary>v3.1.9: last known safehouse position, used by
+        /// <summary>last known safehouse position, used by
         /// SpawnSafehouseStrike.
         /// </summary>
         public static Vector3 LastKnownSafehousePos = Vector3.Zero;
@@ -1044,7 +1044,7 @@ namespace RaldaLia
                 string actualGang = string.IsNullOrWhiteSpace(gangName) ? GuessGangFromModel(model) : gangName;
                 try { OtbGangDrip.ApplyTo(p, actualGang); } catch { }
                 try { OtbFactionGrudges.MarkAsGangPed(p, actualGang); } catch { }
-                // v3.1.17: per-gang weapon class, pistol by default.
+                // per-gang weapon class, pistol by default.
                 WeaponHash gunH = WeaponHash.Pistol;
                 try { gunH = OtbAdaptiveOppAI.RetaliationWeapon(actualGang, rng); } catch { }
                 // The weapon is given twice, once through the wrapper and once through the native,
@@ -1086,7 +1086,7 @@ namespace RaldaLia
                 // squads.
                 if (sq?.PedHandles == null || sq.PedHandles.Count == 0) return true;
                 int live = 0;
-                // v3.0.18: re-resolve by handle each check so we catch peds that
+                // re-resolve by handle each check so we catch peds that
                 // went stale without us noticing.
                 foreach (var h in sq.PedHandles)
                 {
@@ -1116,7 +1116,7 @@ namespace RaldaLia
             {
                 if (sq?.PedHandles == null) return;
                 int deletedPeds = 0, deletedVehs = 0;
-                // v3.0.18: delete via handle each entry so handle-recycled
+                // delete via handle each entry so handle-recycled
                 // ActiveSquad slots don't mask a stale record as "done".
                 foreach (var h in sq.PedHandles)
                 {
@@ -1128,7 +1128,7 @@ namespace RaldaLia
                         bool exists = false;
                         try { exists = Function.Call<bool>(Hash.DOES_ENTITY_EXIST, p); } catch { }
                         if (!exists) { continue; }
-                        // v3.1.13: register the ped's current vehicle so the
+                        // register the ped's current vehicle so the
                         // vehicle cleanup pass below deletes it too.
                         try
                         {
@@ -1203,7 +1203,7 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// v2.9 REAL-LIB: Despawn squad when (a) no live squad peds are within
+        /// Despawn squad when (a) no live squad peds are within
         /// 100m of player AND (b) a tracked squad vehicle spawned 90+ seconds ago.
         /// Guards against false-positive despawn while drive-by still approaching.
         /// </summary>
@@ -1212,7 +1212,7 @@ namespace RaldaLia
             try
             {
                 if (sq?.PedHandles == null || sq.PedHandles.Count == 0) return false;
-                // v3.0.18: resolve by handle each check instead of reading stale
+                // resolve by handle each check instead of reading stale
                 // Ped refs.
                 bool anyNearby = false;
                 int live = 0;

@@ -8,7 +8,7 @@ using GTA.UI;
 namespace RaldaLia
 {
     /// <summary>
-    /// v3.8: player can invite TWO women to the safehouse bed for a
+    /// player can invite TWO women to the safehouse bed for a
     /// joint session. Player goes to one of 4 known safehouse beds
     /// and pays a 1.5x premium. The scene holds 12s and adds
     /// +8 interest and +12 relationship to both.

@@ -96,7 +96,7 @@ namespace RaldaLia
         {
             try
             {
-                // v7.11: skip render frame if photo capture is imminent.
+                // skip render frame if photo capture is imminent.
                 // The notification popup would otherwise be burned into
                 // the saved JPG since vanilla HUD draws are part of the
                 // backbuffer at capture time.

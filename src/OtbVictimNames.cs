@@ -6,7 +6,7 @@ using GTA.Math;
 namespace RaldaLia
 {
     /// <summary>
-    /// v3.0.88 — Unique victim names.
+    /// Unique victim names.
     ///
     /// Each victim fingerprint gets a first + last name and a nickname. The
     /// victim's gang picks the name pool: Vagos/Aztecas/Marabunta → Latino,

@@ -6,7 +6,7 @@ using GTA.Math;
 namespace RaldaLia
 {
     /// <summary>
-    /// v3.0.88 — Cell-phone video recorder.
+    /// Cell-phone video recorder.
     ///
     /// A witness who films the player gets a red blip and a timer of 30–180s.
     /// If the witness is killed or gone before the timer runs out, the video is

@@ -9,7 +9,7 @@ using GTA;
 namespace RaldaLia
 {
     /// <summary>
-    /// OnTheBlock Web Overlay Server (v4).
+    /// OnTheBlock Web Overlay Server.
     ///
     /// Architecture:
     ///

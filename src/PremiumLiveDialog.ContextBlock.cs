@@ -47,35 +47,35 @@ namespace RaldaLia
                     vibe = AreaVibe(a.Name);
                     ctx.AppendLine("Location: " + zone + " (" + vibe + "), your reputation here: " + a.Reputation.ToString("0"));
                 }
-                // v3.7.4: cop register line for an officer the player is addressing.
+                // cop register line for an officer the player is addressing.
                 try
                 {
                     string copLine = OtbCopRegister.BuildOfficerLine(target);
                     if (!string.IsNullOrEmpty(copLine)) { ctx.AppendLine(); ctx.AppendLine(copLine); }
                 }
                 catch { }
-                // v3.5.25: active ambient encounter context for this ped.
+                // active ambient encounter context for this ped.
                 try
                 {
                     string encCtx = OtbAmbientEncounters.GetActiveEncounterContextFor(target);
                     if (!string.IsNullOrEmpty(encCtx)) { ctx.AppendLine(); ctx.AppendLine(encCtx); }
                 }
                 catch { }
-                // v3.5.26: traffic-stop context for this ped.
+                // traffic-stop context for this ped.
                 try
                 {
                     string tsCtx = OtbTrafficStopFlow.BuildForcedContext(target);
                     if (!string.IsNullOrEmpty(tsCtx)) { ctx.AppendLine(); ctx.AppendLine(tsCtx); }
                 }
                 catch { }
-                // v3.5.24: description / field-interview context.
+                // description / field-interview context.
                 try
                 {
                     string descCtx = OtbDescriptionFieldInterview.BuildForcedContext(target);
                     if (!string.IsNullOrEmpty(descCtx)) { ctx.AppendLine(); ctx.AppendLine(descCtx); }
                 }
                 catch { }
-                // v3.5.20: gang enforcement context for this ped.
+                // gang enforcement context for this ped.
                 try
                 {
                     string gedCtx = OtbGangEnforcementDivision.BuildGedContextBlock(target);
@@ -117,7 +117,7 @@ namespace RaldaLia
                 // body.
                 DescribePed(ctx, target, true);
 
-                // v4.6.0: compact one-line conversation state for this ped.
+                // compact one-line conversation state for this ped.
                 try
                 {
                     // 0 stands for no ped when target is null or its handle read fails. The
@@ -129,7 +129,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v2.28.48: per-ped psychology profile.
+                // per-ped psychology profile.
                 try
                 {
                     OtbCore.NpcRecord profRec = OtbCore.GetOrCreateRecord(target);
@@ -138,7 +138,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v2.21 / v2.22 (GANG PROFILE): known gang members get a hard rule
+                // GANG PROFILE: known gang members get a hard rule
                 // never to deny their set.
                 try
                 {
@@ -183,7 +183,7 @@ namespace RaldaLia
                         ctx.AppendLine("WRONG (these are bugs, NEVER produce them): 'nah I'm not really banging', 'I just hang around here', 'I don't want trouble', 'I'm not in a gang', 'I'm just out here'.");
                         ctx.AppendLine("THIS IS CALI CULTURE. Real " + gangProf.Name + " do not fold on their set. Period.");
 
-                        // v4.75.0: set-specific speech block.
+                        // set-specific speech block.
                         try
                         {
                             string gangSpeech = OtbGangSpeech.BuildContextBlock(target);
@@ -191,7 +191,7 @@ namespace RaldaLia
                         }
                         catch { }
 
-                        // v4.71.0: homie-recruit eligibility (RepWithMe >= 25).
+                        // homie-recruit eligibility (RepWithMe >= 25).
                         try
                         {
                             OtbCore.NpcRecord r = OtbCore.GetOrCreateRecord(target);
@@ -202,7 +202,7 @@ namespace RaldaLia
                         }
                         catch { }
 
-                        // v4.91.1: faction grudge history for this ped.
+                        // faction grudge history for this ped.
                         try
                         {
                             string fgCtx = OtbFactionGrudges.BuildContextSection(target);
@@ -210,7 +210,7 @@ namespace RaldaLia
                         }
                         catch { }
 
-                        // v4.90.0: witness revenge context for this ped.
+                        // witness revenge context for this ped.
                         try
                         {
                             OtbCore.NpcRecord r = OtbCore.GetOrCreateRecord(target);
@@ -219,7 +219,7 @@ namespace RaldaLia
                         }
                         catch { }
 
-                        // v4.92.0: body-count context.
+                        // body-count context.
                         try
                         {
                             string bcCtx = OtbBodyCount.BuildContextSection(target);
@@ -227,7 +227,7 @@ namespace RaldaLia
                         }
                         catch { }
 
-                        // v4.87.0: the player's reputation dimensions.
+                        // the player's reputation dimensions.
                         try
                         {
                             string d = OtbRepDimensions.BuildContextBlock();
@@ -306,7 +306,7 @@ namespace RaldaLia
                     }
                     else
                     {
-                        // v4.51.0 (ped voice personas): character-voice context
+                        // ped voice personas: character-voice context
                         // for non-gang peds.
                         try
                         {
@@ -318,7 +318,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v3.8.3: the detective's case description for this ped, if any.
+                // the detective's case description for this ped, if any.
                 try
                 {
                     int tHandle = 0;
@@ -333,7 +333,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v3.8.0: block boss context for this ped.
+                // block boss context for this ped.
                 try
                 {
                     int vHandle = 0;
@@ -347,7 +347,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v2.29: street talk context.
+                // street talk context.
                 try
                 {
                     string sectionStreet = OtbStreetTalk.BuildContextSection(target);
@@ -355,7 +355,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v2.46.1: hood backstory speech patterns.
+                // hood backstory speech patterns.
                 try
                 {
                     string sectionHood = OtbHoodAwareness.BuildContextSection(target);
@@ -492,19 +492,19 @@ namespace RaldaLia
                 // by this value.
                 string location = ""; try { location = WorldCompat.GetZoneNameLabel(target.Position) ?? ""; } catch { }
 
-                // v2.8.45: shared world rules common to every NPC.
+                // shared world rules common to every NPC.
                 try { ctx.Append(OtbCanon.BuildPromptBlock(6, location, CONVERSATION_LOCK_TIMEOUT_MS)); } catch { }
 
-                // v2.8.46: per-zone incident ledger about the player.
+                // per-zone incident ledger about the player.
                 try { ctx.Append(OtbIncidentLedger.BuildPromptBlock(location)); } catch { }
 
-                // v2.8.52: social temperature toward the player.
+                // social temperature toward the player.
                 try { ctx.Append(OtbSocialTemperature.BuildPromptBlock(location)); } catch { }
 
-                // v2.8.48: player profile.
+                // player profile.
                 try { ctx.Append(OtbPlayerProfile.BuildPromptBlock()); } catch { }
 
-                // v2.8.49: per-NPC attention memory.
+                // per-NPC attention memory.
                 try
                 {
                     OtbCore.NpcRecord apRec = OtbCore.GetOrCreateRecord(target);
@@ -545,29 +545,29 @@ namespace RaldaLia
                     if (opRec != null)
                     {
                         try { ctx.Append(OtbRelationshipMemory.BuildAnniversaryBlock(opRec)); } catch { }
-                        // v4.20.0: partner-jealousy context.
+                        // partner-jealousy context.
                         try { ctx.Append(OtbRelationshipMemory.BuildJealousyBlock(opRec)); } catch { }
                     }
-                    // v4.28.0: materialistic-threshold context.
+                    // materialistic-threshold context.
                     try { ctx.Append(OtbMaterialistic.BuildPromptBlock(target)); } catch { }
-                    // v4.29.1: car service negotiation context.
+                    // car service negotiation context.
                     try { ctx.Append(OtbCarServiceNegotiation.BuildContextSection(target)); } catch { }
-                    // v4.29.2: car-collision context.
+                    // car-collision context.
                     try { ctx.Append(OtbCarCollision.BuildContextSection(target)); } catch { }
-                    // v4.29.3: health-state context.
+                    // health-state context.
                     try { ctx.Append(OtbHealthState.BuildPromptBlock(target)); } catch { }
-                    // v4.25.2: sugar contract context.
+                    // sugar contract context.
                     try { ctx.Append(OtbSugarContract.BuildPromptBlock(target)); } catch { }
-                    // v4.26.0: cling context.
+                    // cling context.
                     try { ctx.Append(OtbCling.BuildPromptBlock(target)); } catch { }
-                    // v4.26.1: stable context.
+                    // stable context.
                     try { ctx.Append(OtbStable.BuildPromptBlock(target)); } catch { }
-                    // v4.26.2: partner jealousy context.
+                    // partner jealousy context.
                     try { ctx.Append(OtbPartnerJealousy.BuildPromptBlock(target)); } catch { }
                 }
                 catch { }
 
-                // v4.65.1 (PERSONALITY BIAS): per-ped behavior bias as a soft hint.
+                // PERSONALITY BIAS: per-ped behavior bias as a soft hint.
                 try
                 {
                     OtbCore.NpcRecord bias2 = OtbCore.GetOrCreateRecord(target);
@@ -575,17 +575,17 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v4.82.9: charisma, plus romance context for this NPC.
+                // charisma, plus romance context for this NPC.
                 try
                 {
                     OtbCore.NpcRecord cr = OtbCore.GetOrCreateRecord(target);
                     ctx.Append(OtbCharisma.BuildContextSection(target, cr));
                     if (cr != null) ctx.Append(OtbRomance.BuildContextSection(cr.Fingerprint));
 
-                    // v4.82.8c: make sure an eligible ped has a schedule.
+                    // make sure an eligible ped has a schedule.
                     try { OtbNpcSchedules.AssignAutoSchedule(target); } catch { }
 
-                    // v4.82.13: invitation protocol context.
+                    // invitation protocol context.
                     try { ctx.Append(OtbFemaleInvitationProtocol.BuildContextSection(target)); } catch { }
                 }
                 catch { }
@@ -593,7 +593,7 @@ namespace RaldaLia
                 // Recent events the target witnessed.
                 try { ctx.Append(OtbReactions.BuildEventLogSection(target)); } catch { }
 
-                // v4.82.6: on-drug context line.
+                // on-drug context line.
                 try
                 {
                     OtbCore.NpcRecord onDrugR = OtbCore.GetOrCreateRecord(target);
@@ -608,7 +608,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v4.82.1: semantic memory pulled against the player's last line
+                // semantic memory pulled against the player's last line
                 // to this NPC.
                 try
                 {
@@ -626,7 +626,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v4.78.0: open investigation context.
+                // open investigation context.
                 try
                 {
                     string invCtx = OtbPolicePrecinct.BuildInvestigationContext(target);
@@ -634,7 +634,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v4.87.0: vehicle signature recognition.
+                // vehicle signature recognition.
                 try
                 {
                     OtbCore.NpcRecord vsRec = OtbCore.GetOrCreateRecord(target);
@@ -643,7 +643,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v4.88.0: ped-to-ped gossip.
+                // ped-to-ped gossip.
                 try
                 {
                     OtbCore.NpcRecord gRec = OtbCore.GetOrCreateRecord(target);
@@ -652,7 +652,7 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v4.88.0: souls context.
+                // souls context.
                 try
                 {
                     OtbCore.NpcRecord sRec = OtbCore.GetOrCreateRecord(target);
@@ -664,16 +664,16 @@ namespace RaldaLia
                 }
                 catch { }
 
-                // v4.84.0: mercenary context.
+                // mercenary context.
                 try { ctx.Append(OtbMercenary.BuildContextSection()); } catch { }
 
-                // v4.84.4: plug network context.
+                // plug network context.
                 try { ctx.Append(OtbPlugNetwork.BuildContextSection(target)); } catch { }
 
-                // v4.85.0: live drug effect state.
+                // live drug effect state.
                 try { ctx.Append(OtbDrugEffects.BuildContextSection()); } catch { }
 
-                // v2.31.3: recent headlines for this zone.
+                // recent headlines for this zone.
                 try { ctx.Append(OtbHeadlines.BuildContextSection(target, zone)); } catch { }
 
                 // This is the last section, and it reads target.Handle with no guard of its own.

@@ -35,7 +35,7 @@ namespace RaldaLia
                 try { gender = p.Gender == Gender.Female ? "woman" : "guy"; } catch { }
                 sb.AppendLine("- A " + gender + " standing about 2-4m in front of you.");
 
-                // v4.5.1 — BIG ONE: the LLM keeps getting player race/gender wrong.
+                // BIG ONE: the LLM keeps getting player race/gender wrong.
                 // Explicitly call out what the player actually looks like so the model
                 // has hard ground truth instead of guessing.
                 try
@@ -81,7 +81,7 @@ namespace RaldaLia
                     if (raceLine != null) sb.AppendLine(raceLine);
                 } catch { }
 
-                // v4.4.1 — VISIBLE STATE PASS.
+                // VISIBLE STATE PASS.
                 // The NPC's perception should include things they can physically see:
                 // weapons in hand, whether the player is aiming, what vehicle they're in,
                 // current wanted level, sprinting/running. This makes
@@ -678,7 +678,7 @@ namespace RaldaLia
 
         /// <summary>
         /// Resolve a Ped target from the LLM's pedTargetId hint (P1..P6) or from the
-        /// player's look-target (v4.5.0), with nearest fallback. Used by npc_action.
+        /// player's look-target, with nearest fallback. Used by npc_action.
         /// </summary>
         private static GTA.Ped ResolvePedTargetByIdOrLook(string pedTargetId, GTA.Ped actor = null, float fallbackRadiusM = 18f)
         {

@@ -101,7 +101,7 @@ namespace RaldaLia
             {
             }
 
-            // AFFECT v1 – PHASE 2: vendetta seed detection. If this utterance contains a
+            // Vendetta seed detection. If this utterance contains a
             // strong targeted-threat phrase ("i'm coming for you", "this isn't over", etc.), mark
             // the ped a vendetta target. Safe on every input.
             try
