@@ -63,7 +63,7 @@ namespace RaldaLia
             catch { }
         }
 
-        private static void _V175_RenderContacts(List<Contact> contacts)
+        private static void RenderContactsV3Layout(List<Contact> contacts)
         {
             try
             {
@@ -132,7 +132,7 @@ namespace RaldaLia
             catch { }
         }
 
-        private static void _V174_RenderContactList(List<Contact> contacts)
+        private static void RenderContactListColorDeck(List<Contact> contacts)
         {
             try
             {
@@ -195,7 +195,7 @@ namespace RaldaLia
             catch { }
         }
 
-        private static void _LegacyRenderContactList_v3170(List<Contact> contacts)
+        private static void RenderContactListLegacy(List<Contact> contacts)
         {
             try
             {

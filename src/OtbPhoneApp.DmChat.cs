@@ -11,7 +11,7 @@ namespace RaldaLia
 {
     internal static partial class OtbPhoneApp
     {
-        private static void _LegacyRenderTwitterDMList_v3170(System.Collections.Generic.List<OtbTwitterFeed.DmThreadInfo> threads)
+        private static void RenderTwitterDMListLegacy(System.Collections.Generic.List<OtbTwitterFeed.DmThreadInfo> threads)
         {
             try
             {
@@ -231,7 +231,7 @@ namespace RaldaLia
         /// This is the V3 chat layout, on a 580-pixel-wide canvas. The header and input bar are
         /// drawn around a bottom-up message stack, and the tab bar is drawn last.
         /// </summary>
-        private static void _V175_RenderDMChat()
+        private static void RenderDMChatV3Layout()
         {
             try
             {
@@ -351,7 +351,7 @@ namespace RaldaLia
         /// This chat layout is anchored 40 pixels from the right edge of a 1920-pixel-wide screen.
         /// It wraps each message into at most three fixed lines.
         /// </summary>
-        private static void _V174_RenderDMChat()
+        private static void RenderDMChatColorDeck()
         {
             try
             {
@@ -515,7 +515,7 @@ namespace RaldaLia
         /// This older chat view measures every bubble first, then either bottom-aligns the thread
         /// or scrolls it by dmChatScrollOffset steps.
         /// </summary>
-        private static void _LegacyRenderTwitterDMChat_v3170()
+        private static void RenderTwitterDMChatLegacy()
         {
             try
             {

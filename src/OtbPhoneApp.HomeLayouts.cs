@@ -10,7 +10,7 @@ namespace RaldaLia
 {
     internal static partial class OtbPhoneApp
     {
-        private static void _V175_RenderHome()
+        private static void RenderHomeV3Layout()
         {
             // Any exception drops the rest of this frame's drawing silently rather than breaking
             // the script tick.
@@ -231,7 +231,7 @@ namespace RaldaLia
             }
         }
 
-        private static void _V174_RenderHome()
+        private static void RenderHomeColorDeck()
         {
             try
             {
@@ -396,7 +396,7 @@ namespace RaldaLia
             {
             }
         }
-        private static void _LegacyRenderHome_v3170()
+        private static void RenderHomeLegacy()
         {
             try
             {

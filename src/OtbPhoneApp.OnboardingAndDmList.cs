@@ -22,7 +22,7 @@ namespace RaldaLia
         /// swallowed, so the page simply stops drawing for that frame instead of propagating to the
         /// caller.
         /// </summary>
-        private static void _LegacyRenderTwitterNotifications_v3170()
+        private static void RenderTwitterNotificationsLegacy()
         {
             try
             {
@@ -154,7 +154,7 @@ namespace RaldaLia
         /// Onboarding page in the V3 layout, drawn in panel-local coordinates with W as the panel
         /// width.
         /// </summary>
-        private static void _V175_RenderOnboarding()
+        private static void RenderOnboardingV3Layout()
         {
             const int W = 580;
             try
@@ -194,7 +194,7 @@ namespace RaldaLia
             catch { }
         }
 
-        private static void _V174_RenderOnboarding()
+        private static void RenderOnboardingColorDeck()
         {
             try
             {
@@ -245,7 +245,7 @@ namespace RaldaLia
             catch { }
         }
 
-        private static void _LegacyRenderTwitterOnboarding_v3170()
+        private static void RenderTwitterOnboardingLegacy()
         {
             try
             {
@@ -340,7 +340,7 @@ namespace RaldaLia
             catch { }
         }
 
-        private static void _V175_RenderDMList(System.Collections.Generic.List<OtbTwitterFeed.DmThreadInfo> threads)
+        private static void RenderDMListV3Layout(System.Collections.Generic.List<OtbTwitterFeed.DmThreadInfo> threads)
         {
             const int W = 580, P3 = 22;
             try
@@ -445,7 +445,7 @@ namespace RaldaLia
             catch { }
         }
 
-        private static void _V174_RenderDMList(System.Collections.Generic.List<OtbTwitterFeed.DmThreadInfo> threads)
+        private static void RenderDMListColorDeck(System.Collections.Generic.List<OtbTwitterFeed.DmThreadInfo> threads)
         {
             try
             {

@@ -86,7 +86,7 @@ namespace RaldaLia
         // ─────────────────────────────────────────────
         // V3 (canvas 580×920) — solid black X feed.
         // ─────────────────────────────────────────────
-        private static void _LegacyRenderTwitter_v3164()
+        private static void RenderTwitterLegacy()
         {
             try
             {
@@ -452,7 +452,7 @@ namespace RaldaLia
         }
 
         // ===== V3 notifications list =====
-        private static void _V175_RenderNotifs()
+        private static void RenderNotifsV3Layout()
         {
             try
             {
@@ -534,7 +534,7 @@ namespace RaldaLia
             catch { }
         }
 
-        private static void _V174_RenderNotifs()
+        private static void RenderNotifsColorDeck()
         {
             try
             {

@@ -231,7 +231,7 @@ namespace RaldaLia {
         // ---------------------------------------------------------------
         // LEGACY pre-port flat tweet list (kept for rollback).
         // ---------------------------------------------------------------
-        private static void _V175_RenderTwitter() {
+        private static void RenderTwitterV3Layout() {
             try {
                 // Status bar
                 V3_StatusBar();
@@ -462,7 +462,7 @@ namespace RaldaLia {
         // ---------------------------------------------------------------
         // LEGACY CD port (kept for rollback).
         // ---------------------------------------------------------------
-        private static void _V174_RenderTwitter() {
+        private static void RenderTwitterColorDeck() {
             try {
                 int px = 580;
                 int py = 920;
@@ -712,6 +712,6 @@ namespace RaldaLia {
             } catch { }
         }
 
-        private static void _LegacyRenderTwitter_v3170() { }
+        private static void RenderTwitterLegacyStub() { }
     }
 }
