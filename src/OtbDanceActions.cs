@@ -1481,10 +1481,10 @@ namespace RaldaLia
                         // Community heat for romantic_dance.
                         try
                         {
-                            string z9j = "";
-                            try { z9j = RaldaLia.Compat.WorldCompat.GetZoneNameLabel(player.Position) ?? ""; } catch { }
-                            OtbCanon.Publish(OtbCanon.FactKind.Deal, "@you", "partner", "", z9j, player.Position,
-                                "Player got a private show from a partner" + (string.IsNullOrEmpty(z9j) ? "" : " on " + z9j) + ".");
+                            string zoneLabel = "";
+                            try { zoneLabel = RaldaLia.Compat.WorldCompat.GetZoneNameLabel(player.Position) ?? ""; } catch { }
+                            OtbCanon.Publish(OtbCanon.FactKind.Deal, "@you", "partner", "", zoneLabel, player.Position,
+                                "Player got a private show from a partner" + (string.IsNullOrEmpty(zoneLabel) ? "" : " on " + zoneLabel) + ".");
                         } catch { }
                     }
                     catch (Exception ex)
