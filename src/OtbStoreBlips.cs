@@ -107,20 +107,20 @@ namespace RaldaLia
                         // Node attributes are read below without a null check, so attribute-less
                         // nodes have to be dropped here.
                         if (n.Attributes == null) continue;   // a node with no attributes is junk
-                        string nm = A(n, "name", "Store");
+                        string nm = StringAttr(n, "name", "Store");
                         // Entries named Weed Farm are skipped; that place gets no store blip.
                         if (nm.Equals("Weed Farm", StringComparison.OrdinalIgnoreCase)) continue;
-                        float x = F(n, "x"), y = F(n, "y"), z = F(n, "z");
+                        float x = FloatAttr(n, "x"), y = FloatAttr(n, "y"), z = FloatAttr(n, "z");
                         // F returns 0 for an absent or unparsable coordinate, so an entry at
                         // exactly the origin is treated as having no position and is dropped.
                         if (x == 0f && y == 0f && z == 0f) continue;   // missing position attributes
                         var row = new Row
                         {
                             Pos = new Vector3(x, y, z),
-                            Sprite = (int)F(n, "sprite", (float)(int)BlipSprite.Store),
+                            Sprite = (int)FloatAttr(n, "sprite", (float)(int)BlipSprite.Store),
                             Name = nm,
-                            Color = (int)F(n, "color", (float)(int)BlipColor.White),
-                            ShortRange = A(n, "shortrange", "false").Equals("true",
+                            Color = (int)FloatAttr(n, "color", (float)(int)BlipColor.White),
+                            ShortRange = StringAttr(n, "shortrange", "false").Equals("true",
                                 StringComparison.OrdinalIgnoreCase)
                         };
                         rows.Add(row);
@@ -134,7 +134,7 @@ namespace RaldaLia
             return rows;
         }
 
-        private static float F(XmlNode n, string attr, float def = 0f)
+        private static float FloatAttr(XmlNode n, string attr, float def = 0f)
         {
             try
             {
@@ -147,7 +147,7 @@ namespace RaldaLia
             catch { return def; }
         }
 
-        private static string A(XmlNode n, string attr, string def)
+        private static string StringAttr(XmlNode n, string attr, string def)
         {
             try { var a = n.Attributes[attr]; return a == null ? def : a.Value; } catch { return def; }
         }
