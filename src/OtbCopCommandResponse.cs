@@ -167,10 +167,10 @@ namespace RaldaLia
                         // The player holds hands up for 15000 ms. While the cop is still present,
                         // the cop aims at the player for the same length of time, so both actions
                         // end together.
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_HANDS_UP, (InputArgument)player, (InputArgument)15000, (InputArgument)0, (InputArgument)(-1), (InputArgument)false); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_HANDS_UP, player, 15000, 0, -1, false); } catch { }
                         if (cop != null)
                         {
-                            try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_AIM_GUN_AT_ENTITY, (InputArgument)cop, (InputArgument)player, (InputArgument)15000, (InputArgument)0); } catch { }
+                            try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_AIM_GUN_AT_ENTITY, cop, player, 15000, 0); } catch { }
                         }
                         break;
                     case CommandKind.HandsOnWheel:
@@ -187,7 +187,7 @@ namespace RaldaLia
                             // executed.
                             if (player.IsInVehicle())
                             {
-                                GTA.Native.Function.Call(GTA.Native.Hash.TASK_LEAVE_ANY_VEHICLE, (InputArgument)player, (InputArgument)0, (InputArgument)0);
+                                GTA.Native.Function.Call(GTA.Native.Hash.TASK_LEAVE_ANY_VEHICLE, player, 0, 0);
                             }
                         }
                         catch { }
@@ -203,13 +203,13 @@ namespace RaldaLia
                         {
                             // The player turns to face the cop, not a wall or car. Without a cop,
                             // this command does nothing.
-                            try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)player, (InputArgument)cop, (InputArgument)2000); } catch { }
+                            try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_TURN_PED_TO_FACE_ENTITY, player, cop, 2000); } catch { }
                         }
                         break;
                     case CommandKind.StayInVehicle:
                         // The player is frozen in place for 5 s, whether or not they are in a
                         // vehicle.
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_PAUSE, (InputArgument)player, (InputArgument)5000); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_PAUSE, player, 5000); } catch { }
                         break;
                 }
                 try { OtbCrashTrail.Log("CopCmd.executed", "cmd=" + cmd.ToString()); } catch { }
@@ -224,23 +224,23 @@ namespace RaldaLia
             {
                 string dict = "mp_common";
                 string anim = "givetake1_a";
-                try { GTA.Native.Function.Call(GTA.Native.Hash.REQUEST_ANIM_DICT, (InputArgument)dict); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.REQUEST_ANIM_DICT, dict); } catch { }
                 int w = 0;
                 // Polls up to 15 times at 20 ms each, so it waits about 300 ms at most. The check
                 // after the loop decides whether the animation plays. If the dictionary has not
                 // loaded, nothing is shown and no error is raised.
-                while (w++ < 15 && !GTA.Native.Function.Call<bool>(GTA.Native.Hash.HAS_ANIM_DICT_LOADED, (InputArgument)dict))
+                while (w++ < 15 && !GTA.Native.Function.Call<bool>(GTA.Native.Hash.HAS_ANIM_DICT_LOADED, dict))
                 {
                     try { GTA.Script.Wait(20); } catch { }
                 }
-                if (GTA.Native.Function.Call<bool>(GTA.Native.Hash.HAS_ANIM_DICT_LOADED, (InputArgument)dict))
+                if (GTA.Native.Function.Call<bool>(GTA.Native.Hash.HAS_ANIM_DICT_LOADED, dict))
                 {
                     // Both sides of the give-and-take play for 3000 ms from the same dictionary.
                     // The player plays the "a" half and the cop plays the "b" half.
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_PLAY_ANIM, (InputArgument)player, (InputArgument)dict, (InputArgument)anim, (InputArgument)8.0f, (InputArgument)(-8.0f), (InputArgument)3000, (InputArgument)0, (InputArgument)0.0f, (InputArgument)false, (InputArgument)false, (InputArgument)false); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_PLAY_ANIM, player, dict, anim, 8.0f, -8.0f, 3000, 0, 0.0f, false, false, false); } catch { }
                         if (cop != null)
                     {
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_PLAY_ANIM, (InputArgument)cop, (InputArgument)dict, (InputArgument)"givetake1_b", (InputArgument)8.0f, (InputArgument)(-8.0f), (InputArgument)3000, (InputArgument)0, (InputArgument)0.0f, (InputArgument)false, (InputArgument)false, (InputArgument)false); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_PLAY_ANIM, cop, dict, "givetake1_b", 8.0f, -8.0f, 3000, 0, 0.0f, false, false, false); } catch { }
                     }
                 }
             }
@@ -257,13 +257,13 @@ namespace RaldaLia
                     {
                         // Inside a vehicle, the player pauses for 8 s and no hand animation plays.
                         // On foot, the player instead raises hands for the same 8 s.
-                        GTA.Native.Function.Call(GTA.Native.Hash.TASK_PAUSE, (InputArgument)player, 8000);
+                        GTA.Native.Function.Call(GTA.Native.Hash.TASK_PAUSE, player, 8000);
                     }
                     catch { }
                 }
                 else
                 {
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_HANDS_UP, (InputArgument)player, (InputArgument)8000, (InputArgument)0, (InputArgument)(-1), (InputArgument)false); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_HANDS_UP, player, 8000, 0, -1, false); } catch { }
                 }
             }
             catch { }
@@ -275,15 +275,15 @@ namespace RaldaLia
             {
                 string dict = "random@arrests";
                 string anim = "kneeling_arrest_get_up";
-                try { GTA.Native.Function.Call(GTA.Native.Hash.REQUEST_ANIM_DICT, (InputArgument)dict); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.REQUEST_ANIM_DICT, dict); } catch { }
                 int w = 0;
-                while (w++ < 15 && !GTA.Native.Function.Call<bool>(GTA.Native.Hash.HAS_ANIM_DICT_LOADED, (InputArgument)dict))
+                while (w++ < 15 && !GTA.Native.Function.Call<bool>(GTA.Native.Hash.HAS_ANIM_DICT_LOADED, dict))
                 {
                     try { GTA.Script.Wait(20); } catch { }
                 }
                 // Hands up plays for 15 s whether or not the dictionary loaded. The wait before it
                 // only delays this call.
-                try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_HANDS_UP, (InputArgument)player, (InputArgument)15000, (InputArgument)0, (InputArgument)(-1), (InputArgument)true); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_HANDS_UP, player, 15000, 0, -1, true); } catch { }
             }
             catch { }
         }
@@ -295,7 +295,7 @@ namespace RaldaLia
                 // This animation is not requested or loaded first. If its dictionary is not
                 // already resident, the call may show nothing. With duration -1 and flag 1, it
                 // loops until another task replaces it.
-                try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_PLAY_ANIM, (InputArgument)player, (InputArgument)"random@arrests@busted", (InputArgument)"idle_a", (InputArgument)8.0f, (InputArgument)(-8.0f), (InputArgument)(-1), (InputArgument)1, (InputArgument)0.0f, (InputArgument)false, (InputArgument)false, (InputArgument)false); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_PLAY_ANIM, player, "random@arrests@busted", "idle_a", 8.0f, -8.0f, -1, 1, 0.0f, false, false, false); } catch { }
             }
             catch { }
         }
@@ -306,24 +306,24 @@ namespace RaldaLia
             {
                 string dict = "random@arrests";
                 string anim = "kneeling_arrest_idle";
-                try { GTA.Native.Function.Call(GTA.Native.Hash.REQUEST_ANIM_DICT, (InputArgument)dict); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.REQUEST_ANIM_DICT, dict); } catch { }
                 int w = 0;
                 // This uses the same 15 × 20 ms wait as the handoff, about 300 ms at most. Kneel
                 // is the only loader with a fallback: if the dictionary is still missing, it plays
                 // hands up for 10 s instead.
-                while (w++ < 15 && !GTA.Native.Function.Call<bool>(GTA.Native.Hash.HAS_ANIM_DICT_LOADED, (InputArgument)dict))
+                while (w++ < 15 && !GTA.Native.Function.Call<bool>(GTA.Native.Hash.HAS_ANIM_DICT_LOADED, dict))
                 {
                     try { GTA.Script.Wait(20); } catch { }
                 }
-                if (GTA.Native.Function.Call<bool>(GTA.Native.Hash.HAS_ANIM_DICT_LOADED, (InputArgument)dict))
+                if (GTA.Native.Function.Call<bool>(GTA.Native.Hash.HAS_ANIM_DICT_LOADED, dict))
                 {
                     // With duration -1 and flag 1, the kneel loops indefinitely. It lasts until
                     // another task on the player interrupts it.
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_PLAY_ANIM, (InputArgument)player, (InputArgument)dict, (InputArgument)anim, (InputArgument)8.0f, (InputArgument)(-8.0f), (InputArgument)(-1), (InputArgument)1, (InputArgument)0.0f, (InputArgument)false, (InputArgument)false, (InputArgument)false); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_PLAY_ANIM, player, dict, anim, 8.0f, -8.0f, -1, 1, 0.0f, false, false, false); } catch { }
                 }
                 else
                 {
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_HANDS_UP, (InputArgument)player, (InputArgument)10000, (InputArgument)0, (InputArgument)(-1), (InputArgument)true); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.TASK_HANDS_UP, player, 10000, 0, -1, true); } catch { }
                 }
             }
             catch { }

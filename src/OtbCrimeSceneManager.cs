@@ -392,7 +392,7 @@ namespace RaldaLia
                     Ped guard = SpawnPed(PedHash.Cop01SMY, pos);
                     if (guard == null) continue;
                     try { guard.IsPersistent = true; } catch { }
-                    try { Function.Call(Hash.SET_PED_AS_COP, (InputArgument)guard, (InputArgument)true); } catch { }
+                    try { Function.Call(Hash.SET_PED_AS_COP, guard, true); } catch { }
                     try { guard.Weapons.Give(WeaponHash.Pistol, 100, false, true); } catch { }
                     try { OtbPedRealism.GuardThisSpot(guard, 6f); } catch { }
                     try { s.SpawnedHandles.Add(guard.Handle); }
@@ -449,16 +449,16 @@ namespace RaldaLia
                             {
                                 // Seat -1 is the driver's seat, so the medic drives the ambulance
                                 // to the anchor.
-                                Function.Call(Hash.SET_PED_INTO_VEHICLE, (InputArgument)medic, (InputArgument)emsVan, (InputArgument)(-1));
+                                Function.Call(Hash.SET_PED_INTO_VEHICLE, medic, emsVan, -1);
                             }
                             catch { }
                             try
                             {
                                 Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE,
-                                    (InputArgument)medic,
-                                    (InputArgument)emsVan,
-                                    (InputArgument)anchor.X, (InputArgument)anchor.Y, (InputArgument)anchor.Z,
-                                    (InputArgument)18f, (InputArgument)786603, (InputArgument)12f);
+                                    medic,
+                                    emsVan,
+                                    anchor.X, anchor.Y, anchor.Z,
+                                    18f, 786603, 12f);
                             }
                             catch { }
                             // MedicHandle lets Advance track the medic's arrival. The medic is
@@ -490,9 +490,9 @@ namespace RaldaLia
                     try { blp.IsShortRange = true; } catch { }
                     try
                     {
-                        Function.Call(Hash.BEGIN_TEXT_COMMAND_SET_BLIP_NAME, (InputArgument)"STRING");
-                        Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, (InputArgument)"Crime Scene");
-                        Function.Call(Hash.END_TEXT_COMMAND_SET_BLIP_NAME, (InputArgument)blp);
+                        Function.Call(Hash.BEGIN_TEXT_COMMAND_SET_BLIP_NAME, "STRING");
+                        Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, "Crime Scene");
+                        Function.Call(Hash.END_TEXT_COMMAND_SET_BLIP_NAME, blp);
                     }
                     catch { }
                     s.BlipHandle = blp.Handle;
@@ -563,15 +563,15 @@ namespace RaldaLia
                         try
                         {
                             Function.Call(Hash.TASK_TURN_PED_TO_FACE_COORD,
-                                (InputArgument)medic,
-                                (InputArgument)s.SceneAnchor.X, (InputArgument)s.SceneAnchor.Y, (InputArgument)s.SceneAnchor.Z,
-                                (InputArgument)2000);
+                                medic,
+                                s.SceneAnchor.X, s.SceneAnchor.Y, s.SceneAnchor.Z,
+                                2000);
                         }
                         catch { }
                         try
                         {
                             Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE,
-                                (InputArgument)medic, "CODE_HUMAN_MEDIC_TEND_TO_DEAD", (InputArgument)0, (InputArgument)true);
+                                medic, "CODE_HUMAN_MEDIC_TEND_TO_DEAD", 0, true);
                         }
                         catch { }
                     }
@@ -669,19 +669,19 @@ namespace RaldaLia
                         det.BlockPermanentEvents = true;
                     }
                     catch { }
-                    try { Function.Call(Hash.SET_PED_AS_COP, (InputArgument)det, (InputArgument)true); }
+                    try { Function.Call(Hash.SET_PED_AS_COP, det, true); }
                     catch { }
                     try
                     {
                         Function.Call(Hash.TASK_TURN_PED_TO_FACE_COORD,
-                            (InputArgument)det, (InputArgument)s.SceneAnchor.X, (InputArgument)s.SceneAnchor.Y, (InputArgument)s.SceneAnchor.Z,
-                            (InputArgument)2000);
+                            det, s.SceneAnchor.X, s.SceneAnchor.Y, s.SceneAnchor.Z,
+                            2000);
                     }
                     catch { }
                     try
                     {
                         Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE,
-                            (InputArgument)det, ((i % 2) == 0 ? "CODE_HUMAN_POLICE_INVESTIGATE" : "WORLD_HUMAN_PAPARAZZI"), (InputArgument)0, (InputArgument)true);
+                            det, ((i % 2) == 0 ? "CODE_HUMAN_POLICE_INVESTIGATE" : "WORLD_HUMAN_PAPARAZZI"), 0, true);
                     }
                     catch { }
                     try { s.SpawnedHandles.Add(det.Handle); }
@@ -722,7 +722,7 @@ namespace RaldaLia
                     catch { }
                     try
                     {
-                        Function.Call(Hash.SET_VEHICLE_COLOURS, (InputArgument)van, (InputArgument)111, (InputArgument)0);
+                        Function.Call(Hash.SET_VEHICLE_COLOURS, van, 111, 0);
                     }
                     catch { }
                     try
@@ -753,8 +753,8 @@ namespace RaldaLia
                     try
                     {
                         Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD,
-                            (InputArgument)coroner, (InputArgument)s.SceneAnchor.X, (InputArgument)s.SceneAnchor.Y, (InputArgument)s.SceneAnchor.Z,
-                            (InputArgument)1.2f, (InputArgument)12000, (InputArgument)1.2f, (InputArgument)false, (InputArgument)0f);
+                            coroner, s.SceneAnchor.X, s.SceneAnchor.Y, s.SceneAnchor.Z,
+                            1.2f, 12000, 1.2f, false, 0f);
                     }
                     catch { }
                 }
@@ -776,14 +776,14 @@ namespace RaldaLia
                     try
                     {
                         Function.Call(Hash.TASK_TURN_PED_TO_FACE_COORD,
-                            (InputArgument)coroner, (InputArgument)s.SceneAnchor.X, (InputArgument)s.SceneAnchor.Y, (InputArgument)s.SceneAnchor.Z,
-                            (InputArgument)1800);
+                            coroner, s.SceneAnchor.X, s.SceneAnchor.Y, s.SceneAnchor.Z,
+                            1800);
                     }
                     catch { }
                     try
                     {
                         Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE,
-                            (InputArgument)coroner, "CODE_HUMAN_MEDIC_TEND_TO_DEAD", (InputArgument)0, (InputArgument)true);
+                            coroner, "CODE_HUMAN_MEDIC_TEND_TO_DEAD", 0, true);
                     }
                     catch { }
                 }
@@ -939,7 +939,7 @@ namespace RaldaLia
                     OutputArgument postion = new OutputArgument();
                     OutputArgument nodeHeading = new OutputArgument();
                     bool found = Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING,
-                        probe.X, probe.Y, probe.Z, postion, nodeHeading, (InputArgument)1, (InputArgument)3f, (InputArgument)0);
+                        probe.X, probe.Y, probe.Z, postion, nodeHeading, 1, 3f, 0);
                     Vector3 node = postion.GetResult<Vector3>();
                     if (!found || node == Vector3.Zero) continue;
                     heading = nodeHeading.GetResult<float>();
