@@ -17,7 +17,7 @@ namespace RaldaLia
             {
                 // The whole panel is wrapped in try/catch, so any drawing failure leaves this
                 // frame partly drawn rather than throwing into the game loop.
-                DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y, 580, 920, Color.FromArgb(255, 0, 0, 0));
+                DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y, V3_W, V3_H, Color.FromArgb(255, 0, 0, 0));
                 DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y, 580, 2, Color.FromArgb(255, V4_AY, V4_AY, V4_AY));
                 DrawRect(V3_ANCHOR_X, 978, 580, 2, Color.FromArgb(255, V4_AY, V4_AY, V4_AY));
 
@@ -519,7 +519,7 @@ namespace RaldaLia
         {
             try
             {
-                DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y, 580, 920, Color.FromArgb(255, 0, 0, 0));
+                DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y, V3_W, V3_H, Color.FromArgb(255, 0, 0, 0));
                 DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y, 580, 2, Color.FromArgb(255, V4_AY, V4_AY, V4_AY));
                 DrawRect(V3_ANCHOR_X, 978, 580, 2, Color.FromArgb(255, V4_AY, V4_AY, V4_AY));
 

@@ -468,7 +468,7 @@ namespace RaldaLia
                     DrawAppRow(rowX, ry, rowW, rowH, rows[i].Item1, rows[i].Item2, rows[i].Item3, rows[i].Item4, rows[i].Item5, sel);
                 }
 
-                DrawTabBar(V3_ANCHOR_X, V3_ANCHOR_Y, 580, 920, "home", 0, 0, 0, 0);
+                DrawTabBar(V3_ANCHOR_X, V3_ANCHOR_Y, V3_W, V3_H, "home", 0, 0, 0, 0);
             }
             catch
             {

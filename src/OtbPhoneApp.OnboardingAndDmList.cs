@@ -27,7 +27,7 @@ namespace RaldaLia
             try
             {
                 // Background panel
-                DrawVerticalGradient(V3_ANCHOR_X, V3_ANCHOR_Y, 580, 920, Color.FromArgb(255, 0x0E, 0x12, 0x1C), Color.FromArgb(255, 0x04, 0x06, 0x0C));
+                DrawVerticalGradient(V3_ANCHOR_X, V3_ANCHOR_Y, V3_W, V3_H, Color.FromArgb(255, 0x0E, 0x12, 0x1C), Color.FromArgb(255, 0x04, 0x06, 0x0C));
                 DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y, 580, 3, Color.FromArgb(255, 0x00, 0x00, 0x00));
                 // Bottom rule sits at +917 and is 3 high, so it ends exactly on the panel's 920
                 // bottom edge.
@@ -249,7 +249,7 @@ namespace RaldaLia
         {
             try
             {
-                DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y, 580, 920, Color.FromArgb(255, 0x04, 0x06, 0x0C));
+                DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y, V3_W, V3_H, Color.FromArgb(255, 0x04, 0x06, 0x0C));
                 DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y, 580, 3, Color.FromArgb(255, 0x00, 0x00, 0x00));
                 DrawRect(V3_ANCHOR_X, V3_ANCHOR_Y + 900 + 17, 580, 3, Color.FromArgb(255, 0x00, 0x00, 0x00));
 
