@@ -645,7 +645,7 @@ namespace RaldaLia
         /// </summary>
         private static Color V3_Alpha(Color c, int a)
         {
-            return Color.FromArgb(a, (int)c.R, (int)c.G, (int)c.B);
+            return Color.FromArgb(a, c.R, c.G, c.B);
         }
 
         private static void V3_StatusBar()
