@@ -70,7 +70,7 @@ namespace RaldaLia
             try { OtbCanon.EnsureLoadedFromDisk(); } catch { }
             try { OtbPartnerJealousy.EnsureCanonSubscribed(); } catch { }
             try { OtbUiSprites.PreloadAll(); } catch { }
-            try { OtbReactions.SetLookAtHandleAccessor(() => { OutputArgument oa = new OutputArgument(); return Function.Call<bool>(Hash.GET_ENTITY_PLAYER_IS_FREE_AIMING_AT, (InputArgument)Game.Player, (InputArgument)oa) ? oa.GetResult<int>() : 0; }); } catch { }
+            try { OtbReactions.SetLookAtHandleAccessor(() => { OutputArgument oa = new OutputArgument(); return Function.Call<bool>(Hash.GET_ENTITY_PLAYER_IS_FREE_AIMING_AT, Game.Player, oa) ? oa.GetResult<int>() : 0; }); } catch { }
             try { OtbLicense.StartBackgroundValidation(); } catch { }
             try { if (OtbPhoneApp.UseWebOverlayForPhone) OtbWebServer.Start(); } catch { }
         }

@@ -106,14 +106,14 @@ namespace RaldaLia
                     // Searches from a point about 99 m diagonally away, so the cruiser appears at
                     // a distance and drives in rather than spawning at the crash.
                     nextRoad = Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING,
-                        (InputArgument)(scenePos.X + 70f),
-                        (InputArgument)(scenePos.Y + 70f),
-                        (InputArgument)scenePos.Z,
-                        (InputArgument)posOut,
-                        (InputArgument)headOut,
-                        (InputArgument)1,
-                        (InputArgument)(3.0f),
-                        (InputArgument)0);
+                        (scenePos.X + 70f),
+                        (scenePos.Y + 70f),
+                        scenePos.Z,
+                        posOut,
+                        headOut,
+                        1,
+                        (3.0f),
+                        0);
                 }
                 catch
                 {
@@ -143,18 +143,18 @@ namespace RaldaLia
                 Vehicle cruiser = World.CreateVehicle(new Model(modelCruiserHash), roadPos, roadHeading);
                 if (cruiser == null || !cruiser.Exists()) return false;
 
-                try { Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, (InputArgument)(Entity)cruiser); } catch { }
-                try { Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, (InputArgument)(Entity)cruiser, (InputArgument)true, (InputArgument)true); } catch { }
+                try { Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, cruiser); } catch { }
+                try { Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, cruiser, true, true); } catch { }
                 try { cruiser.IsPersistent = true; } catch { }
 
                 // Seat -1 is the driver seat, so the cop is created already driving the cruiser.
                 int copHandle = Function.Call<int>(Hash.CREATE_PED_INSIDE_VEHICLE,
-                    (InputArgument)(Entity)cruiser,
-                    (InputArgument)(6),
-                    (InputArgument)modelCopHash,
-                    (InputArgument)(-1),
-                    (InputArgument)true,
-                    (InputArgument)true);
+                    cruiser,
+                    (6),
+                    modelCopHash,
+                    (-1),
+                    true,
+                    true);
 
                 Ped cop = copHandle != 0 ? Entity.FromHandle(copHandle) as Ped : null;
                 // Without a cop there is nobody to run the scene, so the cruiser is deleted to
@@ -165,12 +165,12 @@ namespace RaldaLia
                     return false;
                 }
 
-                try { Function.Call(Hash.SET_PED_AS_COP, (InputArgument)(Entity)cop, (InputArgument)true); } catch { }
+                try { Function.Call(Hash.SET_PED_AS_COP, cop, true); } catch { }
                 try { cop.IsPersistent = true; } catch { }
                 try { cop.BlockPermanentEvents = true; } catch { }
-                try { Function.Call(Hash.SET_VEHICLE_SIREN, (InputArgument)(Entity)cruiser, (InputArgument)true); } catch { }
-                try { Function.Call(Hash.SET_DRIVER_ABILITY, (InputArgument)(Entity)cop, (InputArgument)0.95f); } catch { }
-                try { Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, (InputArgument)(Entity)cop, (InputArgument)0.25f); } catch { }
+                try { Function.Call(Hash.SET_VEHICLE_SIREN, cruiser, true); } catch { }
+                try { Function.Call(Hash.SET_DRIVER_ABILITY, cop, 0.95f); } catch { }
+                try { Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, cop, 0.25f); } catch { }
 
                 try
                 {
@@ -308,9 +308,9 @@ namespace RaldaLia
                         if (!_scene.CopExitedEarly && (now - _scene.PhaseStartedAtMs > 12000) && SafeSpeed(cop) < 0.7f && copToScene < 85f)
                         {
                             _scene.CopExitedEarly = true;
-                            try { if (IsValidVehicle(cruiserVeh)) Function.Call(Hash.SET_VEHICLE_SIREN, (InputArgument)(Entity)cruiserVeh, (InputArgument)false); }
+                            try { if (IsValidVehicle(cruiserVeh)) Function.Call(Hash.SET_VEHICLE_SIREN, cruiserVeh, false); }
                             catch { }
-                            try { if (IsValidVehicle(cruiserVeh)) Function.Call(Hash.TASK_LEAVE_VEHICLE, (InputArgument)(Entity)cop, (InputArgument)cruiserVeh.Handle, (InputArgument)(256)); }
+                            try { if (IsValidVehicle(cruiserVeh)) Function.Call(Hash.TASK_LEAVE_VEHICLE, cop, cruiserVeh.Handle, (256)); }
                             catch { }
                             // The 1.4 s delay lets the exit animation finish first. The callback
                             // re-reads _scene because the scene may have ended in the meantime;
@@ -332,7 +332,7 @@ namespace RaldaLia
                         // timeout forces questioning even if the cop never arrives.
                         if (copToScene < 14f || phaseTimeout || (_scene.CopExitedEarly && copToScene < 9f))
                         {
-                            try { if (IsValidVehicle(cruiserVeh)) Function.Call(Hash.SET_VEHICLE_SIREN, (InputArgument)(Entity)cruiserVeh, (InputArgument)false); }
+                            try { if (IsValidVehicle(cruiserVeh)) Function.Call(Hash.SET_VEHICLE_SIREN, cruiserVeh, false); }
                             catch { }
                             try
                             {
@@ -462,7 +462,7 @@ namespace RaldaLia
                                         Ped c = Entity.FromHandle(sc != null ? sc.CopHandle : 0) as Ped;
                                         Vehicle cv = Entity.FromHandle(sc != null ? sc.CruiserHandle : 0) as Vehicle;
                                         if (c != null && cv != null)
-                                            Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER, (InputArgument)(Entity)c, (InputArgument)(Entity)cv, (InputArgument)(14f), (InputArgument)(786603));
+                                            Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER, c, cv, (14f), (786603));
                                     }
                                     catch { }
                                 });
@@ -708,17 +708,17 @@ namespace RaldaLia
                 if (!IsValidPed(cop)) return;
                 if (!IsValidVehicle(cruiser)) return;
                 Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD,
-                    (InputArgument)(Entity)cop,
-                    (InputArgument)(Entity)cruiser,
-                    (InputArgument)scenePos.X,
-                    (InputArgument)scenePos.Y,
-                    (InputArgument)scenePos.Z,
-                    (InputArgument)(10.5f),
-                    (InputArgument)(0),
-                    (InputArgument)cruiser.Model.Hash,
-                    (InputArgument)(786603),
-                    (InputArgument)(8.0f),
-                    (InputArgument)(0.0f));
+                    cop,
+                    cruiser,
+                    scenePos.X,
+                    scenePos.Y,
+                    scenePos.Z,
+                    (10.5f),
+                    (0),
+                    cruiser.Model.Hash,
+                    (786603),
+                    (8.0f),
+                    (0.0f));
             }
             catch
             {
@@ -810,10 +810,10 @@ namespace RaldaLia
         {
             try
             {
-                Function.Call(Hash.REQUEST_MODEL, (InputArgument)hash);
+                Function.Call(Hash.REQUEST_MODEL, hash);
                 for (int i = 0; i < 40; i++)
                 {
-                    if (Function.Call<bool>(Hash.HAS_MODEL_LOADED, (InputArgument)hash)) return true;
+                    if (Function.Call<bool>(Hash.HAS_MODEL_LOADED, hash)) return true;
                     Script.Wait(25);
                 }
             }
@@ -853,7 +853,7 @@ namespace RaldaLia
 
         private static float SafeSpeed(Entity e)
         {
-            try { return e != null ? Function.Call<float>(Hash.GET_ENTITY_SPEED, (InputArgument)e) : 0f; }
+            try { return e != null ? Function.Call<float>(Hash.GET_ENTITY_SPEED, e) : 0f; }
             catch { return 0f; }
         }
 

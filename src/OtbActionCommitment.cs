@@ -230,7 +230,7 @@ namespace RaldaLia
                 HardenPedForCommitment(ped);
                 // This stops the ped from being pulled out of the seat, which would otherwise end
                 // the ride.
-                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_CAN_BE_DRAGGED_OUT, (GTA.Native.InputArgument)(GTA.Entity)ped, (GTA.Native.InputArgument)false); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_CAN_BE_DRAGGED_OUT, ped, false); } catch { }
                 try { OtbCrashTrail.Log("ActCommit.ride", "h=" + pedH + " veh=" + vehH + " ttl=" + ttl); } catch { }
             }
             catch { }
@@ -280,16 +280,16 @@ namespace RaldaLia
                 try { ped.BlockPermanentEvents = true; } catch { }
                 try { ped.KeepTaskWhenMarkedAsNoLongerNeeded = true; } catch { }
                 try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_KEEP_TASK,
-                    (GTA.Native.InputArgument)(GTA.Entity)ped,
-                    (GTA.Native.InputArgument)true); } catch { }
-                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_FLEE_ATTRIBUTES, (GTA.Native.InputArgument)(GTA.Entity)ped, (GTA.Native.InputArgument)0, (GTA.Native.InputArgument)false); } catch { }
+                    ped,
+                    true); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_FLEE_ATTRIBUTES, ped, 0, false); } catch { }
                 try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_COMBAT_ATTRIBUTES,
-                    (GTA.Native.InputArgument)(GTA.Entity)ped,
-                    (GTA.Native.InputArgument)17,
-                    (GTA.Native.InputArgument)false); } catch { }
+                    ped,
+                    17,
+                    false); } catch { }
                 try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS,
-                    (GTA.Native.InputArgument)(GTA.Entity)ped,
-                    (GTA.Native.InputArgument)true); } catch { }
+                    ped,
+                    true); } catch { }
             }
             catch { }
         }
@@ -402,7 +402,7 @@ namespace RaldaLia
                 try { if (OtbCarIntimacy.IsActive()) return; } catch { }
 
                 int taskStatus = -1;
-                try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, (GTA.Native.InputArgument)(GTA.Entity)p, (GTA.Native.InputArgument)1148975570); } catch { }
+                try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, p, 1148975570); } catch { }
                 // A status of 0 or 1 means the boarding task is still pending or running, so
                 // reissuing it would restart the approach.
                 if (taskStatus == 0 || taskStatus == 1) return;
@@ -421,7 +421,7 @@ namespace RaldaLia
                 VehicleSeat freeSeat = PickFreeSeat(v);
                 // The ped's tasks are cleared first so the new EnterVehicle order is not queued
                 // behind a stale one.
-                try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, p); } catch { }
                 try { p.Task.EnterVehicle(v, freeSeat, -1, 2.0f, EnterVehicleFlags.None); } catch { }
                 try { OtbCrashTrail.Log("ActCommit.enterVeh.retask", "h=" + c.PedHandle + " try=" + c.RetaskCount + " seat=" + freeSeat); } catch { }
             }
@@ -456,24 +456,24 @@ namespace RaldaLia
                         if (inThatVeh) return;
 
                         int taskStatus = -1;
-                        try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, (GTA.Native.InputArgument)(GTA.Entity)p, (GTA.Native.InputArgument)1148975570); } catch { }
+                        try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, p, 1148975570); } catch { }
                         if (taskStatus == 0 || taskStatus == 1) return;
 
                         if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                         c.LastRetaskAtMs = now;
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, p); } catch { }
                         try { p.Task.EnterVehicle(pv, PickFreeSeat(pv), -1, 2.0f, EnterVehicleFlags.None); } catch { }
                         return;
                     }
                 }
 
                 int taskStatus2 = -1;
-                try { taskStatus2 = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, (GTA.Native.InputArgument)(GTA.Entity)p, (GTA.Native.InputArgument)810214447); } catch { }
+                try { taskStatus2 = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, p, 810214447); } catch { }
                 if (taskStatus2 == 0 || taskStatus2 == 1) return;
 
                 if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                 c.LastRetaskAtMs = now;
-                try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, p); } catch { }
                 try { p.Task.FollowToOffsetFromEntity(player, new Vector3(0f, -1f, 0f), 2.5f, -1, 1.5f, true); } catch { }
                 try { OtbCrashTrail.Log("ActCommit.follow.retask", "h=" + c.PedHandle); } catch { }
             }
@@ -496,14 +496,14 @@ namespace RaldaLia
                 if (dist < 3f)
                 {
                     int taskStatus = -1;
-                    try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, (GTA.Native.InputArgument)(GTA.Entity)p, (GTA.Native.InputArgument)893857510); } catch { }
+                    try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, p, 893857510); } catch { }
                     // The ped is only reset to standing still when the task status reads 1. Any
                     // other status leaves it as it is.
                     if (taskStatus == 1)
                     {
                         if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                         c.LastRetaskAtMs = now;
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, p); } catch { }
                         try { p.Task.StandStill(-1); } catch { }
                     }
                     return;
@@ -511,7 +511,7 @@ namespace RaldaLia
 
                 if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                 c.LastRetaskAtMs = now;
-                try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, p); } catch { }
                 try { p.Task.FollowNavMeshTo(c.TargetCoord, null, -1, 0.25f, FollowNavMeshFlags.Default, 40000f); } catch { }
                 try { OtbCrashTrail.Log("ActCommit.wait.retask", "h=" + c.PedHandle + " drift=" + dist.ToString("F1")); } catch { }
             }
@@ -538,7 +538,7 @@ namespace RaldaLia
                 }
 
                 int taskStatus = -1;
-                try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, (GTA.Native.InputArgument)(GTA.Entity)p, (GTA.Native.InputArgument)1078362974); } catch { }
+                try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, p, 1078362974); } catch { }
                 if (taskStatus == 0 || taskStatus == 1) return;
 
                 if (c.RetaskCount >= MAX_RETASKS)
@@ -550,7 +550,7 @@ namespace RaldaLia
                 if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;
                 c.LastRetaskAtMs = now;
                 c.RetaskCount++;
-                try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (GTA.Native.InputArgument)(GTA.Entity)p); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, p); } catch { }
                 try { p.Task.FollowNavMeshTo(c.TargetCoord, null, -1, 0.25f, FollowNavMeshFlags.Default, 40000f); } catch { }
                 try { OtbCrashTrail.Log("ActCommit.goto.retask", "h=" + c.PedHandle + " try=" + c.RetaskCount + " dist=" + dist.ToString("F1")); } catch { }
             }
@@ -574,8 +574,8 @@ namespace RaldaLia
 
                 HardenPedForCommitment(p);
                 try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_CAN_BE_DRAGGED_OUT,
-                    (GTA.Native.InputArgument)(GTA.Entity)p,
-                    (GTA.Native.InputArgument)false); } catch { }
+                    p,
+                    false); } catch { }
 
                 Vehicle plVeh = null;
                 bool plInVeh = false;
@@ -639,7 +639,7 @@ namespace RaldaLia
 
                 // With both on foot, the ped follows the player. This branch has no retry cap.
                 int taskStatus = -1;
-                try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, (GTA.Native.InputArgument)(GTA.Entity)p, (GTA.Native.InputArgument)810214447); } catch { }
+                try { taskStatus = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, p, 810214447); } catch { }
                 if (taskStatus == 0 || taskStatus == 1) return;
 
                 if (c.LastRetaskAtMs != 0 && now - c.LastRetaskAtMs < 2500) return;

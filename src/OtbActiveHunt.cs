@@ -487,10 +487,10 @@ namespace RaldaLia
                         try { blip.Sprite = BlipSprite.Standard; } catch { }
                         try { blip.Color = SearchingBlipColor; } catch { }
                         // Short-range keeps the search blip off the map edge when far away.
-                        try { Function.Call(Hash.SET_BLIP_AS_SHORT_RANGE, (InputArgument)blip, (InputArgument)true); } catch { }
-                        try { Function.Call(Hash.BEGIN_TEXT_COMMAND_SET_BLIP_NAME, (InputArgument)"STRING"); } catch { }
-                        try { Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, (InputArgument)"Opps searching"); } catch { }
-                        try { Function.Call(Hash.END_TEXT_COMMAND_SET_BLIP_NAME, (InputArgument)blip); } catch { }
+                        try { Function.Call(Hash.SET_BLIP_AS_SHORT_RANGE, blip, true); } catch { }
+                        try { Function.Call(Hash.BEGIN_TEXT_COMMAND_SET_BLIP_NAME, "STRING"); } catch { }
+                        try { Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, "Opps searching"); } catch { }
+                        try { Function.Call(Hash.END_TEXT_COMMAND_SET_BLIP_NAME, blip); } catch { }
                         _hunterVehicleStates[bh].ConeBlip = blip.Handle;
                     }
                 }

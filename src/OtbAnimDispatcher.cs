@@ -539,7 +539,7 @@ namespace RaldaLia
 			{
 				// A true result skips the play entirely, regardless of upper-body flags. A throw
 				// from the call is swallowed, and the vehicle check below still runs.
-				bool seatedScenario = Function.Call<bool>(NativeHashHelper.FromLong(2013272256919514158L), (InputArgument)ped);
+				bool seatedScenario = Function.Call<bool>(NativeHashHelper.FromLong(2013272256919514158L), ped);
 				if (seatedScenario)
 				{
 					try { OtbCrashTrail.Log("AnimDispatch.skipScenario", "h=" + h); } catch { }
@@ -566,7 +566,7 @@ namespace RaldaLia
 			try { OtbCrashTrail.Danger("AnimDispatch.req", "h=" + h + " dict=" + entry.Dict + " clip=" + entry.Clip + " dur=" + dur); } catch { }
 			// The first dict request is issued now so that loading overlaps the 150ms scheduling
 			// delay.
-			try { Function.Call(Hash.REQUEST_ANIM_DICT, (InputArgument)entry.Dict); } catch { }
+			try { Function.Call(Hash.REQUEST_ANIM_DICT, entry.Dict); } catch { }
 			// The throttle is stamped when the play is scheduled, not when it fires. A second call
 			// within 1.5s is rejected even if the first is still waiting on its dict or ends up
 			// timing out.
@@ -593,12 +593,12 @@ namespace RaldaLia
 				if (ped == null || !ped.Exists() || ped.IsDead) return;
 				int h = ped.Handle;
 				bool loaded = false;
-				try { loaded = Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, (InputArgument)entry.Dict); } catch { }
+				try { loaded = Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, entry.Dict); } catch { }
 				if (!loaded)
 				{
 					if (attempt < 8)
 					{
-						try { Function.Call(Hash.REQUEST_ANIM_DICT, (InputArgument)entry.Dict); } catch { }
+						try { Function.Call(Hash.REQUEST_ANIM_DICT, entry.Dict); } catch { }
 						PremiumLiveDialog.ScheduleAnimPlay(200, () => FirePlay(ped, entry, durMs, attempt + 1));
 					}
 					else
@@ -675,7 +675,7 @@ namespace RaldaLia
 			var entry = Resolve(dict, clip, intent);
 			if (entry == null) return false;
 			try { OtbCrashTrail.Danger("AnimDispatch.targeted.start", "a=" + ha + " t=" + ht + " d=" + distNow.ToString("F1") + " intent=" + entry.Intent); } catch { }
-			try { Function.Call(Hash.REQUEST_ANIM_DICT, (InputArgument)entry.Dict); } catch { }
+			try { Function.Call(Hash.REQUEST_ANIM_DICT, entry.Dict); } catch { }
 			int now = Game.GameTime;
 			lastFireAtMs[ha] = now;
 			// The lock window covers the walk as well as the anim, so it adds 8000ms on top of the
@@ -693,9 +693,9 @@ namespace RaldaLia
 				// Tasks are cleared through both the wrapper and the native before the go-to task
 				// so that a running anim or scenario does not hold the actor in place.
 				try { actor.Task.ClearAllImmediately(); } catch { }
-				try { Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, (InputArgument)actor); } catch { }
+				try { Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, actor); } catch { }
 				// Walk the actor up to the target: 1.5m stop distance at speed 2.
-				try { Function.Call(Hash.TASK_GO_TO_ENTITY, (InputArgument)actor, (InputArgument)targetPed, (InputArgument)(-1), (InputArgument)1.5f, (InputArgument)2.0f, (InputArgument)1.0737418E+09f, (InputArgument)0); } catch { }
+				try { Function.Call(Hash.TASK_GO_TO_ENTITY, actor, targetPed, (-1), 1.5f, 2.0f, 1.0737418E+09f, 0); } catch { }
 			}
 			else
 			{
@@ -737,7 +737,7 @@ namespace RaldaLia
 						try { actor.Task.ClearAllImmediately(); } catch { }
 						try
 						{
-							Function.Call(Hash.TASK_GO_TO_ENTITY, (InputArgument)actor, (InputArgument)targetPed, (InputArgument)(-1), (InputArgument)1.5f, (InputArgument)2.0f, (InputArgument)1.0737418E+09f, (InputArgument)0);
+							Function.Call(Hash.TASK_GO_TO_ENTITY, actor, targetPed, (-1), 1.5f, 2.0f, 1.0737418E+09f, 0);
 							try { OtbCrashTrail.Log("AnimDispatch.targeted.rewalk", "atm=" + attempt); } catch { }
 						}
 						catch { }
@@ -754,12 +754,12 @@ namespace RaldaLia
 					return;
 				}
 				bool loaded = false;
-				try { loaded = Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, (InputArgument)entry.Dict); } catch { }
+				try { loaded = Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, entry.Dict); } catch { }
 				if (!loaded)
 				{
 					if (attempt < 8)
 					{
-						try { Function.Call(Hash.REQUEST_ANIM_DICT, (InputArgument)entry.Dict); } catch { }
+						try { Function.Call(Hash.REQUEST_ANIM_DICT, entry.Dict); } catch { }
 						PremiumLiveDialog.ScheduleAnimPlay(200, () => FireTargeted(actor, targetPed, entry, durMs, attempt + 1));
 						return;
 					}
@@ -770,7 +770,7 @@ namespace RaldaLia
 				try { actor.Task.ClearAllImmediately(); } catch { }
 				// Turn actor to face target before firing the targeted anim so the anim is
 				// visible to the player and the reaction ped is positioned opposite the action.
-				try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)actor, (InputArgument)targetPed, (InputArgument)700); } catch { }
+				try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, actor, targetPed, 700); } catch { }
 				int waitMs = 300;
 				// The anim fires 300ms after the turn task is issued.
 				PremiumLiveDialog.ScheduleAnimPlay(waitMs, () => FireTargetedPlay(actor, targetPed, entry, durMs));
@@ -822,7 +822,7 @@ namespace RaldaLia
 					{
 						try { if (targetPed != null && targetPed.Exists() && !targetPed.IsDead)
 						 {
-							try { Function.Call(Hash.SET_PED_TO_RAGDOLL, (InputArgument)targetPed, (InputArgument)900, (InputArgument)900, (InputArgument)0, (InputArgument)true, (InputArgument)true, (InputArgument)false); } catch { }
+							try { Function.Call(Hash.SET_PED_TO_RAGDOLL, targetPed, 900, 900, 0, true, true, false); } catch { }
 						 } } catch { }
 					});
 				}
@@ -836,7 +836,7 @@ namespace RaldaLia
 						 {
 							// The nod dict is requested just before playing, with no wait for it
 							// to load.
-							try { Function.Call(Hash.REQUEST_ANIM_DICT, (InputArgument)"gestures@m@standing@casual"); } catch { }
+							try { Function.Call(Hash.REQUEST_ANIM_DICT, "gestures@m@standing@casual"); } catch { }
 							try { targetPed.Task.PlayAnimation("gestures@m@standing@casual", "gesture_nod_yes_soft", 8.0f, 1500, AnimationFlags.UpperBodyOnly); } catch { }
 						 } } catch { }
 					});

@@ -188,8 +188,8 @@ namespace RaldaLia
                 {
                     // The cop test comes first and fails quietly: if the native call throws,
                     // classification moves on to the gang comparison.
-                    int wType = Function.Call<int>((Hash)0x7DBDD04862D95F04UL, (InputArgument)(Entity)witness);
-                    int copType = Function.Call<int>(Hash.GET_HASH_KEY, (InputArgument)"COP");
+                    int wType = Function.Call<int>((Hash)0x7DBDD04862D95F04UL, witness);
+                    int copType = Function.Call<int>(Hash.GET_HASH_KEY, "COP");
                     if (wType == copType) return WitnessKind.Cop;
                 }
                 catch { }
@@ -239,16 +239,16 @@ namespace RaldaLia
                     // up with the window before the next scan can fire.
                     case WitnessKind.Cop:
                         // Turn toward the actor for the throttle window, then point.
-                        try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)(Entity)witness, (InputArgument)(Entity)actor, (InputArgument)FIRE_THROTTLE_MS); } catch { }
+                        try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, witness, actor, FIRE_THROTTLE_MS); } catch { }
                         try { OtbAnimDispatcher.Play(witness, Dicts.GestureMpArmIG, Dicts.MpArmIG, "point_at", -1); } catch { }
                         break;
 
                     case WitnessKind.TargetGangAlly:
                         // Short stare at the actor, a challenge gesture, then
                         // a combat-attribute nudge.
-                        try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)(Entity)witness, (InputArgument)(Entity)actor, (InputArgument)800); } catch { }
+                        try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, witness, actor, 800); } catch { }
                         try { OtbAnimDispatcher.Play(witness, Dicts.GestureMpArmIG, Dicts.MpArmIG, "what", -1); } catch { }
-                        try { Function.Call((Hash)0xBC9AE166038A5CECUL, (InputArgument)(Entity)witness, (InputArgument)7, (InputArgument)0); } catch { }
+                        try { Function.Call((Hash)0xBC9AE166038A5CECUL, witness, 7, 0); } catch { }
                         break;
 
                     case WitnessKind.ActorGangAlly:
@@ -260,7 +260,7 @@ namespace RaldaLia
                     default:
                         // Brief look-at, then either film it on the phone
                         // or flee from the actor.
-                        try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)(Entity)witness, (InputArgument)(Entity)targetPed, (InputArgument)600); } catch { }
+                        try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, witness, targetPed, 600); } catch { }
                         // A fresh Random is seeded with handle + TickCount, so bystanders created
                         // in the same tick still draw different rolls. The split is 50/50: 0–49
                         // films, 50–99 flees.
@@ -272,7 +272,7 @@ namespace RaldaLia
                         else
                         {
                             // The bystander flees from the actor, not the target: 8 m for 4000 ms.
-                            try { Function.Call(Hash.TASK_SMART_FLEE_PED, (InputArgument)(Entity)witness, (InputArgument)(Entity)actor, (InputArgument)8.0f, (InputArgument)4000, (InputArgument)false, (InputArgument)false); } catch { }
+                            try { Function.Call(Hash.TASK_SMART_FLEE_PED, witness, actor, 8.0f, 4000, false, false); } catch { }
                         }
                         break;
                 }
@@ -281,7 +281,7 @@ namespace RaldaLia
             {
                 // Friendly anim — witnesses just glance, no flight, no phone.
                 // Brief turn-to-face + nod.
-                try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)(Entity)witness, (InputArgument)(Entity)actor, (InputArgument)700); } catch { }
+                try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, witness, actor, 700); } catch { }
                 try { OtbAnimDispatcher.Play(witness, Dicts.GestureMpArmIG, Dicts.MpArmIG, "nod", -1); } catch { }
             }
         }

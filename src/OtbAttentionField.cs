@@ -458,15 +458,15 @@ namespace RaldaLia
                     Entity tg = Entity.FromHandle(pt.EntityHandle);
                     if (tg == null || !tg.Exists()) return false;
                     // This fails if the entity is gone, so no cooldown is stamped for the ped.
-                    Function.Call(Hash.TASK_LOOK_AT_ENTITY, (InputArgument)(Entity)p,
-                        (InputArgument)tg, (InputArgument)LOOK_DURATION_MS, (InputArgument)2048, (InputArgument)2);
+                    Function.Call(Hash.TASK_LOOK_AT_ENTITY, p,
+                        tg, LOOK_DURATION_MS, 2048, 2);
                     lookPos = tg.Position;
                 }
                 else
                 {
-                    Function.Call(Hash.TASK_LOOK_AT_COORD, (InputArgument)(Entity)p,
-                        (InputArgument)pt.Position.X, (InputArgument)pt.Position.Y, (InputArgument)(pt.Position.Z + 1.0f),
-                        (InputArgument)LOOK_DURATION_MS, (InputArgument)2048, (InputArgument)2);
+                    Function.Call(Hash.TASK_LOOK_AT_COORD, p,
+                        pt.Position.X, pt.Position.Y, (pt.Position.Z + 1.0f),
+                        LOOK_DURATION_MS, 2048, 2);
                     lookPos = pt.Position;
                 }
 

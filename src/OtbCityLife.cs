@@ -103,7 +103,7 @@ namespace RaldaLia
                         Vector3 c = p.Position;
                         string zone = Function.Call<string>(
                             Hash.GET_NAME_OF_ZONE,
-                            (InputArgument)c.X, (InputArgument)c.Y, (InputArgument)c.Z) ?? "";
+                            c.X, c.Y, c.Z) ?? "";
                         if (DenseZones.Contains(zone))
                             _zoneBonus = DenseZoneBonus;
                     }
@@ -134,11 +134,11 @@ namespace RaldaLia
             catch { }
             // The *_THIS_FRAME natives only last one frame, so all five are issued on every tick.
             // A frame that skips them falls back to the game's own density.
-            try { Function.Call(Hash.SET_PED_DENSITY_MULTIPLIER_THIS_FRAME, (InputArgument)ped); } catch { }
-            try { Function.Call(Hash.SET_SCENARIO_PED_DENSITY_MULTIPLIER_THIS_FRAME, (InputArgument)amb, (InputArgument)scen); } catch { }
-            try { Function.Call(Hash.SET_VEHICLE_DENSITY_MULTIPLIER_THIS_FRAME, (InputArgument)veh); } catch { }
-            try { Function.Call(Hash.SET_RANDOM_VEHICLE_DENSITY_MULTIPLIER_THIS_FRAME, (InputArgument)ran); } catch { }
-            try { Function.Call(Hash.SET_PARKED_VEHICLE_DENSITY_MULTIPLIER_THIS_FRAME, (InputArgument)park); } catch { }
+            try { Function.Call(Hash.SET_PED_DENSITY_MULTIPLIER_THIS_FRAME, ped); } catch { }
+            try { Function.Call(Hash.SET_SCENARIO_PED_DENSITY_MULTIPLIER_THIS_FRAME, amb, scen); } catch { }
+            try { Function.Call(Hash.SET_VEHICLE_DENSITY_MULTIPLIER_THIS_FRAME, veh); } catch { }
+            try { Function.Call(Hash.SET_RANDOM_VEHICLE_DENSITY_MULTIPLIER_THIS_FRAME, ran); } catch { }
+            try { Function.Call(Hash.SET_PARKED_VEHICLE_DENSITY_MULTIPLIER_THIS_FRAME, park); } catch { }
         }
     }
 

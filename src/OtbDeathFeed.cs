@@ -85,7 +85,7 @@ namespace RaldaLia
                 try { pPos = player.Position; } catch {}
 
                 int killer = 0;
-                try { killer = Function.Call<int>(Hash.GET_PED_SOURCE_OF_DEATH, (InputArgument)player); } catch {}
+                try { killer = Function.Call<int>(Hash.GET_PED_SOURCE_OF_DEATH, player); } catch {}
                 // Zero means no source of death was reported, such as falls or drowning; nothing
                 // is recorded.
                 if (killer == 0) return;

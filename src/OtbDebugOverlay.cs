@@ -311,8 +311,8 @@ namespace RaldaLia
             float rectCenterY = top + rectH * 0.5f - charH * 0.5f;
             try
             {
-                Function.Call(Hash.DRAW_RECT, (InputArgument)rectCenterX, (InputArgument)rectCenterY, (InputArgument)rectW, (InputArgument)rectH,
-                    (InputArgument)0, (InputArgument)0, (InputArgument)0, (InputArgument)175);
+                Function.Call(Hash.DRAW_RECT, rectCenterX, rectCenterY, rectW, rectH,
+                    0, 0, 0, 175);
             }
             catch {}
 
@@ -331,22 +331,22 @@ namespace RaldaLia
                 try
                 {
                     // Text state is set again for each line because the display call uses it up.
-                    Function.Call(Hash.SET_TEXT_FONT, (InputArgument)4);
-                    Function.Call(Hash.SET_TEXT_SCALE, (InputArgument)0.28f, (InputArgument)0.28f);
+                    Function.Call(Hash.SET_TEXT_FONT, 4);
+                    Function.Call(Hash.SET_TEXT_SCALE, 0.28f, 0.28f);
                     if (i == 0)
                     {
                         // Title row is drawn in a warm colour, fully opaque; other rows are light
                         // grey and slightly transparent.
-                        Function.Call(Hash.SET_TEXT_COLOUR, (InputArgument)255, (InputArgument)220, (InputArgument)100, (InputArgument)255);
+                        Function.Call(Hash.SET_TEXT_COLOUR, 255, 220, 100, 255);
                     }
                     else
                     {
-                        Function.Call(Hash.SET_TEXT_COLOUR, (InputArgument)235, (InputArgument)235, (InputArgument)235, (InputArgument)230);
+                        Function.Call(Hash.SET_TEXT_COLOUR, 235, 235, 235, 230);
                     }
                     Function.Call(Hash.SET_TEXT_OUTLINE);
-                    Function.Call(Hash.BEGIN_TEXT_COMMAND_DISPLAY_TEXT, (InputArgument)"STRING");
-                    Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, (InputArgument)t);
-                    Function.Call(Hash.END_TEXT_COMMAND_DISPLAY_TEXT, (InputArgument)(left + padX), (InputArgument)y);
+                    Function.Call(Hash.BEGIN_TEXT_COMMAND_DISPLAY_TEXT, "STRING");
+                    Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, t);
+                    Function.Call(Hash.END_TEXT_COMMAND_DISPLAY_TEXT, (left + padX), y);
                 }
                 catch {}
             }

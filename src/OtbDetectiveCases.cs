@@ -788,9 +788,9 @@ namespace RaldaLia
                 // Persistent so the engine does not despawn the detective during the on-scene
                 // window; CleanupCaseSceneActors releases it later.
                 try { det.IsPersistent = true; } catch { }
-                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)(Entity)det, (InputArgument)true); } catch { }
-                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)det, (InputArgument)5, (InputArgument)true); } catch { }
-                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_AS_COP, (InputArgument)(Entity)det, (InputArgument)true); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, det, true); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_COMBAT_ATTRIBUTES, det, 5, true); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_AS_COP, det, true); } catch { }
                 try { det.Task.UseMobilePhone(15000); } catch { }
 
                 // Minimap blip: cop sprite pinned to the scene.
@@ -803,9 +803,9 @@ namespace RaldaLia
                     {
                         blip.Sprite = BlipSprite.PoliceOfficer;
                         try { blip.Color = BlipColor.Yellow; } catch { }
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.BEGIN_TEXT_COMMAND_SET_BLIP_NAME, (InputArgument)"STRING"); } catch { }
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, (InputArgument)(c.DetectiveName + " — " + c.CrimeKind + " scene")); } catch { }
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.END_TEXT_COMMAND_SET_BLIP_NAME, (InputArgument)blip); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.BEGIN_TEXT_COMMAND_SET_BLIP_NAME, "STRING"); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, (c.DetectiveName + " — " + c.CrimeKind + " scene")); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.END_TEXT_COMMAND_SET_BLIP_NAME, blip); } catch { }
                         c.SceneBlipHandle = blip.Handle;
                     }
                 }
@@ -869,7 +869,7 @@ namespace RaldaLia
                 bool alreadyBusy = false;
                 try
                 {
-                    int act = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, (InputArgument)(Entity)det, (InputArgument)0x6F12B3F0);
+                    int act = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS, det, 0x6F12B3F0);
                     // Status 1 or 3 is treated as the task still running, so the idle task is not
                     // re-issued over it.
                     alreadyBusy = (act == 1 || act == 3);
@@ -949,38 +949,38 @@ namespace RaldaLia
                         try
                         {
                             GTA.Native.Function.Call(GTA.Native.Hash.TASK_TURN_PED_TO_FACE_ENTITY,
-                                (InputArgument)(Entity)detective,
-                                (InputArgument)(Entity)target2,
-                                (InputArgument)1500);
+                                detective,
+                                target2,
+                                1500);
                         }
                         catch { }
                         // WORLD_HUMAN_CLIPBOARD scenario while questioning.
                         try
                         {
                             GTA.Native.Function.Call(GTA.Native.Hash.TASK_START_SCENARIO_IN_PLACE,
-                                (InputArgument)(Entity)detective,
-                                (InputArgument)"WORLD_HUMAN_CLIPBOARD",
-                                (InputArgument)8000,
-                                (InputArgument)true);
+                                detective,
+                                "WORLD_HUMAN_CLIPBOARD",
+                                8000,
+                                true);
                         }
                         catch { }
                         // Witness looks at the detective during questioning.
                         try
                         {
                             GTA.Native.Function.Call(GTA.Native.Hash.TASK_LOOK_AT_ENTITY,
-                                (InputArgument)(Entity)target2,
-                                (InputArgument)(Entity)detective,
-                                (InputArgument)8000,
-                                (InputArgument)2048,
-                                (InputArgument)2);
+                                target2,
+                                detective,
+                                8000,
+                                2048,
+                                2);
                         }
                         catch { }
                         // Witness stands still for the questioning.
                         try
                         {
                             GTA.Native.Function.Call(GTA.Native.Hash.TASK_STAND_STILL,
-                                (InputArgument)(Entity)target2,
-                                (InputArgument)8000);
+                                target2,
+                                8000);
                         }
                         catch { }
 
@@ -1019,7 +1019,7 @@ namespace RaldaLia
                         try
                         {
                             int st = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_SCRIPT_TASK_STATUS,
-                                (InputArgument)(Entity)detective, (InputArgument)2648289838u);
+                                detective, 2648289838u);
                             stillWalking = (st == 1 || st == 3);
                         }
                         catch { }
@@ -1043,8 +1043,8 @@ namespace RaldaLia
                     try
                     {
                         GTA.Native.Function.Call(GTA.Native.Hash.TASK_LOOK_AT_ENTITY,
-                            (InputArgument)(Entity)target2, (InputArgument)(Entity)detective,
-                            (InputArgument)2000, (InputArgument)2048, (InputArgument)2);
+                            target2, detective,
+                            2000, 2048, 2);
                     }
                     catch { }
                     return true;
@@ -1081,7 +1081,7 @@ namespace RaldaLia
                 }
 
                 // Release the witness.
-                try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, (InputArgument)(Entity)target2); }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.CLEAR_PED_TASKS, target2); }
                 catch { }
                 ClearInterviewTarget(c);
                 // False lets KeepDetectiveBusy issue an idle task this same call; the next canvass
@@ -1124,7 +1124,7 @@ namespace RaldaLia
                     // Skip law enforcement peds.
                     try
                     {
-                        int pedType = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_PED_TYPE, (InputArgument)(Entity)p);
+                        int pedType = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_PED_TYPE, p);
                         if (pedType == 6 || pedType == 27 || pedType == 29) continue; // cop, SWAT, army
                     }
                     catch { }
@@ -1389,7 +1389,7 @@ namespace RaldaLia
                     try
                     {
                         // Phase 2 — player invincible during the transport.
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PLAYER_INVINCIBLE, (InputArgument)GTA.Game.Player, (InputArgument)true); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PLAYER_INVINCIBLE, GTA.Game.Player, true); } catch { }
 
                         // Skip 4-8 game hours forward.
                         int skipHours = 4 + rng.Next(0, 5);
@@ -1413,26 +1413,26 @@ namespace RaldaLia
                         try { player.Heading = 180f; } catch { }
                         try { player.IsPositionFrozen = false; } catch { }
                         // Weapons confiscated at booking.
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.REMOVE_ALL_PED_WEAPONS, (InputArgument)(Entity)player, (InputArgument)true); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.REMOVE_ALL_PED_WEAPONS, player, true); } catch { }
 
                         // Fine + wanted clear while the screen is faded.
                         try { Game.Player.Money = Math.Max(0, currentCash - charged); } catch { }
                         try { Game.Player.WantedLevel = 0; } catch { }
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PLAYER_WANTED_LEVEL_NOW, (InputArgument)GTA.Game.Player, (InputArgument)false); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PLAYER_WANTED_LEVEL_NOW, GTA.Game.Player, false); } catch { }
 
                         // Detective ped — cleanup after releasing.
                         try
                         {
                             int detHandleForCleanup = detectivePedHandle;
                             bool exists = false;
-                            try { exists = GTA.Native.Function.Call<bool>(GTA.Native.Hash.DOES_ENTITY_EXIST, (InputArgument)detHandleForCleanup); } catch { }
+                            try { exists = GTA.Native.Function.Call<bool>(GTA.Native.Hash.DOES_ENTITY_EXIST, detHandleForCleanup); } catch { }
                             if (exists)
                             {
                                 // The handle is captured from the call so cleanup targets the ped
                                 // that ran the interview, even if the case has since been given
                                 // another detective.
-                                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_AS_NO_LONGER_NEEDED, (InputArgument)new GTA.Native.OutputArgument((object)detHandleForCleanup)); } catch { }
-                                try { GTA.Native.Function.Call(GTA.Native.Hash.DELETE_PED, (InputArgument)new GTA.Native.OutputArgument((object)detHandleForCleanup)); } catch { }
+                                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_AS_NO_LONGER_NEEDED, new GTA.Native.OutputArgument((object)detHandleForCleanup)); } catch { }
+                                try { GTA.Native.Function.Call(GTA.Native.Hash.DELETE_PED, new GTA.Native.OutputArgument((object)detHandleForCleanup)); } catch { }
                             }
                         }
                         catch { }
@@ -1447,7 +1447,7 @@ namespace RaldaLia
                     OtbMainThread.ScheduleIn(400, () =>
                     {
                         try { GTA.Native.Function.Call(GTA.Native.Hash.DO_SCREEN_FADE_IN, 600); } catch { }
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PLAYER_INVINCIBLE, (InputArgument)GTA.Game.Player, (InputArgument)false); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PLAYER_INVINCIBLE, GTA.Game.Player, false); } catch { }
                         try { OtbToast.Show(OtbToast.Severity.Police, "Released", "held overnight at " + precinct.Item1 + ". no charges this time. -$" + charged.ToString("N0") + ".", "police", 6000); } catch { }
                         try { OtbTwitterFeed.Post("@LSPDPressOffice", "LSPD Press",
                             "Suspect held for questioning in the " + (c.CrimeKind ?? "case") + " out of " +
@@ -1686,7 +1686,7 @@ namespace RaldaLia
                 try
                 {
                     Game.Player.WantedLevel = 5;
-                    GTA.Native.Function.Call(GTA.Native.Hash.SET_PLAYER_WANTED_LEVEL_NOW, (InputArgument)Game.Player, (InputArgument)false);
+                    GTA.Native.Function.Call(GTA.Native.Hash.SET_PLAYER_WANTED_LEVEL_NOW, Game.Player, false);
                 }
                 catch { }
 
@@ -1815,10 +1815,10 @@ namespace RaldaLia
                     if (cop == null) continue;
 
                     try { cop.IsPersistent = true; } catch { }
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_AS_COP, (InputArgument)(Entity)cop, (InputArgument)true); } catch { }
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.GIVE_WEAPON_TO_PED, (InputArgument)(Entity)cop, (InputArgument)2210333304u, (InputArgument)200, (InputArgument)false, (InputArgument)true); } catch { } // carbine rifle
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)cop, (InputArgument)46, (InputArgument)true); } catch { }
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_ACCURACY, (InputArgument)(Entity)cop, (InputArgument)50); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_AS_COP, cop, true); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.GIVE_WEAPON_TO_PED, cop, 2210333304u, 200, false, true); } catch { } // carbine rifle
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_COMBAT_ATTRIBUTES, cop, 46, true); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_ACCURACY, cop, 50); } catch { }
                     try { cop.Task.Combat(player, (TaskCombatFlags)0, (TaskThreatResponseFlags)16); } catch { }
                 }
                 try { OtbCrashTrail.Log("DetectiveCases.backup.spawned", "n=" + count); } catch { }
@@ -1886,8 +1886,8 @@ namespace RaldaLia
                 if (det == null) return;
 
                 try { det.IsPersistent = true; } catch { }
-                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)(Entity)det, (InputArgument)true); } catch { }
-                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_AS_COP, (InputArgument)(Entity)det, (InputArgument)true); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, det, true); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_AS_COP, det, true); } catch { }
                 try { det.Task.GoTo(p, new Vector3(2f, 0f, 0f), 12000); } catch { }
 
                 // Register in the DetectivePed map so auto-engage and the
@@ -1922,9 +1922,9 @@ namespace RaldaLia
                     {
                         detBlip.Sprite = BlipSprite.PoliceOfficer;
                         try { detBlip.Color = BlipColor.Yellow; } catch { } // matches scene blip color
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.BEGIN_TEXT_COMMAND_SET_BLIP_NAME, (InputArgument)"STRING"); } catch { }
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, (InputArgument)(target.DetectiveName + " (wants to talk)")); } catch { }
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.END_TEXT_COMMAND_SET_BLIP_NAME, (InputArgument)detBlip); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.BEGIN_TEXT_COMMAND_SET_BLIP_NAME, "STRING"); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, (target.DetectiveName + " (wants to talk)")); } catch { }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.END_TEXT_COMMAND_SET_BLIP_NAME, detBlip); } catch { }
                     }
                 }
                 catch { }
@@ -2070,8 +2070,8 @@ namespace RaldaLia
                 if (_detectiveLastApproachTaskAtMs.TryGetValue(handle, out last) && (now - last) < 2200) return;
                 _detectiveLastApproachTaskAtMs[handle] = now;
 
-                GTA.Native.Function.Call(GTA.Native.Hash.TASK_GO_TO_ENTITY, (InputArgument)(Entity)detective, (InputArgument)(Entity)player, (InputArgument)(-1), (InputArgument)2.4f, (InputArgument)2f, (InputArgument)0, (InputArgument)0);
-                GTA.Native.Function.Call(GTA.Native.Hash.TASK_LOOK_AT_ENTITY, (InputArgument)(Entity)detective, (InputArgument)(Entity)player, (InputArgument)3000, (InputArgument)2048, (InputArgument)3);
+                GTA.Native.Function.Call(GTA.Native.Hash.TASK_GO_TO_ENTITY, detective, player, (-1), 2.4f, 2f, 0, 0);
+                GTA.Native.Function.Call(GTA.Native.Hash.TASK_LOOK_AT_ENTITY, detective, player, 3000, 2048, 3);
             }
             catch { }
         }

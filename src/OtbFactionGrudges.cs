@@ -689,7 +689,7 @@ namespace RaldaLia
                                 Vector3 bpos = p.Position;
                                 beatdownZone = Function.Call<string>(
                                     Hash.GET_NAME_OF_ZONE,
-                                    (InputArgument)bpos.X, (InputArgument)bpos.Y, (InputArgument)bpos.Z);
+                                    bpos.X, bpos.Y, bpos.Z);
                             }
                             catch { }
                             try { RaldaLia.OtbAdaptiveOppAI.RecordFight(gang, beatdownZone, RaldaLia.OtbAdaptiveOppAI.FightOutcome.Beatdown); }
@@ -979,7 +979,7 @@ namespace RaldaLia
                                     try
                                     {
                                         beatZone = Function.Call<string>(Hash.GET_NAME_OF_ZONE,
-                                            (InputArgument)bodyPos.X, (InputArgument)bodyPos.Y, (InputArgument)bodyPos.Z);
+                                            bodyPos.X, bodyPos.Y, bodyPos.Z);
                                     }
                                     catch { }
                                     // Personal honor-code memory: they remember how it went down and where.
@@ -1007,7 +1007,7 @@ namespace RaldaLia
                             try
                             {
                                 string kZone = Function.Call<string>(Hash.GET_NAME_OF_ZONE,
-                                    (InputArgument)bodyPos.X, (InputArgument)bodyPos.Y, (InputArgument)bodyPos.Z);
+                                    bodyPos.X, bodyPos.Y, bodyPos.Z);
                                 RaldaLia.OtbAdaptiveOppAI.RecordFight(profile.Name, kZone, RaldaLia.OtbAdaptiveOppAI.FightOutcome.Kill);
                             }
                             catch { }
@@ -1020,9 +1020,9 @@ namespace RaldaLia
                             try
                             {
                                 string zoneName = Function.Call<string>(Hash.GET_NAME_OF_ZONE,
-                                    (InputArgument)bodyPos.X,
-                                    (InputArgument)bodyPos.Y,
-                                    (InputArgument)bodyPos.Z);
+                                    bodyPos.X,
+                                    bodyPos.Y,
+                                    bodyPos.Z);
                                 RaldaLia.OtbGangWar.NoteKillInZone(profile.Name, zoneName);
                             }
                             catch { }
@@ -1135,14 +1135,14 @@ namespace RaldaLia
                                 int rG = Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, p);
                                 // Relationship groups are compared by their hashed names. The
                                 // first match wins, and COP is checked before the gang groups.
-                                int cG = Function.Call<int>(Hash.GET_HASH_KEY, (InputArgument)"COP");
-                                int hpG = Function.Call<int>(Hash.GET_HASH_KEY, (InputArgument)"HATES_PLAYER");
-                                int aBG = Function.Call<int>(Hash.GET_HASH_KEY, (InputArgument)"AMBIENT_GANG_BALLAS");
-                                int aFG = Function.Call<int>(Hash.GET_HASH_KEY, (InputArgument)"AMBIENT_GANG_FAMILY");
-                                int aLG = Function.Call<int>(Hash.GET_HASH_KEY, (InputArgument)"AMBIENT_GANG_LOST");
-                                int aMG = Function.Call<int>(Hash.GET_HASH_KEY, (InputArgument)"AMBIENT_GANG_MEXICAN");
-                                int aSG = Function.Call<int>(Hash.GET_HASH_KEY, (InputArgument)"AMBIENT_GANG_SALVA");
-                                int aHG = Function.Call<int>(Hash.GET_HASH_KEY, (InputArgument)"AMBIENT_GANG_HILLBILLY");
+                                int cG = Function.Call<int>(Hash.GET_HASH_KEY, "COP");
+                                int hpG = Function.Call<int>(Hash.GET_HASH_KEY, "HATES_PLAYER");
+                                int aBG = Function.Call<int>(Hash.GET_HASH_KEY, "AMBIENT_GANG_BALLAS");
+                                int aFG = Function.Call<int>(Hash.GET_HASH_KEY, "AMBIENT_GANG_FAMILY");
+                                int aLG = Function.Call<int>(Hash.GET_HASH_KEY, "AMBIENT_GANG_LOST");
+                                int aMG = Function.Call<int>(Hash.GET_HASH_KEY, "AMBIENT_GANG_MEXICAN");
+                                int aSG = Function.Call<int>(Hash.GET_HASH_KEY, "AMBIENT_GANG_SALVA");
+                                int aHG = Function.Call<int>(Hash.GET_HASH_KEY, "AMBIENT_GANG_HILLBILLY");
                                 if (rG == cG) { isCop = true; isCivilian = false; }
                                 else if (rG == hpG) { wasGangPed = true; isCivilian = false;  gangLabel = "Unknown Opps"; }
                                 else if (rG == aBG) { wasGangPed = true; isCivilian = false;  gangLabel = "Ballas"; }
@@ -1181,9 +1181,9 @@ namespace RaldaLia
                                     try
                                     {
                                         string zoneName = Function.Call<string>(Hash.GET_NAME_OF_ZONE,
-                                            (InputArgument)bodyPos.X,
-                                            (InputArgument)bodyPos.Y,
-                                            (InputArgument)bodyPos.Z);
+                                            bodyPos.X,
+                                            bodyPos.Y,
+                                            bodyPos.Z);
                                         RaldaLia.OtbGangWar.NoteKillInZone(gangLabel ?? "", zoneName);
                                     }
                                     catch { }

@@ -306,7 +306,7 @@ namespace RaldaLia
                 uint g = 0;
                 // The native returns a signed int; the cast to uint lets it be compared with the
                 // uint constants.
-                try { g = (uint)Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)ped); } catch { }
+                try { g = (uint)Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, ped); } catch { }
                 if (g == 0) return null;
                 // Inverse of OtbFactionRel.HashFor.
                 if (g == OtbFactionRel.AMBIENT_GANG_BALLAS) return "Ballas";

@@ -65,7 +65,7 @@ namespace RaldaLia
                 uint hash = HashFor(gangName);
                 if (hash == 0u) return false;
                 Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH,
-                    (InputArgument)ped, (InputArgument)hash);
+                    ped, hash);
                 return true;
             }
             catch
@@ -90,7 +90,7 @@ namespace RaldaLia
             {
                 OutputArgument grpOut = new OutputArgument();
                 // The native writes the new group's hash into the output argument.
-                Function.Call(Hash.ADD_RELATIONSHIP_GROUP, (InputArgument)"OTB_OPPS", (InputArgument)grpOut);
+                Function.Call(Hash.ADD_RELATIONSHIP_GROUP, "OTB_OPPS", grpOut);
                 _otbOppsGroup = grpOut.GetResult<int>();
                 uint copGroup = (uint)Function.Call<int>(Hash.GET_HASH_KEY, "COP");
                 uint playerGroup = (uint)Function.Call<int>(Hash.GET_HASH_KEY, "PLAYER");
@@ -115,7 +115,7 @@ namespace RaldaLia
                 EnsureOppsGroup();
                 // Zero means the group was never allocated; the ped is left in its current group.
                 if (_otbOppsGroup == 0) return false;
-                Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)ped, (InputArgument)(uint)_otbOppsGroup);
+                Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, ped, (uint)_otbOppsGroup);
                 return true;
             }
             catch { return false; }
@@ -190,7 +190,7 @@ namespace RaldaLia
                 if (_gangGroups.TryGetValue(key, out grp) && grp != 0) return grp;
                 OutputArgument newGrp = new OutputArgument();
                 // One group per gang, named from the lower-cased gang.
-                Function.Call(Hash.ADD_RELATIONSHIP_GROUP, (InputArgument)("OTB_OPPS_" + key), (InputArgument)newGrp);
+                Function.Call(Hash.ADD_RELATIONSHIP_GROUP, ("OTB_OPPS_" + key), newGrp);
                 int created = newGrp.GetResult<int>();
                 // A zero result is not cached, so the next call tries to create the group again.
                 if (created == 0) return 0;
@@ -223,7 +223,7 @@ namespace RaldaLia
                 // Falls back to the shared group, so the ped still ends up hostile to cops and the
                 // player.
                 if (grp == 0) return MakeCopHuntedAttacker(ped);
-                Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)ped, (InputArgument)(uint)grp);
+                Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, ped, (uint)grp);
                 return true;
             }
             catch { return false; }

@@ -248,7 +248,7 @@ namespace RaldaLia
                 // Air / emergency / military classes get a slightly richer roll so police cruisers
                 // and ambulances don't all start at 12% on a fresh spawn.
                 int vclass = -1;
-                try { vclass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, (InputArgument)(Entity)veh); } catch { }
+                try { vclass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, veh); } catch { }
                 // Max keeps an upper-band roll intact while lifting lower ones. Example: a low
                 // roll of 12–35 becomes 45–88 for these classes.
                 if (vclass == 15 /* heli */ || vclass == 16 /* plane */ || vclass == 18 /* emergency */ || vclass == 19 /* military */)
@@ -293,7 +293,7 @@ namespace RaldaLia
                 seenHandles.Add(handle);
                 // Undriveable is cleared first, so a car stalled at zero can start again once fuel
                 // is set.
-                try { Function.Call(Hash.SET_VEHICLE_UNDRIVEABLE, (InputArgument)(Entity)veh, (InputArgument)false); } catch { }
+                try { Function.Call(Hash.SET_VEHICLE_UNDRIVEABLE, veh, false); } catch { }
                 try { veh.FuelLevel = clamped; } catch { }
             }
             catch { }
@@ -315,7 +315,7 @@ namespace RaldaLia
             {
                 // If the native call fails, the tank is treated as healthy (1000) so it never
                 // counts as damaged.
-                return Function.Call<float>(Hash.GET_VEHICLE_PETROL_TANK_HEALTH, (InputArgument)(Entity)veh);
+                return Function.Call<float>(Hash.GET_VEHICLE_PETROL_TANK_HEALTH, veh);
             }
             catch { return 1000f; }
         }
@@ -347,7 +347,7 @@ namespace RaldaLia
                 bool trainerInvincibility = false;
                 try { trainerInvincibility = veh.IsInvincible; } catch { }
                 bool autoHeal = false;
-                try { autoHeal = !Function.Call<bool>(Hash.GET_ENTITY_CAN_BE_DAMAGED, (InputArgument)(Entity)veh); } catch { }
+                try { autoHeal = !Function.Call<bool>(Hash.GET_ENTITY_CAN_BE_DAMAGED, veh); } catch { }
 
                 // Refill is considered only when the tank is below 99.9 and the car is fully
                 // healthy right now. A damaged or already full car never triggers it.
@@ -398,7 +398,7 @@ namespace RaldaLia
                     fuel = REFUEL_AMOUNT;
                     fuelByHandle[handle] = REFUEL_AMOUNT;
                     try { veh.FuelLevel = REFUEL_AMOUNT; } catch { }
-                    try { Function.Call(Hash.SET_VEHICLE_UNDRIVEABLE, (InputArgument)(Entity)veh, (InputArgument)false); } catch { }
+                    try { Function.Call(Hash.SET_VEHICLE_UNDRIVEABLE, veh, false); } catch { }
                     try { OtbCrashTrail.Log("Fuel.trainer_refill", $"h={handle} reason={reason}"); } catch { }
                 }
             }
@@ -435,7 +435,7 @@ namespace RaldaLia
             {
                 if (veh == null || !veh.Exists()) return false;
                 int vclass = -1;
-                try { vclass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, (InputArgument)(Entity)veh); } catch { }
+                try { vclass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, veh); } catch { }
                 // Class 13 is bicycles, the same number GetFullTankCost prices at zero.
                 return vclass == 13;
             }
@@ -490,7 +490,7 @@ namespace RaldaLia
                 }
                 // Unknown models fall back to a class-based price
                 int vclass = 0;
-                try { vclass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, (InputArgument)(Entity)veh); } catch { }
+                try { vclass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, veh); } catch { }
                 // Unlisted models fall back to a price by vehicle class. An unknown class or a
                 // failed call costs 50, or 35 if the class call itself throws.
                 switch (vclass)
@@ -561,11 +561,11 @@ namespace RaldaLia
                 // Drain runs only when no repair refill happened this tick, so a refilled tank is
                 // not reduced in the same frame it was set to 100.
                 if (!ApplyTrainerRepairFuelRefresh(veh, handle, wasTracked, nativeFuelBeforeOtb, ref fuel))
-                    if (Function.Call<bool>(Hash.IS_VEHICLE_ENGINE_RUNNING, (InputArgument)(Entity)veh))
+                    if (Function.Call<bool>(Hash.IS_VEHICLE_ENGINE_RUNNING, veh))
                     {
                         float speed = veh.Speed;
                         float drain = BASE_DRAIN_RATE + speed * SPEED_DRAIN_MULT;
-                        int vclass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, (InputArgument)(Entity)veh);
+                        int vclass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, veh);
                         switch (vclass)
                         {
                             case 8: drain *= 0.55f; break; // bikes efficient
@@ -601,8 +601,8 @@ namespace RaldaLia
                         {
                             try
                             {
-                                Function.Call(Hash.SET_VEHICLE_ENGINE_ON, (InputArgument)(Entity)veh, (InputArgument)false, (InputArgument)true, (InputArgument)true);
-                                Function.Call(Hash.SET_VEHICLE_UNDRIVEABLE, (InputArgument)(Entity)veh, (InputArgument)true);
+                                Function.Call(Hash.SET_VEHICLE_ENGINE_ON, veh, false, true, true);
+                                Function.Call(Hash.SET_VEHICLE_UNDRIVEABLE, veh, true);
                             }
                             catch { }
                             // GameTime / 3000 % 2 is zero for alternate 3-second windows. The
@@ -687,7 +687,7 @@ namespace RaldaLia
                         // engine is started again.
                         fuel = REFUEL_AMOUNT;
                         refueling = false;
-                        try { Function.Call(Hash.SET_VEHICLE_UNDRIVEABLE, (InputArgument)(Entity)veh, (InputArgument)false); Function.Call(Hash.SET_VEHICLE_ENGINE_ON, (InputArgument)(Entity)veh, (InputArgument)true, (InputArgument)true, (InputArgument)true); } catch { }
+                        try { Function.Call(Hash.SET_VEHICLE_UNDRIVEABLE, veh, false); Function.Call(Hash.SET_VEHICLE_ENGINE_ON, veh, true, true, true); } catch { }
                         UI.Notify("~g~Tank full~s~");
                     }
                     else
@@ -805,18 +805,18 @@ namespace RaldaLia
             {
                 float lx = OtbUiSprites.NormX(x);
                 float ly = OtbUiSprites.NormY(y);
-                Function.Call(Hash.SET_TEXT_FONT, (InputArgument)4);
+                Function.Call(Hash.SET_TEXT_FONT, 4);
                 float scaled = OtbUiSprites.TextScale(scale);
-                Function.Call(Hash.SET_TEXT_SCALE, (InputArgument)0f, (InputArgument)scaled);
-                Function.Call(Hash.SET_TEXT_COLOUR, (InputArgument)c.R, (InputArgument)c.G, (InputArgument)c.B, (InputArgument)c.A);
+                Function.Call(Hash.SET_TEXT_SCALE, 0f, scaled);
+                Function.Call(Hash.SET_TEXT_COLOUR, c.R, c.G, c.B, c.A);
                 Function.Call(Hash.SET_TEXT_DROP_SHADOW);
-                Function.Call(Hash.SET_TEXT_JUSTIFICATION, (InputArgument)0);
-                Function.Call(Hash.SET_TEXT_CENTRE, (InputArgument)true);
+                Function.Call(Hash.SET_TEXT_JUSTIFICATION, 0);
+                Function.Call(Hash.SET_TEXT_CENTRE, true);
                 // STRING with a player-name substring prints arbitrary text through the native
                 // text path.
-                Function.Call(Hash.BEGIN_TEXT_COMMAND_DISPLAY_TEXT, (InputArgument)"STRING");
-                Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, (InputArgument)s);
-                Function.Call(Hash.END_TEXT_COMMAND_DISPLAY_TEXT, (InputArgument)lx, (InputArgument)ly);
+                Function.Call(Hash.BEGIN_TEXT_COMMAND_DISPLAY_TEXT, "STRING");
+                Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, s);
+                Function.Call(Hash.END_TEXT_COMMAND_DISPLAY_TEXT, lx, ly);
             }
             catch { }
         }

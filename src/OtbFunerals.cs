@@ -267,7 +267,7 @@ namespace RaldaLia
                         {
                             Function.Call((Hash)0xF9113A30DE5C6670, "STRING");
                             Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, p.IsCop ? "Police Funeral" : (p.GangName + " Funeral"));
-                            Function.Call((Hash)0xBC38B49BCB83BC9B, (InputArgument)casketBlip);
+                            Function.Call((Hash)0xBC38B49BCB83BC9B, casketBlip);
                         }
                         catch { }
                         // The handle is stored so DespawnFuneral can rebuild the blip and delete
@@ -297,7 +297,7 @@ namespace RaldaLia
                         try { OtbGangDrip.ApplyTo(mourner, p.GangName); } catch { }
                     }
                     // Face the casket
-                    try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_COORD, (InputArgument)mourner, (InputArgument)sceneCenter.X, (InputArgument)sceneCenter.Y, (InputArgument)sceneCenter.Z, (InputArgument)(-1)); } catch { }
+                    try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_COORD, mourner, sceneCenter.X, sceneCenter.Y, sceneCenter.Z, (-1)); } catch { }
                     try
                     {
                         Function.Call(Hash.REQUEST_ANIM_DICT, "amb@world_human_mourner_kneel@male@base");

@@ -45,7 +45,7 @@ namespace RaldaLia
                 // Both conditions must hold. A fatally injured ped with health still above zero
                 // does not count as dead here.
                 bool nativeDead = Function.Call<bool>(
-                    Hash.IS_PED_FATALLY_INJURED, (InputArgument)p);
+                    Hash.IS_PED_FATALLY_INJURED, p);
                 if (!nativeDead) return false;
                 int hp = 0;
                 try { hp = p.Health; } catch { }
@@ -66,12 +66,12 @@ namespace RaldaLia
                 if (!p.Exists()) return false;
                 if (IsActuallyDead(p)) return false;  // dead beats KO
                 bool ko = false;
-                try { ko = Function.Call<bool>(Hash.IS_PED_RAGDOLL, (InputArgument)p); } catch { }
+                try { ko = Function.Call<bool>(Hash.IS_PED_RAGDOLL, p); } catch { }
                 if (!ko)
                 {
                     // Stun is checked only when the ped is not ragdolling. Either state satisfies
                     // the KO precondition.
-                    try { ko = Function.Call<bool>(Hash.IS_PED_BEING_STUNNED, (InputArgument)p, 0); } catch { }
+                    try { ko = Function.Call<bool>(Hash.IS_PED_BEING_STUNNED, p, 0); } catch { }
                 }
                 if (!ko) return false;
                 // If health cannot be read, both values stay at 200, giving a ratio of 1.0 and a
@@ -99,7 +99,7 @@ namespace RaldaLia
                 uint weaponHash = 0;
                 // The native's int return is reinterpreted as uint so it can be compared with
                 // GET_HASH_KEY results. A failed read leaves 0, which classifies as Unknown.
-                try { weaponHash = (uint)Function.Call<int>(Hash.GET_PED_CAUSE_OF_DEATH, (InputArgument)victim); }
+                try { weaponHash = (uint)Function.Call<int>(Hash.GET_PED_CAUSE_OF_DEATH, victim); }
                 catch { }
 
                 var m1 = ClassifyByWeaponHash(weaponHash);
@@ -331,7 +331,7 @@ namespace RaldaLia
         {
             try
             {
-                uint resolved = (uint)Function.Call<int>(Hash.GET_HASH_KEY, (InputArgument)weaponName);
+                uint resolved = (uint)Function.Call<int>(Hash.GET_HASH_KEY, weaponName);
                 return resolved == weaponHash;
             }
             catch { return false; }
@@ -346,7 +346,7 @@ namespace RaldaLia
                 // the "last damaged bone ID" out-by-reference.
                 var boneArg = new OutputArgument();
                 // A false return means no bone was recorded, which is treated as a body shot.
-                if (!Function.Call<bool>(Hash.GET_PED_LAST_DAMAGE_BONE, (InputArgument)victim, boneArg))
+                if (!Function.Call<bool>(Hash.GET_PED_LAST_DAMAGE_BONE, victim, boneArg))
                     return false;
                 int boneId = 0;
                 try { boneId = boneArg.GetResult<int>(); } catch { }

@@ -322,16 +322,16 @@ namespace RaldaLia
                 {
                     // He joins the player's group and shares the player's relationship group, so
                     // he follows and fights on the player's side.
-                    Function.Call(Hash.SET_PED_AS_GROUP_MEMBER, (InputArgument)homie,
-                                  (InputArgument)Function.Call<int>(Hash.GET_PLAYER_GROUP, (InputArgument)Game.Player));
-                    Function.Call(Hash.SET_PED_NEVER_LEAVES_GROUP, (InputArgument)homie, (InputArgument)true);
-                    Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)homie,
-                                  (InputArgument)Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)player));
+                    Function.Call(Hash.SET_PED_AS_GROUP_MEMBER, homie,
+                                  Function.Call<int>(Hash.GET_PLAYER_GROUP, Game.Player));
+                    Function.Call(Hash.SET_PED_NEVER_LEAVES_GROUP, homie, true);
+                    Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, homie,
+                                  Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, player));
                 }
                 catch { }
                 try
                 {
-                    Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)homie, (InputArgument)453432689, (InputArgument)200, (InputArgument)false, (InputArgument)true);
+                    Function.Call(Hash.GIVE_WEAPON_TO_PED, homie, 453432689, 200, false, true);
                 }
                 catch { }
                 try { OtbThreatTier.Apply(homie, OtbThreatTier.Tier.GangSeasoned); } catch { }
@@ -857,16 +857,16 @@ namespace RaldaLia
                 // never leaves it, player's relationship group.
                 try
                 {
-                    Function.Call(Hash.SET_PED_AS_GROUP_MEMBER, (InputArgument)homie,
-                                  (InputArgument)Function.Call<int>(Hash.GET_PLAYER_GROUP, (InputArgument)Game.Player));
-                    Function.Call(Hash.SET_PED_NEVER_LEAVES_GROUP, (InputArgument)homie, (InputArgument)true);
-                    Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)homie,
-                                  (InputArgument)Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)player));
+                    Function.Call(Hash.SET_PED_AS_GROUP_MEMBER, homie,
+                                  Function.Call<int>(Hash.GET_PLAYER_GROUP, Game.Player));
+                    Function.Call(Hash.SET_PED_NEVER_LEAVES_GROUP, homie, true);
+                    Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, homie,
+                                  Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, player));
                 }
                 catch { }
                 try
                 {
-                    Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)homie, (InputArgument)453432689, (InputArgument)200, (InputArgument)false, (InputArgument)true);
+                    Function.Call(Hash.GIVE_WEAPON_TO_PED, homie, 453432689, 200, false, true);
                 }
                 catch { }
                 try { OtbThreatTier.Apply(homie, OtbThreatTier.Tier.GangSeasoned); } catch { }
@@ -896,7 +896,7 @@ namespace RaldaLia
                 // deleted, so no stray follower is left behind.
                 if (!ok)
                 {
-                    try { Function.Call(Hash.REMOVE_PED_FROM_GROUP, (InputArgument)homie); } catch { }
+                    try { Function.Call(Hash.REMOVE_PED_FROM_GROUP, homie); } catch { }
                     try { homie.IsPersistent = false; } catch { }
                     try { homie.Delete(); } catch { }
                     return false;
@@ -1189,7 +1189,7 @@ namespace RaldaLia
                     // 28.5 m, plus up to 6 m. That is just inside the 35 m acceptance limit in
                     // FindRivalHoodPedSpot.
                     var rFresh = FindFreshRivalHoodPedSpot(rv, 7, rnd);
-                    if (rFresh != Vector3.Zero) Function.Call(Hash.SET_NEW_WAYPOINT, (InputArgument)rFresh.X, (InputArgument)rFresh.Y);
+                    if (rFresh != Vector3.Zero) Function.Call(Hash.SET_NEW_WAYPOINT, rFresh.X, rFresh.Y);
                 }
                 catch { }
                 var member = FindCrewMember(_activeCalloutMemberFp) ?? PickCrewMember();
@@ -1261,7 +1261,7 @@ namespace RaldaLia
                 }
                 // GPS points at the target spot; the red target blip and red
                 // marker are the real "that one" indicator nearby.
-                try { Function.Call(Hash.SET_NEW_WAYPOINT, (InputArgument)pos.X, (InputArgument)pos.Y); } catch { }
+                try { Function.Call(Hash.SET_NEW_WAYPOINT, pos.X, pos.Y); } catch { }
                 try
                 {
                     string memberHandle = caller != null ? GetMemberHandle(caller.Fingerprint) : "";
@@ -1370,10 +1370,10 @@ namespace RaldaLia
                     // Unlike recruits, these peds are not blocked from permanent events, so they
                     // react to the fight around them.
                     try { p.BlockPermanentEvents = false; } catch { }
-                    try { Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)p, (InputArgument)736523883, (InputArgument)250, (InputArgument)false, (InputArgument)true); } catch { }
-                    try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)false); } catch { }
-                    try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)46, (InputArgument)true); } catch { }
-                    try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)p, (InputArgument)0, (InputArgument)false); } catch { }
+                    try { Function.Call(Hash.GIVE_WEAPON_TO_PED, p, 736523883, 250, false, true); } catch { }
+                    try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, false); } catch { }
+                    try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 46, true); } catch { }
+                    try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, p, 0, false); } catch { }
                     try { OtbThreatTier.Apply(p, OtbThreatTier.Tier.PlayerHireLow); } catch { }
                     try { OtbWorldNameTags.Register(p, GetMemberHandle(member.Fingerprint), "clique hit squad", System.Drawing.Color.FromArgb(255, 80, 220, 110), 70000); } catch { }
                     try { p.Task.FightAgainst(target, -1); }
@@ -1461,7 +1461,7 @@ namespace RaldaLia
 
                 if (setWaypoint)
                 {
-                    try { Function.Call(Hash.SET_NEW_WAYPOINT, (InputArgument)pos.X, (InputArgument)pos.Y); } catch { }
+                    try { Function.Call(Hash.SET_NEW_WAYPOINT, pos.X, pos.Y); } catch { }
                 }
                 try { UI.Notify("~r~Located:~s~ " + _activeCalloutTargetName + " at " + ShortRivalName(rival.Name) + " hangout."); } catch { }
                 return p;
@@ -1485,14 +1485,14 @@ namespace RaldaLia
                 {
                     // A zero hash means the faction has no relationship group, and the ped keeps
                     // its default.
-                    try { Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)p, (InputArgument)relHash); } catch { }
+                    try { Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, p, relHash); } catch { }
                 }
-                try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)p, (InputArgument)0, (InputArgument)false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)46, (InputArgument)true); } catch { }
+                try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, p, 0, false); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, false); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 46, true); } catch { }
                 // The primary target gets the higher combat ability. Lookouts get the lower one.
-                try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, (InputArgument)p, (InputArgument)(isPrimary ? 2 : 1)); } catch { }
-                try { Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)p, (InputArgument)453432689, (InputArgument)220, (InputArgument)false, (InputArgument)true); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, p, (isPrimary ? 2 : 1)); } catch { }
+                try { Function.Call(Hash.GIVE_WEAPON_TO_PED, p, 453432689, 220, false, true); } catch { }
                 try { OtbThreatTier.Apply(p, isPrimary ? OtbThreatTier.Tier.GangSeasoned : OtbThreatTier.Tier.GangSeasoned); } catch { }
                 try
                 {
@@ -1535,13 +1535,13 @@ namespace RaldaLia
                 try
                 {
                     Function.Call(Hash.DRAW_MARKER,
-                        (InputArgument)2, (InputArgument)tPos.X, (InputArgument)tPos.Y, (InputArgument)(tPos.Z + 1.35f),
-                        (InputArgument)0f, (InputArgument)0f, (InputArgument)0f,
-                        (InputArgument)0f, (InputArgument)0f, (InputArgument)0f,
-                        (InputArgument)0.55f, (InputArgument)0.55f, (InputArgument)0.55f,
-                        (InputArgument)255, (InputArgument)45, (InputArgument)60, (InputArgument)210,
-                        (InputArgument)false, (InputArgument)true, (InputArgument)2, (InputArgument)false,
-                        (InputArgument)0, (InputArgument)0, (InputArgument)false);
+                        2, tPos.X, tPos.Y, (tPos.Z + 1.35f),
+                        0f, 0f, 0f,
+                        0f, 0f, 0f,
+                        0.55f, 0.55f, 0.55f,
+                        255, 45, 60, 210,
+                        false, true, 2, false,
+                        0, 0, false);
                 }
                 catch { }
                 Ped player = null;
@@ -1564,7 +1564,7 @@ namespace RaldaLia
                 {
                     try
                     {
-                        if (Function.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, (InputArgument)target, (InputArgument)player, (InputArgument)17) && !target.IsInCombat)
+                        if (Function.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, target, player, 17) && !target.IsInCombat)
                             target.Task.Combat(player, TaskCombatFlags.None, TaskThreatResponseFlags.CanFightArmedPedsWhenNotArmed);
                     }
                     catch { }
@@ -1665,8 +1665,8 @@ namespace RaldaLia
                     Vector3 scatter = anchor + new Vector3((float)Math.Cos(ang) * dist, (float)Math.Sin(ang) * dist, 0f);
                     OutputArgument opr = new OutputArgument();
                     Function.Call(Hash.GET_SAFE_COORD_FOR_PED,
-                        (InputArgument)scatter.X, (InputArgument)scatter.Y, (InputArgument)scatter.Z,
-                        (InputArgument)true, opr, (InputArgument)0);
+                        scatter.X, scatter.Y, scatter.Z,
+                        true, opr, 0);
                     Vector3 safePos = opr.GetResult<Vector3>();
                     // The native returns a zero vector when it finds no safe coordinate. Results
                     // that snap more than 35 m away from the anchor are rejected too, so peds stay
@@ -1768,8 +1768,8 @@ namespace RaldaLia
                 Vector3 scatter = targetPos + new Vector3((float)Math.Cos(ang) * 24f, (float)Math.Sin(ang) * 24f, 0f);
                 OutputArgument opr = new OutputArgument();
                 Function.Call(Hash.GET_SAFE_COORD_FOR_PED,
-                    (InputArgument)scatter.X, (InputArgument)scatter.Y, (InputArgument)scatter.Z,
-                    (InputArgument)true, opr, (InputArgument)0);
+                    scatter.X, scatter.Y, scatter.Z,
+                    true, opr, 0);
                 Vector3 safePos = opr.GetResult<Vector3>();
                 // A safe coordinate is accepted only within 45 m of the target. Otherwise the
                 // member is placed on a fallback line to the east.
@@ -2354,7 +2354,7 @@ namespace RaldaLia
                     {
                         var rnd = new System.Random(Environment.TickCount ^ Game.GameTime ^ r.Name.GetHashCode());
                         Vector3 spot = FindFreshRivalHoodPedSpot(r, 7, rnd);
-                        if (spot != Vector3.Zero) Function.Call(Hash.SET_NEW_WAYPOINT, (InputArgument)spot.X, (InputArgument)spot.Y);
+                        if (spot != Vector3.Zero) Function.Call(Hash.SET_NEW_WAYPOINT, spot.X, spot.Y);
                     }
                     catch { }
                 }
@@ -2583,11 +2583,11 @@ namespace RaldaLia
                     {
                         var ident = CreateRivalTargetIdentity(rival, i == 0 ? "target" : "defender");
                         string displayName = DisplayNameForRivalIdentity(ident, rival, i == 0 ? "target" : "defender");
-                        try { Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)p, (InputArgument)453432689, (InputArgument)200, (InputArgument)false, (InputArgument)true); }
+                        try { Function.Call(Hash.GIVE_WEAPON_TO_PED, p, 453432689, 200, false, true); }
                         catch { }
-                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)false); }
+                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, false); }
                         catch { }
-                        try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)p, (InputArgument)0, (InputArgument)false); }
+                        try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, p, 0, false); }
                         catch { }
                         try { OtbFactionGrudges.MarkAsGangPed(p, rival.ParentFaction); } catch { }
                         try
@@ -2625,15 +2625,15 @@ namespace RaldaLia
                     if (p != null)
                     {
                         try { p.IsPersistent = true; } catch { }
-                        try { Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)p, (InputArgument)736523883, (InputArgument)250, (InputArgument)false, (InputArgument)true); }
+                        try { Function.Call(Hash.GIVE_WEAPON_TO_PED, p, 736523883, 250, false, true); }
                         catch { }
-                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)17, (InputArgument)false); }
+                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, false); }
                         catch { }
-                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)p, (InputArgument)46, (InputArgument)false); }
+                        try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 46, false); }
                         catch { }
-                        try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, (InputArgument)p, (InputArgument)2); }
+                        try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, p, 2); }
                         catch { }
-                        try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)p, (InputArgument)0, (InputArgument)false); }
+                        try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, p, 0, false); }
                         catch { }
                         // Every dispatched member is sent against the first defender only. Other
                         // defenders join through their own combat reactions.
@@ -3051,14 +3051,14 @@ namespace RaldaLia
                 {
                     // DISPLAY_ONSCREEN_KEYBOARD(0, "FMMC_KEY_TIP9", "", "", "", "", "", 30)
                     Function.Call(Hash.DISPLAY_ONSCREEN_KEYBOARD,
-                        (InputArgument)0,
-                        (InputArgument)"FMMC_KEY_TIP9",
-                        (InputArgument)"",                      // default text
-                        (InputArgument)"",
-                        (InputArgument)"",
-                        (InputArgument)"",
-                        (InputArgument)"",
-                        (InputArgument)30);   // 30-char max
+                        0,
+                        "FMMC_KEY_TIP9",
+                        "",                      // default text
+                        "",
+                        "",
+                        "",
+                        "",
+                        30);   // 30-char max
 
                     // Poll until the editbox resolves.
                     while (true)

@@ -227,9 +227,9 @@ namespace RaldaLia
                         Hash.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE,
                         drv, cruiser,
                         scenePos.X, scenePos.Y, scenePos.Z,
-                        (InputArgument)45.0f,
-                        (InputArgument)786603,
-                        (InputArgument)ARRIVAL_RADIUS_M);
+                        45.0f,
+                        786603,
+                        ARRIVAL_RADIUS_M);
                 }
                 catch { }
 

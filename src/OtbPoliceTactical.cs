@@ -196,7 +196,7 @@ namespace RaldaLia
                     // player's handle exactly.
                     int sourceHandle = Function.Call<int>(
                         unchecked((Hash)(-7797782309011950964L)),
-                        (InputArgument)deceased);
+                        deceased);
                     if (sourceHandle == plHandle) playerKilled = true;
                 }
                 catch { }
@@ -210,9 +210,9 @@ namespace RaldaLia
                         // player damaged but someone else killed can still count here.
                         bool byPlayer = Function.Call<bool>(
                             unchecked((Hash)(-4004430328424792840L)),
-                            (InputArgument)deceased,
-                            (InputArgument)pl,
-                            (InputArgument)true);
+                            deceased,
+                            pl,
+                            true);
                         if (byPlayer) playerKilled = true;
                     }
                     catch { }
@@ -617,13 +617,13 @@ namespace RaldaLia
 
                 // Push the native wanted level for the severity and apply it now.
                 Function.Call(unchecked((Hash)4179087318742194779L),
-                    (InputArgument)Game.Player,
-                    (InputArgument)ev.Severity,
-                    (InputArgument)false);
+                    Game.Player,
+                    ev.Severity,
+                    false);
                 Function.Call(
                     unchecked((Hash)(-2258605908370141841L)),
-                    (InputArgument)Game.Player,
-                    (InputArgument)false);
+                    Game.Player,
+                    false);
 
                 // Hand the scene to the precinct module, with the handles of
                 // the witnesses who are still around.
@@ -681,9 +681,9 @@ namespace RaldaLia
                     foreach (var c in compIds)
                     {
                         int drawable = 0, texture = 0;
-                        try { drawable = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, (InputArgument)pl, (InputArgument)c); }
+                        try { drawable = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, pl, c); }
                         catch { }
-                        try { texture  = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION,  (InputArgument)pl, (InputArgument)c); }
+                        try { texture  = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION,  pl, c); }
                         catch { }
                         // Each slot is packed as drawable*256 + texture. A texture id of 256 or
                         // more would overlap the next drawable value.
@@ -708,7 +708,7 @@ namespace RaldaLia
                             var primOut = new OutputArgument();
                             var secOut  = new OutputArgument();
                             Function.Call(unchecked((Hash)(-6803753825365622356L)),
-                                (InputArgument)v, (InputArgument)primOut, (InputArgument)secOut);
+                                v, primOut, secOut);
                             // Only the primary colour is kept. The secondary output is read into
                             // secOut and then discarded.
                             vehColor = primOut.GetResult<int>();
@@ -771,7 +771,7 @@ namespace RaldaLia
                 if (pl != null && pl.Exists())
                 {
                     bool isMale = false;
-                    try { isMale = Function.Call<bool>(Hash.IS_PED_MALE, (InputArgument)pl); }
+                    try { isMale = Function.Call<bool>(Hash.IS_PED_MALE, pl); }
                     catch { }
                     base_ = isMale ? "male" : "female";
                     string mName = "";
@@ -856,9 +856,9 @@ namespace RaldaLia
                     foreach (var c in compIds)
                     {
                         int drawable = 0, texture = 0;
-                        try { drawable = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, (InputArgument)pl, (InputArgument)c); }
+                        try { drawable = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, pl, c); }
                         catch { }
-                        try { texture  = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION,  (InputArgument)pl, (InputArgument)c); }
+                        try { texture  = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION,  pl, c); }
                         catch { }
                         outfitSig = outfitSig * 31 + ((drawable << 8) + texture);
                     }
@@ -878,7 +878,7 @@ namespace RaldaLia
                             var primOut = new OutputArgument();
                             var secOut  = new OutputArgument();
                             Function.Call(unchecked((Hash)(-6803753825365622356L)),
-                                (InputArgument)v, (InputArgument)primOut, (InputArgument)secOut);
+                                v, primOut, secOut);
                             vehColor = primOut.GetResult<int>();
                         }
                         catch { }
@@ -1115,7 +1115,7 @@ namespace RaldaLia
                 if (level > 0)
                 {
                     Game.Player.WantedLevel = 0;
-                    try { Function.Call(unchecked((Hash)(-2258605908370141841L)), (InputArgument)Game.Player, (InputArgument)false); }
+                    try { Function.Call(unchecked((Hash)(-2258605908370141841L)), Game.Player, false); }
                     catch { }
                 }
             }

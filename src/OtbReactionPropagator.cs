@@ -116,7 +116,7 @@ namespace RaldaLia
                         try { shooting = p.IsShooting; } catch { }
                         if (!shooting)
                         {
-                            try { shooting = Function.Call<bool>(Hash.IS_PED_SHOOTING, (InputArgument)p); } catch { }
+                            try { shooting = Function.Call<bool>(Hash.IS_PED_SHOOTING, p); } catch { }
                         }
                         if (!shooting) continue;
                         float d = p.Position.DistanceTo(center);
@@ -252,7 +252,7 @@ namespace RaldaLia
                 if (player == null || !player.Exists()) return;
                 Vector3 pos = player.Position;
                 bool shooting = false;
-                try { shooting = Function.Call<bool>(Hash.IS_BULLET_IN_AREA, (InputArgument)pos.X, (InputArgument)pos.Y, (InputArgument)pos.Z, (InputArgument)BULLET_POLL_RADIUS, (InputArgument)true); } catch { }
+                try { shooting = Function.Call<bool>(Hash.IS_BULLET_IN_AREA, pos.X, pos.Y, pos.Z, BULLET_POLL_RADIUS, true); } catch { }
                 if (shooting)
                 {
                     // A bullet seen within 1 s of the last publish is ignored, but the poll timer
@@ -349,8 +349,8 @@ namespace RaldaLia
                     case MicroEvent.CivilianFleeing:
                         // Civilian peds look toward the point
                         Function.Call(Hash.TASK_LOOK_AT_COORD,
-                            (InputArgument)p, (InputArgument)ev.Position.X, (InputArgument)ev.Position.Y, (InputArgument)(ev.Position.Z + 1f),
-                            (InputArgument)2500, (InputArgument)2048, (InputArgument)2);
+                            p, ev.Position.X, ev.Position.Y, (ev.Position.Z + 1f),
+                            2500, 2048, 2);
                         // 25% of them head toward the point via FollowNavMeshTo at a raised move rate
                         if (_rng.Next(100) < 25)
                         {
@@ -361,13 +361,13 @@ namespace RaldaLia
                             // where it already is.
                             try { dir = dir.Normalized * 18f; } catch { }
                             p.Task.FollowNavMeshTo(p.Position + dir, default, -1, 0.25f, FollowNavMeshFlags.None, 40000f);
-                            try { Function.Call(Hash.SET_PED_MOVE_RATE_OVERRIDE, (InputArgument)(Entity)p, (InputArgument)1.25f); } catch { }
+                            try { Function.Call(Hash.SET_PED_MOVE_RATE_OVERRIDE, p, 1.25f); } catch { }
                         }
                         return true;
 
                     case MicroEvent.GriefClusterFormed:
-                        Function.Call(Hash.TASK_LOOK_AT_COORD, (InputArgument)p, (InputArgument)ev.Position.X, (InputArgument)ev.Position.Y, (InputArgument)(ev.Position.Z + 1f), (InputArgument)3500, (InputArgument)2048, (InputArgument)2);
-                        try { Function.Call(Hash.SET_PED_MOVE_RATE_OVERRIDE, (InputArgument)(Entity)p, (InputArgument)0.72f); } catch { }
+                        Function.Call(Hash.TASK_LOOK_AT_COORD, p, ev.Position.X, ev.Position.Y, (ev.Position.Z + 1f), 3500, 2048, 2);
+                        try { Function.Call(Hash.SET_PED_MOVE_RATE_OVERRIDE, p, 0.72f); } catch { }
                         return true;
 
                     case MicroEvent.CopWatching:
@@ -382,12 +382,12 @@ namespace RaldaLia
                             // whatever the ped was doing.
                             try { p.Task.ClearAll(); } catch { }
                             string scenario = _rng.Next(2) == 0 ? "WORLD_HUMAN_LEANING" : "WORLD_HUMAN_SMOKING";
-                            Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, (InputArgument)(Entity)p, (InputArgument)scenario, (InputArgument)18000, (InputArgument)true);
+                            Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, p, scenario, 18000, true);
                         }
                         else
                         {
-                            Function.Call(Hash.TASK_LOOK_AT_COORD, (InputArgument)p, (InputArgument)ev.Position.X, (InputArgument)ev.Position.Y, (InputArgument)(ev.Position.Z + 1f), (InputArgument)2000, (InputArgument)2048, (InputArgument)2);
-                            try { Function.Call(Hash.SET_PED_MOVE_RATE_OVERRIDE, (InputArgument)(Entity)p, (InputArgument)1.15f); } catch { }
+                            Function.Call(Hash.TASK_LOOK_AT_COORD, p, ev.Position.X, ev.Position.Y, (ev.Position.Z + 1f), 2000, 2048, 2);
+                            try { Function.Call(Hash.SET_PED_MOVE_RATE_OVERRIDE, p, 1.15f); } catch { }
                         }
                         return true;
 
@@ -398,7 +398,7 @@ namespace RaldaLia
                         // the sum would aim halfway to the world origin; the origin event is used
                         // instead.
                         if (ev.SecondaryPos == Vector3.Zero) midpoint = ev.Position;
-                        Function.Call(Hash.TASK_LOOK_AT_COORD, (InputArgument)p, (InputArgument)midpoint.X, (InputArgument)midpoint.Y, (InputArgument)(midpoint.Z + 1f), (InputArgument)3000, (InputArgument)2048, (InputArgument)2);
+                        Function.Call(Hash.TASK_LOOK_AT_COORD, p, midpoint.X, midpoint.Y, (midpoint.Z + 1f), 3000, 2048, 2);
                         return true;
 
                     case MicroEvent.Gunshot:
@@ -426,7 +426,7 @@ namespace RaldaLia
                             }
                             else
                             {
-                                try { Function.Call(Hash.TASK_AIM_GUN_AT_COORD, (InputArgument)(Entity)p, (InputArgument)ev.Position.X, (InputArgument)ev.Position.Y, (InputArgument)(ev.Position.Z + 0.8f), (InputArgument)5000, (InputArgument)false, (InputArgument)false); } catch { }
+                                try { Function.Call(Hash.TASK_AIM_GUN_AT_COORD, p, ev.Position.X, ev.Position.Y, (ev.Position.Z + 0.8f), 5000, false, false); } catch { }
                             }
                             return true;
                         }
@@ -450,28 +450,28 @@ namespace RaldaLia
 
                         // React and flee from the player (or the ped itself when no player),
                         // then look toward the shot.
-                        try { Function.Call(Hash.TASK_REACT_AND_FLEE_PED, (InputArgument)(Entity)p, (InputArgument)(Entity)(player ?? p)); } catch { }
+                        try { Function.Call(Hash.TASK_REACT_AND_FLEE_PED, p, (player ?? p)); } catch { }
 
                         Function.Call(Hash.TASK_LOOK_AT_COORD,
-                            (InputArgument)p, (InputArgument)ev.Position.X, (InputArgument)ev.Position.Y, (InputArgument)(ev.Position.Z + 1f),
-                            (InputArgument)1500, (InputArgument)2048, (InputArgument)2);
+                            p, ev.Position.X, ev.Position.Y, (ev.Position.Z + 1f),
+                            1500, 2048, 2);
                         return true;
 
                     case MicroEvent.Argument:
                         // Peds look at the argument site
-                        Function.Call(Hash.TASK_LOOK_AT_COORD, (InputArgument)p, (InputArgument)ev.Position.X, (InputArgument)ev.Position.Y, (InputArgument)(ev.Position.Z + 1f), (InputArgument)3500, (InputArgument)2048, (InputArgument)2);
+                        Function.Call(Hash.TASK_LOOK_AT_COORD, p, ev.Position.X, ev.Position.Y, (ev.Position.Z + 1f), 3500, 2048, 2);
                         // Also make them turn to face the argument direction
-                        try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_COORD, (InputArgument)p, (InputArgument)ev.Position.X, (InputArgument)ev.Position.Y, (InputArgument)ev.Position.Z, (InputArgument)2000); } catch { }
+                        try { Function.Call(Hash.TASK_TURN_PED_TO_FACE_COORD, p, ev.Position.X, ev.Position.Y, ev.Position.Z, 2000); } catch { }
                         return true;
 
                     case MicroEvent.LoudCelebration:
                         // Peds look toward celebration
-                        Function.Call(Hash.TASK_LOOK_AT_COORD, (InputArgument)p, (InputArgument)ev.Position.X, (InputArgument)ev.Position.Y, (InputArgument)(ev.Position.Z + 1f), (InputArgument)3000, (InputArgument)2048, (InputArgument)2);
+                        Function.Call(Hash.TASK_LOOK_AT_COORD, p, ev.Position.X, ev.Position.Y, (ev.Position.Z + 1f), 3000, 2048, 2);
                         // 15% of nearby peds get an ambient cheering scenario
                         if (_rng.Next(100) < 15)
                         {
                             try { p.Task.ClearAll(); } catch { }
-                            Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, (InputArgument)(Entity)p, (InputArgument)"WORLD_HUMAN_CHEERING", (InputArgument)7000, (InputArgument)true);
+                            Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, p, "WORLD_HUMAN_CHEERING", 7000, true);
                         }
                         return true;
 
@@ -485,7 +485,7 @@ namespace RaldaLia
                         if (_rng.Next(100) >= threshold) return false;
                         Vector3 gp = ev.SecondaryPos;
                         if (gp == Vector3.Zero) gp = ev.Position;
-                        Function.Call(Hash.TASK_LOOK_AT_COORD, (InputArgument)p, (InputArgument)gp.X, (InputArgument)gp.Y, (InputArgument)(gp.Z + 1f), (InputArgument)1600, (InputArgument)2048, (InputArgument)2);
+                        Function.Call(Hash.TASK_LOOK_AT_COORD, p, gp.X, gp.Y, (gp.Z + 1f), 1600, 2048, 2);
                         // Anti-ping-pong: republish at hops+1 so the chain terminates at 2.
                         if (ev.Hops + 1 <= MAX_GAZE_HOPS)
                         {

@@ -160,7 +160,7 @@ internal static class OtbRidePickup {
                     } else if (now - _job.PhaseStartedAtMs > 14000 && SafeSpeed(car) < 0.5f) {
                         // Driver stalled: put the car on the street near the stop point and re-task the drive.
                         try { car.Position = World.GetNextPositionOnStreet(_job.CarStopPoint, true); } catch { }
-                        try { Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, friend, car, (InputArgument)_job.CarStopPoint.X, (InputArgument)_job.CarStopPoint.Y, (InputArgument)_job.CarStopPoint.Z, (InputArgument)13f, (InputArgument)0, (InputArgument)car.Model.Hash, (InputArgument)786603, (InputArgument)5f, (InputArgument)0f); } catch { }
+                        try { Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, friend, car, _job.CarStopPoint.X, _job.CarStopPoint.Y, _job.CarStopPoint.Z, 13f, 0, car.Model.Hash, 786603, 5f, 0f); } catch { }
                     }
                     break;
                 }

@@ -385,9 +385,9 @@ namespace RaldaLia
 
         private static void DrawRect(float cx, float cy, float w, float h, int r, int g, int b, int a)
         {
-            try { Function.Call(GTA.Native.Hash.DRAW_RECT, (GTA.Native.InputArgument)cx, (GTA.Native.InputArgument)cy,
-                (GTA.Native.InputArgument)w, (GTA.Native.InputArgument)h,
-                (GTA.Native.InputArgument)r, (GTA.Native.InputArgument)g, (GTA.Native.InputArgument)b, (GTA.Native.InputArgument)a); } catch { }
+            try { Function.Call(GTA.Native.Hash.DRAW_RECT, cx, cy,
+                w, h,
+                r, g, b, a); } catch { }
         }
 
         /// <summary>
@@ -399,16 +399,16 @@ namespace RaldaLia
             if (string.IsNullOrEmpty(text)) return;
             try
             {
-                Function.Call(GTA.Native.Hash.SET_TEXT_FONT, (GTA.Native.InputArgument)(bold ? 4 : 0)); // font 4 for bold, font 0 for regular.
-                Function.Call(GTA.Native.Hash.SET_TEXT_SCALE, (GTA.Native.InputArgument)scale, (GTA.Native.InputArgument)scale);
-                Function.Call(GTA.Native.Hash.SET_TEXT_COLOUR, (GTA.Native.InputArgument)r, (GTA.Native.InputArgument)g,
-                    (GTA.Native.InputArgument)b, (GTA.Native.InputArgument)255);
+                Function.Call(GTA.Native.Hash.SET_TEXT_FONT, (bold ? 4 : 0)); // font 4 for bold, font 0 for regular.
+                Function.Call(GTA.Native.Hash.SET_TEXT_SCALE, scale, scale);
+                Function.Call(GTA.Native.Hash.SET_TEXT_COLOUR, r, g,
+                    b, 255);
                 Function.Call(GTA.Native.Hash.SET_TEXT_DROP_SHADOW);
                 // "STRING" plus a player-name substring shows arbitrary text without a label
                 // entry; the three text-command calls must stay in this order.
-                Function.Call(GTA.Native.Hash.BEGIN_TEXT_COMMAND_DISPLAY_TEXT, (GTA.Native.InputArgument)"STRING");
-                Function.Call(GTA.Native.Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, (GTA.Native.InputArgument)text);
-                Function.Call(GTA.Native.Hash.END_TEXT_COMMAND_DISPLAY_TEXT, (GTA.Native.InputArgument)x, (GTA.Native.InputArgument)y);
+                Function.Call(GTA.Native.Hash.BEGIN_TEXT_COMMAND_DISPLAY_TEXT, "STRING");
+                Function.Call(GTA.Native.Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, text);
+                Function.Call(GTA.Native.Hash.END_TEXT_COMMAND_DISPLAY_TEXT, x, y);
             }
             catch { }
         }

@@ -249,7 +249,7 @@ namespace RaldaLia
                 int wantedNow = 0;
                 try
                 {
-                    wantedNow = Function.Call<int>(Hash.GET_PLAYER_WANTED_LEVEL, (InputArgument)(Player)Game.Player);
+                    wantedNow = Function.Call<int>(Hash.GET_PLAYER_WANTED_LEVEL, (Player)Game.Player);
                 }
                 catch
                 {
@@ -274,7 +274,7 @@ namespace RaldaLia
                 {
                     // A non-zero result makes the tick bail out and skips the stickup for this
                     // tick.
-                    group = Function.Call<int>((Hash)0x2107BA504071A6BB, (InputArgument)(Entity)player);
+                    group = Function.Call<int>((Hash)0x2107BA504071A6BB, player);
                 }
                 catch
                 {
@@ -481,7 +481,7 @@ namespace RaldaLia
                 string zone = "";
                 try
                 {
-                    zone = Function.Call<string>(Hash.GET_NAME_OF_ZONE, (InputArgument)pc.Position.X, (InputArgument)pc.Position.Y, (InputArgument)pc.Position.Z) ?? "";
+                    zone = Function.Call<string>(Hash.GET_NAME_OF_ZONE, pc.Position.X, pc.Position.Y, pc.Position.Z) ?? "";
                 }
                 catch
                 {
@@ -630,7 +630,7 @@ namespace RaldaLia
                 int mg = 0;
                 try
                 {
-                    mg = Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)(Entity)pc);
+                    mg = Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, pc);
                 }
                 catch
                 {
@@ -652,7 +652,7 @@ namespace RaldaLia
                         {
                             continue;
                         }
-                        if (Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)(Entity)p) == mg)
+                        if (Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, p) == mg)
                         {
                             n++;
                         }
@@ -725,7 +725,7 @@ namespace RaldaLia
                             }
                             try
                             {
-                                if (Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)(Entity)p) == Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)(Entity)pc))
+                                if (Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, p) == Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, pc))
                                 {
                                     continue;
                                 }
@@ -735,8 +735,8 @@ namespace RaldaLia
                             }
                             try
                             {
-                                int myGroup = Function.Call<int>(Hash.GET_PED_GROUP_INDEX, (InputArgument)(Entity)pc);
-                                if (myGroup != -1 && Function.Call<bool>(Hash.IS_PED_GROUP_MEMBER, (InputArgument)(Entity)p, (InputArgument)myGroup))
+                                int myGroup = Function.Call<int>(Hash.GET_PED_GROUP_INDEX, pc);
+                                if (myGroup != -1 && Function.Call<bool>(Hash.IS_PED_GROUP_MEMBER, p, myGroup))
                                 {
                                     continue;
                                 }
@@ -770,7 +770,7 @@ namespace RaldaLia
                             bool blocky = false;
                             try
                             {
-                                blocky = Function.Call<bool>((Hash)0x475768A975D5AD17, (InputArgument)(Entity)p, (InputArgument)7);
+                                blocky = Function.Call<bool>((Hash)0x475768A975D5AD17, p, 7);
                             }
                             catch
                             {
@@ -834,7 +834,7 @@ namespace RaldaLia
                 try
                 {
                     OutputArgument oa = new OutputArgument();
-                    if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE, (InputArgument)at.X, (InputArgument)at.Y, (InputArgument)at.Z, (InputArgument)oa, (InputArgument)1, (InputArgument)3f, (InputArgument)0f))
+                    if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE, at.X, at.Y, at.Z, oa, 1, 3f, 0f))
                     {
                         Vector3 rd = oa.GetResult<Vector3>();
                         if (rd != Vector3.Zero)
@@ -983,21 +983,21 @@ namespace RaldaLia
                 {
                     // Keeps the robber from reacting to ambient events while scripted. Every path
                     // through ReleaseRobber turns this back off.
-                    Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)(Entity)robber, (InputArgument)true);
+                    Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, robber, true);
                 }
                 catch
                 {
                 }
                 try
                 {
-                    Function.Call(Hash.SET_PED_CAN_SWITCH_WEAPON, (InputArgument)(Entity)robber, (InputArgument)true);
+                    Function.Call(Hash.SET_PED_CAN_SWITCH_WEAPON, robber, true);
                 }
                 catch
                 {
                 }
                 try
                 {
-                    Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)(Entity)robber, (InputArgument)OtbStickup.WEAPON_PISTOL, (InputArgument)90, (InputArgument)false, (InputArgument)false);
+                    Function.Call(Hash.GIVE_WEAPON_TO_PED, robber, OtbStickup.WEAPON_PISTOL, 90, false, false);
                 }
                 catch
                 {
@@ -1006,7 +1006,7 @@ namespace RaldaLia
                 {
                     // A pistol is given but kept holstered during the approach, and drawn only in
                     // DrawWeapon.
-                    Function.Call(Hash.SET_CURRENT_PED_WEAPON, (InputArgument)(Entity)robber, (InputArgument)OtbStickup.WEAPON_UNARMED, (InputArgument)true);
+                    Function.Call(Hash.SET_CURRENT_PED_WEAPON, robber, OtbStickup.WEAPON_UNARMED, true);
                 }
                 catch
                 {
@@ -1159,7 +1159,7 @@ namespace RaldaLia
                     bool has = false;
                     try
                     {
-                        has = Function.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY_IN_FRONT, (InputArgument)(Entity)robber, (InputArgument)(Entity)player, (InputArgument)17);
+                        has = Function.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY_IN_FRONT, robber, player, 17);
                     }
                     catch
                     {
@@ -1305,14 +1305,14 @@ namespace RaldaLia
                         e.KeepTaskOnEnd = true;
                         try
                         {
-                            Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)(Entity)robber);
+                            Function.Call(Hash.CLEAR_PED_TASKS, robber);
                         }
                         catch
                         {
                         }
                         try
                         {
-                            Function.Call(Hash.SET_CURRENT_PED_WEAPON, (InputArgument)(Entity)robber, (InputArgument)OtbStickup.WEAPON_UNARMED, (InputArgument)true);
+                            Function.Call(Hash.SET_CURRENT_PED_WEAPON, robber, OtbStickup.WEAPON_UNARMED, true);
                         }
                         catch
                         {
@@ -1363,35 +1363,35 @@ namespace RaldaLia
         {
             try
             {
-                Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)(Entity)robber);
+                Function.Call(Hash.CLEAR_PED_TASKS, robber);
             }
             catch
             {
             }
             try
             {
-                Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)(Entity)robber, (InputArgument)(Entity)player, (InputArgument)OtbStickup.DRAW_MS);
+                Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, robber, player, OtbStickup.DRAW_MS);
             }
             catch
             {
             }
             try
             {
-                Function.Call(Hash.SET_PED_CAN_SWITCH_WEAPON, (InputArgument)(Entity)robber, (InputArgument)true);
+                Function.Call(Hash.SET_PED_CAN_SWITCH_WEAPON, robber, true);
             }
             catch
             {
             }
             try
             {
-                Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)(Entity)robber, (InputArgument)OtbStickup.WEAPON_PISTOL, (InputArgument)120, (InputArgument)false, (InputArgument)true);
+                Function.Call(Hash.GIVE_WEAPON_TO_PED, robber, OtbStickup.WEAPON_PISTOL, 120, false, true);
             }
             catch
             {
             }
             try
             {
-                Function.Call(Hash.SET_CURRENT_PED_WEAPON, (InputArgument)(Entity)robber, (InputArgument)OtbStickup.WEAPON_PISTOL, (InputArgument)true);
+                Function.Call(Hash.SET_CURRENT_PED_WEAPON, robber, OtbStickup.WEAPON_PISTOL, true);
             }
             catch
             {
@@ -1414,14 +1414,14 @@ namespace RaldaLia
                 }
                 try
                 {
-                    Function.Call(Hash.SET_CURRENT_PED_WEAPON, (InputArgument)(Entity)robber, (InputArgument)OtbStickup.WEAPON_PISTOL, (InputArgument)true);
+                    Function.Call(Hash.SET_CURRENT_PED_WEAPON, robber, OtbStickup.WEAPON_PISTOL, true);
                 }
                 catch
                 {
                 }
                 try
                 {
-                    Function.Call(Hash.TASK_AIM_GUN_AT_ENTITY, (InputArgument)(Entity)robber, (InputArgument)(Entity)player, (InputArgument)11500, (InputArgument)false);
+                    Function.Call(Hash.TASK_AIM_GUN_AT_ENTITY, robber, player, 11500, false);
                 }
                 catch
                 {
@@ -1456,7 +1456,7 @@ namespace RaldaLia
             }
             try
             {
-                return Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, (InputArgument)2, (InputArgument)51);
+                return Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 2, 51);
             }
             catch
             {
@@ -1487,10 +1487,10 @@ namespace RaldaLia
                     {
                         try
                         {
-                            if (Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING, (InputArgument)Game.Player))
+                            if (Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING, Game.Player))
                             {
                                 OutputArgument oa = new OutputArgument();
-                                if (Function.Call<bool>(Hash.GET_ENTITY_PLAYER_IS_FREE_AIMING_AT, (InputArgument)Game.Player, (InputArgument)oa))
+                                if (Function.Call<bool>(Hash.GET_ENTITY_PLAYER_IS_FREE_AIMING_AT, Game.Player, oa))
                                 {
                                     Entity te = Entity.FromHandle(oa.GetResult<int>());
                                     if (te != null && te.Handle == robber.Handle)
@@ -1512,7 +1512,7 @@ namespace RaldaLia
                 bool shoved = false;
                 try
                 {
-                    shoved = Function.Call<bool>(Hash.IS_PED_IN_MELEE_COMBAT, (InputArgument)(Entity)player);
+                    shoved = Function.Call<bool>(Hash.IS_PED_IN_MELEE_COMBAT, player);
                 }
                 catch
                 {
@@ -1581,35 +1581,35 @@ namespace RaldaLia
                     e.KeepTaskOnEnd = true;
                     try
                     {
-                        Function.Call(Hash.SET_PED_CAN_SWITCH_WEAPON, (InputArgument)(Entity)robber, (InputArgument)true);
+                        Function.Call(Hash.SET_PED_CAN_SWITCH_WEAPON, robber, true);
                     }
                     catch
                     {
                     }
                     try
                     {
-                        Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)(Entity)robber, (InputArgument)OtbStickup.WEAPON_PISTOL, (InputArgument)200, (InputArgument)false, (InputArgument)true);
+                        Function.Call(Hash.GIVE_WEAPON_TO_PED, robber, OtbStickup.WEAPON_PISTOL, 200, false, true);
                     }
                     catch
                     {
                     }
                     try
                     {
-                        Function.Call(Hash.SET_CURRENT_PED_WEAPON, (InputArgument)(Entity)robber, (InputArgument)OtbStickup.WEAPON_PISTOL, (InputArgument)true);
+                        Function.Call(Hash.SET_CURRENT_PED_WEAPON, robber, OtbStickup.WEAPON_PISTOL, true);
                     }
                     catch
                     {
                     }
                     try
                     {
-                        Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)robber, (InputArgument)5, (InputArgument)true);
+                        Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, robber, 5, true);
                     }
                     catch
                     {
                     }
                     try
                     {
-                        Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)robber, (InputArgument)46, (InputArgument)false);
+                        Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, robber, 46, false);
                     }
                     catch
                     {
@@ -1623,14 +1623,14 @@ namespace RaldaLia
                     }
                     try
                     {
-                        Function.Call(Hash.SET_PED_COMBAT_ABILITY, (InputArgument)(Entity)robber, (InputArgument)2);
+                        Function.Call(Hash.SET_PED_COMBAT_ABILITY, robber, 2);
                     }
                     catch
                     {
                     }
                     try
                     {
-                        Function.Call(Hash.SET_PED_COMBAT_MOVEMENT, (InputArgument)(Entity)robber, (InputArgument)2);
+                        Function.Call(Hash.SET_PED_COMBAT_MOVEMENT, robber, 2);
                     }
                     catch
                     {
@@ -1662,21 +1662,21 @@ namespace RaldaLia
                     e.KeepTaskOnEnd = true;
                     try
                     {
-                        Function.Call(Hash.REMOVE_ALL_PED_WEAPONS, (InputArgument)(Entity)robber, (InputArgument)true);
+                        Function.Call(Hash.REMOVE_ALL_PED_WEAPONS, robber, true);
                     }
                     catch
                     {
                     }
                     try
                     {
-                        Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)(Entity)robber, (InputArgument)0, (InputArgument)false);
+                        Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, robber, 0, false);
                     }
                     catch
                     {
                     }
                     try
                     {
-                        Function.Call(Hash.TASK_SMART_FLEE_PED, (InputArgument)(Entity)robber, (InputArgument)(Entity)player, (InputArgument)120f, (InputArgument)(-1), (InputArgument)false, (InputArgument)false);
+                        Function.Call(Hash.TASK_SMART_FLEE_PED, robber, player, 120f, (-1), false, false);
                     }
                     catch
                     {
@@ -1868,7 +1868,7 @@ namespace RaldaLia
                     {
                         try
                         {
-                            Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)(Entity)rp, (InputArgument)false);
+                            Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, rp, false);
                         }
                         catch
                         {
@@ -1913,7 +1913,7 @@ namespace RaldaLia
                     {
                         try
                         {
-                            Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)(Entity)rp, (InputArgument)false);
+                            Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, rp, false);
                         }
                         catch
                         {

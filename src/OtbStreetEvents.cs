@@ -369,9 +369,9 @@ namespace RaldaLia
             FacePed(p2, p1);
             // Keep both on their tasks so they stay in the scene.
             try { Function.Call(Hash.SET_PED_KEEP_TASK,
-                (InputArgument)p1, (InputArgument)true); } catch { }
+                p1, true); } catch { }
             try { Function.Call(Hash.SET_PED_KEEP_TASK,
-                (InputArgument)p2, (InputArgument)true); } catch { }
+                p2, true); } catch { }
             // A positive duration plays once for that many ms, so the tablet idle ends after 8 s
             // instead of looping; the gesture lasts 4 s.
             LoadDictAndPlay(p1, "amb@code_human_in_bus_passenger_idles@female@tablet@base", "base", TICK_INTERVAL_MS);
@@ -404,10 +404,10 @@ namespace RaldaLia
             Ped vic = SpawnPed(PickModel(PoolCivilian), Offset(pos, 1.2f));
             if (thug == null || vic == null) { Cleanup(thug, vic); return null; }
             TrackPed(ev, thug); TrackPed(ev, vic);
-            try { Function.Call(Hash.GIVE_WEAPON_TO_PED, (InputArgument)(Entity)thug, (InputArgument)453432689, (InputArgument)200, (InputArgument)false, (InputArgument)true); } catch { }
+            try { Function.Call(Hash.GIVE_WEAPON_TO_PED, thug, 453432689, 200, false, true); } catch { }
             // The aim task is bounded by the same 8000 ms, so the hold-up pose does not last the
             // whole event.
-            try { Function.Call(Hash.TASK_AIM_GUN_AT_ENTITY, (InputArgument)(Entity)thug, (InputArgument)(Entity)vic, (InputArgument)(int)TICK_INTERVAL_MS, (InputArgument)false); } catch { }
+            try { Function.Call(Hash.TASK_AIM_GUN_AT_ENTITY, thug, vic, (int)TICK_INTERVAL_MS, false); } catch { }
             LoadDictAndPlay(vic, "random@arrests@busted", "idle_b", -1);
             return ev;
         }
@@ -452,60 +452,60 @@ namespace RaldaLia
 
             // Let both react to events again, empty their hands and switch
             // them to fists.
-            try { Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)(Entity)f1, (InputArgument)false); } catch { }
-            try { Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)(Entity)f2, (InputArgument)false); } catch { }
-            try { Function.Call(Hash.REMOVE_ALL_PED_WEAPONS, (InputArgument)(Entity)f1, (InputArgument)true); } catch { }
-            try { Function.Call(Hash.REMOVE_ALL_PED_WEAPONS, (InputArgument)(Entity)f2, (InputArgument)true); } catch { }
-            try { Function.Call(Hash.SET_CURRENT_PED_WEAPON, (InputArgument)(Entity)f1, (InputArgument)(-1569615261), (InputArgument)true); } catch { }
-            try { Function.Call(Hash.SET_CURRENT_PED_WEAPON, (InputArgument)(Entity)f2, (InputArgument)(-1569615261), (InputArgument)true); } catch { }
+            try { Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, f1, false); } catch { }
+            try { Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, f2, false); } catch { }
+            try { Function.Call(Hash.REMOVE_ALL_PED_WEAPONS, f1, true); } catch { }
+            try { Function.Call(Hash.REMOVE_ALL_PED_WEAPONS, f2, true); } catch { }
+            try { Function.Call(Hash.SET_CURRENT_PED_WEAPON, f1, (-1569615261), true); } catch { }
+            try { Function.Call(Hash.SET_CURRENT_PED_WEAPON, f2, (-1569615261), true); } catch { }
 
             foreach (Ped f in new Ped[] { f1, f2 })
             {
                 // Combat attributes, ability, movement and range for a melee
                 // brawl, no fleeing, extra health, and keep the task.
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)5, (InputArgument)true); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)17, (InputArgument)false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)46, (InputArgument)false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)1, (InputArgument)false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)0, (InputArgument)false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)2, (InputArgument)false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)41, (InputArgument)true); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, (InputArgument)(Entity)f, (InputArgument)2); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_MOVEMENT, (InputArgument)(Entity)f, (InputArgument)3); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_RANGE, (InputArgument)(Entity)f, (InputArgument)0); } catch { }
-                try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)(Entity)f, (InputArgument)0, (InputArgument)false); } catch { }
-                try { Function.Call((Hash)0x9AC577F5A12AD8A9, (InputArgument)(Entity)f, (InputArgument)(-957453492)); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, f, 5, true); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, f, 17, false); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, f, 46, false); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, f, 1, false); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, f, 0, false); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, f, 2, false); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, f, 41, true); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ABILITY, f, 2); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_MOVEMENT, f, 3); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_RANGE, f, 0); } catch { }
+                try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, f, 0, false); } catch { }
+                try { Function.Call((Hash)0x9AC577F5A12AD8A9, f, (-957453492)); } catch { }
                 // Health is set to the raised maximum so both start full with 75 above their
                 // model's default.
                 try { int mh = ((Entity)f).MaxHealth; ((Entity)f).MaxHealth = mh + 75; ((Entity)f).Health = ((Entity)f).MaxHealth; } catch { }
-                try { Function.Call(Hash.SET_PED_KEEP_TASK, (InputArgument)(Entity)f, (InputArgument)true); } catch { }
+                try { Function.Call(Hash.SET_PED_KEEP_TASK, f, true); } catch { }
             }
 
             // Dedicated mutually hostile relationship group pair so the two
             // brawlers hate each other at the rel-group level.
             int rgA = 0, rgB = 0;
-            try { Function.Call(Hash.ADD_RELATIONSHIP_GROUP, (InputArgument)"OTB_FIGHTER_A", (void*)&rgA); } catch { }
-            try { Function.Call(Hash.ADD_RELATIONSHIP_GROUP, (InputArgument)"OTB_FIGHTER_B", (void*)&rgB); } catch { }
+            try { Function.Call(Hash.ADD_RELATIONSHIP_GROUP, "OTB_FIGHTER_A", (void*)&rgA); } catch { }
+            try { Function.Call(Hash.ADD_RELATIONSHIP_GROUP, "OTB_FIGHTER_B", (void*)&rgB); } catch { }
             // If the group call did not fill the out value, the name hash is used instead, so
             // later calls still get a non-zero group.
             if (rgA == 0) rgA = Game.GenerateHash("OTB_FIGHTER_A");
             if (rgB == 0) rgB = Game.GenerateHash("OTB_FIGHTER_B");
-            try { Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)(Entity)f1, (InputArgument)rgA); } catch { }
-            try { Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, (InputArgument)(Entity)f2, (InputArgument)rgB); } catch { }
+            try { Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, f1, rgA); } catch { }
+            try { Function.Call(Hash.SET_PED_RELATIONSHIP_GROUP_HASH, f2, rgB); } catch { }
             // Both directions are set because relationships between groups are one-way.
-            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, (InputArgument)5, (InputArgument)rgA, (InputArgument)rgB); } catch { }
-            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, (InputArgument)5, (InputArgument)rgB, (InputArgument)rgA); } catch { }
+            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, 5, rgA, rgB); } catch { }
+            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, 5, rgB, rgA); } catch { }
             // Both brawler groups and the player's group respect each other
             // so the fight doesn't turn on the player.
             uint playerRel = (uint)Game.GenerateHash("PLAYER");
-            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, (InputArgument)1, (InputArgument)rgA, (InputArgument)(int)playerRel); } catch { }
-            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, (InputArgument)1, (InputArgument)rgB, (InputArgument)(int)playerRel); } catch { }
-            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, (InputArgument)1, (InputArgument)(int)playerRel, (InputArgument)rgA); } catch { }
-            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, (InputArgument)1, (InputArgument)(int)playerRel, (InputArgument)rgB); } catch { }
+            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, 1, rgA, (int)playerRel); } catch { }
+            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, 1, rgB, (int)playerRel); } catch { }
+            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, 1, (int)playerRel, rgA); } catch { }
+            try { Function.Call(Hash.SET_RELATIONSHIP_BETWEEN_GROUPS, 1, (int)playerRel, rgB); } catch { }
 
             // Task each to target the other, then a FightAgainst task on top.
-            try { Function.Call(Hash.TASK_COMBAT_PED, (InputArgument)(Entity)f1, (InputArgument)(Entity)f2, (InputArgument)0, (InputArgument)16); } catch { }
-            try { Function.Call(Hash.TASK_COMBAT_PED, (InputArgument)(Entity)f2, (InputArgument)(Entity)f1, (InputArgument)0, (InputArgument)16); } catch { }
+            try { Function.Call(Hash.TASK_COMBAT_PED, f1, f2, 0, 16); } catch { }
+            try { Function.Call(Hash.TASK_COMBAT_PED, f2, f1, 0, 16); } catch { }
             // Both tasks are issued; the managed FightAgainst replaces the native combat task just
             // given, with -1 meaning no timeout.
             try { f1.Task.FightAgainst(f2, -1); } catch { }
@@ -536,7 +536,7 @@ namespace RaldaLia
             // The clipset is requested without waiting for it to load, so the walk style can fail
             // to apply on a first use.
             try { Function.Call(Hash.REQUEST_ANIM_SET, "MOVE_M@DRUNK@VERYDRUNK"); } catch { }
-            try { Function.Call(Hash.SET_PED_MOVEMENT_CLIPSET, (InputArgument)(Entity)d, "MOVE_M@DRUNK@VERYDRUNK", (InputArgument)1.0f); } catch { }
+            try { Function.Call(Hash.SET_PED_MOVEMENT_CLIPSET, d, "MOVE_M@DRUNK@VERYDRUNK", 1.0f); } catch { }
             try { d.Task.WanderAround(d.Position, 8f); } catch { }
             return ev;
         }
@@ -571,9 +571,9 @@ namespace RaldaLia
                 // Persistence stops the game from culling the ped before Despawn; Despawn and
                 // Cleanup undo it with MarkAsNoLongerNeeded.
                 try { p.IsPersistent = true; } catch { }
-                try { Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)(Entity)p, (InputArgument)true); } catch { }
-                try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, (InputArgument)(Entity)p, (InputArgument)0, (InputArgument)false); } catch { }
-                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, (InputArgument)(Entity)p, (InputArgument)17, (InputArgument)false); } catch { }
+                try { Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, p, true); } catch { }
+                try { Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, p, 0, false); } catch { }
+                try { Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 17, false); } catch { }
                 // Dress them and give them a voice. Gang-flavored models
                 // get gang voices.
                 try
@@ -604,18 +604,18 @@ namespace RaldaLia
         }
 
         private static void FacePed(Ped a, Ped b)
-        { try { if (a != null && b != null) Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)(Entity)a, (InputArgument)(Entity)b, -1); } catch { } }
+        { try { if (a != null && b != null) Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, a, b, -1); } catch { } }
 
         private static void LoadDictAndPlay(Ped p, string dict, string clip, int durationMs)
         {
             try
             {
-                Function.Call(Hash.REQUEST_ANIM_DICT, (InputArgument)dict);
+                Function.Call(Hash.REQUEST_ANIM_DICT, dict);
                 int w = 0;
                 // Up to 12 × 50 ms = 600 ms of waiting; if the dictionary still is not in memory
                 // the ped is left without the animation.
-                while (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, (InputArgument)dict) && w < 12) { Script.Wait(50); w++; }
-                if (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, (InputArgument)dict)) return;
+                while (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, dict) && w < 12) { Script.Wait(50); w++; }
+                if (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, dict)) return;
                 // Negative duration means loop forever; zero also plays once with -1 as its
                 // length.
                 AnimationFlags flags = (durationMs < 0 ? AnimationFlags.Loop : AnimationFlags.None);
@@ -663,7 +663,7 @@ namespace RaldaLia
                         Ped p = Entity.FromHandle(h) as Ped;
                         if (p != null && p.Exists())
                         {
-                            try { Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)(Entity)p, (InputArgument)false); } catch { }
+                            try { Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, p, false); } catch { }
                             try { p.MarkAsNoLongerNeeded(); } catch { }
                         }
                     }

@@ -82,7 +82,7 @@ namespace RaldaLia
                 try
                 {
                     OutputArgument outArg = new OutputArgument();
-                    if (Function.Call<bool>(Hash.GET_PED_LAST_WEAPON_IMPACT_COORD, (InputArgument)(Entity)ped, (InputArgument)outArg)) target = outArg.GetResult<Vector3>();
+                    if (Function.Call<bool>(Hash.GET_PED_LAST_WEAPON_IMPACT_COORD, ped, outArg)) target = outArg.GetResult<Vector3>();
                 }
                 catch { }
                 // Vector3.Zero means no impact was reported or the call threw, so no line is drawn
@@ -94,14 +94,14 @@ namespace RaldaLia
                 {
                     // Bone 28422 is used as the hand origin; a zero result falls back to half a
                     // metre ahead of and above the ped's position.
-                    origin = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, (InputArgument)(Entity)ped, (InputArgument)28422, (InputArgument)0f, (InputArgument)0f, (InputArgument)0f);
+                    origin = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, ped, 28422, 0f, 0f, 0f);
                     if (origin == Vector3.Zero) origin = ped.Position + ped.ForwardVector * 0.5f + new Vector3(0f, 0f, 0.5f);
                 }
                 catch { origin = ped.Position; }
 
                 // DRAW_LINE lasts a single frame, so the line stays visible only while this runs
                 // every tick and the ped keeps shooting; alpha is fixed at 200.
-                try { Function.Call(Hash.DRAW_LINE, (InputArgument)origin.X, (InputArgument)origin.Y, (InputArgument)origin.Z, (InputArgument)target.X, (InputArgument)target.Y, (InputArgument)target.Z, (InputArgument)r, (InputArgument)g, (InputArgument)b, (InputArgument)200); }
+                try { Function.Call(Hash.DRAW_LINE, origin.X, origin.Y, origin.Z, target.X, target.Y, target.Z, r, g, b, 200); }
                 catch { }
             }
             catch { }

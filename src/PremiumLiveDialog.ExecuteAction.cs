@@ -1328,7 +1328,7 @@ namespace RaldaLia
                             Function.Call(Hash.REQUEST_ANIM_DICT, "gestures@f@standing@casual");
                             // Blend in 8 and out -8, for FACE_PLAYER_REFRESH_MS milliseconds, with
                             // flag 48.
-                            Function.Call(Hash.TASK_PLAY_ANIM, (InputArgument)target,
+                            Function.Call(Hash.TASK_PLAY_ANIM, target,
                                 "gestures@f@standing@casual", "gesture_easy_now",
                                 8f, -8f, FACE_PLAYER_REFRESH_MS, 48, 0f, false, false, false);
                         }
@@ -2027,7 +2027,7 @@ namespace RaldaLia
                             if (aimCover != null)
                             {
                                 // Aims for 9 s; false means the aim is not held past that.
-                                try { Function.Call(Hash.TASK_AIM_GUN_AT_ENTITY, target, (InputArgument)aimCover, 9000, false); }
+                                try { Function.Call(Hash.TASK_AIM_GUN_AT_ENTITY, target, aimCover, 9000, false); }
                                 catch { }
                                 try { UI.Notify("~b~They've got them covered.~s~"); }
                                 catch { }

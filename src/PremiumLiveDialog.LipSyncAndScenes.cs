@@ -54,13 +54,13 @@ namespace RaldaLia
                         // The ped may have been deleted during the 250ms delay. Existence is
                         // checked through the native on the captured entity, so a freed handle is
                         // never passed to PLAY_FACIAL_ANIM.
-                        try { ok = capturedPed != null && Function.Call<bool>(Hash.DOES_ENTITY_EXIST, (InputArgument)(Entity)capturedPed); } catch { }
+                        try { ok = capturedPed != null && Function.Call<bool>(Hash.DOES_ENTITY_EXIST, capturedPed); } catch { }
                         if (!ok) return;
                         bool loaded = false;
                         try { loaded = Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, LIPSYNC_DICT); } catch { }
                         if (!loaded) return;
                         try { OtbCrashTrail.Danger("LipSync.StartFacial", "h=" + capturedHandle); } catch { }
-                        Function.Call(Hash.PLAY_FACIAL_ANIM, (InputArgument)(Entity)capturedPed, LIPSYNC_ANIM, LIPSYNC_DICT);
+                        Function.Call(Hash.PLAY_FACIAL_ANIM, capturedPed, LIPSYNC_ANIM, LIPSYNC_DICT);
                         // Both handles are recorded only after the facial call returns. A failed
                         // or skipped start leaves the dedup state untouched, so a later start can
                         // still run.
@@ -129,13 +129,13 @@ namespace RaldaLia
                         bool ok = false;
                         // The ped can vanish during the 100ms delay, so it is re-checked before
                         // the neutral clip is applied.
-                        try { ok = capturedPed != null && Function.Call<bool>(Hash.DOES_ENTITY_EXIST, (InputArgument)(Entity)capturedPed); } catch { }
+                        try { ok = capturedPed != null && Function.Call<bool>(Hash.DOES_ENTITY_EXIST, capturedPed); } catch { }
                         if (!ok) return;
                         bool loaded = false;
                         try { loaded = Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, LIPSYNC_NEUTRAL_DICT); } catch { }
                         if (!loaded) return;
                         try { OtbCrashTrail.Danger("LipSync.StopFacial", "h=" + capturedHandle); } catch { }
-                        Function.Call(Hash.PLAY_FACIAL_ANIM, (InputArgument)(Entity)capturedPed, LIPSYNC_NEUTRAL_ANIM, LIPSYNC_NEUTRAL_DICT);
+                        Function.Call(Hash.PLAY_FACIAL_ANIM, capturedPed, LIPSYNC_NEUTRAL_ANIM, LIPSYNC_NEUTRAL_DICT);
                         // The lip-sync handle is cleared only if it still points at this ped, so
                         // stopping one ped never wipes the record of another that started since.
                         if (capturedHandle == lipSyncPedHandle) lipSyncPedHandle = 0;
@@ -233,9 +233,9 @@ namespace RaldaLia
                 {
                     try
                     {
-                        int startBone = Function.Call<int>(Hash.GET_PED_BONE_INDEX, (InputArgument)(Entity)propSource, BONE_TAG_PH_R_HAND);
-                        Function.Call(Hash.ATTACH_ENTITY_TO_ENTITY, (InputArgument)(Entity)createdProp,
-                            (InputArgument)(Entity)propSource, (InputArgument)startBone,
+                        int startBone = Function.Call<int>(Hash.GET_PED_BONE_INDEX, propSource, BONE_TAG_PH_R_HAND);
+                        Function.Call(Hash.ATTACH_ENTITY_TO_ENTITY, createdProp,
+                            propSource, startBone,
                             0.12f, 0.028f, 0.001f, 10.0f, 0.0f, 0.0f,
                             true, true, false, false, 2, true);
                     }
@@ -256,10 +256,10 @@ namespace RaldaLia
                     {
                         // Detaching first drops the source-hand link, so the reattach doesn't
                         // stack on a prior attachment.
-                        try { Function.Call(Hash.DETACH_ENTITY, (InputArgument)(Entity)propRef, true, true); } catch { }
-                        int destBone = Function.Call<int>(Hash.GET_PED_BONE_INDEX, (InputArgument)(Entity)propDestination, BONE_TAG_PH_R_HAND);
-                        Function.Call(Hash.ATTACH_ENTITY_TO_ENTITY, (InputArgument)(Entity)propRef,
-                            (InputArgument)(Entity)propDestination, (InputArgument)destBone,
+                        try { Function.Call(Hash.DETACH_ENTITY, propRef, true, true); } catch { }
+                        int destBone = Function.Call<int>(Hash.GET_PED_BONE_INDEX, propDestination, BONE_TAG_PH_R_HAND);
+                        Function.Call(Hash.ATTACH_ENTITY_TO_ENTITY, propRef,
+                            propDestination, destBone,
                             0.12f, 0.028f, 0.001f, 10.0f, 0.0f, 0.0f,
                             true, true, false, false, 2, true);
                     }
@@ -274,7 +274,7 @@ namespace RaldaLia
                     {
                         if (propRef != null && propRef.Exists())
                         {
-                            try { Function.Call(Hash.DETACH_ENTITY, (InputArgument)(Entity)propRef, true, true); } catch { }
+                            try { Function.Call(Hash.DETACH_ENTITY, propRef, true, true); } catch { }
                             try { propRef.Delete(); } catch { }
                         }
                     }
@@ -282,14 +282,14 @@ namespace RaldaLia
                     try
                     {
                         if (capturedTarget != null && capturedTarget.Exists())
-                            Function.Call(Hash.STOP_ANIM_TASK, (InputArgument)(Entity)capturedTarget,
+                            Function.Call(Hash.STOP_ANIM_TASK, capturedTarget,
                                 HANDOFF_ANIM_DICT, HANDOFF_ANIM_FRANKLIN, -4.0f);
                     }
                     catch { }
                     try
                     {
                         if (capturedPlayer != null && capturedPlayer.Exists())
-                            Function.Call(Hash.STOP_ANIM_TASK, (InputArgument)(Entity)capturedPlayer,
+                            Function.Call(Hash.STOP_ANIM_TASK, capturedPlayer,
                                 HANDOFF_ANIM_DICT, HANDOFF_ANIM_SHOPKEEPER, -4.0f);
                     }
                     catch { }
@@ -311,10 +311,10 @@ namespace RaldaLia
                     {
                         if (capturedPlayer == null || !capturedPlayer.Exists()) return;
                         bool stillInDict = false;
-                        try { stillInDict = Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, (InputArgument)(Entity)capturedPlayer, HANDOFF_ANIM_DICT, HANDOFF_ANIM_SHOPKEEPER, 3); } catch { }
+                        try { stillInDict = Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, capturedPlayer, HANDOFF_ANIM_DICT, HANDOFF_ANIM_SHOPKEEPER, 3); } catch { }
                         if (stillInDict)
                         {
-                            try { Function.Call(Hash.STOP_ANIM_TASK, (InputArgument)(Entity)capturedPlayer, HANDOFF_ANIM_DICT, HANDOFF_ANIM_SHOPKEEPER, -8.0f); } catch { }
+                            try { Function.Call(Hash.STOP_ANIM_TASK, capturedPlayer, HANDOFF_ANIM_DICT, HANDOFF_ANIM_SHOPKEEPER, -8.0f); } catch { }
                             try { capturedPlayer.Task.ClearSecondary(); } catch { }
                             try { UI.Notify("~o~Handoff anim force-cleared (was stuck)."); } catch { }
                         }
@@ -637,7 +637,7 @@ namespace RaldaLia
                     return;
                 }
                 bool inScenario = false;
-                try { inScenario = Function.Call<bool>(NativeHashHelper.FromLong(2013272256919514158L), (InputArgument)(Entity)actor); }
+                try { inScenario = Function.Call<bool>(NativeHashHelper.FromLong(2013272256919514158L), actor); }
                 catch { }
                 if (inScenario)
                 {
@@ -688,9 +688,9 @@ namespace RaldaLia
             if (spawned == null || !spawned.Exists()) return;
             try
             {
-                int startBone = Function.Call<int>(Hash.GET_PED_BONE_INDEX, (InputArgument)(Entity)actor, BONE_TAG_PH_R_HAND);
-                Function.Call(Hash.ATTACH_ENTITY_TO_ENTITY, (InputArgument)(Entity)spawned,
-                    (InputArgument)(Entity)actor, (InputArgument)startBone,
+                int startBone = Function.Call<int>(Hash.GET_PED_BONE_INDEX, actor, BONE_TAG_PH_R_HAND);
+                Function.Call(Hash.ATTACH_ENTITY_TO_ENTITY, spawned,
+                    actor, startBone,
                     0.12f, 0.028f, 0.001f, 10.0f, 0.0f, 0.0f,
                     true, true, false, false, 2, true);
             }
@@ -703,7 +703,7 @@ namespace RaldaLia
                 {
                     if (capturedProp != null && capturedProp.Exists())
                     {
-                        try { Function.Call(Hash.DETACH_ENTITY, (InputArgument)(Entity)capturedProp, true, true); } catch { }
+                        try { Function.Call(Hash.DETACH_ENTITY, capturedProp, true, true); } catch { }
                         try { capturedProp.Delete(); } catch { }
                     }
                 }

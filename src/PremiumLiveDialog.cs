@@ -178,15 +178,15 @@ namespace RaldaLia
                     try
                     {
                         GTA.Native.Function.Call(unchecked((GTA.Native.Hash)(-5134454549476615409L)),
-                            (GTA.Native.InputArgument)ped);
+                            ped);
                     }
                     catch { }
                     try
                     {
                         GTA.Native.Function.Call(
                             unchecked((GTA.Native.Hash)(-7326267142760961648L)),
-                            (GTA.Native.InputArgument)ped,
-                            (GTA.Native.InputArgument)0);
+                            ped,
+                            0);
                     }
                     catch { }
                 }
@@ -354,24 +354,24 @@ namespace RaldaLia
             // Potential passengers ride as allies, not as ambient pedestrians.
             try { p.RelationshipGroup = LSL.CustomerRel; } catch { }
             try { GTA.Native.Function.Call((GTA.Native.Hash)8116279360099375049L,
-                (GTA.Native.InputArgument)p,
-                (GTA.Native.InputArgument)0,
-                (GTA.Native.InputArgument)false); } catch { }
+                p,
+                0,
+                false); } catch { }
             try { GTA.Native.Function.Call(
                 unchecked((GTA.Native.Hash)(-6955927877681029095L)),
-                (GTA.Native.InputArgument)p,
-                (GTA.Native.InputArgument)46,
-                (GTA.Native.InputArgument)false); } catch { }
+                p,
+                46,
+                false); } catch { }
             try { GTA.Native.Function.Call(
                 unchecked((GTA.Native.Hash)(-6955927877681029095L)),
-                (GTA.Native.InputArgument)p,
-                (GTA.Native.InputArgument)17,
-                (GTA.Native.InputArgument)true); } catch { }
+                p,
+                17,
+                true); } catch { }
             try { GTA.Native.Function.Call(
                 (GTA.Native.Hash)1807067481085428835L,
-                (GTA.Native.InputArgument)p,
-                (GTA.Native.InputArgument)17,
-                (GTA.Native.InputArgument)true); } catch { }
+                p,
+                17,
+                true); } catch { }
             try
             {
                 OtbCore.Mood m = OtbCore.GetMood(p);
@@ -728,12 +728,12 @@ namespace RaldaLia
                 try { ped.KeepTaskWhenMarkedAsNoLongerNeeded = false; } catch { }
                 try { GTA.Native.Function.Call(
                     unchecked((GTA.Native.Hash)(-4510620466277374747L)),
-                    (GTA.Native.InputArgument)ped,
-                    (GTA.Native.InputArgument)true); } catch { }
+                    ped,
+                    true); } catch { }
                 try { GTA.Native.Function.Call(
                     unchecked((GTA.Native.Hash)(-6950556924876694540L)),
-                    (GTA.Native.InputArgument)ped,
-                    (GTA.Native.InputArgument)false); } catch { }
+                    ped,
+                    false); } catch { }
             }
             catch { }
         }

@@ -278,8 +278,8 @@ namespace RaldaLia
             {
                 Vector3 route = RouteLocation(spec);
                 GTA.Native.Function.Call(GTA.Native.Hash.SET_NEW_WAYPOINT,
-                    (GTA.Native.InputArgument)route.X,
-                    (GTA.Native.InputArgument)route.Y);
+                    route.X,
+                    route.Y);
             }
             catch { }
             return true;
@@ -318,8 +318,8 @@ namespace RaldaLia
                 {
                     Vector3 route = RouteLocation(spec);
                     GTA.Native.Function.Call(GTA.Native.Hash.SET_NEW_WAYPOINT,
-                        (GTA.Native.InputArgument)route.X,
-                        (GTA.Native.InputArgument)route.Y);
+                        route.X,
+                        route.Y);
                 }
                 catch { }
                 try { LsFunctions.TextMsg(LSL.DealerMenuName, "Order", "I got you. Go to the ~y~" + spec.DisplayName + "~s~ and pick it up from the room. ~b~Waypoint set - no teleport.~s~"); } catch { }
@@ -876,14 +876,14 @@ namespace RaldaLia
 
                 // Screen-wrapped transition so the player never flickers on
                 // the wrong side of the fade.
-                try { GTA.Native.Function.Call(GTA.Native.Hash.DO_SCREEN_FADE_OUT, (GTA.Native.InputArgument)350); } catch { }
+                try { GTA.Native.Function.Call(GTA.Native.Hash.DO_SCREEN_FADE_OUT, 350); } catch { }
 
                 // Request the interior IPLs before the warp.
                 if (entering && spec.InteriorIpls != null)
                 {
                     foreach (string ipl in spec.InteriorIpls)
                     {
-                        try { GTA.Native.Function.Call(GTA.Native.Hash.REQUEST_IPL, (GTA.Native.InputArgument)ipl); }
+                        try { GTA.Native.Function.Call(GTA.Native.Hash.REQUEST_IPL, ipl); }
                         catch { }
                     }
                 }
@@ -909,18 +909,18 @@ namespace RaldaLia
                                     if (spec.InteriorIpls != null)
                                         foreach (string ipl in spec.InteriorIpls)
                                         {
-                                            try { GTA.Native.Function.Call(GTA.Native.Hash.REMOVE_IPL, (GTA.Native.InputArgument)ipl); } catch { }
+                                            try { GTA.Native.Function.Call(GTA.Native.Hash.REMOVE_IPL, ipl); } catch { }
                                         }
                                     try { OtbCrashTrail.Log("production.entrance.noInterior", spec.Key); } catch { }
                                     try { UI.Notify("~r~Couldn't load the " + spec.DisplayName + " interior.~s~ Try again in a moment."); } catch { }
                                     return; // finally{} still lifts the fade
                                 }
                                 // Pin it so the streamed interior stays loaded.
-                                try { GTA.Native.Function.Call(GTA.Native.Hash.PIN_INTERIOR_IN_MEMORY, (GTA.Native.InputArgument)iid); pinnedEntranceInteriorId = iid; } catch { }
+                                try { GTA.Native.Function.Call(GTA.Native.Hash.PIN_INTERIOR_IN_MEMORY, iid); pinnedEntranceInteriorId = iid; } catch { }
                                 // Request collision at the target spot.
-                                try { GTA.Native.Function.Call(GTA.Native.Hash.REQUEST_COLLISION_AT_COORD, (GTA.Native.InputArgument)target.X, (GTA.Native.InputArgument)target.Y, (GTA.Native.InputArgument)target.Z); } catch { }
+                                try { GTA.Native.Function.Call(GTA.Native.Hash.REQUEST_COLLISION_AT_COORD, target.X, target.Y, target.Z); } catch { }
                             }
-                            try { GTA.Native.Function.Call(GTA.Native.Hash.SET_ENTITY_COORDS, (GTA.Native.InputArgument)p, (GTA.Native.InputArgument)target.X, (GTA.Native.InputArgument)target.Y, (GTA.Native.InputArgument)target.Z, (GTA.Native.InputArgument)false, (GTA.Native.InputArgument)false, (GTA.Native.InputArgument)false, (GTA.Native.InputArgument)true); } catch { }
+                            try { GTA.Native.Function.Call(GTA.Native.Hash.SET_ENTITY_COORDS, p, target.X, target.Y, target.Z, false, false, false, true); } catch { }
                             // On exit, the unpin and IPL removal run after the warp has moved the
                             // player out. Releasing the interior first could unload it under the
                             // player.
@@ -930,7 +930,7 @@ namespace RaldaLia
                                 {
                                     if (pinnedEntranceInteriorId != 0)
                                     {
-                                        GTA.Native.Function.Call(GTA.Native.Hash.UNPIN_INTERIOR, (GTA.Native.InputArgument)pinnedEntranceInteriorId);
+                                        GTA.Native.Function.Call(GTA.Native.Hash.UNPIN_INTERIOR, pinnedEntranceInteriorId);
                                         pinnedEntranceInteriorId = 0;
                                     }
                                 }
@@ -938,7 +938,7 @@ namespace RaldaLia
                                 if (spec.InteriorIpls != null)
                                     foreach (string ipl in spec.InteriorIpls)
                                     {
-                                        try { GTA.Native.Function.Call(GTA.Native.Hash.REMOVE_IPL, (GTA.Native.InputArgument)ipl); } catch { }
+                                        try { GTA.Native.Function.Call(GTA.Native.Hash.REMOVE_IPL, ipl); } catch { }
                                     }
                             }
                             else
@@ -953,18 +953,18 @@ namespace RaldaLia
                                         Ped pp = LSL.player?.Character;
                                         if (pp == null || !pp.Exists()) return;
                                         int nowIid = 0;
-                                        try { nowIid = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_INTERIOR_FROM_ENTITY, (GTA.Native.InputArgument)pp); } catch { }
+                                        try { nowIid = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_INTERIOR_FROM_ENTITY, pp); } catch { }
                                         if (nowIid == 0)
                                         {
                                             try { OtbCrashTrail.Log("production.entrance.fellOut", spec.Key); } catch { }
                                             // Release the pin.
-                                            try { if (pinnedEntranceInteriorId != 0) { GTA.Native.Function.Call(GTA.Native.Hash.UNPIN_INTERIOR, (GTA.Native.InputArgument)pinnedEntranceInteriorId); pinnedEntranceInteriorId = 0; } } catch { }
+                                            try { if (pinnedEntranceInteriorId != 0) { GTA.Native.Function.Call(GTA.Native.Hash.UNPIN_INTERIOR, pinnedEntranceInteriorId); pinnedEntranceInteriorId = 0; } } catch { }
                                             if (spec.InteriorIpls != null)
                                                 foreach (string ipl in spec.InteriorIpls)
                                                 {
-                                                    try { GTA.Native.Function.Call(GTA.Native.Hash.REMOVE_IPL, (GTA.Native.InputArgument)ipl); } catch { }
+                                                    try { GTA.Native.Function.Call(GTA.Native.Hash.REMOVE_IPL, ipl); } catch { }
                                                 }
-                                            try { GTA.Native.Function.Call(GTA.Native.Hash.SET_ENTITY_COORDS, (GTA.Native.InputArgument)pp, (GTA.Native.InputArgument)spec.EntranceLocation.X, (GTA.Native.InputArgument)spec.EntranceLocation.Y, (GTA.Native.InputArgument)spec.EntranceLocation.Z, (GTA.Native.InputArgument)false, (GTA.Native.InputArgument)false, (GTA.Native.InputArgument)false, (GTA.Native.InputArgument)true); } catch { }
+                                            try { GTA.Native.Function.Call(GTA.Native.Hash.SET_ENTITY_COORDS, pp, spec.EntranceLocation.X, spec.EntranceLocation.Y, spec.EntranceLocation.Z, false, false, false, true); } catch { }
                                             try { UI.Notify("~r~" + spec.DisplayName + " interior didn't load right.~s~ Try the door again."); } catch { }
                                         }
                                     }
@@ -986,7 +986,7 @@ namespace RaldaLia
                         // waits 350 ms more so the warp settles first.
                         OtbMainThread.ScheduleIn(350, () =>
                         {
-                            try { GTA.Native.Function.Call(GTA.Native.Hash.DO_SCREEN_FADE_IN, (GTA.Native.InputArgument)350); } catch { }
+                            try { GTA.Native.Function.Call(GTA.Native.Hash.DO_SCREEN_FADE_IN, 350); } catch { }
                             entranceTransitionBusy = false;
                         });
                     }
@@ -1295,8 +1295,8 @@ namespace RaldaLia
                     try { pendingHectorBlip.Color = (BlipColor)66; } catch { }
                     try { pendingHectorBlip.Name = "Hector Lab Pickup"; } catch { }
                     try { pendingHectorBlip.ShowRoute = true; } catch { }
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLIP_ROUTE, (GTA.Native.InputArgument)pendingHectorBlip, (GTA.Native.InputArgument)true); } catch { }
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLIP_ROUTE_COLOUR, (GTA.Native.InputArgument)pendingHectorBlip, (GTA.Native.InputArgument)5); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLIP_ROUTE, pendingHectorBlip, true); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLIP_ROUTE_COLOUR, pendingHectorBlip, 5); } catch { }
                 }
             }
             catch { }
@@ -1347,8 +1347,8 @@ namespace RaldaLia
                         : spec.Key == "WeedFarm" ? BlipColor.Green
                         : spec.Key == "OtherDrugLab" ? (BlipColor)66
                         : BlipColor.White;
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLIP_SCALE, (GTA.Native.InputArgument)b, (GTA.Native.InputArgument)0.95f); } catch { }
-                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLIP_AS_SHORT_RANGE, (GTA.Native.InputArgument)b, (GTA.Native.InputArgument)false); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLIP_SCALE, b, 0.95f); } catch { }
+                    try { GTA.Native.Function.Call(GTA.Native.Hash.SET_BLIP_AS_SHORT_RANGE, b, false); } catch { }
                     try { b.Name = "OnTheBlock: " + spec.DisplayName; } catch { }
                     facilityBlips[spec.Key] = b;
                 }
