@@ -71,21 +71,21 @@ namespace RaldaLia
                 int n = contacts?.Count ?? 0;
                 int unread = 0;
                 try { foreach (var c in contacts ?? new List<Contact>()) { var th = GetThread(c.Fingerprint); if (th != null) foreach (var m in th) if (m != null && !m.FromPlayer && Game.GameTime - m.SentAtGameTime < 180000) unread++; } } catch { }
-                V3_T("CONTACTS", 22, 50, 0.55f, V3_Fg, GTA.UI.Alignment.Left);
-                V3_T(n.ToString() + " NUMBERS · " + unread.ToString() + " UNREAD", 22, 94, 0.20f, V3_Fg3, GTA.UI.Alignment.Left);
-                V3_R(526, 50, 32, 32, V3_Panel);
-                V3_T("+", 544, 54, 0.42f, V3_Fg2, GTA.UI.Alignment.Center);
-                V3_R(22, 120, 536, 38, V3_Panel);
-                V3_R(22, 120, 536, 1, V3_Hairline); V3_R(22, 157, 536, 1, V3_Hairline);
-                V3_T("Search contacts", 62, 132, 0.26f, V3_Fg3, GTA.UI.Alignment.Left);
-                V3_R(528, 128, 18, 22, V3_Panel3); V3_T("/", 537, 130, 0.30f, V3_Fg2, GTA.UI.Alignment.Center);
+                V3_Text("CONTACTS", 22, 50, 0.55f, V3_Fg, GTA.UI.Alignment.Left);
+                V3_Text(n.ToString() + " NUMBERS · " + unread.ToString() + " UNREAD", 22, 94, 0.20f, V3_Fg3, GTA.UI.Alignment.Left);
+                V3_Rect(526, 50, 32, 32, V3_Panel);
+                V3_Text("+", 544, 54, 0.42f, V3_Fg2, GTA.UI.Alignment.Center);
+                V3_Rect(22, 120, 536, 38, V3_Panel);
+                V3_Rect(22, 120, 536, 1, V3_Hairline); V3_Rect(22, 157, 536, 1, V3_Hairline);
+                V3_Text("Search contacts", 62, 132, 0.26f, V3_Fg3, GTA.UI.Alignment.Left);
+                V3_Rect(528, 128, 18, 22, V3_Panel3); V3_Text("/", 537, 130, 0.30f, V3_Fg2, GTA.UI.Alignment.Center);
                 selectedIdx = Math.Max(0, Math.Min(selectedIdx, Math.Max(0, n - 1)));
                 int listTopY = 174;
                 int visibleRows = (856 - listTopY) / 72;
                 var palette = new Color[] { V3_Verified, V3_Gold, V3_Teal, V3_Purple, V3_Fg2, V3_Red };
                 if (n == 0)
                 {
-                    V3_T("No contacts yet — meet someone first.", 290, 440, 0.26f, V3_Fg3, GTA.UI.Alignment.Center);
+                    V3_Text("No contacts yet — meet someone first.", 290, 440, 0.26f, V3_Fg3, GTA.UI.Alignment.Center);
                 }
                 else
                 {
@@ -94,14 +94,14 @@ namespace RaldaLia
                         var c = contacts[i];
                         int y = 174 + i * 72;
                         bool sel = (i == selectedIdx);
-                        V3_R(0, y + 71, 580, 1, V3_Hairline);
+                        V3_Rect(0, y + 71, 580, 1, V3_Hairline);
                         string first = (c.DisplayName ?? "?").Split(' ')[0];
                         string letter = string.IsNullOrEmpty(first) ? "?" : first.Substring(0, 1).ToUpperInvariant();
                         var avCol = palette[i % palette.Length];
-                        V3_R(22, y + 12, 48, 48, avCol);
-                        V3_T(letter, 46, y + 20, 0.50f, V3_Bg, GTA.UI.Alignment.Center);
-                        V3_T(c.DisplayName ?? "(unnamed)", 84, y + 14, 0.32f, V3_Fg, GTA.UI.Alignment.Left);
-                        V3_T(c.PhoneNumber ?? "", 240, y + 15, 0.20f, V3_Fg3, GTA.UI.Alignment.Left);
+                        V3_Rect(22, y + 12, 48, 48, avCol);
+                        V3_Text(letter, 46, y + 20, 0.50f, V3_Bg, GTA.UI.Alignment.Center);
+                        V3_Text(c.DisplayName ?? "(unnamed)", 84, y + 14, 0.32f, V3_Fg, GTA.UI.Alignment.Left);
+                        V3_Text(c.PhoneNumber ?? "", 240, y + 15, 0.20f, V3_Fg3, GTA.UI.Alignment.Left);
                         string preview = "(no messages yet)";
                         int unreadN = 0;
                         try
@@ -115,14 +115,14 @@ namespace RaldaLia
                         }
                         catch { }
                         if (preview.Length > 58) preview = preview.Substring(0, 58) + "...";
-                        V3_T(preview, 84, y + 40, 0.24f, V3_Fg2, GTA.UI.Alignment.Left);
+                        V3_Text(preview, 84, y + 40, 0.24f, V3_Fg2, GTA.UI.Alignment.Left);
                         int ageSec = Math.Max(0, Game.GameTime - c.LastSeenGameTime);
                         string ageStr = FormatGameTimeRelative(ageSec);
                         bool isNew = ageStr.EndsWith("m") || ageStr == "now";
-                        V3_T(ageStr, 558, y + 14, 0.20f, isNew ? V3_Teal : V3_Fg3, GTA.UI.Alignment.Right);
+                        V3_Text(ageStr, 558, y + 14, 0.20f, isNew ? V3_Teal : V3_Fg3, GTA.UI.Alignment.Right);
                         if (unreadN > 0)
                         {
-                            V3_R(536, y + 40, 22, 18, V3_Teal); V3_T(unreadN.ToString(), 547, y + 41, 0.22f, V3_Bg, GTA.UI.Alignment.Center);
+                            V3_Rect(536, y + 40, 22, 18, V3_Teal); V3_Text(unreadN.ToString(), 547, y + 41, 0.22f, V3_Bg, GTA.UI.Alignment.Center);
                         }
                         if (sel) V3_Selection(0, y, 580, 72);
                     }

@@ -241,21 +241,21 @@ namespace RaldaLia
                 string handle = activeDmHandle ?? "";
                 if (thread.Count > 0) displayName = thread[0].ThreadName ?? activeDmHandle;
 
-                V3_R(0, 87, 580, 1, V3_Hairline);
-                V3_T("‹", 26, 46, 0.5f, V3_Fg, Alignment.Center);
+                V3_Rect(0, 87, 580, 1, V3_Hairline);
+                V3_Text("‹", 26, 46, 0.5f, V3_Fg, Alignment.Center);
                 string avLetter = displayName.Length > 0 ? displayName.Substring(0, 1).ToUpperInvariant() : "?";
                 Color avC = HashAvatarColor(handle);
-                V3_R(46, 42, 44, 44, avC);
-                V3_T(avLetter, 68, 47, 0.45f, V3_Bg, Alignment.Center);
-                V3_R(82, 78, 10, 10, V3_Teal);
-                V3_T(displayName, 102, 46, 0.32f, V3_Fg, Alignment.Left);
-                V3_T("online", 102, 70, 0.22f, V3_Teal, Alignment.Left);
-                V3_R(490, 42, CD_STATUS_H, CD_STATUS_H, V3_Panel);
-                V3_T("☎", 506, 46, 0.32f, V3_Fg2, Alignment.Center);
-                V3_R(526, 42, CD_STATUS_H, CD_STATUS_H, V3_Panel);
-                V3_T("⋯", 542, 46, 0.36f, V3_Fg2, Alignment.Center);
-                V3_R(232, 104, 116, 22, V3_Panel);
-                V3_T("TODAY · NOW", 290, 108, 0.20f, V3_Fg3, Alignment.Center);
+                V3_Rect(46, 42, 44, 44, avC);
+                V3_Text(avLetter, 68, 47, 0.45f, V3_Bg, Alignment.Center);
+                V3_Rect(82, 78, 10, 10, V3_Teal);
+                V3_Text(displayName, 102, 46, 0.32f, V3_Fg, Alignment.Left);
+                V3_Text("online", 102, 70, 0.22f, V3_Teal, Alignment.Left);
+                V3_Rect(490, 42, CD_STATUS_H, CD_STATUS_H, V3_Panel);
+                V3_Text("☎", 506, 46, 0.32f, V3_Fg2, Alignment.Center);
+                V3_Rect(526, 42, CD_STATUS_H, CD_STATUS_H, V3_Panel);
+                V3_Text("⋯", 542, 46, 0.36f, V3_Fg2, Alignment.Center);
+                V3_Rect(232, 104, 116, 22, V3_Panel);
+                V3_Text("TODAY · NOW", 290, 108, 0.20f, V3_Fg3, Alignment.Center);
 
                 int contentTop = 132;
                 int inputTop = 800;
@@ -286,8 +286,8 @@ namespace RaldaLia
                     // Player bubbles are right-aligned so they end at x = 566. Other bubbles start
                     // at x = 14.
                     int mx = fromPlayer ? (566 - msgW) : 14;
-                    if (fromPlayer) { V3_R(mx, yCursor, msgW, msgH, V3_Out); }
-                    else { V3_R(mx, yCursor, msgW, msgH, V3_Panel2); V3_R(mx, yCursor, msgW, 1, V3_Hairline); V3_R(mx, yCursor + msgH - 1, msgW, 1, V3_Hairline); V3_R(mx, yCursor, 1, msgH, V3_Hairline); V3_R(mx + msgW - 1, yCursor, 1, msgH, V3_Hairline); }
+                    if (fromPlayer) { V3_Rect(mx, yCursor, msgW, msgH, V3_Out); }
+                    else { V3_Rect(mx, yCursor, msgW, msgH, V3_Panel2); V3_Rect(mx, yCursor, msgW, 1, V3_Hairline); V3_Rect(mx, yCursor + msgH - 1, msgW, 1, V3_Hairline); V3_Rect(mx, yCursor, 1, msgH, V3_Hairline); V3_Rect(mx + msgW - 1, yCursor, 1, msgH, V3_Hairline); }
 
                     string remaining = body;
                     int li = 0;
@@ -297,7 +297,7 @@ namespace RaldaLia
                         string seg;
                         if (remaining.Length <= charCap) { seg = remaining; remaining = ""; }
                         else { int breakAt = remaining.LastIndexOf(' ', charCap - 1, charCap); if (breakAt < 16) breakAt = charCap; seg = remaining.Substring(0, breakAt); remaining = remaining.Substring(breakAt).Trim(); }
-                        V3_T(seg, mx + 14, yCursor + 10 + li * 20, 0.28f, fromPlayer ? V3_OutText : V3_Fg, Alignment.Left);
+                        V3_Text(seg, mx + 14, yCursor + 10 + li * 20, 0.28f, fromPlayer ? V3_OutText : V3_Fg, Alignment.Left);
                         li++;
                     }
 
@@ -305,12 +305,12 @@ namespace RaldaLia
                     string ts = FormatGameTimeRelative(rel);
                     if (fromPlayer)
                     {
-                        V3_T(ts, mx + msgW - 46, yCursor + msgH - 18, 0.20f, V3_Alpha(V3_OutText, 166), Alignment.Left);
-                        V3_T("✓✓", mx + msgW - 20, yCursor + msgH - 18, 0.20f, msg.Read ? V3_ReadCheck : V3_Alpha(V3_OutText, 166), Alignment.Left);
+                        V3_Text(ts, mx + msgW - 46, yCursor + msgH - 18, 0.20f, V3_Alpha(V3_OutText, 166), Alignment.Left);
+                        V3_Text("✓✓", mx + msgW - 20, yCursor + msgH - 18, 0.20f, msg.Read ? V3_ReadCheck : V3_Alpha(V3_OutText, 166), Alignment.Left);
                     }
                     else
                     {
-                        V3_T(ts, mx + msgW - V4_AY, yCursor + msgH - 18, 0.20f, V3_Fg3, Alignment.Left);
+                        V3_Text(ts, mx + msgW - V4_AY, yCursor + msgH - 18, 0.20f, V3_Fg3, Alignment.Left);
                     }
                 }
 
@@ -318,28 +318,28 @@ namespace RaldaLia
                 // nothing overlaps it.
                 if (n == 0)
                 {
-                    V3_R(242, 320, 96, 96, avC);
-                    V3_T(avLetter, 290, 348, 1.0f, V3_Bg, Alignment.Center);
-                    V3_T(displayName, 290, 432, 0.40f, V3_Fg, Alignment.Center);
-                    V3_T("Start the conversation. Press T to type.", 290, 472, 0.24f, V3_Fg2, Alignment.Center);
+                    V3_Rect(242, 320, 96, 96, avC);
+                    V3_Text(avLetter, 290, 348, 1.0f, V3_Bg, Alignment.Center);
+                    V3_Text(displayName, 290, 432, 0.40f, V3_Fg, Alignment.Center);
+                    V3_Text("Start the conversation. Press T to type.", 290, 472, 0.24f, V3_Fg2, Alignment.Center);
                 }
 
-                V3_R(0, inputTop, 580, 56, V3_Bg);
-                V3_R(0, inputTop, 580, 1, V3_Hairline);
-                V3_R(14, inputTop + 10, 36, 36, V3_Panel);
-                V3_T("+", CD_STATUS_H, inputTop + 14, 0.40f, V3_Fg2, Alignment.Center);
-                V3_R(58, inputTop + 10, 416, 36, V3_Panel);
-                V3_R(58, inputTop + 10, 416, 1, V3_Hairline);
-                V3_R(58, inputTop + 45, 416, 1, V3_Hairline);
-                V3_R(58, inputTop + 10, 1, 36, V3_Hairline);
-                V3_R(473, inputTop + 10, 1, 36, V3_Hairline);
-                V3_T("Message " + displayName + "...", 72, inputTop + 20, 0.24f, V3_Fg3, Alignment.Left);
-                V3_R(444, inputTop + 18, 22, 20, V3_Panel3);
-                V3_T("T", 455, inputTop + 20, 0.22f, V3_Fg, Alignment.Center);
-                V3_R(482, inputTop + 10, 36, 36, V3_Panel);
-                V3_T("⌘", 500, inputTop + 14, 0.36f, V3_Fg2, Alignment.Center);
-                V3_R(530, inputTop + 10, 36, 36, V3_Teal);
-                V3_T("▶", 548, inputTop + 15, 0.34f, V3_Bg, Alignment.Center);
+                V3_Rect(0, inputTop, 580, 56, V3_Bg);
+                V3_Rect(0, inputTop, 580, 1, V3_Hairline);
+                V3_Rect(14, inputTop + 10, 36, 36, V3_Panel);
+                V3_Text("+", CD_STATUS_H, inputTop + 14, 0.40f, V3_Fg2, Alignment.Center);
+                V3_Rect(58, inputTop + 10, 416, 36, V3_Panel);
+                V3_Rect(58, inputTop + 10, 416, 1, V3_Hairline);
+                V3_Rect(58, inputTop + 45, 416, 1, V3_Hairline);
+                V3_Rect(58, inputTop + 10, 1, 36, V3_Hairline);
+                V3_Rect(473, inputTop + 10, 1, 36, V3_Hairline);
+                V3_Text("Message " + displayName + "...", 72, inputTop + 20, 0.24f, V3_Fg3, Alignment.Left);
+                V3_Rect(444, inputTop + 18, 22, 20, V3_Panel3);
+                V3_Text("T", 455, inputTop + 20, 0.22f, V3_Fg, Alignment.Center);
+                V3_Rect(482, inputTop + 10, 36, 36, V3_Panel);
+                V3_Text("⌘", 500, inputTop + 14, 0.36f, V3_Fg2, Alignment.Center);
+                V3_Rect(530, inputTop + 10, 36, 36, V3_Teal);
+                V3_Text("▶", 548, inputTop + 15, 0.34f, V3_Bg, Alignment.Center);
 
                 // The tab bar is drawn last so it stays on top of the input bar.
                 V3_TabBar("chats", OtbTwitterFeed.UnreadDmCount, 0, 0, 0);

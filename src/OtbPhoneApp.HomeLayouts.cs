@@ -51,34 +51,34 @@ namespace RaldaLia
                 catch
                 {
                 }
-                V3_T(greetWord + ", ", 22, MAX_MESSAGES_PER_THREAD, 0.55f, V3_Fg, GTA.UI.Alignment.Left);
+                V3_Text(greetWord + ", ", 22, MAX_MESSAGES_PER_THREAD, 0.55f, V3_Fg, GTA.UI.Alignment.Left);
                 // The name's x offset guesses about 12 px per character of the greeting plus ", ".
                 // For "Good evening" that is 22 + 14 × 12 = 190.
-                V3_T(playerCharName, 22 + (greetWord.Length + 2) * 12, MAX_MESSAGES_PER_THREAD, 0.55f, V3_Teal, GTA.UI.Alignment.Left);
-                V3_T(BuildDateLine().ToUpperInvariant().Replace("•", "·"), 22, 96, 0.22f, V3_Fg3, GTA.UI.Alignment.Left);
+                V3_Text(playerCharName, 22 + (greetWord.Length + 2) * 12, MAX_MESSAGES_PER_THREAD, 0.55f, V3_Teal, GTA.UI.Alignment.Left);
+                V3_Text(BuildDateLine().ToUpperInvariant().Replace("•", "·"), 22, 96, 0.22f, V3_Fg3, GTA.UI.Alignment.Left);
 
-                V3_R(22, 130, 536, 38, V3_Panel);
-                V3_R(22, 130, 536, 1, V3_Hairline);
-                V3_R(22, 167, 536, 1, V3_Hairline);
-                V3_R(22, 130, 1, 38, V3_Hairline);
-                V3_R(557, 130, 1, 38, V3_Hairline);
-                V3_R(38, 142, 10, 1, V3_Fg3);
-                V3_R(38, 151, 10, 1, V3_Fg3);
-                V3_R(38, 142, 1, 10, V3_Fg3);
-                V3_R(47, 142, 1, 10, V3_Fg3);
-                V3_T("Search people, posts, places...", 62, 142, 0.26f, V3_Fg3, GTA.UI.Alignment.Left);
-                V3_R(528, 138, 18, 22, V3_Panel3);
-                V3_T("/", 537, 140, 0.3f, V3_Fg2, GTA.UI.Alignment.Center);
+                V3_Rect(22, 130, 536, 38, V3_Panel);
+                V3_Rect(22, 130, 536, 1, V3_Hairline);
+                V3_Rect(22, 167, 536, 1, V3_Hairline);
+                V3_Rect(22, 130, 1, 38, V3_Hairline);
+                V3_Rect(557, 130, 1, 38, V3_Hairline);
+                V3_Rect(38, 142, 10, 1, V3_Fg3);
+                V3_Rect(38, 151, 10, 1, V3_Fg3);
+                V3_Rect(38, 142, 1, 10, V3_Fg3);
+                V3_Rect(47, 142, 1, 10, V3_Fg3);
+                V3_Text("Search people, posts, places...", 62, 142, 0.26f, V3_Fg3, GTA.UI.Alignment.Left);
+                V3_Rect(528, 138, 18, 22, V3_Panel3);
+                V3_Text("/", 537, 140, 0.3f, V3_Fg2, GTA.UI.Alignment.Center);
 
-                V3_R(22, 196, 16, 2, V3_Fg3);
-                V3_T("RECENTS", 44, 188, 0.2f, V3_Fg3, GTA.UI.Alignment.Left);
-                V3_T("EDIT ►", 558, 188, 0.2f, V3_Teal, GTA.UI.Alignment.Right);
+                V3_Rect(22, 196, 16, 2, V3_Fg3);
+                V3_Text("RECENTS", 44, 188, 0.2f, V3_Fg3, GTA.UI.Alignment.Left);
+                V3_Text("EDIT ►", 558, 188, 0.2f, V3_Teal, GTA.UI.Alignment.Right);
                 var contacts = BuildContactList();
                 int[] avX = { 22, 84, 146, 208, 270, 332 };
                 var avColors = new Color[] { V3_Gold, V3_Verified, V3_Teal, V3_Purple, V3_Fg2, V3_Red };
-                V3_R(22, 210, 48, 48, V3_Panel);
-                V3_T("+", 46, 218, 0.55f, V3_Fg3, GTA.UI.Alignment.Center);
-                V3_T("you", 46, 270, 0.2f, V3_Fg2, GTA.UI.Alignment.Center);
+                V3_Rect(22, 210, 48, 48, V3_Panel);
+                V3_Text("+", 46, 218, 0.55f, V3_Fg3, GTA.UI.Alignment.Center);
+                V3_Text("you", 46, 270, 0.2f, V3_Fg2, GTA.UI.Alignment.Center);
                 // Slot 0 is the fixed "you" tile, so contact i-1 fills slot i. At most five
                 // contacts show, and a short or null list stops early.
                 for (int i = 1; i < 6; i++)
@@ -93,19 +93,19 @@ namespace RaldaLia
                     // colour in the list.
                     var avColor = avColors[i % avColors.Length];
                     int avX_ = avX[i];
-                    V3_R(avX_, 210, 48, 48, avColor);
-                    V3_T(initial, avX_ + 24, 218, 0.5f, V3_Bg, GTA.UI.Alignment.Center);
+                    V3_Rect(avX_, 210, 48, 48, avColor);
+                    V3_Text(initial, avX_ + 24, 218, 0.5f, V3_Bg, GTA.UI.Alignment.Center);
                     // A contact counts as online if last seen within 600,000 ms of game time,
                     // which is ten minutes.
                     bool isOnline = GTA.Game.GameTime - c.LastSeenGameTime < 600000;
                     if (isOnline)
                     {
-                        V3_R(avX_ + 38, 246, 14, 14, V3_Bg);
-                        V3_R(avX_ + 40, 248, 10, 10, V3_Teal);
+                        V3_Rect(avX_ + 38, 246, 14, 14, V3_Bg);
+                        V3_Rect(avX_ + 40, 248, 10, 10, V3_Teal);
                     }
                     // Labels are cut to 7 characters to fit the 48 px avatar column.
                     string truncName = firstName.Length > 7 ? firstName.Substring(0, 7) : firstName;
-                    V3_T(truncName, avX_ + 24, 270, 0.2f, V3_Fg2, GTA.UI.Alignment.Center);
+                    V3_Text(truncName, avX_ + 24, 270, 0.2f, V3_Fg2, GTA.UI.Alignment.Center);
                 }
 
                 int newMsgCount = 0;
@@ -127,10 +127,10 @@ namespace RaldaLia
                 catch
                 {
                 }
-                V3_R(22, 320, 16, 2, V3_Fg3);
-                V3_T("CONVERSATIONS", 44, 312, 0.2f, V3_Fg3, GTA.UI.Alignment.Left);
+                V3_Rect(22, 320, 16, 2, V3_Fg3);
+                V3_Text("CONVERSATIONS", 44, 312, 0.2f, V3_Fg3, GTA.UI.Alignment.Left);
                 if (newMsgCount > 0)
-                    V3_T(newMsgCount + " NEW ●", 558, 312, 0.2f, V3_Teal, GTA.UI.Alignment.Right);
+                    V3_Text(newMsgCount + " NEW ●", 558, 312, 0.2f, V3_Teal, GTA.UI.Alignment.Right);
 
                 var threads = contacts?.Count ?? 0;
                 int shown = Math.Min(4, threads);
@@ -142,17 +142,17 @@ namespace RaldaLia
                     var c = contacts[i];
                     int ty = 336 + i * 72;
                     bool sel = (i == homeSelectedIdx);
-                    V3_R(0, ty + 71, 580, 1, V3_Hairline);
+                    V3_Rect(0, ty + 71, 580, 1, V3_Hairline);
                     string firstName = (c.DisplayName ?? "?").Split(' ')[0];
                     string initial = string.IsNullOrEmpty(firstName) ? "?" : firstName.Substring(0, 1).ToUpperInvariant();
                     var avColor = avColors[i % avColors.Length];
-                    V3_R(22, ty + 12, 48, 48, avColor);
-                    V3_T(initial, 46, ty + 20, 0.5f, V3_Bg, GTA.UI.Alignment.Center);
-                    V3_T(c.DisplayName ?? "(unnamed)", 84, ty + 14, 0.32f, V3_Fg, GTA.UI.Alignment.Left);
+                    V3_Rect(22, ty + 12, 48, 48, avColor);
+                    V3_Text(initial, 46, ty + 20, 0.5f, V3_Bg, GTA.UI.Alignment.Center);
+                    V3_Text(c.DisplayName ?? "(unnamed)", 84, ty + 14, 0.32f, V3_Fg, GTA.UI.Alignment.Left);
                     if (c.IsFemale)
                     {
-                        V3_R(190, ty + 18, 22, 14, V3_TealDim);
-                        V3_T("GF", 201, ty + 19, 0.18f, V3_Teal, GTA.UI.Alignment.Center);
+                        V3_Rect(190, ty + 18, 22, 14, V3_TealDim);
+                        V3_Text("GF", 201, ty + 19, 0.18f, V3_Teal, GTA.UI.Alignment.Center);
                     }
                     string preview = "(no messages yet)";
                     int newCount = 0;
@@ -177,27 +177,27 @@ namespace RaldaLia
                     // Previews longer than 58 characters are cut to 58 plus "...", 61 characters
                     // in all.
                     if (preview.Length > 58) preview = preview.Substring(0, 58) + "...";
-                    V3_T(preview, 84, ty + 40, 0.24f, isNew ? V3_Teal : V3_Fg2, GTA.UI.Alignment.Left);
+                    V3_Text(preview, 84, ty + 40, 0.24f, isNew ? V3_Teal : V3_Fg2, GTA.UI.Alignment.Left);
                     int ageMs = Math.Max(0, GTA.Game.GameTime - c.LastSeenGameTime);
                     string lastSeenText = FormatGameTimeRelative(ageMs);
                     // Relative times ending in "m" or equal to "now" are treated as recent and
                     // drawn in teal.
                     bool lastSeenIsNew = lastSeenText.EndsWith("m") || lastSeenText == "now";
-                    V3_T(lastSeenText, 558, ty + 14, 0.2f, lastSeenIsNew ? V3_Teal : V3_Fg3, GTA.UI.Alignment.Right);
+                    V3_Text(lastSeenText, 558, ty + 14, 0.2f, lastSeenIsNew ? V3_Teal : V3_Fg3, GTA.UI.Alignment.Right);
                     if (newCount > 0)
                     {
-                        V3_R(536, ty + 40, 22, 18, V3_Teal);
+                        V3_Rect(536, ty + 40, 22, 18, V3_Teal);
                         // Badges cap their text at "99+". App tiles below cap at "9+" because
                         // their pill is only 18 px wide.
-                        V3_T(newCount > 99 ? "99+" : newCount.ToString(), 547, ty + 41, 0.22f, V3_Bg, GTA.UI.Alignment.Center);
+                        V3_Text(newCount > 99 ? "99+" : newCount.ToString(), 547, ty + 41, 0.22f, V3_Bg, GTA.UI.Alignment.Center);
                     }
                     // The selection is drawn after the row contents, so it sits on top of them.
                     if (sel) V3_Selection(0, ty, 580, 72);
                 }
 
-                V3_R(22, 644, 16, 2, V3_Fg3);
-                V3_T("APPS", 44, 636, 0.2f, V3_Fg3, GTA.UI.Alignment.Left);
-                V3_T("[1-4]", 558, 636, 0.2f, V3_Fg3, GTA.UI.Alignment.Right);
+                V3_Rect(22, 644, 16, 2, V3_Fg3);
+                V3_Text("APPS", 44, 636, 0.2f, V3_Fg3, GTA.UI.Alignment.Left);
+                V3_Text("[1-4]", 558, 636, 0.2f, V3_Fg3, GTA.UI.Alignment.Right);
                 int[] appLeftXs = { 22, 160, 298, 436 };
                 var tabs = new (string label, string icon, int badge, Color accent)[]
                 {
@@ -209,18 +209,18 @@ namespace RaldaLia
                 for (int i = 0; i < 4; i++)
                 {
                     int tx = appLeftXs[i];
-                    V3_R(tx, 660, 130, 88, V3_Panel);
-                    V3_R(tx, 660, 130, 1, V3_Hairline);
-                    V3_R(tx, 747, 130, 1, V3_Hairline);
-                    V3_R(tx, 660, 1, 88, V3_Hairline);
-                    V3_R(tx + 129, 660, 1, 88, V3_Hairline);
+                    V3_Rect(tx, 660, 130, 88, V3_Panel);
+                    V3_Rect(tx, 660, 130, 1, V3_Hairline);
+                    V3_Rect(tx, 747, 130, 1, V3_Hairline);
+                    V3_Rect(tx, 660, 1, 88, V3_Hairline);
+                    V3_Rect(tx + 129, 660, 1, 88, V3_Hairline);
                     DrawTabIcon(FX(tx + 25), FY(685), tabs[i].icon, tabs[i].accent);
-                    V3_T(tabs[i].label, tx + 12, 720, 0.22f, V3_Fg, GTA.UI.Alignment.Left);
-                    V3_T("[" + (i + 1) + "]", tx + 114, 670, 0.18f, V3_Fg4, GTA.UI.Alignment.Right);
+                    V3_Text(tabs[i].label, tx + 12, 720, 0.22f, V3_Fg, GTA.UI.Alignment.Left);
+                    V3_Text("[" + (i + 1) + "]", tx + 114, 670, 0.18f, V3_Fg4, GTA.UI.Alignment.Right);
                     if (tabs[i].badge > 0)
                     {
-                        V3_R(tx + 106, 668, 18, 14, V3_Red);
-                        V3_T(tabs[i].badge > 9 ? "9+" : tabs[i].badge.ToString(), tx + 115, 669, 0.2f, V3_Fg, GTA.UI.Alignment.Center);
+                        V3_Rect(tx + 106, 668, 18, 14, V3_Red);
+                        V3_Text(tabs[i].badge > 9 ? "9+" : tabs[i].badge.ToString(), tx + 115, 669, 0.2f, V3_Fg, GTA.UI.Alignment.Center);
                     }
                 }
 
@@ -629,12 +629,12 @@ namespace RaldaLia
             return V3_ANCHOR_Y + relY;
         }
 
-        private static void V3_R(int x, int y, int w, int h, Color c)
+        private static void V3_Rect(int x, int y, int w, int h, Color c)
         {
             DrawRect(FX(x), FY(y), w, h, c);
         }
 
-        private static void V3_T(string s, int x, int y, float scale, Color c, GTA.UI.Alignment align = GTA.UI.Alignment.Left)
+        private static void V3_Text(string s, int x, int y, float scale, Color c, GTA.UI.Alignment align = GTA.UI.Alignment.Left)
         {
             DrawText(s ?? "", FX(x), FY(y), scale, c, GTA.UI.Font.ChaletComprimeCologne, align);
         }
@@ -650,12 +650,12 @@ namespace RaldaLia
 
         private static void V3_StatusBar()
         {
-            V3_R(0, 0, 580, CD_STATUS_H, V3_Bg);
-            V3_R(0, 31, 580, 1, V3_Hairline);
+            V3_Rect(0, 0, 580, CD_STATUS_H, V3_Bg);
+            V3_Rect(0, 31, 580, 1, V3_Hairline);
 
-            V3_T("LS MOBILE", 20, 9, 0.22f, V3_Fg2, GTA.UI.Alignment.Left);
-            V3_R(92, 9, V4_AY, 14, V3_TealDeep);
-            V3_T("5G", 107, 9, 0.20f, V3_Bg, GTA.UI.Alignment.Center);
+            V3_Text("LS MOBILE", 20, 9, 0.22f, V3_Fg2, GTA.UI.Alignment.Left);
+            V3_Rect(92, 9, V4_AY, 14, V3_TealDeep);
+            V3_Text("5G", 107, 9, 0.20f, V3_Bg, GTA.UI.Alignment.Center);
 
             int gameHour = 21;
             int gameMin = 33;
@@ -674,25 +674,25 @@ namespace RaldaLia
             {
             }
             string timeText = (gameHour % 24).ToString("D2") + ":" + gameMin.ToString("D2");
-            V3_T(timeText, 290, 7, 0.28f, V3_Fg, GTA.UI.Alignment.Center);
+            V3_Text(timeText, 290, 7, 0.28f, V3_Fg, GTA.UI.Alignment.Center);
 
             int sX = 497;
-            V3_R(sX, 20, 3, 4, V3_Fg);
-            V3_R(sX + 5, 17, 3, 7, V3_Fg);
-            V3_R(sX + 10, 14, 3, 10, V3_Fg);
+            V3_Rect(sX, 20, 3, 4, V3_Fg);
+            V3_Rect(sX + 5, 17, 3, 7, V3_Fg);
+            V3_Rect(sX + 10, 14, 3, 10, V3_Fg);
             // The fourth signal bar and top wifi arc are drawn at alpha 102 to show less than full
             // strength.
-            V3_R(sX + 15, 11, 3, 13, V3_Alpha(V3_Fg, 102));
-            V3_R(518, 13, 14, 2, V3_Alpha(V3_Fg, 102));
-            V3_R(520, 16, 10, 2, V3_Fg);
-            V3_R(522, 19, 6, 2, V3_Fg);
-            V3_R(524, 22, 2, 2, V3_Fg);
-            V3_R(536, 10, 28, 2, V3_Fg);
-            V3_R(536, 21, 28, 2, V3_Fg);
-            V3_R(536, 10, 2, 13, V3_Fg);
-            V3_R(562, 10, 2, 13, V3_Fg);
-            V3_R(564, 14, 3, 5, V3_Fg);
-            V3_R(538, 12, 18, 9, V3_Teal);
+            V3_Rect(sX + 15, 11, 3, 13, V3_Alpha(V3_Fg, 102));
+            V3_Rect(518, 13, 14, 2, V3_Alpha(V3_Fg, 102));
+            V3_Rect(520, 16, 10, 2, V3_Fg);
+            V3_Rect(522, 19, 6, 2, V3_Fg);
+            V3_Rect(524, 22, 2, 2, V3_Fg);
+            V3_Rect(536, 10, 28, 2, V3_Fg);
+            V3_Rect(536, 21, 28, 2, V3_Fg);
+            V3_Rect(536, 10, 2, 13, V3_Fg);
+            V3_Rect(562, 10, 2, 13, V3_Fg);
+            V3_Rect(564, 14, 3, 5, V3_Fg);
+            V3_Rect(538, 12, 18, 9, V3_Teal);
         }
     }
 }

@@ -161,32 +161,32 @@ namespace RaldaLia
             {
                 V3_StatusBar();
                 // X wordmark
-                V3_R(W/2 - 32, 256, 28, 28, V3_Teal);
-                V3_R(W/2 - 14, 274, 28, 28, V3_TealDeep);
-                V3_R(W/2 + 4, 292, 28, 28, V3_Fg);
-                V3_T("Welcome to ", W/2 - 50, 384, 0.65f, V3_Fg, Alignment.Center);
-                V3_T("Streets.", W/2 + 50, 384, 0.65f, V3_Teal, Alignment.Center);
-                V3_T("Pick your @handle. This is how the city will know you.", W/2, 444, 0.26f, V3_Fg2, Alignment.Center);
+                V3_Rect(W/2 - 32, 256, 28, 28, V3_Teal);
+                V3_Rect(W/2 - 14, 274, 28, 28, V3_TealDeep);
+                V3_Rect(W/2 + 4, 292, 28, 28, V3_Fg);
+                V3_Text("Welcome to ", W/2 - 50, 384, 0.65f, V3_Fg, Alignment.Center);
+                V3_Text("Streets.", W/2 + 50, 384, 0.65f, V3_Teal, Alignment.Center);
+                V3_Text("Pick your @handle. This is how the city will know you.", W/2, 444, 0.26f, V3_Fg2, Alignment.Center);
                 // handle compose
-                V3_R(W/2 - 226, 488, 452, 60, V3_Panel);
-                V3_R(W/2 - 226, 488, 452, 2, V3_Teal);
-                V3_R(W/2 - 226, 546, 452, 2, V3_Teal);
-                V3_R(W/2 - 226, 488, 2, 60, V3_Teal);
-                V3_R(W/2 + 224, 488, 2, 60, V3_Teal);
+                V3_Rect(W/2 - 226, 488, 452, 60, V3_Panel);
+                V3_Rect(W/2 - 226, 488, 452, 2, V3_Teal);
+                V3_Rect(W/2 - 226, 546, 452, 2, V3_Teal);
+                V3_Rect(W/2 - 226, 488, 2, 60, V3_Teal);
+                V3_Rect(W/2 + 224, 488, 2, 60, V3_Teal);
                 string h = OtbTwitterFeed.PlayerHandle ?? "@YOU";
-                V3_T(h, 82, 502, 0.48f, V3_Fg, Alignment.Left);
+                V3_Text(h, 82, 502, 0.48f, V3_Fg, Alignment.Left);
                 if ((GTA.Game.GameTime / 450) % 2 == 0)
                 {
                     // The cursor x is estimated at 14 px per character from the text's left edge
                     // at 82. For "@YOU" that gives 82 + 56 = 138.
                     int cw = 82 + h.Length * 14;
-                    V3_R(cw, 502, 2, 38, V3_Teal);
+                    V3_Rect(cw, 502, 2, 38, V3_Teal);
                 }
-                V3_R(W/2 - 110, 576, 220, 40, V3_Teal);
-                V3_R(W/2 - 98, 586, 22, 20, V3_Bg);
-                V3_T("↵", W/2 - 87, 588, 0.26f, V3_Teal, Alignment.Center);
-                V3_T("CONFIRM HANDLE", W/2, 588, 0.24f, V3_Bg, Alignment.Center);
-                V3_T("PRESS  T  TO EDIT", W/2, 640, 0.22f, V3_Fg3, Alignment.Center);
+                V3_Rect(W/2 - 110, 576, 220, 40, V3_Teal);
+                V3_Rect(W/2 - 98, 586, 22, 20, V3_Bg);
+                V3_Text("↵", W/2 - 87, 588, 0.26f, V3_Teal, Alignment.Center);
+                V3_Text("CONFIRM HANDLE", W/2, 588, 0.24f, V3_Bg, Alignment.Center);
+                V3_Text("PRESS  T  TO EDIT", W/2, 640, 0.22f, V3_Fg3, Alignment.Center);
                 // The tab bar is drawn last so it sits over the page, with all badge counts at
                 // zero during onboarding.
                 V3_TabBar("streets", 0, 0, 0, 0);
@@ -348,18 +348,18 @@ namespace RaldaLia
                 V3_StatusBar();
                 int total = threads?.Count ?? 0;
                 int unread = threads != null ? System.Linq.Enumerable.Sum(threads, t => t.Unread) : 0;
-                V3_T("CHATS", P3, 50, 0.55f, V3_Fg, Alignment.Left);
-                V3_T(unread + " UNREAD · " + total + " THREADS", P3, 94, 0.20f, V3_Fg3, Alignment.Left);
-                V3_R(W - 54, 50, 32, 32, V3_Panel);
-                V3_T("+", W - 36, 54, 0.42f, V3_Fg2, Alignment.Center);
-                V3_R(P3, 120, 536, 38, V3_Panel);
-                V3_R(P3, 120, 536, 1, V3_Hairline);
-                V3_R(P3, 157, 536, 1, V3_Hairline);
-                V3_R(P3, 120, 1, 38, V3_Hairline);
-                V3_R(W - P3 - 1, 120, 1, 38, V3_Hairline);
-                V3_T("Search chats", 62, 132, 0.26f, V3_Fg3, Alignment.Left);
-                V3_R(W - 52, 128, 18, 22, V3_Panel3);
-                V3_T("/", W - 43, 130, 0.30f, V3_Fg2, Alignment.Center);
+                V3_Text("CHATS", P3, 50, 0.55f, V3_Fg, Alignment.Left);
+                V3_Text(unread + " UNREAD · " + total + " THREADS", P3, 94, 0.20f, V3_Fg3, Alignment.Left);
+                V3_Rect(W - 54, 50, 32, 32, V3_Panel);
+                V3_Text("+", W - 36, 54, 0.42f, V3_Fg2, Alignment.Center);
+                V3_Rect(P3, 120, 536, 38, V3_Panel);
+                V3_Rect(P3, 120, 536, 1, V3_Hairline);
+                V3_Rect(P3, 157, 536, 1, V3_Hairline);
+                V3_Rect(P3, 120, 1, 38, V3_Hairline);
+                V3_Rect(W - P3 - 1, 120, 1, 38, V3_Hairline);
+                V3_Text("Search chats", 62, 132, 0.26f, V3_Fg3, Alignment.Left);
+                V3_Rect(W - 52, 128, 18, 22, V3_Panel3);
+                V3_Text("/", W - 43, 130, 0.30f, V3_Fg2, Alignment.Center);
                 var chips = new[]{("ALL", true), ("UNREAD · " + unread, false), ("GANGS", false), ("BEEFS", false), ("PINNED", false)};
                 int cx = 22;
                 foreach (var chip in chips)
@@ -371,20 +371,20 @@ namespace RaldaLia
                     int cw = Math.Max(50, label.Length * 7 + 16);
                     if (active)
                     {
-                        V3_R(cx, 170, cw, 22, V3_TealDim);
-                        V3_R(cx, 170, cw, 1, V3_Teal);
-                        V3_R(cx, 191, cw, 1, V3_Teal);
-                        V3_R(cx, 170, 1, 22, V3_Teal);
-                        V3_R(cx + cw - 1, 170, 1, 22, V3_Teal);
+                        V3_Rect(cx, 170, cw, 22, V3_TealDim);
+                        V3_Rect(cx, 170, cw, 1, V3_Teal);
+                        V3_Rect(cx, 191, cw, 1, V3_Teal);
+                        V3_Rect(cx, 170, 1, 22, V3_Teal);
+                        V3_Rect(cx + cw - 1, 170, 1, 22, V3_Teal);
                     }
                     else
-                        V3_R(cx, 170, cw, 22, V3_Panel);
-                    V3_T(label, cx + cw / 2, 174, 0.20f, active ? V3_Teal : V3_Fg2, Alignment.Center);
+                        V3_Rect(cx, 170, cw, 22, V3_Panel);
+                    V3_Text(label, cx + cw / 2, 174, 0.20f, active ? V3_Teal : V3_Fg2, Alignment.Center);
                     // Chips are laid left to right with a 6 px gap, with no wrap or clipping at
                     // the panel edge.
                     cx += cw + 6;
                 }
-                V3_R(0, 204, W, 1, V3_Hairline);
+                V3_Rect(0, 204, W, 1, V3_Hairline);
                 dmListSelectedIdx = Math.Max(0, Math.Min(dmListSelectedIdx, Math.Max(0, total - 1)));
                 int rowTop = 212;
                 // The list stops above the tab bar, so the row count shrinks as TAB_BAR_H grows.
@@ -394,7 +394,7 @@ namespace RaldaLia
                 var avColors = new[]{V3_Gold, V3_Verified, V3_Teal, V3_Purple, V3_Fg2, V3_Red};
                 if (total == 0)
                 {
-                    V3_T("No DMs yet. Meet people and make noise.", W/2, 440, 0.26f, V3_Fg3, Alignment.Center);
+                    V3_Text("No DMs yet. Meet people and make noise.", W/2, 440, 0.26f, V3_Fg3, Alignment.Center);
                 }
                 else
                 {
@@ -404,36 +404,36 @@ namespace RaldaLia
                         int y = rowTop + i * rowH;
                         bool sel = i == dmListSelectedIdx;
                         // The hairline sits on the row's last pixel, since rows are 72 tall.
-                        V3_R(0, y + 71, W, 1, V3_Hairline);
+                        V3_Rect(0, y + 71, W, 1, V3_Hairline);
                         string letter = "?";
                         // Guarded so a failure in taking the initial leaves "?" rather than
                         // aborting the whole list.
                         try { if (!string.IsNullOrEmpty(t.Name)) letter = t.Name.Substring(0, 1).ToUpperInvariant(); } catch { }
                         Color av = t.Hostile ? V3_Red : avColors[i % avColors.Length];
-                        V3_R(P3, y + 12, 48, 48, av);
-                        V3_T(letter, P3 + 24, y + 20, 0.50f, V3_Bg, Alignment.Center);
-                        V3_T(t.Name ?? "?", 84, y + 14, 0.32f, V3_Fg, Alignment.Left);
+                        V3_Rect(P3, y + 12, 48, 48, av);
+                        V3_Text(letter, P3 + 24, y + 20, 0.50f, V3_Bg, Alignment.Center);
+                        V3_Text(t.Name ?? "?", 84, y + 14, 0.32f, V3_Fg, Alignment.Left);
                         if (t.Hostile)
                         {
-                            V3_R(220, y + 18, 36, 14, V3_Alpha(V3_Red, 60));
-                            V3_T("BEEF", 238, y + 19, 0.18f, V3_Red, Alignment.Center);
+                            V3_Rect(220, y + 18, 36, 14, V3_Alpha(V3_Red, 60));
+                            V3_Text("BEEF", 238, y + 19, 0.18f, V3_Red, Alignment.Center);
                         }
                         string preview = t.LastBody ?? "";
                         // Caps the preview at 58 characters plus "...".
                         if (preview.Length > 58) preview = preview.Substring(0, 58) + "...";
-                        V3_T(preview, 84, y + 40, 0.24f, V3_Fg2, Alignment.Left);
+                        V3_Text(preview, 84, y + 40, 0.24f, V3_Fg2, Alignment.Left);
                         int ageMs = Math.Max(0, GTA.Game.GameTime - t.LastTime);
                         string ageStr = FormatGameTimeRelative(ageMs);
                         // Ages whose text ends in "m" or reads "now" are treated as recent and
                         // drawn in teal. This depends on the strings FormatGameTimeRelative
                         // returns.
                         bool ageFresh = ageStr.EndsWith("m") || ageStr == "now";
-                        V3_T(ageStr, W - P3, y + 14, 0.20f, ageFresh ? V3_Teal : V3_Fg3, Alignment.Right);
+                        V3_Text(ageStr, W - P3, y + 14, 0.20f, ageFresh ? V3_Teal : V3_Fg3, Alignment.Right);
                         if (t.Unread > 0)
                         {
-                            V3_R(W - P3 - 22, y + 40, 22, 18, V3_Teal);
+                            V3_Rect(W - P3 - 22, y + 40, 22, 18, V3_Teal);
                             // Counts above 99 are shown as "99+" to fit the 22 px badge.
-                            V3_T(t.Unread > 99 ? "99+" : t.Unread.ToString(), W - P3 - 11, y + 41, 0.22f, V3_Bg, Alignment.Center);
+                            V3_Text(t.Unread > 99 ? "99+" : t.Unread.ToString(), W - P3 - 11, y + 41, 0.22f, V3_Bg, Alignment.Center);
                         }
                         // The selection is drawn after the row content so it overlays it.
                         if (sel) V3_Selection(0, y, W, 72);

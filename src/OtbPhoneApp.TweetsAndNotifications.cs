@@ -460,11 +460,11 @@ namespace RaldaLia
                 var items = OtbTwitterFeed.GetNotifications(V3_ANCHOR_Y);
                 int total = items?.Count ?? 0;
 
-                V3_T("NOTIFS", 22, MAX_MESSAGES_PER_THREAD, 0.55f, V3_Fg, GTA.UI.Alignment.Left);
-                V3_T(total + " NEW · FROM STREETS", 22, 94, 0.20f, V3_Fg3, GTA.UI.Alignment.Left);
+                V3_Text("NOTIFS", 22, MAX_MESSAGES_PER_THREAD, 0.55f, V3_Fg, GTA.UI.Alignment.Left);
+                V3_Text(total + " NEW · FROM STREETS", 22, 94, 0.20f, V3_Fg3, GTA.UI.Alignment.Left);
 
-                V3_R(526, MAX_MESSAGES_PER_THREAD, CD_STATUS_H, CD_STATUS_H, V3_Panel);
-                V3_T("⚙", 526 + CD_STATUS_H / 2, 54, 0.40f, V3_Fg2, GTA.UI.Alignment.Center);
+                V3_Rect(526, MAX_MESSAGES_PER_THREAD, CD_STATUS_H, CD_STATUS_H, V3_Panel);
+                V3_Text("⚙", 526 + CD_STATUS_H / 2, 54, 0.40f, V3_Fg2, GTA.UI.Alignment.Center);
 
                 var chips = new[] { ("ALL", true), ("MENTIONS", false), ("REPLIES", false), ("LIKES", false) };
                 int chipX = 22;
@@ -475,12 +475,12 @@ namespace RaldaLia
                     int w = Math.Max(MAX_MESSAGES_PER_THREAD, chip.Length * 7 + 16);
                     if (active)
                     {
-                        V3_R(chipX, 120, w, 22, V3_TealDim);
-                        V3_R(chipX, 120, w, 1, V3_Teal);
-                        V3_R(chipX, 120 + 21, w, 1, V3_Teal);
+                        V3_Rect(chipX, 120, w, 22, V3_TealDim);
+                        V3_Rect(chipX, 120, w, 1, V3_Teal);
+                        V3_Rect(chipX, 120 + 21, w, 1, V3_Teal);
                     }
-                    else V3_R(chipX, 120, w, 22, V3_Panel);
-                    V3_T(chip, chipX + w / 2, 120 + 4, 0.2f, active ? V3_Teal : V3_Fg2, GTA.UI.Alignment.Center);
+                    else V3_Rect(chipX, 120, w, 22, V3_Panel);
+                    V3_Text(chip, chipX + w / 2, 120 + 4, 0.2f, active ? V3_Teal : V3_Fg2, GTA.UI.Alignment.Center);
                     chipX += w + 6;
                 }
 
@@ -492,7 +492,7 @@ namespace RaldaLia
 
                 if (total == 0)
                 {
-                    V3_T("No notifications. You're a ghost out here.", 290, 440, 0.26f, V3_Fg3, GTA.UI.Alignment.Center);
+                    V3_Text("No notifications. You're a ghost out here.", 290, 440, 0.26f, V3_Fg3, GTA.UI.Alignment.Center);
                 }
                 else
                 {
@@ -506,26 +506,26 @@ namespace RaldaLia
                             n.Kind == "quote"   ? (V3_Purple,   "↻", V3_Purple) :
                             n.Kind == "mention" ? (V3_Yellow,   "@", V3_Yellow) :
                                                   (V3_Red,      "♥", V3_Red);
-                        V3_R(0, ry, 4, rowH, stripe);
-                        V3_R(18, ry + 18, 36, 36, V3_Panel);
-                        V3_T(glyph, 18 + 36 / 2, ry + 18 + 4, 0.36f, tint, GTA.UI.Alignment.Center);
+                        V3_Rect(0, ry, 4, rowH, stripe);
+                        V3_Rect(18, ry + 18, 36, 36, V3_Panel);
+                        V3_Text(glyph, 18 + 36 / 2, ry + 18 + 4, 0.36f, tint, GTA.UI.Alignment.Center);
                         string verb = n.Kind == "reply"   ? "replied to your post" :
                                       n.Kind == "quote"   ? "quoted your post"   :
                                       n.Kind == "mention" ? "mentioned you"     :
                                                             "liked your post";
-                        V3_T(n.ActorName ?? "?", 64, ry + 18, 0.26f, V3_Fg, GTA.UI.Alignment.Left);
+                        V3_Text(n.ActorName ?? "?", 64, ry + 18, 0.26f, V3_Fg, GTA.UI.Alignment.Left);
                         // Estimates the actor name's width at 8 pixels per character, up to 120,
                         // so the verb is drawn after it.
                         int handleLen = Math.Min(120, (n.ActorName?.Length ?? 0) * 8);
-                        V3_T(verb, 64 + handleLen + 8, ry + 19, 0.24f, V3_Fg2, GTA.UI.Alignment.Left);
+                        V3_Text(verb, 64 + handleLen + 8, ry + 19, 0.24f, V3_Fg2, GTA.UI.Alignment.Left);
                         string preview = "\"" + (n.RefTweet?.Body) + "\"";
                         // Previews longer than 64 characters, counting the added quote marks, are
                         // cut and given "...", which also removes the closing quote.
                         if (preview.Length > 64) preview = preview.Substring(0, 64) + "...";
-                        V3_T(preview, 64, ry + 42, 0.24f, V3_Fg2, GTA.UI.Alignment.Left);
+                        V3_Text(preview, 64, ry + 42, 0.24f, V3_Fg2, GTA.UI.Alignment.Left);
                         int ageGT = Math.Max(0, GTA.Game.GameTime - n.Time);
-                        V3_T(FormatGameTimeRelative(ageGT), 580 - 22, ry + 18, 0.20f, V3_Fg3, GTA.UI.Alignment.Right);
-                        V3_R(0, ry + 75, 580, 1, V3_Hairline);
+                        V3_Text(FormatGameTimeRelative(ageGT), 580 - 22, ry + 18, 0.20f, V3_Fg3, GTA.UI.Alignment.Right);
+                        V3_Rect(0, ry + 75, 580, 1, V3_Hairline);
                     }
                 }
 

@@ -238,25 +238,25 @@ namespace RaldaLia {
 
                 // ====== V3 HEADER ======
                 // "STREETS" left, "FOR YOU | LIVE" under it; LIVE pulse right.
-                V3_T("STREETS", 22, 46, 0.72f, V3_Fg);
-                V3_T("FOR YOU", 22, 92, 0.22f, V3_Fg3);
-                V3_T("│", 112, 90, 0.24f, V3_Fg4);
+                V3_Text("STREETS", 22, 46, 0.72f, V3_Fg);
+                V3_Text("FOR YOU", 22, 92, 0.22f, V3_Fg3);
+                V3_Text("│", 112, 90, 0.24f, V3_Fg4);
                 bool pulseOn = (Game.GameTime / 500) % 2 == 0;
-                if (pulseOn) V3_R(126, 92, 8, 8, V3_Teal);
-                V3_T("LIVE · GROVE", 142, 92, 0.22f, V3_Teal);
+                if (pulseOn) V3_Rect(126, 92, 8, 8, V3_Teal);
+                V3_Text("LIVE · GROVE", 142, 92, 0.22f, V3_Teal);
 
                 // Settings gear icon (right)
-                V3_R(526, 38, 32, 32, V3_Panel);
-                V3_T("⚙", 542, 42, 0.40f, V3_Fg2, Alignment.Center);
+                V3_Rect(526, 38, 32, 32, V3_Panel);
+                V3_Text("⚙", 542, 42, 0.40f, V3_Fg2, Alignment.Center);
 
-                V3_R(0, 110, 580, 1, V3_Hairline);
+                V3_Rect(0, 110, 580, 1, V3_Hairline);
 
                 // ====== STAT BLOCK ======
-                V3_R(0, 112, 580, 56, V3_Panel);
-                V3_R(0, 167, 580, 1, V3_Hairline);
-                V3_R(145, 124, 1, 32, V3_Hairline);
-                V3_R(290, 124, 1, 32, V3_Hairline);
-                V3_R(435, 124, 1, 32, V3_Hairline);
+                V3_Rect(0, 112, 580, 56, V3_Panel);
+                V3_Rect(0, 167, 580, 1, V3_Hairline);
+                V3_Rect(145, 124, 1, 32, V3_Hairline);
+                V3_Rect(290, 124, 1, 32, V3_Hairline);
+                V3_Rect(435, 124, 1, 32, V3_Hairline);
 
                 int posts     = OtbTwitterFeed.PostCount;
                 int followers = OtbTwitterFeed.FollowerCount;
@@ -274,19 +274,19 @@ namespace RaldaLia {
                     // Each stat is centred 50px into its 145px column. The dividers sit at 145,
                     // 290 and 435.
                     int x = 22 + i * 145 + 50;
-                    V3_T(stats[i].Item1, x, 124, 0.40f,
+                    V3_Text(stats[i].Item1, x, 124, 0.40f,
                         stats[i].Item3 ? V3_Teal : V3_Fg, Alignment.Center);
-                    V3_T(stats[i].Item2, x, 152, 0.18f, V3_Fg3, Alignment.Center);
+                    V3_Text(stats[i].Item2, x, 152, 0.18f, V3_Fg3, Alignment.Center);
                 }
 
                 // ====== FILTER PILLS ROW ======
-                V3_R(22, 184, 102, 22, V3_TealDim);
-                V3_R(22, 184, 102, 1, V3_Teal);
-                V3_R(22, 205, 102, 1, V3_Teal);
-                V3_R(22, 184, 1, 22, V3_Teal);
-                V3_R(123, 184, 1, 22, V3_Teal);
-                if (pulseOn) V3_R(31, 192, 6, 6, V3_Teal);
-                V3_T("LIVE · GROVE", 42, 188, 0.20f, V3_Teal);
+                V3_Rect(22, 184, 102, 22, V3_TealDim);
+                V3_Rect(22, 184, 102, 1, V3_Teal);
+                V3_Rect(22, 205, 102, 1, V3_Teal);
+                V3_Rect(22, 184, 1, 22, V3_Teal);
+                V3_Rect(123, 184, 1, 22, V3_Teal);
+                if (pulseOn) V3_Rect(31, 192, 6, 6, V3_Teal);
+                V3_Text("LIVE · GROVE", 42, 188, 0.20f, V3_Teal);
 
                 // Trends chips (right of the filter)
                 int tx = 130;
@@ -299,13 +299,13 @@ namespace RaldaLia {
                         // it is never doubled. Each pill is at least 60px wide.
                         string tag = tr.Item1.StartsWith("#") ? tr.Item1 : ("#" + tr.Item1);
                         int w = Math.Max(60, tag.Length * 7 + 14);
-                        V3_R(tx, 184, w, 22, V3_Panel);
-                        V3_T(tag, tx + w / 2, 188, 0.20f, V3_Fg2, Alignment.Center);
+                        V3_Rect(tx, 184, w, 22, V3_Panel);
+                        V3_Text(tag, tx + w / 2, 188, 0.20f, V3_Fg2, Alignment.Center);
                         tx += w + 6;
                     }
                 } catch { }
 
-                V3_R(0, 222, 580, 1, V3_Hairline);
+                V3_Rect(0, 222, 580, 1, V3_Hairline);
 
                 // ====== SCROLLABLE TWEET FEED ======
                 var recent = OtbTwitterFeed.Recent;
@@ -322,7 +322,7 @@ namespace RaldaLia {
                 twitterSelectedIdx  = Math.Max(0, Math.Min(twitterSelectedIdx, Math.Max(0, count - 1)));
 
                 if (count == 0) {
-                    V3_T("No posts yet. The city gets loud once something happens.",
+                    V3_Text("No posts yet. The city gets loud once something happens.",
                         290, feedTop + 216, 0.26f, V3_Fg3, Alignment.Center);
                 } else {
                     int rowY = feedTop;
@@ -334,7 +334,7 @@ namespace RaldaLia {
                         int recencyIndex = count - 1 - i;
                         bool sel = (recencyIndex == twitterSelectedIdx);
 
-                        V3_R(0, rowY + rowH - 1, 580, 1, V3_Hairline);
+                        V3_Rect(0, rowY + rowH - 1, 580, 1, V3_Hairline);
 
                         // Avatar
                         string handle = t.AuthorName ?? "Anon";
@@ -344,32 +344,32 @@ namespace RaldaLia {
                                        t.IsHostile ? V3_Red :
                                        t.Verified ? V3_Verified :
                                        OtbPhoneApp.HashAvatarColor(t.AuthorHandle);
-                        V3_R(22, rowY + 14, 44, 44, avCol);
-                        V3_T(init, 44, rowY + 19, 0.45f, V3_Bg, Alignment.Center);
+                        V3_Rect(22, rowY + 14, 44, 44, avCol);
+                        V3_Text(init, 44, rowY + 19, 0.45f, V3_Bg, Alignment.Center);
 
                         // YOU badge for player tweets
                         if (t.IsPlayer) {
-                            V3_R(80, rowY + 14, 32, 12, V3_Teal);
-                            V3_T("YOU", 96, rowY + 15, 0.16f, V3_Bg, Alignment.Center);
+                            V3_Rect(80, rowY + 14, 32, 12, V3_Teal);
+                            V3_Text("YOU", 96, rowY + 15, 0.16f, V3_Bg, Alignment.Center);
                         }
 
                         // Name + handle + age
                         int nameY = rowY + 14;
                         int nameX = t.IsPlayer ? 118 : 80;
-                        V3_T(handle, nameX, nameY, 0.30f, V3_Fg);
+                        V3_Text(handle, nameX, nameY, 0.30f, V3_Fg);
                         // The handle sits on the same row as the name with a 4px gap.
                         int nameEstW = System.Math.Min(180, handle.Length * 9);
                         int metaX = nameX + nameEstW + 4;
                         // Verified check after handle
                         if (t.Verified) {
-                            V3_R(metaX, rowY + 18, 14, 14, V3_Verified);
-                            V3_T("✓", metaX + 7, rowY + 19, 0.22f, V3_Bg, Alignment.Center);
+                            V3_Rect(metaX, rowY + 18, 14, 14, V3_Verified);
+                            V3_Text("✓", metaX + 7, rowY + 19, 0.22f, V3_Bg, Alignment.Center);
                             metaX += 18;
                         }
-                        V3_T(t.AuthorHandle ?? "@anon", metaX, rowY + 15, 0.24f, V3_Fg3);
+                        V3_Text(t.AuthorHandle ?? "@anon", metaX, rowY + 15, 0.24f, V3_Fg3);
 
                         int age_seconds = Math.Max(0, Game.GameTime - t.CreatedAtGameTime);
-                        V3_T(OtbPhoneApp.FormatGameTimeRelative(age_seconds), 558, rowY + 15,
+                        V3_Text(OtbPhoneApp.FormatGameTimeRelative(age_seconds), 558, rowY + 15,
                             0.22f, V3_Fg3, Alignment.Right);
 
                         // Gang chip (same row, after the handle)
@@ -384,8 +384,8 @@ namespace RaldaLia {
                             // null handle counts as 8 chars, the length of "@anon" plus some
                             // margin.
                             int chipX = metaX + (t.AuthorHandle?.Length ?? 8) * 7 + 8;
-                            V3_R(chipX, rowY + 18, chipW, 14, chipCol);
-                            V3_T(t.AuthorGang.ToUpperInvariant(),
+                            V3_Rect(chipX, rowY + 18, chipW, 14, chipCol);
+                            V3_Text(t.AuthorGang.ToUpperInvariant(),
                                 chipX + chipW / 2, rowY + 19, 0.18f, V3_Bg, Alignment.Center);
                         }
 
@@ -403,8 +403,8 @@ namespace RaldaLia {
                             l2 = body.Substring(split).Trim();
                             if (l2.Length > maxChars) l2 = l2.Substring(0, maxChars - 3) + "...";
                         }
-                        V3_T(l1, 80, rowY + 40, 0.28f, V3_Fg);
-                        if (l2.Length > 0) V3_T(l2, 80, rowY + 60, 0.28f, V3_Fg);
+                        V3_Text(l1, 80, rowY + 40, 0.28f, V3_Fg);
+                        if (l2.Length > 0) V3_Text(l2, 80, rowY + 60, 0.28f, V3_Fg);
 
                         // Engagement row
                         int engY = rowY + 110;
@@ -412,19 +412,19 @@ namespace RaldaLia {
                         bool rt    = OtbTwitterFeed.IsRetweetedByPlayer(t);
                         bool fwing = OtbTwitterFeed.IsFollowing(t.AuthorHandle);
 
-                        V3_T("♥ " + t.Likes.ToString(), 80,  engY, 0.22f,
+                        V3_Text("♥ " + t.Likes.ToString(), 80,  engY, 0.22f,
                             liked ? V3_Red : V3_Fg3);
-                        V3_T("↻ " + t.Retweets.ToString(), 160, engY, 0.22f,
+                        V3_Text("↻ " + t.Retweets.ToString(), 160, engY, 0.22f,
                             rt ? V3_Teal : V3_Fg3);
-                        V3_T("↳ reply", 240, engY, 0.22f, V3_Fg3);
+                        V3_Text("↳ reply", 240, engY, 0.22f, V3_Fg3);
                         // The player's own posts never show the FOLLOWING pill.
                         if (fwing && !t.IsPlayer) {
                             // outlined FOLLOWING pill on right
-                            V3_R(478, engY - 3, 80, 1, V3_Teal);
-                            V3_R(478, engY + 13, 80, 1, V3_Teal);
-                            V3_R(478, engY - 3, 1, 16, V3_Teal);
-                            V3_R(557, engY - 3, 1, 16, V3_Teal);
-                            V3_T("FOLLOWING", 518, engY, 0.18f, V3_Teal, Alignment.Center);
+                            V3_Rect(478, engY - 3, 80, 1, V3_Teal);
+                            V3_Rect(478, engY + 13, 80, 1, V3_Teal);
+                            V3_Rect(478, engY - 3, 1, 16, V3_Teal);
+                            V3_Rect(557, engY - 3, 1, 16, V3_Teal);
+                            V3_Text("FOLLOWING", 518, engY, 0.18f, V3_Teal, Alignment.Center);
                         }
 
                         // Selection
@@ -436,8 +436,8 @@ namespace RaldaLia {
                 }
 
                 // ====== BOTTOM STRIP ======
-                V3_R(0, 824, 580, 32, V3_Panel);
-                V3_R(0, 824, 580, 1, V3_Hairline);
+                V3_Rect(0, 824, 580, 32, V3_Panel);
+                V3_Rect(0, 824, 580, 1, V3_Hairline);
 
                 var legends = new (string, string)[] {
                     ("L", "LIKE"), ("R", "REPLY"), ("Q", "QUOTE"),
@@ -445,15 +445,15 @@ namespace RaldaLia {
                 };
                 int kx = 16;
                 foreach (var l in legends) {
-                    V3_R(kx, 830, 18, 14, V3_Panel3);
-                    V3_T(l.Item1, kx + 9, 830, 0.20f, V3_Fg, Alignment.Center);
-                    V3_T(l.Item2, kx + 26, 831, 0.18f, V3_Fg2);
+                    V3_Rect(kx, 830, 18, 14, V3_Panel3);
+                    V3_Text(l.Item1, kx + 9, 830, 0.20f, V3_Fg, Alignment.Center);
+                    V3_Text(l.Item2, kx + 26, 831, 0.18f, V3_Fg2);
                     // Each legend takes a fixed 80px slot. Five slots end at x 416, before the ESC
                     // key at 524.
                     kx += 80;
                 }
-                V3_R(524, 830, 30, 14, V3_Panel3);
-                V3_T("ESC", 539, 830, 0.20f, V3_Fg, Alignment.Center);
+                V3_Rect(524, 830, 30, 14, V3_Panel3);
+                V3_Text("ESC", 539, 830, 0.20f, V3_Fg, Alignment.Center);
 
                 V3_TabBar("streets", dms);
             } catch { }

@@ -27,12 +27,12 @@ namespace RaldaLia
             int h = TAB_BAR_H;                     // 64
 
             // Full bar background + top hairline
-            V3_R(0,    y,   580, h, V3_Bg);
-            V3_R(0,    y,   580, 1, V3_Hairline);
+            V3_Rect(0,    y,   580, h, V3_Bg);
+            V3_Rect(0,    y,   580, 1, V3_Hairline);
             // divider lines between cells
-            V3_R(0*145 + 145, 868, 1, 40, V3_Hairline);
-            V3_R(1*145 + 145, 868, 1, 40, V3_Hairline);
-            V3_R(2*145 + 145, 868, 1, 40, V3_Hairline);
+            V3_Rect(0*145 + 145, 868, 1, 40, V3_Hairline);
+            V3_Rect(1*145 + 145, 868, 1, 40, V3_Hairline);
+            V3_Rect(2*145 + 145, 868, 1, 40, V3_Hairline);
 
             var tabs = new System.ValueTuple<string, string, int>[] {
                 ("chats",   "CHATS",   chatsBadge),
@@ -55,7 +55,7 @@ namespace RaldaLia
                 {
                     // The indicator spans cx+56..cx+88, so it is centred on cx+72, the cell centre
                     // (145/2 rounded down).
-                    V3_R(cx + 56,   856, 32,   3, V3_Teal);
+                    V3_Rect(cx + 56,   856, 32,   3, V3_Teal);
                 }
 
                 // ── Tab glyphs (V3_Alpha-dimmed when inactive) ──
@@ -63,35 +63,35 @@ namespace RaldaLia
                 {
                     // Speech bubble: 24x16 block with cut-out lines
                     case "chats":
-                        V3_R(cx + 60,   873, 24,   16, iconColor);
-                        V3_R(cx + 62,   875, 20,    2, V3_Bg);
-                        V3_R(cx + 66,   878, 12,    2, V3_Bg);
-                        V3_R(cx + 69,   881,  6,    2, V3_Bg);
+                        V3_Rect(cx + 60,   873, 24,   16, iconColor);
+                        V3_Rect(cx + 62,   875, 20,    2, V3_Bg);
+                        V3_Rect(cx + 66,   878, 12,    2, V3_Bg);
+                        V3_Rect(cx + 69,   881,  6,    2, V3_Bg);
                         break;
                     // Signpost: three horizontal bars with vertical post
                     case "streets":
-                        V3_R(cx + 60,   871, 24,    5, iconColor);
-                        V3_R(cx + 60,   879, 24,    5, iconColor);
-                        V3_R(cx + 60,   887, 24,    5, iconColor);
-                        V3_R(cx + 60,   871,  5,   13, V3_Bg);
-                        V3_R(cx + 79,   879,  5,   13, V3_Bg);
+                        V3_Rect(cx + 60,   871, 24,    5, iconColor);
+                        V3_Rect(cx + 60,   879, 24,    5, iconColor);
+                        V3_Rect(cx + 60,   887, 24,    5, iconColor);
+                        V3_Rect(cx + 60,   871,  5,   13, V3_Bg);
+                        V3_Rect(cx + 79,   879,  5,   13, V3_Bg);
                         break;
                     // Person silhouette: head + shoulders
                     case "roster":
-                        V3_R(cx + 68,   870,  8,    8, iconColor);
-                        V3_R(cx + 63,   880, 18,   12, iconColor);
+                        V3_Rect(cx + 68,   870,  8,    8, iconColor);
+                        V3_Rect(cx + 63,   880, 18,   12, iconColor);
                         break;
                     // Hash: two vertical + two horizontal bars
                     case "feed":
-                        V3_R(cx + 66,   869,  3,   24, iconColor);  // left bar
-                        V3_R(cx + 75,   869,  3,   24, iconColor);  // right bar
-                        V3_R(cx + 60,   876, 24,    3, iconColor);  // top bar
-                        V3_R(cx + 60,   884, 24,    3, iconColor);  // bottom bar
+                        V3_Rect(cx + 66,   869,  3,   24, iconColor);  // left bar
+                        V3_Rect(cx + 75,   869,  3,   24, iconColor);  // right bar
+                        V3_Rect(cx + 60,   876, 24,    3, iconColor);  // top bar
+                        V3_Rect(cx + 60,   884, 24,    3, iconColor);  // bottom bar
                         break;
                 }
 
                 // ── Label (centered, below glyph) ──
-                V3_T(tabs[i].Item2, cx + 72, 902, 0.2f, labelColor, GTA.UI.Alignment.Center);
+                V3_Text(tabs[i].Item2, cx + 72, 902, 0.2f, labelColor, GTA.UI.Alignment.Center);
 
                 // ── Red badge chip (top-right of glyph) ──
                 if (tabs[i].Item3 > 0)
@@ -99,10 +99,10 @@ namespace RaldaLia
                     // The chip widens to 24 px once the count has two or more digits. "99+" also
                     // uses 24 px.
                     int bw = tabs[i].Item3 > 9 ? 24 : 18;
-                    V3_R(cx + 76, 866, bw, 14, V3_Red);
+                    V3_Rect(cx + 76, 866, bw, 14, V3_Red);
                     // Counts above 99 are capped to the text "99+" so the chip width stays
                     // bounded.
-                    V3_T(tabs[i].Item3 > 99 ? "99+" : tabs[i].Item3.ToString(), 
+                    V3_Text(tabs[i].Item3 > 99 ? "99+" : tabs[i].Item3.ToString(), 
                          cx + 76 + bw/2, 866, 0.2f, V3_Fg, GTA.UI.Alignment.Center);
                 }
             }
@@ -113,25 +113,25 @@ namespace RaldaLia
         private static void V3_Selection(int rowX, int rowY, int rowW, int rowH)
         {
             // TealDim fill
-            V3_R(rowX, rowY, rowW, rowH, V3_TealDim);
+            V3_Rect(rowX, rowY, rowW, rowH, V3_TealDim);
             // 6px Teal wide left edge
-            V3_R(rowX, rowY, 6, rowH, V3_Teal);
+            V3_Rect(rowX, rowY, 6, rowH, V3_Teal);
             // 2px Teal top/bottom line
-            V3_R(rowX, rowY, rowW, 2, V3_Teal);
+            V3_Rect(rowX, rowY, rowW, 2, V3_Teal);
             // The bottom and right borders are placed at size minus 2 so that all four 2-px
             // borders stay inside the row rect.
-            V3_R(rowX, rowY + rowH - 2, rowW, 2, V3_Teal);
+            V3_Rect(rowX, rowY + rowH - 2, rowW, 2, V3_Teal);
             // 2px Teal solid left/right borders
-            V3_R(rowX, rowY, 2, rowH, V3_Teal);
-            V3_R(rowX + rowW - 2, rowY, 2, rowH, V3_Teal);
+            V3_Rect(rowX, rowY, 2, rowH, V3_Teal);
+            V3_Rect(rowX + rowW - 2, rowY, 2, rowH, V3_Teal);
             // 4 ascending ticks, centered on the row's mid line
             int midY = rowY + rowH / 2;
             // Ticks 2 px wide, growing 2, 6, 10 and 14 px tall, each centred on midY, with their
             // right end 14 px inside the row.
-            V3_R(rowX + rowW - 22, midY - 1, 2, 2, V3_Teal);    // tick 0
-            V3_R(rowX + rowW - 20, midY - 3, 2, 6, V3_Teal);    // tick 1
-            V3_R(rowX + rowW - 18, midY - 5, 2, 10, V3_Teal);   // tick 2
-            V3_R(rowX + rowW - 16, midY - 7, 2, 14, V3_Teal);   // tick 3
+            V3_Rect(rowX + rowW - 22, midY - 1, 2, 2, V3_Teal);    // tick 0
+            V3_Rect(rowX + rowW - 20, midY - 3, 2, 6, V3_Teal);    // tick 1
+            V3_Rect(rowX + rowW - 18, midY - 5, 2, 10, V3_Teal);   // tick 2
+            V3_Rect(rowX + rowW - 16, midY - 7, 2, 14, V3_Teal);   // tick 3
         }
 
 
