@@ -113,7 +113,7 @@ namespace OnTheBlock.Tests
         }
 
         // J35: stopped in the car with a woman seated, the free 1/2/3 car menu comes up (as with
-        // LIVE_DIALOG_NEGOTIATION_ENABLED=false; with it on, the menu waits for a price agreed in dialog).
+        // LIVE_DIALOG_NEGOTIATION_ENABLED=false).
         [Fact]
         public void J35_StoppedCarWithAWomanSeatedShowsTheCarMenu()
         {
