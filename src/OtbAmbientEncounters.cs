@@ -1787,6 +1787,15 @@ namespace RaldaLia
                         _lastRedLightVehHandle = vehHandle;
                         _lastRedLightStopPos = veh.Position;
                     }
+                    else if (_lastRedLightVehHandle == vehHandle && spd < 0.5f)
+                    {
+                        // The light let the car go while it still stood: the green came before
+                        // the pull-away, so the saved stop is dropped and a lawful start is not
+                        // taken for a red run.
+                        _lastRedLightStopAtMs = 0;
+                        _lastRedLightVehHandle = 0;
+                        _lastRedLightStopPos = Vector3.Zero;
+                    }
                     else if (_lastRedLightVehHandle == vehHandle
                         && nowMs - _lastRedLightStopAtMs < 2200
                         && spd > 5.5f
