@@ -1201,9 +1201,10 @@ namespace RaldaLia
                     // female, so an old woman in an affluent zone gets the mixed-gender posh elder
                     // profile, not the society woman.
                     if (old)    return Find("Posh old-timer");
-                    // Any non-old female here, including a young one, gets the society woman
-                    // profile. Only "Posh old-timer" and this profile split the affluent group.
-                    if (female) return Find("Wealthy older society woman");
+                    // A middle-aged (afm) woman here gets the society woman profile; any other
+                    // non-old female gets the young affluent woman, the profile meant for generic
+                    // young women in these zones.
+                    if (female) return Find(modelName.Contains("afm") ? "Wealthy older society woman" : "Young affluent SoCal woman");
                     // This is the default for every non-old, non-female ped in an affluent zone.
                     return Find("Middle-aged affluent executive");
                 }
