@@ -174,7 +174,8 @@ namespace RaldaLia
                 if (_lastTickAtMs != 0 && (now - _lastTickAtMs) < TICK_MS && !Pressed()) return;
                 // The backroom raid is ticked above this throttle on purpose: its pickup marker,
                 // help text and key press need every frame, while the business scan below only
-                // runs once per TICK_MS (250 ms). Subtracting TickCount values keeps the interval
+                // runs once per TICK_MS (250 ms), or on the frame the context key is pressed, so
+                // a one-frame press is never missed. Subtracting TickCount values keeps the interval
                 // right even after the counter wraps negative.
                 _lastTickAtMs = now;
 
