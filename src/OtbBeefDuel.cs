@@ -62,6 +62,7 @@ namespace RaldaLia
         }
 
         public static bool Enabled = true;
+        public static bool LiveTweetsEnabled = true;
 
         private const int MAX_THREADS = 3;
         private const int REPLY_DELAY_MIN_MS = 8000;
@@ -702,6 +703,7 @@ namespace RaldaLia
         /// </summary>
         private static void FireLiveConfrontTweet(BeefThread t, string phase)
         {
+            if (!LiveTweetsEnabled) return;
             try
             {
                 string oppGang = t.OppGang ?? "";

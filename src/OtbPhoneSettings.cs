@@ -197,9 +197,8 @@ namespace RaldaLia
             try
             {
                 _settingsMenu.Clear();
-                // Each entry reads and writes a module's static Enabled flag directly; the two
-                // beef rows share OtbBeefDuel.Enabled, so toggling one changes the other's source
-                // value.
+                // Each entry reads and writes a module's static Enabled flag directly; the
+                // mid-fight tweets row has its own OtbBeefDuel.LiveTweetsEnabled.
                 var mods = new (string Label, Func<bool> Get, Action<bool> Set)[]
                 {
                     ("Tweet reactor",     () => OtbTweetReactor.Enabled,  v => OtbTweetReactor.Enabled = v),
@@ -209,7 +208,7 @@ namespace RaldaLia
                     ("Street events",     () => OtbStreetEvents.Enabled,  v => OtbStreetEvents.Enabled = v),
                     ("Persona voice cache",() => OtbPersonaVoice.Enabled, v => OtbPersonaVoice.Enabled = v),
                     ("Homies hype tweets", () => OtbHomiesHype.Enabled,   v => OtbHomiesHype.Enabled = v),
-                    ("Live mid-fight tweets (in beef)", () => OtbBeefDuel.Enabled, v => OtbBeefDuel.Enabled = v),
+                    ("Live mid-fight tweets (in beef)", () => OtbBeefDuel.LiveTweetsEnabled, v => OtbBeefDuel.LiveTweetsEnabled = v),
                     ("Player gang colors",  () => OtbPlayerGang.Enabled,   v => OtbPlayerGang.Enabled = v),
                     ("Photo capture",       () => OtbPhotoCapture.Enabled,  v => OtbPhotoCapture.Enabled = v),
                 };

@@ -123,5 +123,17 @@ namespace OnTheBlock.Tests
             Assert.True(ModHost.Logged("Fake tag fitted") && Game.Player.Character.IsInVehicle());
             Assert.False(RaldaLia.OtbVehicleRegistry.IsStolen(car));
         }
+
+        // J01 settings (Shift+F4): unticking "Live mid-fight tweets (in beef)" leaves the beef duel module on.
+        [Fact]
+        public void UntickingLiveMidFightTweetsLeavesBeefDuelOn()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 30", "press Shift+F4", "tick 3", "press Down", "tick 2", "press Enter", "tick 3");
+            for (int i = 0; i < 7; i++) host.Run("press Down", "tick 1");
+            host.Run("press Enter", "tick 3", "press Escape", "tick 2", "press Escape", "tick 2");
+            Assert.True(ModHost.Logged("[ ] Live mid-fight tweets (in beef)"));
+            Assert.True(RaldaLia.OtbBeefDuel.Enabled);
+        }
     }
 }
