@@ -120,6 +120,8 @@ namespace GTA
 		Franklin = 0x9B22DBAFu,
 		Trevor = 0x9B810FA2u,
 		Cop01SMY = 0x5E3DA4A4u,
+		Business01AMY = 0xC99F21C4u,
+		GenStreet01AMO = 0xAD54E7A8u,
 	}
 
 	public enum PedMoveBlendRatio
