@@ -671,11 +671,12 @@ namespace RaldaLia
 
         // Phrases that signal a kill claim / violence brag
         private static readonly string[] CLAIM_TRIGGERS = new[] {
-            "i did", "thats me", "that's me", "i smoked", "we smoked", "i clapped", "we clapped",
-            "i hit", "we hit", "i bodied", "we bodied", "i got him", "got him", "splashed",
+            "i did ", "thats me", "that's me", "i smoked", "we smoked", "i clapped", "we clapped",
+            "i hit him", "we hit him", "i hit em ", "we hit em ", "i bodied", "we bodied",
+            "i got him", "got him", "splashed",
             "popped", "i popped", "we popped", "i'm the one", "im the one", "i killed",
             "we killed", "claimed that", "claim that", "i did that", "we did that",
-            "on me", "i took him", "took him out", "took em out", "dropped", "i dropped him"
+            "on me", "i took him", "took him out", "took em out", "dropped him", "i dropped him"
         };
 
         // Specific gang slander — maps lowercased gang keyword → canonical gang name

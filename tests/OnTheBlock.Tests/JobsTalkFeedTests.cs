@@ -130,6 +130,18 @@ namespace OnTheBlock.Tests
             Assert.False(string.IsNullOrWhiteSpace(reply.Body));
         }
 
+        [Fact] // J10/J25: an everyday post ("i didn't", "i hit the gym", "dropped my phone") is no kill claim: no grieving mother or homie, the ambient reply comes
+        public void EverydayPostIsNotTakenForAKillClaim()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 10");
+            var mine = OtbTwitterFeed.PostPlayerTweet("i didn't sleep so i hit the gym, dropped my phone");
+            Assert.NotNull(mine);
+            Assert.True(WaitFor(host, () => OtbTwitterFeed.Recent.Any(t => t.InReplyToId == mine.Id && !t.IsPlayer)));
+            Assert.DoesNotContain(OtbTwitterFeed.Recent, t => t.InReplyToId == mine.Id && (t.AuthorArchetype == "Family" || t.AuthorArchetype == "Homie"));
+            Assert.Contains(OtbTwitterFeed.Recent, t => t.InReplyToId == mine.Id && t.AuthorArchetype == "Civilian");
+        }
+
         [Fact] // J12 + issue 8: a beefed gang drops a diss track that reaches the feed (template bars, no endpoint)
         public void BeefedGangDropsADissTrackIntoTheFeed()
         {
