@@ -1349,9 +1349,10 @@ namespace RaldaLia
                 // Early out: if we never tagged any cop, there's nothing to release.
                 if (totalTagged == 0)
                 {
-                    // Still need to clear surrender state for clean release
+                    // Still need to clear surrender state for clean release; a guard still running
+                    // (an arrest just set wanted to 0) is left to the arrest's own release.
                     _isSurrendering = false;
-                    _surrenderTransitionGuardUntilMs = 0;
+                    if (!(Environment.TickCount < _surrenderTransitionGuardUntilMs)) _surrenderTransitionGuardUntilMs = 0;
                     _surrenderHoldStartMs = 0;
                     try { OtbCrashTrail.Log("PoliceProtocol.pacified", "noop (no tagged cops)"); } catch { }
                     return;
@@ -1384,9 +1385,9 @@ namespace RaldaLia
                 try { OtbCrashTrail.Log("PoliceProtocol.pacified", "wanted=0 n=" + releasedCount + "/" + totalTagged); } catch { }
                 foreach (var h in handled) _copState.Remove(h);
 
-                // Reset surrender + guard flags
+                // Reset surrender flags, and the guard once its time has passed
                 _isSurrendering = false;
-                _surrenderTransitionGuardUntilMs = 0;
+                if (!(Environment.TickCount < _surrenderTransitionGuardUntilMs)) _surrenderTransitionGuardUntilMs = 0;
                 _surrenderHoldStartMs = 0;
             }
             catch (Exception ex)

@@ -54,6 +54,29 @@ namespace OnTheBlock.Tests
             for (int i = 0; i < 20 && !ModHost.Logged("Released from Bolingbroke"); i++) { Thread.Sleep(500); host.Run("tick 2", "control Context"); }
         }
 
+        // J20: after an H surrender, the arrest guard holds until booking (the police cleanup at wanted 0 leaves it): the phone stays shut.
+        [Fact]
+        public void J20_SurrenderGuardOutlastsThePoliceCleanup()
+        {
+            var host = ModHost.Start();
+            // A sentence left running by an earlier test (the player in custody) is finished first.
+            for (int i = 0; i < 30 && OtbCriminalRecord.IsSentenceTransitionActive; i++) { Thread.Sleep(500); host.Run("tick 2", "control Context"); }
+            host.Run("tick 5", "move -800 -150 38", "ped a_f_y_hipster_01 10", "ped a_m_y_hipster_01 12", "ped a_f_y_tourist_01 8", "ped a_m_y_downtown_01 4", "tick 2");
+            Thread.Sleep(1000); host.Run("kill"); Thread.Sleep(1000);
+            host.Run("tick 2", "wanted 2", "hold H", "tick 2");
+            for (int i = 0; i < 8 && !ModHost.Logged("ARRESTED"); i++) { Thread.Sleep(600); host.Run("tick 2"); }
+            Assert.True(ModHost.Logged("ARRESTED"), string.Join("\n", StubHost.LogLines));
+            host.Run("release H", "tick 2"); Thread.Sleep(1000);
+            host.Run("tick 2", "press Left", "tick 2");
+            Assert.False(ModHost.Logged("ARRESTED —"));
+            Assert.DoesNotContain(StubHost.LastFrameText, l => l.Contains("Bleeter"));
+            Assert.True(OtbPoliceProtocol.IsSurrenderTransitionActive);
+            // Ends the sentence, as above, for the tests after this one.
+            for (int i = 0; i < 10 && !ModHost.Logged("Bolingbroke transport active"); i++) { Thread.Sleep(500); host.Run("tick 2"); }
+            typeof(Prison).GetField("_startedAtMs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, System.Environment.TickCount - 200000);
+            for (int i = 0; i < 20 && !ModHost.Logged("Released from Bolingbroke"); i++) { Thread.Sleep(500); host.Run("tick 2", "control Context"); }
+        }
+
         // J39: the player's car, moving, hits a car with a driver in it; the driver demands damages and E pays them.
         [Fact]
         public void J39_CrashIntoADrivenCarStartsACollisionIncident()
