@@ -281,7 +281,7 @@ namespace RaldaLia
                         _vehicleLines.Add("Impound: " + OtbImpoundSystem.Count + " waiting");
                 }
 
-                DrawListCard(CardX, VehicleY, CardW, 170, "VEHICLE STATUS",
+                DrawListCard(CardX, VehicleY, CardW, 186, "VEHICLE STATUS",
                              _vehicleLines, _vehicleReason,
                              _vehicleHits > 0 ? OtbDesign.Warning : OtbDesign.Gold,
                              0.94f);
@@ -435,8 +435,8 @@ namespace RaldaLia
                 {
                     DrawText(Clean(raw), x + 18, yy, 0.275f, WithAlpha(OtbDesign.TextMuted, alpha));
                     yy += 20;
-                    // Rows stop once the next one would sit inside the footer band. For the 170 px
-                    // vehicle card, rows start at y+44, and only six 20 px rows fit before y+140.
+                    // Rows stop once the next one would sit inside the footer band. For the 186 px
+                    // vehicle card, rows start at y+44, and six 20 px rows fit above the footer at y+162.
                     if (yy > y + h - 30) break;
                 }
             }

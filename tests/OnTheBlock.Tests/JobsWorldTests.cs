@@ -218,6 +218,17 @@ namespace OnTheBlock.Tests
             Assert.True(Game.Player.Money < 10000);
         }
 
+        // J38: with a car waiting in impound, getting into another car shows the impound row on its vehicle status card.
+        [Fact]
+        public void J38_VehicleCardShowsTheImpoundRow()
+        {
+            var host = ModHost.Start();
+            host.Run("tick 5", "vehicle sultan 2", "control 23", "control 23");
+            OtbImpoundSystem.ImpoundArrestVehicle("Resisting / Failure to Comply");
+            host.Run("move 800 -1000 29.3", "vehicle asea 2", "control 23", "tick 1");
+            Assert.Contains("Impound: 1 waiting", Screen);
+        }
+
         // J40: E at a Fleeca counter opens the bank; depositing moves cash into the saved balance.
         [Fact]
         public void J40_DepositAtFleecaMovesCashIntoTheSavedBalance()
