@@ -1154,7 +1154,7 @@ namespace RaldaLia
 
             // Model-name substrings are checked in order. A name that matches both the elderly and
             // business lists is classed as elderly.
-            if (model.Contains("a_m_o") || model.Contains("a_f_o") || model.EndsWith("amo") || model.EndsWith("afo") || model.Contains("old") || model.Contains("senior"))
+            if (model.EndsWith("amo") || model.EndsWith("afo") || model.Contains("old") || model.Contains("senior"))
                 return "elderly";
 
             if (model.Contains("business") || model.Contains("suit") || model.Contains("highsec") || model.Contains("executive"))
