@@ -9,6 +9,13 @@ namespace OnTheBlock.Tests
 {
     public class JobsStopsJailTests
     {
+        // Ends a sentence under way (the transport's real-time limit, then the intake) for the tests after it.
+        static void EndSentence(ScriptHost.Host host)
+        {
+            typeof(Prison).GetField("_startedAtMs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, System.Environment.TickCount - 200000);
+            for (int i = 0; i < 20 && !ModHost.Logged("Released from Bolingbroke"); i++) { Thread.Sleep(500); host.Run("tick 2", "control Context"); }
+        }
+
         // J19: a warrant on the player's name (court fees: identity known); a patrol car within sight runs the plate (LPR) and pulls the player over.
         [Fact]
         public void J19_WarrantIsHitByThePlateReaderAndAPatrolPullsYouOver()
@@ -49,9 +56,7 @@ namespace OnTheBlock.Tests
             Assert.True(OtbPlayerArrestTransport.BeginDrugContrabandArrest(cop, null, 60));
             host.Run("tick 2", "wait 111000", "tick 2");
             Assert.Contains("Possession with intent to distribute", OtbCriminalRecord.BuildPriorsString());
-            // Ends the sentence (the transport's real-time limit, then the intake) for the tests after this one.
-            typeof(Prison).GetField("_startedAtMs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, System.Environment.TickCount - 200000);
-            for (int i = 0; i < 20 && !ModHost.Logged("Released from Bolingbroke"); i++) { Thread.Sleep(500); host.Run("tick 2", "control Context"); }
+            EndSentence(host);
         }
 
         // J20: after an H surrender, the arrest guard holds until booking (the police cleanup at wanted 0 leaves it): the phone stays shut.
@@ -71,10 +76,9 @@ namespace OnTheBlock.Tests
             Assert.False(ModHost.Logged("ARRESTED —"));
             Assert.DoesNotContain(StubHost.LastFrameText, l => l.Contains("Bleeter"));
             Assert.True(OtbPoliceProtocol.IsSurrenderTransitionActive);
-            // Ends the sentence, as above, for the tests after this one.
+            // Waits for the transport, then ends the sentence for the tests after this one.
             for (int i = 0; i < 10 && !ModHost.Logged("Bolingbroke transport active"); i++) { Thread.Sleep(500); host.Run("tick 2"); }
-            typeof(Prison).GetField("_startedAtMs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, System.Environment.TickCount - 200000);
-            for (int i = 0; i < 20 && !ModHost.Logged("Released from Bolingbroke"); i++) { Thread.Sleep(500); host.Run("tick 2", "control Context"); }
+            EndSentence(host);
         }
 
         // J39: the player's car, moving, hits a car with a driver in it; the driver demands damages and E pays them.
